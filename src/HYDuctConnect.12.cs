@@ -7,11 +7,8 @@ using WelviVio.Revit;
 
 namespace WelviVio.HVAC {
 
-    [Autodesk.Revit.Attributes.Regeneration(Autodesk.Revit.Attributes.RegenerationOption.Manual)]
-    [Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
-    public class HYDuctConnect
+    public partial class HYDuctConnect
     {
-        public double dAngle;//主风管与支风管间的夹角
 
         /// <summary>
         /// 根据所连接的风管，自动将多通管件的连接件修改成相应的大小

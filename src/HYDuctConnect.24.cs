@@ -14,8 +14,6 @@ namespace WelviVio.HVAC
     /// <summary>
     /// 新风机组风管连接
     /// </summary>
-    [Transaction(TransactionMode.Manual)]
-    [Regeneration(RegenerationOption.Manual)]
     public partial class HYDuctConnect
     {
         /// <summary>

@@ -17,6 +17,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
+using ElementType = WelviVio.Revit.HVAC.ResourceReader.ElementType;
 
 namespace WelviVio.HVAC
 {

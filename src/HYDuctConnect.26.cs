@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Autodesk.Revit.Creation;
 using Autodesk.Revit.DB;
+using Document = Autodesk.Revit.DB.Document;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Structure;
 using WelviVio.DataModel;

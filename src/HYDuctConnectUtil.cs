@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using OpenData = WelviVio.LIB;
+using DuctType = Autodesk.Revit.DB.Mechanical.DuctType;
 
 namespace WelviVio.HVAC
 {
