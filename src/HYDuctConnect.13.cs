@@ -37,7 +37,7 @@ namespace WelviVio.HVAC
                 IList<HYPiping<Duct>> pipinglist = new List<HYPiping<Duct>>();
                 // The empty list created above is replaced at once by the list that translation
                 // returns.
-                pipinglist = translation(ducts);
+                pipinglist = PairDuctsBySystem(ducts);
                 return ConnectDuctPipings(pipinglist, doc);
             }
             catch (Exception e)
@@ -706,6 +706,42 @@ namespace WelviVio.HVAC
 
 
         /// <summary>
+        /// 连接余下的风管：每两根一组，平行时过渡或偏移连接，相交时按连接方式用弯头或侧接，
+        /// 不相交时新建风管后连接
+        /// </summary>
+        /// <param name="pipinglist">成对的风管</param>
+        /// <param name="doc"></param>
+        /// <returns>最后一组的连接结果</returns>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private bool ConnectDuctPipings(IList<HYPiping<Duct>> pipinglist, Document doc)
+        {
+            bool result = false;
+            for (int i = 0; i + 1 < pipinglist.Count; i += 2)
+            {
+                IList<HYPiping<Duct>> pair = new List<HYPiping<Duct>> { pipinglist[i], pipinglist[i + 1] };
+                IList<Duct> ducts = new List<Duct> { pair[0].Piping, pair[1].Piping };
+                if (pair[0].IsParallel(pair[1].Piping))
+                {
+                    result = pair[0].IsPipingOnLine(pair[1].Piping) ? NewTransitionFitting(ducts) : NewLHWFitting(ducts);
+                    continue;
+                }
+                switch (GetConnectionKind(pair[0], pair[1]))
+                {
+                    case 1:
+                        result = NewElbowFitting(ducts);
+                        break;
+                    case 3:
+                        result = NewTakeOffFitting(ducts);
+                        break;
+                    default:
+                        result = GetNewDuct(pair, doc, 4).Count > 0;
+                        break;
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
         /// 根据两风管的交点判断两风管的连接方式
         /// </summary>
         /// <returns>连接方式：1、2 或 3</returns>
@@ -756,8 +792,8 @@ namespace WelviVio.HVAC
                         return 3;
                     }
                 }
-                else if (IsVertMepCurve(hyduct1.Piping) && IsHoriMepCurve(hyduct2.Piping) ||
-                      IsVertMepCurve(hyduct2.Piping) && IsHoriMepCurve(hyduct1.Piping))
+                else if (IsVerticalDuct(hyduct1.Piping) && IsHoriMepCurve(hyduct2.Piping) ||
+                      IsVerticalDuct(hyduct2.Piping) && IsHoriMepCurve(hyduct1.Piping))
                 {
                     return 3;
                 }

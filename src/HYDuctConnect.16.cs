@@ -89,7 +89,7 @@ namespace WelviVio.HVAC
             // Sorting by system id puts ducts of one system next to each other, which the
             // adjacent-pair scan below relies on. Empty or single-duct input returns an empty
             // list.
-            pipings = pipings.OrderBy(oPipe => oPipe.Piping.GetSystemElementId().IntegerValue).ToList<HYPiping<Duct>>();
+            pipings = pipings.OrderBy(oPipe => oPipe.GetSystemElementId().IntegerValue).ToList<HYPiping<Duct>>();
             int count = pipings.Count;
             for (int i = 0; i < count; i += 2)
             {

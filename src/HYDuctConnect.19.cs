@@ -43,7 +43,7 @@ namespace WelviVio.HVAC
                 airXZs.Add(GetConnectorOffsetPoint(airCon));
                 Curve airLC = airXZs[0].HYGetBound(airXZs[1]);    //风口中心线（通常是2个点，起点是风口圆心，终点是风口正面中点）
                 Curve ductLC = digDuct.StartConnector.Origin.HYGetBound(digDuct.EndConnector.Origin);  //风管中心线
-                XYZ pt = GetIntersectPoint(ductLC, airLC, 0.01); //风口中心线与风管中心线的交点
+                XYZ pt = GetNearIntersection(ductLC, airLC, 0.01); //风口中心线与风管中心线的交点
                 #endregion
                 //假如风口的风向是竖直向上（下）
                 if (airCon.CoordinateSystem.BasisZ.IsAlmostEqualTo(new XYZ(0, 0, 1), 0.0001) ||

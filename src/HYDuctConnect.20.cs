@@ -123,7 +123,7 @@ namespace WelviVio.HVAC
                         // preferences choose.
                         familyInstance.Symbol = takeOffFitting;
                         document.Regenerate();
-                        this.CreateDuctToCurveByAlignType(hypiping.Piping, duct2, alignType);
+                        this.SetConnectOffset(hypiping.Piping, duct2, alignType);
                         flag = true;
                     }
                     else if (intersection != null)
@@ -136,7 +136,7 @@ namespace WelviVio.HVAC
                         }
                         document.Create.NewTakeoffFitting(hypiping3.GetAppropriateConnector(intersection), hypiping.Piping);
                         document.Regenerate();
-                        this.CreateDuctToCurveByAlignType(hypiping.Piping, duct3, alignType);
+                        this.SetConnectOffset(hypiping.Piping, duct3, alignType);
                         flag = true;
                     }
                     else
@@ -228,7 +228,7 @@ namespace WelviVio.HVAC
                             }
                             document.Regenerate();
                             UnifiedModified.SetSegmentRuleFitting(hypiping.Piping.DuctType, 6, segmentRuleFitting);
-                            this.CreateDuctToCurveByAlignType(hypiping.Piping, duct4, alignType);
+                            this.SetConnectOffset(hypiping.Piping, duct4, alignType);
                             flag = true;
                         }
                         else
@@ -578,7 +578,7 @@ namespace WelviVio.HVAC
             Document document = ductDir.Piping.Document;
             Connector elementConnector = HYRevitTools.GetElementConnector(Domain.DomainHvac, sideTerminate);
             Connector closeConnector = ductDir.GetCloseConnector(elementConnector.Origin, false);
-            bool flag = this.SameDirect(closeConnector, elementConnector);
+            bool flag = HYRevitTools.IsConnectSameDirection(closeConnector, elementConnector);
             HYRotateFamilyInstance hyrotateFamilyInstance = new HYRotateFamilyInstance();
             if (!flag)
             {

@@ -244,13 +244,13 @@ namespace WelviVio.HVAC
                         connectPS.Add(HYRevitTools.GetElementCurve(nridtsteL[2], 0) + HYRevitTools.GetElementCurve(nridtsteL[2], 1) / 2);
 						// The tee family set is chosen by the shape name of the main duct's start
 						// connector. Any other name throws.
-						if (namescoret == "圆弧40")
+						if (namescoret == "圆形")
 						{
 							var connectDuctManage = new ConnectDuctManage();
 							connectedDuctS = connectDuctManage.GetRoundAngleTeeNames();
 							htDctM.IsConnecteddByRoundAngleTee(nridtsteL, connectPS, connectedDuctS, ref connMSG);
 						}
-						else if (namescoret == "标准T型风管")
+						else if (namescoret == "矩形")
 						{
 							connectedDuctS.Add("H型三通: 标准");
 							connectedDuctS.Add("HT型三通：半圆弧");
@@ -288,7 +288,7 @@ namespace WelviVio.HVAC
 					if (etimpdpt2.IsXAxis() && etimpdpt2.IsRect())
 					{
 						etimpdpt2.Rotate90();
-						alignTohorizontalType(ptom.Piping, quartvS, alignType);
+						SetConnectOffset(ptom.Piping, quartvS, alignType);
 					}
 					if (!ptom.IsYAxis())
 					{
@@ -320,13 +320,13 @@ namespace WelviVio.HVAC
                         connectPS.Add(HYRevitTools.GetElementCurve(nridtsteL[0], 0) + HYRevitTools.GetElementCurve(nridtsteL[0], 1) / 2);
                         connectPS.Add(HYRevitTools.GetElementCurve(nridtsteL[1], 0) + HYRevitTools.GetElementCurve(nridtsteL[1], 1) / 2);
                         connectPS.Add(HYRevitTools.GetElementCurve(nridtsteL[2], 0) + HYRevitTools.GetElementCurve(nridtsteL[2], 1) / 2);
-                        if (namescoret == "圆弧40")
+                        if (namescoret == "圆形")
                         {
                             var connectDuctManage = new ConnectDuctManage();
                             connectedDuctS = connectDuctManage.GetRoundAngleTeeNames();
                             htDctM.IsConnecteddByRoundAngleTee(nridtsteL, connectPS, connectedDuctS, ref connMSG);
                         }
-                        else if (namescoret == "标准T型风管")
+                        else if (namescoret == "矩形")
                         {
                             connectedDuctS.Add("H型三通: 标准");
                             connectedDuctS.Add("HT型三通：半圆弧");
@@ -457,7 +457,7 @@ namespace WelviVio.HVAC
 					connMSG = "在直线上，而不是在直线夹角处，不能自动连接";
 					return false;
 				}
-				var projectP1 = IntersectCurvesWithTolerance(curveConn, curveDuct, 0.00984251968503937);
+				var projectP1 = GetNearIntersection(curveConn, curveDuct, 0.00984251968503937);
                 if (connectorFree.IsConnected)
                 {
 					connMSG = "描述被连接件已连接";

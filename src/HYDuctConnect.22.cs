@@ -165,7 +165,7 @@ namespace WelviVio.HVAC
                             newConnectDuct = hyConnectDuct.Piping;
                             // The remaining duct replaces the caller's duct, and endPoint may be
                             // updated along with it.
-                            duct = GetRemainingDuct(hyPiping_Duct, ref endPoint);
+                            duct = PickDuctNearestEnd(hyPiping_Duct, ref endPoint);
                         }
                     }
                 }
@@ -354,7 +354,7 @@ namespace WelviVio.HVAC
                     if (hyConnectPiping.IsXAxis() && hyConnectPiping.IsRect())
                     {
                         hyConnectPiping.Rotate90();
-                        RotateXYDuct(hyPiping_Duct.Piping, newConnectDuct, alignType);
+                        SetConnectOffset(hyPiping_Duct.Piping, newConnectDuct, alignType);
                     }
                     if (!hyPiping_Duct.IsYAxis())
                     {
@@ -368,7 +368,7 @@ namespace WelviVio.HVAC
                     {
                         doc.Create.NewElbowFitting(hyPiping_Duct.GetNearConnectorToPoint(connectedPnt[0]), hyConnectPiping.GetNearConnectorToPoint(connectedPnt[0]));
                         returnConnectDuct = hyConnectPiping.Piping;
-                        duct = GetRemainingDuct(hyPiping_Duct, ref endPoint);
+                        duct = PickDuctNearestEnd(hyPiping_Duct, ref endPoint);
                     }
                     else
                     {

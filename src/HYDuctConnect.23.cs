@@ -145,8 +145,8 @@ namespace WelviVio.HVAC
                         ConnectDuctsWithElbow(terminalDuctP2, ductPTemp2, verticalPoint2[1], document);
                         // alignType picks the alignment of each branch against the main duct: 0
                         // for datum, 1 for top.
-                        ConnectDuctAppropriateConnector(ductP1.Piping, ductPTemp1.Piping, alignType);
-                        ConnectDuctAppropriateConnector(ductP1.Piping, ductPTemp2.Piping, alignType);
+                        SetConnectOffset(ductP1.Piping, ductPTemp1.Piping, alignType);
+                        SetConnectOffset(ductP1.Piping, ductPTemp2.Piping, alignType);
                         if (result1 == 1 && result2 == 1)
                         {
                             IList<Duct> splitDucts = ductP1.Separate(verticalPoint1[0]);
@@ -309,7 +309,7 @@ namespace WelviVio.HVAC
                             ductPTemp2.Rotate90();
                         // Each elbow joins a terminal duct to its offset branch at the corner
                         // point verticalPoint[1].
-                        ElbowFitting elbowFitting = document.Create.NewElbowFitting(terminalDuctP1.GetAppropriateConnector(verticalPoint1[1]),
+                        FamilyInstance elbowFitting = document.Create.NewElbowFitting(terminalDuctP1.GetAppropriateConnector(verticalPoint1[1]),
                         ductPTemp1.GetAppropriateConnector(verticalPoint1[1]));
                         document.Create.NewElbowFitting(terminalDuctP2.GetAppropriateConnector(verticalPoint2[1]),
                         ductPTemp2.GetAppropriateConnector(verticalPoint2[1]));
@@ -513,7 +513,7 @@ namespace WelviVio.HVAC
                             ductPTemp1.Rotate90();
                         if (ductPTemp2.IsXAxis() && ductPTemp2.IsRect())
                             ductPTemp2.Rotate90();
-                        ElbowFitting elbowFitting = document.Create.NewElbowFitting(terminalDuctP1.GetAppropriateConnector(verticalPoint1[1]), ductPTemp1.GetAppropriateConnector(verticalPoint1[1]));
+                        FamilyInstance elbowFitting = document.Create.NewElbowFitting(terminalDuctP1.GetAppropriateConnector(verticalPoint1[1]), ductPTemp1.GetAppropriateConnector(verticalPoint1[1]));
                         document.Create.NewElbowFitting(terminalDuctP2.GetAppropriateConnector(verticalPoint2[1]), ductPTemp2.GetAppropriateConnector(verticalPoint2[1]));
                         if (result1 == 1 && result2 == 1)
                         {
@@ -555,7 +555,7 @@ namespace WelviVio.HVAC
                             terminalDucts.Add(ductPTemp2.Piping);
                             // In the tee case the caller's duct comes from GetDuctAligin rather
                             // than from a split half.
-                            duct = GetDuctAligin(ductP1, ref endPoint);
+                            duct = PickDuctNearestEnd(ductP1, ref endPoint);
                         }
                     }
                 }

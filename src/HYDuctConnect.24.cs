@@ -261,7 +261,7 @@ namespace WelviVio.HVAC
 
                         ducts.Add(hyDuct2.Piping);
                         ducts.Add(hyDuct4.Piping);
-                        duct = SplitPipePass(hyDuct, ref endPoint);
+                        duct = PickDuctNearestEnd(hyDuct, ref endPoint);
                         rotate.MovePiping(duct);
 
 

@@ -481,7 +481,7 @@ namespace WelviVio.HVAC
                             result.Add(hypiping8.Piping);
                             // duct and endPoint are both reassigned through this call, as in the
                             // cross paths.
-                            duct = f8CeltlKGS(hypiping, ref endPoint);
+                            duct = PickDuctNearestEnd(hypiping, ref endPoint);
                             hyrotateFamilyInstance.MovePiping(duct);
                         }
                     }

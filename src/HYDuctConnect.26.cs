@@ -335,7 +335,7 @@ namespace WelviVio.HVAC
 					// When the size and the free host offset both match, a plain stub duct joins
 					// the equipment, with no fitting. Only this branch adds pairs to the returned
 					// list.
-					if (AreConnectorSizesEqual(item, closeConnector) && familyInstance.get_Parameter(BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM).AsDouble() == hYPiping.GetOffSet())
+					if (AreConnectorSizesMatching(item, closeConnector) && familyInstance.get_Parameter(BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM).AsDouble() == hYPiping.GetOffSet())
 					{
 						XYZ origin = item.Origin;
 						XYZ endPoint = GetConnectorOffsetPoint(item, 2);

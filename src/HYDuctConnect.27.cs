@@ -44,11 +44,11 @@ namespace WelviVio.HVAC
 					XYZ ptNotSplitStart = lcNotSplit.Curve.GetEndPoint(0);
 					XYZ ptNotSplitEnd = lcNotSplit.Curve.GetEndPoint(1);
 					XYZ vecNotSplitDir = (ptNotSplitEnd - ptNotSplitStart).Normalize();
-					List<Connector> lstNotSplitConnector = GetConnector(notSplitMep);
+					List<Connector> lstNotSplitConnector = GetConnectedConnectors(notSplitMep);
 					XYZ ptNotSplitFixed = null;
 					XYZ ptRealNewInter = null;
 					MEPCurve mepCurveOld = null;
-					List<Connector> lstConnerNew = GetConnector(splitMep);
+					List<Connector> lstConnerNew = GetConnectedConnectors(splitMep);
 					List<Connector> lstConnConnector = new List<Connector>();
 					MEPCurve mepCurveNewSplit = null;
 					MEPCurve mepCurveOldSplit = null;
@@ -158,14 +158,14 @@ namespace WelviVio.HVAC
 
 						// The horizontal branch's connector at the joint takes the tee, and its
 						// connector at the branch end takes the elbow to the sloped leg.
-						connOld = GetMepCurveConnecotr(mepCurveNew, ptJoint, out dOldSection);
-						connNew = GetMepCurveConnecotr(mepCurveNew, ptBranchEnd, out dOldSection);
+						connOld = GetNearestConnector(mepCurveNew, ptJoint, out dOldSection);
+						connNew = GetNearestConnector(mepCurveNew, ptBranchEnd, out dOldSection);
 						if (bSplitNew)
 						{
 							double dDefUse = 0;
-							Connector connOldInter = GetMepCurveConnecotr(mepCurveOld, ptRealNewInter, out dDefUse);
-							Connector connOldBranch = GetMepCurveConnecotr(mepCurveOld, ptBranchEnd, out dDefUse);
-							Connector connNotSplitInter = GetMepCurveConnecotr(notSplitMep, ptRealNewInter, out dDefUse);
+							Connector connOldInter = GetNearestConnector(mepCurveOld, ptRealNewInter, out dDefUse);
+							Connector connOldBranch = GetNearestConnector(mepCurveOld, ptBranchEnd, out dDefUse);
+							Connector connNotSplitInter = GetNearestConnector(notSplitMep, ptRealNewInter, out dDefUse);
 
 							if (connNotSplitInter != null && connOldInter != null)
 							{
@@ -228,7 +228,7 @@ namespace WelviVio.HVAC
 				{
 					continue;
 				}
-				Connector connMatch = GetMepCurveConnecotr(newMep, item.Origin, out dAngle);
+				Connector connMatch = GetNearestConnector(newMep, item.Origin, out dAngle);
 				if (connMatch != null && connMatch.Origin.IsAlmostEqualTo(item.Origin))
 				{
 					item.ConnectTo(connMatch);
@@ -372,8 +372,8 @@ namespace WelviVio.HVAC
 				oldMep = mepCurve;
 
 				double dOut = 0;
-				Connector connOld = GetMepCurveConnecotr(oldMep, ptProject, out dOut);
-				Connector connNew = GetMepCurveConnecotr(newMep, ptProject, out dOut);
+				Connector connOld = GetNearestConnector(oldMep, ptProject, out dOut);
+				Connector connNew = GetNearestConnector(newMep, ptProject, out dOut);
 				if (connOld != null && connNew != null)
 				{
 					lstConnConnector.Add(connOld);

@@ -65,7 +65,7 @@ public partial class HYDuctConnect
 
             List<XYZ> listPoint04 = new List<XYZ>();
             listPoint04.Add(terminalConnect.Origin); // 风口的起点
-            listPoint04.Add(SetTerminalPointMax(terminalConnect)); // 风口的终点
+            listPoint04.Add(GetConnectorOffsetPoint(terminalConnect)); // 风口的终点
 
 
             // 基于2个点生成一个线段
@@ -86,7 +86,7 @@ public partial class HYDuctConnect
             IList<XYZ> listExceptPoint = new List<XYZ>();
 
             // 计算连接点
-            XYZ connPoint = GetUnboundPoint(terminalCurve, oldDuctCenter);
+            XYZ connPoint = IntersectCurves(terminalCurve, oldDuctCenter);
 
 
 
@@ -225,7 +225,7 @@ public partial class HYDuctConnect
                         originalDuct = HYRevitTools.NewDuct(oldDuct.Piping, connPoint, newDuctPoint);
 
                         doc.Regenerate();
-                        SetDuctSize(terminalConnect, originalDuct, false);
+                        SetDuctSizeFromConnector(terminalConnect, originalDuct, false);
 
                         XYZ point9 = terminalConnect.Origin - terminalConnect.CoordinateSystem.BasisZ * 4000 / 304.8;
                         XYZ point10 = terminalConnect.Origin - terminalConnect.CoordinateSystem.BasisZ * 6000 / 304.8;
@@ -236,7 +236,7 @@ public partial class HYDuctConnect
 
 
                         doc.Regenerate();
-                        SetDuctSize(terminalConnect, newVerticalDuct, false);
+                        SetDuctSizeFromConnector(terminalConnect, newVerticalDuct, false);
                         HYPiping<Duct> ductTeeOld = new HYPiping<Duct>(originalDuct);
                         HYPiping<Duct> ductTeeOld1 = new HYPiping<Duct>(newVerticalDuct);
                         IList<Connector> allConnector = new List<Connector>();
@@ -314,12 +314,12 @@ public partial class HYDuctConnect
                         // The shape is read before the split. A round main duct uses the round
                         // angle tee, a rectangular one uses the HT tee, and any other shape name
                         // aborts the whole operation by throwing.
-                        if (oldShapeName == "圆风管")
+                        if (oldShapeName == "圆形")
                         {
                             connDucTFitting.IsConnecteddByRoundAngleTee(listDuct, listExceptPoint, ductName, ref connMSG, ref tee, alignType, isDefault);
                         }
 
-                        else if (oldShapeName == "矩形风管")
+                        else if (oldShapeName == "矩形")
                         {
                             ductName = AngleFittingOption.Teename_HT; // 修改成HT三通
                                                                       // 上下水平矩形风管转换
@@ -420,7 +420,7 @@ public partial class HYDuctConnect
                             else
                             {
                                 //创建竖直风管
-                                SetDuctSize(terminalConnect, originalDuct, false);
+                                SetDuctSizeFromConnector(terminalConnect, originalDuct, false);
                                 doc.Regenerate();
                                 HYPiping<Duct> PipingChange = new HYPiping<Duct>(originalDuct);
 
@@ -508,7 +508,7 @@ public partial class HYDuctConnect
                         {
                             newDuct = HYRevitTools.NewDuct(oldDuct.Piping, connPoint, terminalConnect.Origin);
                             doc.Regenerate();
-                            SetDuctSize(terminalConnect, newDuct, false);
+                            SetDuctSizeFromConnector(terminalConnect, newDuct, false);
                         }
                     }
                     else
@@ -550,11 +550,11 @@ public partial class HYDuctConnect
                         listExceptPoint.Add(HYRevitTools.GetElementCurve(listDuct[1], 0) + HYRevitTools.GetElementCurve(listDuct[1], 1) / 2);
                         listExceptPoint.Add(HYRevitTools.GetElementCurve(listDuct[2], 0) + HYRevitTools.GetElementCurve(listDuct[2], 1) / 2);
 
-                        if (oldShapeName == "圆风管")
+                        if (oldShapeName == "圆形")
                         {
                             connDucTFitting.IsConnecteddByRoundAngleTee(listDuct, listExceptPoint, ductName, ref connMSG, alignType, false);
                         }
-                        else if (oldShapeName == "矩形风管")
+                        else if (oldShapeName == "矩形")
                         {
                             ductName = AngleFittingOption.Teename_HT;
                             if (HYRevitTools.IsRiserDuct(newDuct))
@@ -581,7 +581,7 @@ public partial class HYDuctConnect
                 // n is set by GetHorDuctEndPoint. Only n == 1 splits the main duct at norPoint1[0]
                 // and builds a tee; any other value joins the run to the old duct with
                 // OpenDuctFittingGE.
-                IList<XYZ> norPoint1 = GetHorDuctEndPoint(listPoint04[0], listPoint04[1], oldDuct, ref n);
+                IList<XYZ> norPoint1 = GetIntersectionPoints(listPoint04[0], listPoint04[1], oldDuct, ref n);
                 // 创建风管造型对象 定义两根新风管
                 Duct newDuct1 = null;
                 Duct newDuct2 = null;
@@ -602,7 +602,7 @@ public partial class HYDuctConnect
                 if (eachDuctConnector.Shape == ConnectorProfileType.Rectangular && terminalConnect.Shape == ConnectorProfileType.Round)
                 {
                     // 使用己方二造方法
-                    CreateTerminalDucts(ref newDuct1, ref newDuct2, oldDuct, terminalConnect, norPoint1, isReplace, alignType);
+                    CreateConnectedDucts(ref newDuct1, ref newDuct2, oldDuct, terminalConnect, norPoint1, isReplace, alignType);
 
                     HYPiping<Duct> ductCenterRound = new HYPiping<Duct>(newDuct1);
                     HYPiping<Duct> ductCenterRect = new HYPiping<Duct>(newDuct2);
@@ -629,7 +629,7 @@ public partial class HYDuctConnect
                     }
                     else
                     {
-                        SetDuctSize(terminalConnect, duct3, false);
+                        SetDuctSizeFromConnector(terminalConnect, duct3, false);
                     }
 
                     // 水管大小变径 方管转换大小
@@ -667,7 +667,7 @@ public partial class HYDuctConnect
                     }
                     if (n != 1)//默认为1，与分开的端口重合
                     {
-                        OpenDuctFittingGE(oldDuct, ductCenterRect, norPoint1[0], doc);
+                        ConnectDuctsWithElbow(oldDuct, ductCenterRect, norPoint1[0], doc);
                         
                     }
                     else //默认商都是水平，与端口相连的那一端分开，在分割过程中分割模型不变还是从第一个端口新建的线,为了使立管水平需连接另外一端进行方位调整,那样会让立管木有方向
@@ -698,14 +698,14 @@ public partial class HYDuctConnect
 
                         FamilyInstance tee = null;
 
-                        if (oldShapeName == "圆风管")
+                        if (oldShapeName == "圆形")
                         {
                             ductName = AngleFittingOption.Teename_90DegElbow;
                             connDucTFitting.IsConnecteddByRoundAngleTee(listDuct, listExceptPoint, ductName, ref connMSG,
                                                                         ref tee, alignType, isDefault);
                         }
 
-                        else if (oldShapeName == "矩形风管")
+                        else if (oldShapeName == "矩形")
                         {
                             ductName = AngleFittingOption.Teename_HT;
                             // 上下水平矩形风管转换
@@ -752,7 +752,7 @@ public partial class HYDuctConnect
 
                         // 创建弯头
                         FamilyInstance elbow = null;
-                        CreateElbowFitting(ductCenterRect, ductCenterRound, norPoint1[1], doc, out elbow);
+                        ConnectElbowFitting(ductCenterRect, ductCenterRound, norPoint1[1], doc, out elbow);
                         doc.Regenerate();
 
                         Connector elbowConnector = null;
@@ -801,7 +801,7 @@ public partial class HYDuctConnect
                 }
                 else
                 {
-                    CreateTerminalDucts(ref newDuct1, ref newDuct2, oldDuct, terminalConnect, norPoint1, isReplace, alignType);
+                    CreateConnectedDucts(ref newDuct1, ref newDuct2, oldDuct, terminalConnect, norPoint1, isReplace, alignType);
 
                     HYPiping<Duct> ductCenter = new HYPiping<Duct>(newDuct1);
                     HYPiping<Duct> ductCenterTee = new HYPiping<Duct>(newDuct2);
@@ -817,11 +817,11 @@ public partial class HYDuctConnect
                     }
 
                     // 在新管道与风口连接点创建一条直线
-                    OpenDuctFittingGE(ductCenterTee, ductCenter, norPoint1[1], doc);
+                    ConnectDuctsWithElbow(ductCenterTee, ductCenter, norPoint1[1], doc);
                     if (n != 1)//默认为1，与分开的端口重合
                     {
 
-                        OpenDuctFittingGE(oldDuct, ductCenterTee, norPoint1[0], doc);
+                        ConnectDuctsWithElbow(oldDuct, ductCenterTee, norPoint1[0], doc);
                     }
                     else //默认为1，与分开的端口重合
                     {
@@ -850,14 +850,14 @@ public partial class HYDuctConnect
 
                         FamilyInstance tee = null;
 
-                        if (oldShapeName == "圆风管")
+                        if (oldShapeName == "圆形")
                         {
                             ductName = AngleFittingOption.Teename_90DegElbow; // 增加转的弯管
 
                             connDucTFitting.IsConnecteddByRoundAngleTee(listDuct, listExceptPoint, ductName, ref connMSG,
                                                                         ref tee, alignType, isDefault);
                         }
-                        else if (oldShapeName == "矩形风管")
+                        else if (oldShapeName == "矩形")
                         {
                             ductName = AngleFittingOption.Teename_HT; // 修改成HT三通
 

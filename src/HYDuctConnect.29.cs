@@ -69,7 +69,7 @@ namespace WelviVio.HVAC
                 // intersection.
                 List<XYZ> list = new List<XYZ>(); //第一个点 第二个点
                 list.Add(c.Origin);
-                list.Add(GetConnectorEndPoint(c));
+                list.Add(GetConnectorOffsetPoint(c));
                 var mt = new HYPiping<Duct>(duct);
                 var diaParameter = duct.GetParameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM);
                 var bin = airTerminal.GetParameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM);
@@ -99,11 +99,11 @@ namespace WelviVio.HVAC
                 // Both axes are made unbound so the intersection can fall outside the drawn duct
                 // or outlet segment. The result is null when the axes do not meet.
                 lineAir.MakeUnbound(); lineDuct.MakeUnbound();
-                XYZ pp = GetIntersection(lineAir, lineDuct);
+                XYZ pp = IntersectCurves(lineAir, lineDuct);
                 // Three cases are tried in a fixed order: a level change first, then axes that
                 // intersect, then a horizontal run. The level-change branch ignores pp even when
                 // it is not null.
-                if (IsLevelChange(duct, c))
+                if (TryAlignTakeOffToDuct(duct, c))
                 {
                     bool findFitting = false;
                     var list2 = HYElementFilter.GetElementByCategory(d, typeof(FamilySymbol),
@@ -144,12 +144,12 @@ namespace WelviVio.HVAC
                         mt.ChangeFirstTakeOff(ductFittingFamily);
                     }
                     
-                    XYZ fCenter = GetFreeCenter(c, -1);
+                    XYZ fCenter = GetConnectorOffsetPoint(c, -1);
 
                     // The temporary riser exists only to supply a connector for NewTakeoffFitting.
                     // It is deleted right after the fitting is created, before the fitting is
                     // joined to the outlet.
-                    Duct tempDuct = GetTailRiseDuct(fCenter, c, mt);
+                    Duct tempDuct = CreateAndConnectDuct(fCenter, c, mt);
                     HYPiping<Duct> tempMT = new HYPiping<Duct>(tempDuct);
 
                     FamilyInstance ins = d.Create.NewTakeoffFitting(tempMT.GetAppropriateConnector(c.Origin), mt.Piping);
@@ -163,13 +163,13 @@ namespace WelviVio.HVAC
                     d.Regenerate();
                     // Here tempDuct has already been deleted, yet it is still passed on to
                     // ConnectHotCenter.
-                    ConnectHotCenter(mt.Piping, tempDuct, alignType); //连接主干线
+                    SetConnectOffset(mt.Piping, tempDuct, alignType); //连接主干线
 
                     b = true;
                 }
                 else if (pp != null)
                 {
-                    Duct tempDuct = GetTailRiseDuct(pp, c, mt);//主管中心点，当前风口的连接器，主线
+                    Duct tempDuct = CreateAndConnectDuct(pp, c, mt);//主管中心点，当前风口的连接器，主线
                     HYPiping<Duct> tempMT = new HYPiping<Duct>(tempDuct); //duct转HYpipping
                     // The riser is rotated to match the outlet's orientation before the take-off
                     // is made. Otherwise a rectangular take-off would be placed at the riser's
@@ -177,7 +177,7 @@ namespace WelviVio.HVAC
                     RotateRiserDuct(mt, tempMT, c);
                     d.Create.NewTakeoffFitting(tempMT.GetAppropriateConnector(pp), mt.Piping);
                     d.Regenerate();
-                    ConnectHotCenter(mt.Piping, tempDuct, alignType); //连接主干线
+                    SetConnectOffset(mt.Piping, tempDuct, alignType); //连接主干线
                     b = true;
                 }
                 else
@@ -187,7 +187,7 @@ namespace WelviVio.HVAC
                     // j is an out flag from GetppToConnect. The horizontal route is built only
                     // when j stays 1 and at least two points come back; list3[0] is on the main
                     // duct and list3[1] is the bend point below the outlet.
-                    IList<XYZ> list3 = GetppToConnect(list[0], list[1], mt, ref j);
+                    IList<XYZ> list3 = GetIntersectionPoints(list[0], list[1], mt, ref j);
                     if (j == 1 && list3 != null && list3.Count > 1)
                     {
                         //水平连接
@@ -237,7 +237,7 @@ namespace WelviVio.HVAC
                                 if (!beFlex)
                                 {
                                     subDuct = Duct.Create(d, elementId2, elementId3, levelId2, c.Origin, list3[1]);
-                                    SetDefaultDiameterByConnector(c, subDuct, false);
+                                    SetDuctSizeFromConnector(c, subDuct, false);
                                     Connector mc = new HYPiping<Duct>(subDuct).GetNearConnectorToPoint(c.Origin);
                                     c.ConnectTo(mc);
                                 }
@@ -246,7 +246,7 @@ namespace WelviVio.HVAC
                                     subDuct = CreateTransitionDuct(d, list3[1], c, mt);
                                 }
                                 subBeginDuct = Duct.Create(d, elementId2, elementId3, levelId2, list3[1], list3[0]);
-                                SetDefaultDiameterByConnector(c, subBeginDuct, false);
+                                SetDuctSizeFromConnector(c, subBeginDuct, false);
                             }
                         }
                         else
@@ -269,14 +269,14 @@ namespace WelviVio.HVAC
                             {
                                 if (!beFlex)
                                 {
-                                    subDuct = GetTailRiseDuct(list3[1], c, mt);
+                                    subDuct = CreateAndConnectDuct(list3[1], c, mt);
                                 }
                                 else
                                 {
                                     subDuct = CreateTransitionDuct(d, list3[1], c, mt);
                                 }
                                 subBeginDuct = HYRevitTools.NewDuct(mt.Piping, list3[1], list3[0]);
-                                SetDefaultDiameterByConnector(c, subBeginDuct, false);
+                                SetDuctSizeFromConnector(c, subBeginDuct, false);
                             }
                         }
                         d.Regenerate();
@@ -284,7 +284,7 @@ namespace WelviVio.HVAC
                         HYPiping<Duct> subBeginDuctMT = new HYPiping<Duct>(subBeginDuct);
                         var dom = subDuctMT.GetCloseConnector(c.Origin, false);
 
-                        UnitePipeConnector(subDuctMT, subBeginDuctMT, list3[1], d);
+                        ConnectDuctsWithElbow(subDuctMT, subBeginDuctMT, list3[1], d);
                         //连接后，要立即保存以下信息，不保存寻优不成功，会导致变动
                         var dl = UnifiedModified.GetSegmentRuleFitting(mt.Piping.DuctType, 6);
                         //风口和水平管道连接，需要新建TakeOff ，接头创建使用均匀送风(伸长段管)
@@ -294,7 +294,7 @@ namespace WelviVio.HVAC
                             // NewTakeOffFitting. Rectangular branches either swap the first
                             // take-off to the setup family or use the default preference,
                             // depending on isDefault.
-                            var tem01 = JustExsitHeadFamilySymbol(d, "段管-均分3侧送+连管");
+                            var tem01 = GetOrLoadFamilySymbol(d, "段管-均分3侧送+连管");
                             List<Duct> duct02 = new List<Duct>();
                             duct02.Add(mt.Piping);
                             duct02.Add(subBeginDuct);
@@ -310,7 +310,7 @@ namespace WelviVio.HVAC
                             if (!this.isDefault)
                             {
 
-                                var tem01 = JustExsitHeadFamilySymbol(d, "直接头均匀送风段管-setup");
+                                var tem01 = GetOrLoadFamilySymbol(d, "直接头均匀送风段管-setup");
                                 tem01.Activate();
                                 mt.ChangeFirstTakeOff(tem01);
 
@@ -328,7 +328,7 @@ namespace WelviVio.HVAC
                         d.Regenerate();
                         UnifiedModified.SetSegmentRuleFitting(mt.Piping.DuctType, 6, dl);
 
-                        ConnectHotCenter(mt.Piping, subBeginDuct, alignType); //连接主干线
+                        SetConnectOffset(mt.Piping, subBeginDuct, alignType); //连接主干线
                         b = true;
                     }
                     else
@@ -465,7 +465,7 @@ namespace WelviVio.HVAC
                         duct = WelviVio.Revit.HYRevitTools.NewDuct(mt.Piping, p, vz);
                     }
                     d.Regenerate();
-                    SetDefaultDiameterByConnector(conn4Air, duct, false);
+                    SetDuctSizeFromConnector(conn4Air, duct, false);
 
                     HYPiping<Duct> tempMT = new HYPiping<Duct>(duct);
                     RotateRiserDuct(mt, tempMT, conn4Air);

@@ -270,13 +270,13 @@ namespace WelviVio.HVAC
                 }
                 //11.控制三通的具体尺寸--插入参数方式
                 //主管的高宽为fi的管径（直径）
-                int changeResult1 = ChangeFamilyInstanceLengthParams(teeFi, hyDuct1.Piping, 1, false);
+                int changeResult1 = SetConnectorParameters(teeFi, hyDuct1.Piping, 1, false);
                 if (changeResult1 != 0 && changeResult1 != 1)
                 {
                     connMSG = StringLookup.StringTable.X2K0jxwlr4(3482);
                     return fi;
                 }
-                int changeResult2 = ChangeFamilyInstanceLengthParams(teeFi, hyDuct2T.Piping, 2, false);
+                int changeResult2 = SetConnectorParameters(teeFi, hyDuct2T.Piping, 2, false);
                 if (changeResult2 != 0 && changeResult2 != 1)
                 {
                     connMSG = StringLookup.StringTable.X2K0jxwlr4(3532);
@@ -291,7 +291,7 @@ namespace WelviVio.HVAC
                     connMSG = StringLookup.StringTable.X2K0jxwlr4(3582);
                     return fi;
                 }
-                int changeResult4 = ChangeFamilyInstanceLengthParams(teeFi, hyDuct3.Piping, 3, false);
+                int changeResult4 = SetConnectorParameters(teeFi, hyDuct3.Piping, 3, false);
                 if (changeResult4 != 0 && changeResult4 != 1)
                 {
                     connMSG = StringLookup.StringTable.X2K0jxwlr4(3632);
@@ -340,7 +340,7 @@ namespace WelviVio.HVAC
                 int isClose = hyDuct1.CheckConnLocation(teeBranchConnector2, hyDuct3TConn);
                 if (!(isClose == 1 || isClose == 0))
                 {
-                    IList<Connector> con = RotateTeeFamilyInstance2(teeMainConnector, hyDuct2TConn, hyDuct3TConn, ref teeFi);
+                    IList<Connector> con = MirrorFittingAndFindConnectors(teeMainConnector, hyDuct2TConn, hyDuct3TConn, ref teeFi);
                     if (con.Count <= 0)
                     {
                         connMSG = StringLookup.StringTable.X2K0jxwlr4(2712);
@@ -383,7 +383,7 @@ namespace WelviVio.HVAC
                 _CDM.SetDuctReduceFitting(ducts23);
                 if (isClose == 1)
                 {
-                    if (Is2SizeDucts(teeBranchConnector2, hyDuct3TConn)) //存在一样的风管直接连接
+                    if (IsSameSizeAndShape(teeBranchConnector2, hyDuct3TConn)) //存在一样的风管直接连接
                     {
                         hyDuct3TConn.ConnectTo(teeBranchConnector2);
                     }
@@ -393,16 +393,16 @@ namespace WelviVio.HVAC
                         // A temporary duct supplies a connector sized like the tee's branch so a
                         // transition can be created to duct 3; it is deleted once the transition
                         // exists.
-                        trans = GetTransitionByParameter(hyDuct2T.Piping, teeBranchConnector2, ref tempDuct);
+                        trans = CreateConnectingDuct(hyDuct2T.Piping, teeBranchConnector2, ref tempDuct);
                         transition = doc.Create.NewTransitionFitting(trans, hyDuct3TConn);
                         doc.DeleteElement(tempDuct);
                         doc.Regenerate();
-                        transConnector1 = GetCloseConnector(teeFi, hyDuct3TConn);
+                        transConnector1 = GetFaceToConnector(teeFi, hyDuct3TConn);
                         // When no transition could be created, the branch is resized to fit duct 2
                         // and the two are joined directly.
                         if (transition == null)
                         {
-                            changeResult3 = ChangeFamilyInstanceLengthParams(teeFi, hyDuct2T.Piping, 2, false);
+                            changeResult3 = SetConnectorParameters(teeFi, hyDuct2T.Piping, 2, false);
                             if (changeResult3 != 0 && changeResult3 != 1)
                             {
                                 connMSG = StringLookup.StringTable.X2K0jxwlr4(2618);
@@ -412,7 +412,7 @@ namespace WelviVio.HVAC
                         }
                         else
                         {
-                            transConnector2 = GetCloseConnector(transition, teeBranchConnector2);
+                            transConnector2 = GetFaceToConnector(transition, teeBranchConnector2);
                             if (transConnector1 != null && transConnector2 != null)
                             {
                                 transConnector1.ConnectTo(transConnector2);
@@ -422,13 +422,13 @@ namespace WelviVio.HVAC
                 }
                 else
                 {
-                    trans = GetTransitionByParameter(hyDuct2T.Piping, teeBranchConnector2, ref tempDuct);
+                    trans = CreateConnectingDuct(hyDuct2T.Piping, teeBranchConnector2, ref tempDuct);
                     transition = doc.Create.NewTransitionFitting(trans, hyDuct3TConn);
                     doc.DeleteElement(tempDuct);
                     doc.Regenerate();
                     //找到连接件
-                    transConnector1 = GetCloseConnector(teeFi, hyDuct3TConn);
-                    transConnector2 = GetCloseConnector(transition, teeBranchConnector2);
+                    transConnector1 = GetFaceToConnector(teeFi, hyDuct3TConn);
+                    transConnector2 = GetFaceToConnector(transition, teeBranchConnector2);
                     if (transConnector1 != null && transConnector2 != null)
                     {
                         transConnector1.ConnectTo(transConnector2);
@@ -438,21 +438,21 @@ namespace WelviVio.HVAC
                 int isClose2 = hyDuct1.CheckConnLocation(hyDuct2TConn, teeBranchConnector1);
                 if (isClose2 == 1)
                 {
-                    if (Is2SizeDucts(hyDuct2TConn, teeBranchConnector1)) //存在一样的风管直接连接
+                    if (IsSameSizeAndShape(hyDuct2TConn, teeBranchConnector1)) //存在一样的风管直接连接
                     {
                         hyDuct2TConn.ConnectTo(teeBranchConnector1);
                     }
                     else//要添加异径管
                     {
-                        trans = GetTransitionByParameter(hyDuct2T.Piping, teeBranchConnector1, ref tempDuct);
+                        trans = CreateConnectingDuct(hyDuct2T.Piping, teeBranchConnector1, ref tempDuct);
                         transition = doc.Create.NewTransitionFitting(trans, hyDuct2TConn);
                         doc.DeleteElement(tempDuct);
                         doc.Regenerate();
                         //找到连接件
-                        transConnector1 = GetCloseConnector(teeFi, hyDuct2TConn);
+                        transConnector1 = GetFaceToConnector(teeFi, hyDuct2TConn);
                         if (transition == null)
                         {
-                            changeResult4 = ChangeFamilyInstanceLengthParams(teeFi, hyDuct2T.Piping, 2, false);
+                            changeResult4 = SetConnectorParameters(teeFi, hyDuct2T.Piping, 2, false);
                             if (changeResult4 != 0 && changeResult4 != 1)
                             {
                                 connMSG = StringLookup.StringTable.X2K0jxwlr4(2618);
@@ -462,7 +462,7 @@ namespace WelviVio.HVAC
                         }
                         else
                         {
-                            transConnector2 = GetCloseConnector(transition, teeBranchConnector1);
+                            transConnector2 = GetFaceToConnector(transition, teeBranchConnector1);
                             if (transConnector1 != null && transConnector2 != null)
                             {
                                 transConnector1.ConnectTo(transConnector2);
@@ -472,14 +472,14 @@ namespace WelviVio.HVAC
                 }
                 else if (isClose2 == 0)
                 {
-                    trans = GetTransitionByParameter(hyDuct2T.Piping, teeBranchConnector1, ref tempDuct);
+                    trans = CreateConnectingDuct(hyDuct2T.Piping, teeBranchConnector1, ref tempDuct);
                     transition = doc.Create.NewTransitionFitting(trans, hyDuct2TConn);
                     doc.DeleteElement(tempDuct);
                     doc.Regenerate();
-                    transConnector1 = GetCloseConnector(teeFi, hyDuct2TConn);
+                    transConnector1 = GetFaceToConnector(teeFi, hyDuct2TConn);
                     if (transition == null)
                     {
-                        changeResult4 = ChangeFamilyInstanceLengthParams(teeFi, hyDuct2T.Piping, 2, false);
+                        changeResult4 = SetConnectorParameters(teeFi, hyDuct2T.Piping, 2, false);
                         if (changeResult4 != 0 && changeResult4 != 1)
                         {
                             connMSG = StringLookup.StringTable.X2K0jxwlr4(2618);
@@ -489,7 +489,7 @@ namespace WelviVio.HVAC
                     }
                     else
                     {
-                        transConnector2 = GetCloseConnector(transition, teeBranchConnector1);
+                        transConnector2 = GetFaceToConnector(transition, teeBranchConnector1);
                         if (transConnector1 != null && transConnector2 != null)
                         {
                             transConnector1.ConnectTo(transConnector2);

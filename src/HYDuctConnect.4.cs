@@ -254,7 +254,7 @@ namespace WelviVio.HVAC
                     double theta = 0.0;
                     // Vertical axis through inter, so the first alignment turns the fitting only
                     // in plan.
-                    var line = RevitExtension.HYLineEx.HYGetBound(inter, inter + new XYZ(0, 0, 1));
+                    var line = Revit.RevitExtension.HYLineEx.HYGetBound(inter, inter + new XYZ(0, 0, 1));
                     line.MakeUnbound();
                     // Two connectors face each other when their Z bases are opposite. theta is how
                     // far the fitting's main connector is from facing the end of hypipe1.
@@ -290,7 +290,7 @@ namespace WelviVio.HVAC
                     {
                         // connector2 still holds the main connector here. It is reassigned just
                         // below, so this flip must stay before that.
-                        Autodesk.Revit.DB.Line line2 = RevitExtension.HYLineEx.HYGetBound(inter, connector2.Origin); //插入点点和我绘制的直线作为旋转轴
+                        Autodesk.Revit.DB.Line line2 = Revit.RevitExtension.HYLineEx.HYGetBound(inter, connector2.Origin); //插入点点和我绘制的直线作为旋转轴
                         line2.MakeUnbound();
 
                         ElementTransformUtils.RotateElement(doc, familyInstance.Id, line2, (Math.PI)); //旋转180
@@ -457,7 +457,7 @@ namespace WelviVio.HVAC
                     Connector connector1 = hypipe1.GetCloseConnector(spatialElementGeometryCalculatorLocation);
                     Connector connector2 = connectHelper.GetTeeMainConnector(familyInstance);
                     double theta = 0.0;
-                    var line = RevitExtension.HYLineEx.HYGetBound(inter, inter + new XYZ(0, 0, 1));
+                    var line = Revit.RevitExtension.HYLineEx.HYGetBound(inter, inter + new XYZ(0, 0, 1));
                     line.MakeUnbound();
                     if (connector2 != null && connector1 != null && !connector2.CoordinateSystem.BasisZ.IsAlmostEqualTo(-connector1.CoordinateSystem.BasisZ)) //have angle difference
                     {
@@ -483,7 +483,7 @@ namespace WelviVio.HVAC
                     Connector connector5 = connectHelper.GetNearConnector(familyInstance, connector4);
                     if (!IsAlignedAndSameSize(connector3, connector5))
                     {
-                        Autodesk.Revit.DB.Line line2 = RevitExtension.HYLineEx.HYGetBound(inter, connector2.Origin); //插入点点和我绘制的直线作为旋转轴
+                        Autodesk.Revit.DB.Line line2 = Revit.RevitExtension.HYLineEx.HYGetBound(inter, connector2.Origin); //插入点点和我绘制的直线作为旋转轴
                         line2.MakeUnbound();
 
                         ElementTransformUtils.RotateElement(doc, familyInstance.Id, line2, (Math.PI)); //旋转180

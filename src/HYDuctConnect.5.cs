@@ -383,8 +383,8 @@ namespace WelviVio.HVAC
                     RevitDocumentExtension.DeleteElement(doc, duct1);
 
                     doc.Regenerate();
-                    tmp_conn1 = GetFamilyConFromMultiCon(fInstance, sideBCon1);
-                    tmp_conn2 = GetFamilyConFromMultiCon(familyTRDT, fitConMain2);
+                    tmp_conn1 = GetFaceToConnector(fInstance, sideBCon1);
+                    tmp_conn2 = GetFaceToConnector(familyTRDT, fitConMain2);
 
                     if (tmp_conn1 != null && tmp_conn2 != null)
                     {
@@ -410,8 +410,8 @@ namespace WelviVio.HVAC
                         RevitDocumentExtension.DeleteElement(doc, duct1);
 
                         doc.Regenerate();
-                        tmp_conn1 = GetFamilyConFromMultiCon(fInstance, sideACon1);
-                        tmp_conn2 = GetFamilyConFromMultiCon(familyTRDT, fitConMain1);
+                        tmp_conn1 = GetFaceToConnector(fInstance, sideACon1);
+                        tmp_conn2 = GetFaceToConnector(familyTRDT, fitConMain1);
 
                         if (tmp_conn1 != null && tmp_conn2 != null)
                         {
@@ -427,8 +427,8 @@ namespace WelviVio.HVAC
                     RevitDocumentExtension.DeleteElement(doc, duct1);
 
                     doc.Regenerate();
-                    tmp_conn1 = GetFamilyConFromMultiCon(fInstance, sideACon1);
-                    tmp_conn2 = GetFamilyConFromMultiCon(familyTRDT, fitConMain1);
+                    tmp_conn1 = GetFaceToConnector(fInstance, sideACon1);
+                    tmp_conn2 = GetFaceToConnector(familyTRDT, fitConMain1);
 
                     if (tmp_conn1 != null && tmp_conn2 != null)
                     {

@@ -127,7 +127,7 @@ namespace WelviVio.HVAC
                     TT.MovePiping(ducks[0]);
                     TT.MovePiping(ducks[1]);
                     doc.Regenerate();
-                    var newducts = NewDUctReduceFitting(ducks, xyzs[0]);
+                    var newducts = SortDuctsByDistance(ducks, xyzs[0]);
                     centerEx = new HYPiping<Duct>(newducts[0]);
                     out1ExDislocation = new HYPiping<Duct>(newducts[1]);
                 }
@@ -241,7 +241,7 @@ namespace WelviVio.HVAC
                     PerpendicularAngle1.Set(DuctHeightC.AsDouble() / 2);
                 }
                 //检测主管上的AD口朝向
-                int haveM = HeadDirectionCheck(trunk, centerEx.Piping, 1, false);
+                int haveM = SetConnectorParameters(trunk, centerEx.Piping, 1, false);
                 // Only results 0 and 1 are accepted as a valid orientation; any other value stops
                 // the method.
                 if (haveM != (0) && haveM != (1))
@@ -249,7 +249,7 @@ namespace WelviVio.HVAC
                     connMSG = "选择的风管或连接件中间连接件朝向和风管不在一条直线上";
                     return fitting;
                 }
-                haveM = HeadDirectionCheck(trunk, out2Ex.Piping, 3, false);
+                haveM = SetConnectorParameters(trunk, out2Ex.Piping, 3, false);
                 if (haveM != (0) && haveM != (1))
                 {
                     connMSG = "选择的风管或连接件中间连接件朝向和风管不在一条直线上";
@@ -267,7 +267,7 @@ namespace WelviVio.HVAC
                         return fitting;
                     }
                 }
-                RoateTeeTee(trunk, angle * Math.PI / 180, 2);
+                SetSizeParameter(trunk, angle * Math.PI / 180, 2);
                 {
                     Connector mainConnector = connectHelper.GetTeeMainConnector(trunk);
                     Connector outConnector1 = connectHelper.GetTeeOutConnector(trunk, mainConnector.CoordinateSystem.BasisZ);
@@ -317,7 +317,7 @@ namespace WelviVio.HVAC
                     // RepairTeeConnectors swap the tee connectors. An empty result aborts.
                     if (locationType != 1 && locationType != 0)
                     {
-                        IList<Connector> repairedConnectors = RepairTeeConnectors(mainConnector, out1Connector, out2Connector, ref trunk);
+                        IList<Connector> repairedConnectors = MirrorFittingAndFindConnectors(mainConnector, out1Connector, out2Connector, ref trunk);
                         if (repairedConnectors.Count <= 0)
                         {
                             connMSG = StringLookup.StringTable.X2K0jxwlr4(2712);
@@ -365,12 +365,12 @@ namespace WelviVio.HVAC
                     {
                         // A temporary duct supplies a connector with the tee's size for
                         // NewTransitionFitting. It is deleted once the transition exists.
-                        tempConnector = CreateTempDuctConnector(out2Ex.Piping, outConnector2, ref tempDuct);
+                        tempConnector = CreateConnectingDuct(out2Ex.Piping, outConnector2, ref tempDuct);
                         transition = doc.Create.NewTransitionFitting(tempConnector, out2Connector);
                         doc.DeleteElement(tempDuct);
                         doc.Regenerate();
-                        fittingConnector = GetNearestConnector(trunk, out2Connector);
-                        transitionConnector = GetNearestConnector(transition, outConnector2);
+                        fittingConnector = GetFaceToConnector(trunk, out2Connector);
+                        transitionConnector = GetFaceToConnector(transition, outConnector2);
                         if (fittingConnector != null && transitionConnector != null)
                         {
                             fittingConnector.ConnectTo(transitionConnector);
@@ -381,22 +381,22 @@ namespace WelviVio.HVAC
                     int outLocation = centerEx.CheckConnLocation(out1Connector, outConnector1);
                     // Direct connection needs both an aligned location and equal size. Otherwise a
                     // transition is tried.
-                    if (outLocation == 1 && IsSameSize(out1Connector, outConnector1))
+                    if (outLocation == 1 && IsSameSizeAndShape(out1Connector, outConnector1))
                     {
                         out1Connector.ConnectTo(outConnector1);
                     }
                     else if (outLocation == 1 || outLocation == 0)
                     {
-                        tempConnector = CreateTempDuctConnector(centerEx.Piping, outConnector1, ref tempDuct);
+                        tempConnector = CreateConnectingDuct(centerEx.Piping, outConnector1, ref tempDuct);
                         transition = doc.Create.NewTransitionFitting(tempConnector, out1Connector);
                         doc.DeleteElement(tempDuct);
                         doc.Regenerate();
-                        fittingConnector = GetNearestConnector(trunk, out1Connector);
+                        fittingConnector = GetFaceToConnector(trunk, out1Connector);
                         // A null transition falls back to a direct connection, but only after the
                         // orientation check on port 2.
                         if (transition == null)
                         {
-                            haveM = HeadDirectionCheck(trunk, out1ExDislocation.Piping, 2, false);
+                            haveM = SetConnectorParameters(trunk, out1ExDislocation.Piping, 2, false);
                             if (haveM != (0) && haveM != (1))
                             {
                                 connMSG = "选择的风管或连接件中间连接件朝向和风管不在一条直线上";
@@ -406,7 +406,7 @@ namespace WelviVio.HVAC
                         }
                         else
                         {
-                            transitionConnector = GetNearestConnector(transition, outConnector1);
+                            transitionConnector = GetFaceToConnector(transition, outConnector1);
                             if (fittingConnector != null && transitionConnector != null)
                             {
                                 fittingConnector.ConnectTo(transitionConnector);
@@ -423,9 +423,9 @@ namespace WelviVio.HVAC
                     double mainHalfWidth = HYRevitTools.getDuctWidth(centerEx.Piping) / 2;
                     // Ports 1 and 2 take the branch half-width and port 3 the main half-width,
                     // e.g. widths 0.6 and 1.0 give 0.3 and 0.5.
-                    SetTeeHalfWidth(trunk, branchHalfWidth, 1);
-                    SetTeeHalfWidth(trunk, branchHalfWidth, 2);
-                    SetTeeHalfWidth(trunk, mainHalfWidth, 3);
+                    SetAngleParameter(trunk, branchHalfWidth, 1);
+                    SetAngleParameter(trunk, branchHalfWidth, 2);
+                    SetAngleParameter(trunk, mainHalfWidth, 3);
 
                     // The ducts are moved again after resizing so they follow the tee's new
                     // connector positions.
@@ -569,21 +569,21 @@ namespace WelviVio.HVAC
                 FamilyInstance trunk = doc.Create.NewFamilyInstance(P_Final, familySymbol, StructuralType.NonStructural);
                 doc.Regenerate();
                 //检验朝向
-                int haveM = HeadDirectionCheck(trunk, centerEx.Piping, 1, IsConnRiser);
+                int haveM = SetConnectorParameters(trunk, centerEx.Piping, 1, IsConnRiser);
                 if (haveM != (0) && haveM != (1))
                 {
                     connMSG = "选择的风管或连接件中间连接件朝向和风管不在一条直线上";
                     return fitting;
                 }
 
-                haveM = HeadDirectionCheck(trunk, out1Ex.Piping, 2, IsConnRiser);
+                haveM = SetConnectorParameters(trunk, out1Ex.Piping, 2, IsConnRiser);
                 if (haveM != (0) && haveM != (1))
                 {
                     connMSG = StringLookup.StringTable.X2K0jxwlr4(2880);
                     return fitting;
                 }
 
-                haveM = HeadDirectionCheck(trunk, out2Ex.Piping, 3, false);
+                haveM = SetConnectorParameters(trunk, out2Ex.Piping, 3, false);
                 if (haveM != (0) && haveM != (1))
                 {
                     connMSG = StringLookup.StringTable.X2K0jxwlr4(2926);
@@ -599,7 +599,7 @@ namespace WelviVio.HVAC
                         return fitting;
                     }
                 }
-                RoateTeeTee(trunk, angle * Math.PI / 180, 2);
+                SetSizeParameter(trunk, angle * Math.PI / 180, 2);
 
                 {
                     HYRotateFamilyInstance TT = new HYRotateFamilyInstance();

@@ -280,8 +280,8 @@ public partial class HYDuctConnect
 				fittingBase = doc.Create.NewTransitionFitting(conn1, ductDropOutClosedConnector);
 				doc.DeleteElement(ductTemp);
 				doc.Regenerate();
-				conn2 = GetNearestConnector(teeFi, ductDropOutClosedConnector);
-				conn3 = GetNearestConnector(fittingBase, ductRightConnector);
+				conn2 = GetFaceToConnector(teeFi, ductDropOutClosedConnector);
+				conn3 = GetFaceToConnector(fittingBase, ductRightConnector);
 				if (conn2 != null && conn3 != null)
 				{
 					conn2.ConnectTo(conn3);
@@ -302,8 +302,8 @@ public partial class HYDuctConnect
 					fittingBase = doc.Create.NewTransitionFitting(conn1, ductMain2ClosedConnector);
 					doc.DeleteElement(ductTemp);
 					doc.Regenerate();
-					conn2 = GetNearestConnector(teeFi, ductMain2ClosedConnector);
-					conn3 = GetNearestConnector(fittingBase, ductLeftConnector);
+					conn2 = GetFaceToConnector(teeFi, ductMain2ClosedConnector);
+					conn3 = GetFaceToConnector(fittingBase, ductLeftConnector);
 					if (conn2 != null && conn3 != null)
 					{
 						conn2.ConnectTo(conn3);
@@ -316,8 +316,8 @@ public partial class HYDuctConnect
 				fittingBase = doc.Create.NewTransitionFitting(conn1, ductMain2ClosedConnector);
 				doc.DeleteElement(ductTemp);
 				doc.Regenerate();
-				conn2 = GetNearestConnector(teeFi, ductMain2ClosedConnector);
-				conn3 = GetNearestConnector(fittingBase, ductLeftConnector);
+				conn2 = GetFaceToConnector(teeFi, ductMain2ClosedConnector);
+				conn3 = GetFaceToConnector(fittingBase, ductLeftConnector);
 				if (conn2 != null && conn3 != null)
 				{
 					conn2.ConnectTo(conn3);

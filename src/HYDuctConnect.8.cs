@@ -303,8 +303,8 @@ namespace WelviVio.HVAC
                             doc.DeleteElement(DuctSeconds);
                             doc.Regenerate();
                             //变径连接变径
-                            ConnectorReducerMain = GetFamilyConnectorByOrigin(familyInstanceTee, ConnCloseBranch2);
-                            ConnectorMainReducer = GetFamilyConnectorByOrigin(familyInstanceReducer, ConnectorBranch2);
+                            ConnectorReducerMain = GetFaceToConnector(familyInstanceTee, ConnCloseBranch2);
+                            ConnectorMainReducer = GetFaceToConnector(familyInstanceReducer, ConnectorBranch2);
                             if (ConnectorReducerMain != null && ConnectorMainReducer != null)
                             {
                                 ConnectorReducerMain.ConnectTo(ConnectorMainReducer);
@@ -320,8 +320,8 @@ namespace WelviVio.HVAC
                         doc.DeleteElement(DuctSeconds);
                         doc.Regenerate();
                         //变径连接变径
-                        ConnectorReducerMain = GetFamilyConnectorByOrigin(familyInstanceTee, ConnCloseBranch2);
-                        ConnectorMainReducer = GetFamilyConnectorByOrigin(familyInstanceReducer, ConnectorBranch2);
+                        ConnectorReducerMain = GetFaceToConnector(familyInstanceTee, ConnCloseBranch2);
+                        ConnectorMainReducer = GetFaceToConnector(familyInstanceReducer, ConnectorBranch2);
                         if (ConnectorReducerMain != null && ConnectorMainReducer != null)
                         {
                             ConnectorReducerMain.ConnectTo(ConnectorMainReducer);
@@ -342,8 +342,8 @@ namespace WelviVio.HVAC
                         doc.DeleteElement(DuctSeconds);
                         doc.Regenerate();
                         //变径连接变径
-                        ConnectorReducerMain = GetFamilyConnectorByOrigin(familyInstanceTee, ConnCloseBranch1);
-                        ConnectorMainReducer = GetFamilyConnectorByOrigin(familyInstanceReducer, ConnectorBranch1);
+                        ConnectorReducerMain = GetFaceToConnector(familyInstanceTee, ConnCloseBranch1);
+                        ConnectorMainReducer = GetFaceToConnector(familyInstanceReducer, ConnectorBranch1);
                         if (ConnectorReducerMain != null && ConnectorMainReducer != null)
                         {
                             ConnectorReducerMain.ConnectTo(ConnectorMainReducer);
@@ -672,8 +672,8 @@ namespace WelviVio.HVAC
                             doc.DeleteElement(DuctSeconds);
                             doc.Regenerate();
                             //变径连接变径
-                            ConnectorReducerMain = GetFamilyConnectorByOrigin(familyInstanceTee, ConnCloseBranch2);
-                            ConnectorMainReducer = GetFamilyConnectorByOrigin(familyInstanceReducer, ConnectorBranch2);
+                            ConnectorReducerMain = GetFaceToConnector(familyInstanceTee, ConnCloseBranch2);
+                            ConnectorMainReducer = GetFaceToConnector(familyInstanceReducer, ConnectorBranch2);
                             if (ConnectorReducerMain != null && ConnectorMainReducer != null)
                             {
                                 ConnectorReducerMain.ConnectTo(ConnectorMainReducer);
@@ -689,8 +689,8 @@ namespace WelviVio.HVAC
                         doc.DeleteElement(DuctSeconds);
                         doc.Regenerate();
                         //变径连接变径
-                        ConnectorReducerMain = GetFamilyConnectorByOrigin(familyInstanceTee, ConnCloseBranch2);
-                        ConnectorMainReducer = GetFamilyConnectorByOrigin(familyInstanceReducer, ConnectorBranch2);
+                        ConnectorReducerMain = GetFaceToConnector(familyInstanceTee, ConnCloseBranch2);
+                        ConnectorMainReducer = GetFaceToConnector(familyInstanceReducer, ConnectorBranch2);
                         if (ConnectorReducerMain != null && ConnectorMainReducer != null)
                         {
                             ConnectorReducerMain.ConnectTo(ConnectorMainReducer);
@@ -712,8 +712,8 @@ namespace WelviVio.HVAC
                         doc.DeleteElement(DuctSeconds);
                         doc.Regenerate();
                         //变径连接变径
-                        ConnectorReducerMain = GetFamilyConnectorByOrigin(familyInstanceTee, ConnCloseBranch1);
-                        ConnectorMainReducer = GetFamilyConnectorByOrigin(familyInstanceReducer, ConnectorBranch1);
+                        ConnectorReducerMain = GetFaceToConnector(familyInstanceTee, ConnCloseBranch1);
+                        ConnectorMainReducer = GetFaceToConnector(familyInstanceReducer, ConnectorBranch1);
                         if (ConnectorReducerMain != null && ConnectorMainReducer != null)
                         {
                             ConnectorReducerMain.ConnectTo(ConnectorMainReducer);

@@ -513,8 +513,8 @@ namespace WelviVio.HVAC
                                                                                                                         familyInstance3 = document.Create.NewTransitionFitting(newMadeConnector, closeConnector3);
                                                                                                                         document.DeleteElement(duct);
                                                                                                                         document.Regenerate();
-                                                                                                                        connector = this.GetMatchingConnector(familyInstance2, closeConnector3);
-                                                                                                                        connector2 = this.GetMatchingConnector(familyInstance3, teeOutConnector2);
+                                                                                                                        connector = this.GetFaceToConnector(familyInstance2, closeConnector3);
+                                                                                                                        connector2 = this.GetFaceToConnector(familyInstance3, teeOutConnector2);
                                                                                                                         if (connector != null && connector2 != null)
                                                                                                                         {
                                                                                                                             connector.ConnectTo(connector2);
@@ -527,8 +527,8 @@ namespace WelviVio.HVAC
                                                                                                                     familyInstance3 = document.Create.NewTransitionFitting(newMadeConnector, closeConnector3);
                                                                                                                     document.DeleteElement(duct);
                                                                                                                     document.Regenerate();
-                                                                                                                    connector = this.GetMatchingConnector(familyInstance2, closeConnector3);
-                                                                                                                    connector2 = this.GetMatchingConnector(familyInstance3, teeOutConnector2);
+                                                                                                                    connector = this.GetFaceToConnector(familyInstance2, closeConnector3);
+                                                                                                                    connector2 = this.GetFaceToConnector(familyInstance3, teeOutConnector2);
                                                                                                                     if (connector != null && connector2 != null)
                                                                                                                     {
                                                                                                                         connector.ConnectTo(connector2);
@@ -550,8 +550,8 @@ namespace WelviVio.HVAC
                                                                                                                         familyInstance3 = document.Create.NewTransitionFitting(newMadeConnector, closeConnector2);
                                                                                                                         document.DeleteElement(duct);
                                                                                                                         document.Regenerate();
-                                                                                                                        connector = this.GetMatchingConnector(familyInstance2, closeConnector2);
-                                                                                                                        connector2 = this.GetMatchingConnector(familyInstance3, teeOutConnector);
+                                                                                                                        connector = this.GetFaceToConnector(familyInstance2, closeConnector2);
+                                                                                                                        connector2 = this.GetFaceToConnector(familyInstance3, teeOutConnector);
                                                                                                                         if (connector != null && connector2 != null)
                                                                                                                         {
                                                                                                                             connector.ConnectTo(connector2);
@@ -566,8 +566,8 @@ namespace WelviVio.HVAC
                                                                                                                         familyInstance3 = document.Create.NewTransitionFitting(newMadeConnector, closeConnector2);
                                                                                                                         document.DeleteElement(duct);
                                                                                                                         document.Regenerate();
-                                                                                                                        connector = this.GetMatchingConnector(familyInstance2, closeConnector2);
-                                                                                                                        connector2 = this.GetMatchingConnector(familyInstance3, teeOutConnector);
+                                                                                                                        connector = this.GetFaceToConnector(familyInstance2, closeConnector2);
+                                                                                                                        connector2 = this.GetFaceToConnector(familyInstance3, teeOutConnector);
                                                                                                                         if (connector != null && connector2 != null)
                                                                                                                         {
                                                                                                                             connector.ConnectTo(connector2);

@@ -115,7 +115,7 @@ namespace WelviVio.HVAC
                 int num = 2;                                        //定义分配一个数组长度为2的数组
                 XYZ[] xyzArray = new XYZ[num];                      //赋值连接口的端点，方向Z
                 xyzArray[0] = airTerminalCon.Origin;
-                xyzArray[1] = GetNormalZConEndPoint(airTerminalCon);
+                xyzArray[1] = GetConnectorOffsetPoint(airTerminalCon);
 
                 XYZ pt = hyMainDuct.StartConnector.Origin;          //获得风管两端连接件的连接点
                 XYZ pt2 = hyMainDuct.EndConnector.Origin;
@@ -140,7 +140,7 @@ namespace WelviVio.HVAC
                     // duct feeding a round outlet gets a round stub.
                     Duct duct2 = this.CreateDuctByShape(hyMainDuct.Piping, airTerminalCon.Shape, pt4, airTerminalCon.Origin);
                     //短风管另外一端与终端碰撞处理
-                    SetVerticalAirTerminal(airTerminalCon, duct2, false);
+                    SetDuctSizeFromConnector(airTerminalCon, duct2, false);
                     // The document must regenerate before the stub is wrapped and rotated, so the
                     // HYPiping wrapper reads updated connector geometry.
                     doc.Regenerate();
@@ -198,15 +198,15 @@ namespace WelviVio.HVAC
                     doc.Regenerate();
 
                     //将立风管到终端处理
-                    SetVerticalAirTerminal(airTerminalCon, duct2, false);
+                    SetDuctSizeFromConnector(airTerminalCon, duct2, false);
                     //垂直那根
                     Duct duct3 = HYRevitTools.NewDuct(hyMainDuct.Piping, pt3, pt4);
-                    SetVerticalAirTerminal(airTerminalCon, duct3, false);
+                    SetDuctSizeFromConnector(airTerminalCon, duct3, false);
                     doc.Regenerate();
 
                     // alignType is 0 for centred, 1 for straight and 2 for bend, and it sets the
                     // elbow alignment of the vertical piece against the main duct.
-                    SetElbowAlignParamValue(hyMainDuct.Piping, duct3, alignType);
+                    SetConnectOffset(hyMainDuct.Piping, duct3, alignType);
 
                     //公用部分，当处理完一个立风管后，剩余的水平管进行最终处理
                     HYPiping<Duct> hyDuct = new HYPiping<Duct>(duct2);      /* 水平风管到终端*/
@@ -224,8 +224,8 @@ namespace WelviVio.HVAC
                     hyDuct.GetCloseConnector(airTerminalCon.Origin, false).ConnectTo(airTerminalCon);
 
                     //连接立风管，两个弯头处理部分
-                    ConnectAirTerminal(hyDuct, hyDuct2, pt3, doc);
-                    ConnectAirTerminal(hyMainDuct, hyDuct2, pt4, doc);
+                    HYConnectDuctWithDiffrentDuctSize(hyDuct, hyDuct2, pt3, doc);
+                    HYConnectDuctWithDiffrentDuctSize(hyMainDuct, hyDuct2, pt4, doc);
                 }
 
                 flag = true;
@@ -646,7 +646,7 @@ namespace WelviVio.HVAC
 
                 doc.Regenerate();
                 //计算交点坐标，用于判断和设置修改三通的方向
-                XYZ intePoint = duct1.IntersectionPoint(true, duct2.Piping);
+                XYZ intePoint = duct1.IntersectionPoint(duct2.Piping, true);
                 if (intePoint == null)
                 {
                     connMSG = "两根风管的位置不在同一条轴线上。";
@@ -800,7 +800,7 @@ namespace WelviVio.HVAC
         /// <returns></returns>
         public string CheckTerminalBeCovered(Duct duct, FamilyInstance terminal, ref int connType, bool beOnConn = true)
         {
-            List<string> strList = GetConnInfoList(beOnConn);
+            List<string> strList = BuildConnectMessages(beOnConn);
             var hyDuct = new HYPiping<Duct>(duct);
 
             Connector conn = HYRevitTools.GetElementConnector(Domain.DomainHvac, terminal);
@@ -822,11 +822,11 @@ namespace WelviVio.HVAC
             // message.
             switch (connType)
             {
-                case 11: msg = InTangent_InTangent(conn, hyDuct, true);
+                case 11: msg = CheckConnectorAlignment(conn, hyDuct, true);
                     break;
-                case 33: msg = Tangent_Tangent(conn, hyDuct, true, beOnConn);
+                case 33: msg = CheckConnectorFit(conn, hyDuct, true, beOnConn);
                     break;
-                case 22: msg = Tangent_Tangent(conn, hyDuct, false, beOnConn);
+                case 22: msg = CheckConnectorFit(conn, hyDuct, false, beOnConn);
                     break;
                 default: msg =  strList[0];
                     break;

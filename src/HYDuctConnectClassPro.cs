@@ -88,12 +88,12 @@ namespace WelviVio.HVAC
                             }
                             // Connectors are read before the curve is changed so old connections
                             // can be restored to the cut element afterwards.
-                            var lstConeMep2 = GetConnectors(splitMepCv);
+                            var lstConeMep2 = GetConnectedConnectors(splitMepCv);
                             locationCV.Curve = ductLine;
 
                             XYZ branchPS = punPointS;
                             XYZ vector2 = (punPointS - pSharePointTemp).Normalize();//方向
-                            var lstConeMepTemp = GetConnectors(newMepCv);
+                            var lstConeMepTemp = GetConnectedConnectors(newMepCv);
                             List<Connector> lstBranchCon = new List<Connector>();
                             MEPCurve BranchMep1 = null;
                             MEPCurve BranchMep2 = null;
@@ -232,22 +232,22 @@ namespace WelviVio.HVAC
 
 
                                     double dTeeHight1 = 0;
-                                    conTemp = futilityCreateNewFitting(mepCVCopy, tempPoint1, out dTeeHight1);
+                                    conTemp = GetNearestConnector(mepCVCopy, tempPoint1, out dTeeHight1);
                                     // Both ends of the extra piece get a fitting connector: the
                                     // first one meets the branches in the tee, the second one
                                     // meets the sloped segment in an elbow.
-                                    conTemp22 = futilityCreateNewFitting(mepCVCopy, tempPoint2, out dTeeHight1);
+                                    conTemp22 = GetNearestConnector(mepCVCopy, tempPoint2, out dTeeHight1);
 
                                 }
 
 
                                 double dTeeHight = 0;
-                                connTemp1 = futilityCreateNewFitting(mepCVCopyTemp, punPointS, out dTeeHight);
-                                connTemp2 = futilityCreateNewFitting(mepCVCopyTemp, pSharePointTemp, out dTeeHight);
+                                connTemp1 = GetNearestConnector(mepCVCopyTemp, punPointS, out dTeeHight);
+                                connTemp2 = GetNearestConnector(mepCVCopyTemp, pSharePointTemp, out dTeeHight);
                                 // The elbow joins the main run's cut end and the slope's upper end
                                 // at the same point, so both connectors must be taken at
                                 // punPointS.
-                                connTemp3 = futilityCreateNewFitting(splitMepCv, punPointS, out dTeeHight);
+                                connTemp3 = GetNearestConnector(splitMepCv, punPointS, out dTeeHight);
                                 if (connTemp3 != null && connTemp1 != null)
                                 {
                                     doc.Create.NewElbowFitting(connTemp3, connTemp1);
@@ -347,7 +347,7 @@ namespace WelviVio.HVAC
                                 hlineTemp = hShareLevelPoint;
                                 hLineTemp = Line.CreateBound(hlineTemp, hlineSP);
                             }
-                            var hLineConn = GetConnectors(notSomeLine);
+                            var hLineConn = GetConnectedConnectors(notSomeLine);
                             locationHlineTemp.Curve = hLineTemp;
 
 
@@ -360,8 +360,8 @@ namespace WelviVio.HVAC
                             double dTeeHight = 0;
                             // Each branch is cut at the end point of the other, so the two branch
                             // connectors meet at the gap between them where the tee goes.
-                            Connector branchConn1 = futilityCreateNewFitting(someLineFirst, hyLine2.EndPoint, out dTeeHight);
-                            Connector branchConn2 = futilityCreateNewFitting(someLineLast, hyLine1.EndPoint, out dTeeHight);
+                            Connector branchConn1 = GetNearestConnector(someLineFirst, hyLine2.EndPoint, out dTeeHight);
+                            Connector branchConn2 = GetNearestConnector(someLineLast, hyLine1.EndPoint, out dTeeHight);
                             if (branchConn1 != null && branchConn2 != null)
                             {
                                 llstBranchCon.Add(branchConn1);
@@ -461,14 +461,14 @@ namespace WelviVio.HVAC
                                 }
 
                                 double dTeeHight1 = 0;
-                                hConnAlign1 = futilityCreateNewFitting(hMepCopy, tempPoint1, out dTeeHight1);
-                                hConnAlign2 = futilityCreateNewFitting(hMepCopy, tempPoint2, out dTeeHight1);
+                                hConnAlign1 = GetNearestConnector(hMepCopy, tempPoint1, out dTeeHight1);
+                                hConnAlign2 = GetNearestConnector(hMepCopy, tempPoint2, out dTeeHight1);
                             }
 
                             dTeeHight = 0;
-                            hConn1 = futilityCreateNewFitting(hMepCopyTemp, hlineSP, out dTeeHight);
-                            hConn2 = futilityCreateNewFitting(hMepCopyTemp, hlineTemp, out dTeeHight);
-                            hConn3 = futilityCreateNewFitting(notSomeLine, hlineSP, out dTeeHight);
+                            hConn1 = GetNearestConnector(hMepCopyTemp, hlineSP, out dTeeHight);
+                            hConn2 = GetNearestConnector(hMepCopyTemp, hlineTemp, out dTeeHight);
+                            hConn3 = GetNearestConnector(notSomeLine, hlineSP, out dTeeHight);
                             if (hConn3 != null && hConn1 != null)
                             {
                                 doc.Create.NewElbowFitting(hConn3, hConn1);

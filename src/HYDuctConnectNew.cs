@@ -542,7 +542,7 @@ namespace WelviVio.HVAC
 
                     SetDuctSizeFromConnector(airColn, tmpDuctUCS, false);
                     doc.Regenerate();
-                    CdneDLEZHG(hDuct.Piping, tmpDuctUCS, alignType);
+                    SetConnectOffset(hDuct.Piping, tmpDuctUCS, alignType);
 
                     WelviVio.Revit.HYPiping<Duct> hTmpDuct = new WelviVio.Revit.HYPiping<Duct>(tmpDuct);
                     WelviVio.Revit.HYPiping<Duct> hTmpDuctUCS = new WelviVio.Revit.HYPiping<Duct>(tmpDuctUCS);

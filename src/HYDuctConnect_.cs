@@ -382,8 +382,8 @@ namespace WelviVio.HVAC
                         transitionFittin = document.Create.NewTransitionFitting(pWindPipeEnd, connStart1);
                         document.DeleteElement(mEPCurve);
                         document.Regenerate();
-                        connection_ = GetConnector(tee, connStart1);
-                        connection_t = GetConnector(transitionFittin, _pTeeOut);
+                        connection_ = GetFaceToConnector(tee, connStart1);
+                        connection_t = GetFaceToConnector(transitionFittin, _pTeeOut);
                         if (connection_ != null && connection_t != null)
                         {
                             connection_.ConnectTo(connection_t);
@@ -404,8 +404,8 @@ namespace WelviVio.HVAC
                     transitionFittin = document.Create.NewTransitionFitting(pWindPipeEnd, connStart1);
                     document.DeleteElement(mEPCurve);
                     document.Regenerate();
-                     connection_ = GetConnector(tee, connStart1);
-                     connection_t = GetConnector(transitionFittin, _pTeeOut);
+                     connection_ = GetFaceToConnector(tee, connStart1);
+                     connection_t = GetFaceToConnector(transitionFittin, _pTeeOut);
                     if (connection_ != null && connection_t != null)
                     {
                         connection_.ConnectTo(connection_t);
@@ -425,8 +425,8 @@ namespace WelviVio.HVAC
                         transitionFittin = document.Create.NewTransitionFitting(pWindPipeEnd, connStart_A);
                         document.DeleteElement(mEPCurve);
                         document.Regenerate();
-                        connection_ = GetConnector(tee, connStart_A);
-                        connection_t = GetConnector(transitionFittin, _pTeeOutXX);
+                        connection_ = GetFaceToConnector(tee, connStart_A);
+                        connection_t = GetFaceToConnector(transitionFittin, _pTeeOutXX);
                         if (connection_ != null && connection_t != null)
                         {
                             connection_.ConnectTo(connection_t);
@@ -440,8 +440,8 @@ namespace WelviVio.HVAC
                     transitionFittin = document.Create.NewTransitionFitting(pWindPipeEnd, connStart_A);
                     document.DeleteElement(mEPCurve);
                     document.Regenerate();
-                     connection_ = GetConnector(tee, connStart_A);
-                     connection_t = GetConnector(transitionFittin, _pTeeOutXX);
+                     connection_ = GetFaceToConnector(tee, connStart_A);
+                     connection_t = GetFaceToConnector(transitionFittin, _pTeeOutXX);
                     if (connection_ != null && connection_t != null)
                     {
                         connection_.ConnectTo(connection_t);
@@ -461,8 +461,8 @@ namespace WelviVio.HVAC
                         transitionFittin = document.Create.NewTransitionFitting(pWindPipeEnd, connStart_A1);
                         document.DeleteElement(mEPCurve);
                         document.Regenerate();
-                        connection_ = GetConnector(tee, connStart_A1);
-                        connection_t = GetConnector(transitionFittin, _pTeeOutEnd);
+                        connection_ = GetFaceToConnector(tee, connStart_A1);
+                        connection_t = GetFaceToConnector(transitionFittin, _pTeeOutEnd);
                         if (connection_ != null && connection_t != null)
                         {
                             connection_.ConnectTo(connection_t);
@@ -476,8 +476,8 @@ namespace WelviVio.HVAC
                     transitionFittin = document.Create.NewTransitionFitting(pWindPipeEnd, connStart_A1);
                     document.DeleteElement(mEPCurve);
                     document.Regenerate();
-                     connection_ = GetConnector(tee, connStart_A1);
-                     connection_t = GetConnector(transitionFittin, _pTeeOutEnd);
+                     connection_ = GetFaceToConnector(tee, connStart_A1);
+                     connection_t = GetFaceToConnector(transitionFittin, _pTeeOutEnd);
                     if (connection_ != null && connection_t != null)
                     {
                         connection_.ConnectTo(connection_t);

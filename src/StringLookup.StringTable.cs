@@ -136,16 +136,16 @@ namespace WelviVio.HVAC
                         teeCenterArr.Add(WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[0], 0) + WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[0], 1) / 2);
                         teeCenterArr.Add(WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[1], 0) + WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[1], 1) / 2);
                         teeCenterArr.Add(WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[2], 0) + WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[2], 1) / 2);
-                        // The connector shape name is compared with the DuctType names. A shape
+                        // The connector shape name is compared with the round and rectangular names. A shape
                         // that is neither round nor rectangular throws here, and the catch turns
                         // that into a null return with everything rolled back.
-                        if (type == Enum.GetName(typeof(DuctType), DuctType.Round))
+                        if (type == "圆形")
                         {
                             ConnectDuctManage cdm = new ConnectDuctManage();
                             teeNames =cdm.GetRoundAngleTeeNames();
                             cdbf.IsConnecteddByRoundAngleTee(ductList, teeCenterArr, teeNames, ref resultMsg);
                         }
-                        else if (type == Enum.GetName(typeof(DuctType), DuctType.Rect))
+                        else if (type == "矩形")
                         {
                             // The three rectangular tee type names are passed in this fixed order.
                             teeNames.Add(Enum.GetName(typeof(RectFrom), RectFrom.DAZD));
@@ -266,13 +266,13 @@ namespace WelviVio.HVAC
                                 teeCenterArr.Add(WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[0], 0) + WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[0], 1) / 2);
                                 teeCenterArr.Add(WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[1], 0) + WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[1], 1) / 2);
                                 teeCenterArr.Add(WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[2], 0) + WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[2], 1) / 2);
-                                if (type == Enum.GetName(typeof(DuctType), DuctType.Round))
+                                if (type == "圆形")
                                 {
                                     ConnectDuctManage cdm = new ConnectDuctManage();
                                     teeNames = cdm.GetRoundAngleTeeNames();
                                     cdbf.IsConnecteddByRoundAngleTee(ductList, teeCenterArr, teeNames, ref resultMsg);
                                 }
-                                else if (type == Enum.GetName(typeof(DuctType), DuctType.Rect))
+                                else if (type == "矩形")
                                 {
                                     teeNames.Add(Enum.GetName(typeof(RectFrom), RectFrom.DAZD));
                                     teeNames.Add(Enum.GetName(typeof(RectFrom), RectFrom.HD));
@@ -305,7 +305,7 @@ namespace WelviVio.HVAC
                             // directly to the junction duct.
                             doc.Create.NewElbowFitting(hyduct.GetAppropriateConnector(intersectPointArr[0]), junctionHduct.GetAppropriateConnector(intersectPointArr[0]));
                             newDuct = junctionHduct.Piping;//返回引出的管线
-                            duct = DoWithEndPoint(hyduct,ref endPoint);
+                            duct = PickDuctNearestEnd(hyduct,ref endPoint);
                         }
                     }
                 }

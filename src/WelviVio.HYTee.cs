@@ -18,6 +18,16 @@ namespace WelviVio.HVAC
     public partial class HYDuctConnect
     {
         /// <summary>
+        /// 批量连接风口时处理过的风管
+        /// </summary>
+        private readonly List<ElementId> ductElementSet = new List<ElementId>();
+
+        private void AddDuctToElementSet(Duct duct)
+        {
+            ductElementSet.Add(duct.Id);
+        }
+
+        /// <summary>
         /// 根据构件名称加载族元素
         /// </summary>
         /// <param name="list"></param>
