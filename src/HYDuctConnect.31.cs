@@ -592,6 +592,93 @@ namespace WelviVio.HVAC
             else
                 return -2;
         }
+
+        /// <summary>
+        /// Normal of the plane two meeting ducts span. Each duct's direction runs from its end
+        /// nearer the other duct's line to its far end, and the result is dir1 × dir2,
+        /// normalized. Null when a duct has no location curve or the two are parallel.
+        /// </summary>
+        private XYZ GetToCrossDirectionByDucts(Duct duct1, Duct duct2)
+        {
+            LocationCurve location1 = duct1.Location as LocationCurve;
+            LocationCurve location2 = duct2.Location as LocationCurve;
+            if (location1 == null || location2 == null)
+            {
+                return null;
+            }
+            XYZ a0 = location1.Curve.GetEndPoint(0);
+            XYZ a1 = location1.Curve.GetEndPoint(1);
+            XYZ b0 = location2.Curve.GetEndPoint(0);
+            XYZ b1 = location2.Curve.GetEndPoint(1);
+            Line line1 = Line.CreateUnbound(a0, a1 - a0);
+            Line line2 = Line.CreateUnbound(b0, b1 - b0);
+            XYZ dir1 = line2.Distance(a0) < line2.Distance(a1) ? a1 - a0 : a0 - a1;
+            XYZ dir2 = line1.Distance(b0) < line1.Distance(b1) ? b1 - b0 : b0 - b1;
+            XYZ normal = dir1.CrossProduct(dir2);
+            if (normal.GetLength() < 1e-9)
+            {
+                return null;
+            }
+            return normal.Normalize();
+        }
+
+        /// <summary>
+        /// Turns the tee about its main connector axis until the plane of its two branch
+        /// connectors is normal to dir, by the shorter turn (positive is counter-clockwise about
+        /// the main connector's direction). Nothing happens when dir is null or the branches
+        /// already lie in that plane.
+        /// </summary>
+        private void SetTeeClockwiseRotateByDir(FamilyInstance tee, XYZ dir)
+        {
+            if (tee == null || dir == null)
+            {
+                return;
+            }
+            Connector mainConnector = new ConnectHelper().GetTeeMainConnector(tee);
+            if (mainConnector == null)
+            {
+                return;
+            }
+            List<XYZ> branchDirs = new List<XYZ>();
+            foreach (Connector item in tee.MEPModel.ConnectorManager.Connectors)
+            {
+                if (!item.Origin.IsAlmostEqualTo(mainConnector.Origin))
+                {
+                    branchDirs.Add(item.CoordinateSystem.BasisZ);
+                }
+            }
+            if (branchDirs.Count != 2)
+            {
+                return;
+            }
+            XYZ teeNormal = branchDirs[0].CrossProduct(branchDirs[1]);
+            if (teeNormal.GetLength() < 1e-9)
+            {
+                return;
+            }
+            XYZ axis = mainConnector.CoordinateSystem.BasisZ;
+            // The angle from the tee normal to dir is brought into (-90°, 90°], so the normal
+            // ends on dir or on -dir, whichever is nearer.
+            double angle = teeNormal.Normalize().AngleOnPlaneTo(dir, axis);
+            if (angle > Math.PI)
+            {
+                angle -= 2 * Math.PI;
+            }
+            if (angle > Math.PI / 2)
+            {
+                angle -= Math.PI;
+            }
+            else if (angle <= -Math.PI / 2)
+            {
+                angle += Math.PI;
+            }
+            if (Math.Abs(angle) < 0.0001)
+            {
+                return;
+            }
+            ElementTransformUtils.RotateElement(tee.Document, tee.Id, Line.CreateUnbound(mainConnector.Origin, axis), angle);
+            tee.Document.Regenerate();
+        }
         #endregion
     }
 }
