@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using OpenData = WelviVio.LIB;
-using DuctType = Autodesk.Revit.DB.Mechanical.DuctType;
 
 namespace WelviVio.HVAC
 {

@@ -75,7 +75,6 @@ namespace WelviVio.Public
         }
     }
     public enum RectFrom { DAZD, HD, HX }
-    public enum DuctType { Round, Rect }
 }
 namespace WelviVio.LIB
 {

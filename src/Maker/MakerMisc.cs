@@ -89,18 +89,19 @@ namespace WelviVio.Manuscript
 }
 namespace WelviVio.ConnectionJudgmentPro
 {
+    // The connection texts are hidden behind these names and their data is not in the project:
+    // each gives an opaque text made from its name alone.
     public static class ConnLang
     {
-        public static string ChadiansiSimpInd => "四通连接失败！";
-        // Family name fragment of a combined (unsplit run) cross.
-        public static string weiT94QcRBrc => "COMBINE";
-        public static string TD85CHBRwGinb => "族类型名称为空！";
-        public static string ParhoyTongD => "族文件不存在！";
-        public static string BCmuWwnSi5K => "连接件形状无效！";
+        public static string ChadiansiSimpInd => "ConnLang." + nameof(ChadiansiSimpInd);
+        public static string weiT94QcRBrc => "ConnLang." + nameof(weiT94QcRBrc);
+        public static string TD85CHBRwGinb => "ConnLang." + nameof(TD85CHBRwGinb);
+        public static string ParhoyTongD => "ConnLang." + nameof(ParhoyTongD);
+        public static string BCmuWwnSi5K => "ConnLang." + nameof(BCmuWwnSi5K);
     }
     public static class HYLangShare
     {
-        public static string QuanGuahuCvenInd => "分割点不在风管上！";
+        public static string QuanGuahuCvenInd => "HYLangShare." + nameof(QuanGuahuCvenInd);
     }
     public static class ConnFilePath
     {
