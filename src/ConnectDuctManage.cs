@@ -305,6 +305,9 @@ namespace WelviVio.HVAC
             list.Add("HY_Bevel_RoundCrossJunction_上下法兰_左上被上左直连下直连");
             list.Add("HY_Bevel_RoundCrossJunction_上下直连_左上被上左直连下直连");
             list.Add("HY_Bevel_RoundCrossJunction_上下中法兰_左上被上左直连下直连");
+            list.Add("HY_Bevel_RoundCrossJunction_上直连法兰_左上法兰");
+            list.Add("HY_Bevel_RoundCrossJunction_上直连法兰_左下直连");
+            list.Add("HY_Bevel_RoundCrossJunction_上直连法兰_左中法兰");
             return list;
         }
 
@@ -321,6 +324,8 @@ namespace WelviVio.HVAC
             list.Add("HY_Standard_CrossJunction_方形_上左被上直连");
             list.Add("HY_Standard_CrossJunction_方形_上下法兰");
             list.Add("HY_Standard_CrossJunction_方形_上下直连");
+            list.Add("HY_Standard_CrossJunction_方形_左下直连");
+            list.Add("HY_Standard_CrossJunction_方形_左中法兰");
             return list;
         }
 
@@ -512,7 +517,7 @@ namespace WelviVio.HVAC
                     text = (pointSelect ? "回旋弯头平面选中" : "回旋弯头平面");
                     break;
                 case ConnectDuctStyle.CircleSquare:
-                    text = (pointSelect ? "圆接方立面立点选中" : "HY_Bevel_RectangleTeeJunction_圆接圆_尾法兰头");
+                    text = (pointSelect ? "圆接方立面立点选中" : "圆接方立面立点");
                     break;
                 case ConnectDuctStyle.RightAngleTeeRound:
                     text = (pointSelect ? "直角三通圆形选中" : "直角三通圆形");
