@@ -618,10 +618,11 @@ namespace WelviVio.HVAC
                             doc.Create.NewElbowFitting(connBranch_0a, connHori_0a);
                         }
 
-                        // Elbow between the riser top and the short segment's far end.
+                        // Elbow between the riser top and the short segment's far end, or the
+                        // branch end at the crossing when no short segment was made.
                         if (connHori_0b != null)
                         {
-                            doc.Create.NewElbowFitting(connHori_0b, conn_0b);
+                            doc.Create.NewElbowFitting(connHori_0b, conn_0b ?? GetNearestConnector(mepCurveBranch, ptExtendOfLine, out dummy));
 
                             XYZ ptBranchOri = new XYZ(ptInter.X,ptInter.Y,ptExtendOfLine.Z);
 
@@ -629,7 +630,10 @@ namespace WelviVio.HVAC
 
                             // Elbow between the branch end at the crossing and the short segment's
                             // near end.
-                            doc.Create.NewElbowFitting(connBranch_1a, conn_0a);
+                            if (conn_0a != null)
+                            {
+                                doc.Create.NewElbowFitting(connBranch_1a, conn_0a);
+                            }
                         }
 
 

@@ -56,7 +56,8 @@ namespace WelviVio.HVAC
 					MEPCurve mepCurveNew = null;
 					Connector connOld = null;
 					Connector connNew = null;
-					if (bCreteHoriMep)
+					// The sloped leg and fittings are built in both cases; bCreteHoriMep only adds the
+					// horizontal branch between the tee and the sloped leg.
 					{
 						// 创建水平MEP模型
 						HYPiping<MEPCurve> hYPipingOld = new HYPiping<MEPCurve>(mepCurveOldSplit);
@@ -83,8 +84,8 @@ namespace WelviVio.HVAC
 							}
 						}
 
-						mepCurveNew = doc.GetElement(ElementTransformUtils.CopyElement(doc, notSplitMep.Id, XYZ.Zero).First()) as MEPCurve;
-						LocationCurve lcNew = mepCurveNew.Location as LocationCurve;
+						mepCurveNew = bCreteHoriMep ? doc.GetElement(ElementTransformUtils.CopyElement(doc, notSplitMep.Id, XYZ.Zero).First()) as MEPCurve : null;
+						LocationCurve lcNew = mepCurveNew?.Location as LocationCurve;
 						Curve curveNew = (mepCurveNewSplit.Location as LocationCurve).Curve;
 						Curve curveOld = (mepCurveOldSplit.Location as LocationCurve).Curve;
 
@@ -117,14 +118,18 @@ namespace WelviVio.HVAC
 							ptNotSplitFixed = ptNotSplitStart;
 							ptRealNewInter = ptNotSplitEnd;
 						}
-						lcNew.Curve = Line.CreateBound(ptJoint, ptBranchEnd);
+						Line lineBranch = Line.CreateBound(ptJoint, ptBranchEnd);
+						if (lcNew != null)
+						{
+							lcNew.Curve = lineBranch;
+						}
 
 						XYZ vector1 = new XYZ();
 						var angle = vector1.AngleOnPlaneTo(vecNotSplitDir, XYZ.BasisZ);
 
 						mepCurveOld = doc.GetElement(ElementTransformUtils.CopyElement(doc, notSplitMep.Id, XYZ.Zero).First()) as MEPCurve;
-						XYZ point1 = ptBranchEnd;
-						XYZ direction1 = ((lcNew.Curve as Line).Direction).CrossProduct(new XYZ(0, 0, 1));
+						XYZ point1 = bCreteHoriMep ? ptBranchEnd : ptJoint;
+						XYZ direction1 = lineBranch.Direction.CrossProduct(new XYZ(0, 0, 1));
 						Transform transform = null;
 
 						// The rotation sign follows whether the unsplit run's moving end is above
@@ -137,7 +142,7 @@ namespace WelviVio.HVAC
 						{
 							transform = Transform.CreateRotationAtPoint(direction1, -dTeeAngle, point1);
 						}
-						Line line1 = Line.CreateUnbound(point1, (lcNew.Curve as Line).Direction);
+						Line line1 = Line.CreateUnbound(point1, lineBranch.Direction);
 						line1 = line1.CreateTransformed(transform) as Line;
 						IntersectionResultArray results;
 						Line lineNotSplit = Line.CreateUnbound(lcNotSplit.Curve.GetEndPoint(0), vecNotSplitDir);
@@ -164,7 +169,7 @@ namespace WelviVio.HVAC
 						{
 							double dDefUse = 0;
 							Connector connOldInter = GetNearestConnector(mepCurveOld, ptRealNewInter, out dDefUse);
-							Connector connOldBranch = GetNearestConnector(mepCurveOld, ptBranchEnd, out dDefUse);
+							Connector connOldBranch = GetNearestConnector(mepCurveOld, point1, out dDefUse);
 							Connector connNotSplitInter = GetNearestConnector(notSplitMep, ptRealNewInter, out dDefUse);
 
 							if (connNotSplitInter != null && connOldInter != null)
