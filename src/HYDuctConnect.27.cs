@@ -417,7 +417,7 @@ namespace WelviVio.HVAC
 			foreach (Connector connector in mepCurve.ConnectorManager.Connectors)
 			{
 				double dCurDistance = ptBase.DistanceTo(connector.Origin);
-				if (dCurDistance > dDistance)
+				if (dCurDistance > dDistance && connector != connNearest)
 				{
 					dDistance = dCurDistance;
 					connFarthest = connector;

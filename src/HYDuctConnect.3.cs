@@ -71,6 +71,7 @@ namespace WelviVio.HVAC
 
 				familyDoc.Regenerate();
 				subTrans.Commit();
+				flag = true;
 
 				return flag;
 			}

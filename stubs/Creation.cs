@@ -96,7 +96,13 @@ namespace Autodesk.Revit.Creation
         {
             Connector[] c = { connector1, connector2 };
             Check("transition", c, 1);
-            return Fitting("transition", RoutingPreferenceRuleGroupType.Transitions, c, Mid(connector1, connector2));
+            // Like the host, a change of shape takes its fitting from the shape-change group.
+            ConnectorProfileType s1 = connector1.Shape, s2 = connector2.Shape;
+            RoutingPreferenceRuleGroupType group = s1 == s2 ? RoutingPreferenceRuleGroupType.Transitions
+                : s1 != ConnectorProfileType.Oval && s2 != ConnectorProfileType.Oval ? RoutingPreferenceRuleGroupType.TransitionsRectangularToRound
+                : s1 == ConnectorProfileType.Round || s2 == ConnectorProfileType.Round ? RoutingPreferenceRuleGroupType.TransitionsOvalToRound
+                : RoutingPreferenceRuleGroupType.TransitionsRectangularToOval;
+            return Fitting("transition", group, c, Mid(connector1, connector2));
         }
 
         public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2)
@@ -121,6 +127,11 @@ namespace Autodesk.Revit.Creation
             }
             IntersectionResult foot = curve.line.Project(connector.Origin);
             XYZ n = (connector.Origin - foot.XYZPoint).Normalize();
+            if (n.IsZeroLength())
+            {
+                // Like the host, a branch drawn to the main duct's axis is tapped on the side it comes from.
+                n = -connector.cs.BasisZ;
+            }
             if (n.IsZeroLength() || foot.Parameter <= curve.line.GetEndParameter(0) || foot.Parameter >= curve.line.GetEndParameter(1))
             {
                 throw Failed("takeoff");
