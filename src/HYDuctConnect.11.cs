@@ -586,13 +586,16 @@ namespace WelviVio.HVAC
                         }
                     }
                 }
-                // The list is rebuilt before commit. If a later step fails, the model rolls back
-                // but the caller's list has already changed.
-                ducts.Clear();
-                ducts.Add(p0.Piping);
-                ducts.Add(pp1.Piping);
-                ducts.Add(p2.Piping);
-                ducts.Add(pp3.Piping);
+                // The list is rebuilt before commit, only when both pairs were found, so lines
+                // that do not meet give false as in the overload above.
+                if (pp1 != null && pp3 != null)
+                {
+                    ducts.Clear();
+                    ducts.Add(p0.Piping);
+                    ducts.Add(pp1.Piping);
+                    ducts.Add(p2.Piping);
+                    ducts.Add(pp3.Piping);
+                }
 
                 doc.Regenerate();
                 subTransaction.Commit();

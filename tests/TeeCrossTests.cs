@@ -1,0 +1,242 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
+using Xunit;
+using static WelviVio.HVAC.Tests.Model;
+
+namespace WelviVio.HVAC.Tests
+{
+    public class TeeCrossTests
+    {
+        // Shipped maker fittings (Family/2021/连接件); index 0 is used for equal sizes.
+        private static readonly List<string> TeeNames = new List<string> { "HY_Standard_TeeJunction_圆形_左上法兰", "HY_Standard_TeeJunction_圆形_左下直接连接", "HY_Standard_TeeJunction_圆形_左中法兰" };
+        private static readonly List<string> YNames = new List<string> { "HY_Bevel_RoundTeeJunction_圆形_上左_左上法兰", "HY_Bevel_RoundTeeJunction_圆形_上左_左下直接连接", "HY_Bevel_RoundTeeJunction_圆形_上左_左中法兰" };
+        private static readonly List<string> CrossNames = new List<string> { "HY_Bevel_RoundCrossJunction_上直连法兰_左上法兰", "HY_Bevel_RoundCrossJunction_上直连法兰_左下直连", "HY_Bevel_RoundCrossJunction_上直连法兰_左中法兰" };
+
+        private static Duct[] Ducts(Model m) => new FilteredElementCollector(m.Doc).OfClass(typeof(Duct)).Cast<Duct>().ToArray();
+
+        private static FamilyInstance Fitting(Model m, string family) => Assert.Single(m.Fittings(), f => f.Symbol.Family.Name == family);
+
+        // Elements joined to the fitting, transitions replaced by the duct behind them.
+        private static int[] Reached(FamilyInstance fitting) =>
+            Joined(fitting).Select(id => fitting.Document.GetElement(id)).Select(e => e is FamilyInstance t ? Joined(t).First(i => i != fitting.Id) : e.Id)
+                .Select(id => id.IntegerValue).OrderBy(i => i).ToArray();
+
+        private static int[] Ids(params Element[] elements) => elements.Select(e => e.Id.IntegerValue).OrderBy(i => i).ToArray();
+
+        // J5: a tee family with "连接管径" parameters, run picked twice (split), branch perpendicular.
+        [Fact]
+        public void TeeYSplitsRunAndJoinsThreeDucts()
+        {
+            Model m = new Model();
+            FamilySymbol fs = m.Symbol("连接件", "矩形连接管径三通");
+            Duct run = m.Duct(P(0, 0), P(20, 0));
+            Duct branch = m.Duct(P(10, 2), P(10, 10));
+            string msg = "";
+            FamilyInstance tee = new HYDuctConnect().NewTeeFittingY(new[] { run, run, branch }, new[] { P(5, 0), P(15, 0), P(10, 5) }, fs, ref msg);
+            Assert.Equal("", msg);
+            Assert.Equal(3, Ducts(m).Length);
+            Assert.Equal(Ids(Ducts(m)), Joined(tee).Select(id => id.IntegerValue).OrderBy(i => i));
+        }
+
+        // J6: T tee through the ConnectDuctsByFitting wrapper; the offset branch gets a transition.
+        [Fact]
+        public void RoundAngleTeeSplitsMainAndJoinsBranch()
+        {
+            Model m = new Model();
+            Duct run = m.Duct(P(0, 0), P(20, 0), true);
+            Duct branch = m.Duct(P(10, 2), P(10, 10), true);
+            string msg = "";
+            Assert.True(new HYDuctConnect().IsConnecteddByRoundAngleTee(new[] { run, run, branch }, new[] { P(5, 0), P(15, 0), P(10, 5) }, TeeNames, ref msg));
+            Assert.Equal(Ids(Ducts(m)), Reached(Fitting(m, TeeNames[0])));
+        }
+
+        // J7: HT tee on a horizontal run with a riser.
+        [Fact]
+        public void HTTeeJoinsRiserToRun()
+        {
+            Model m = new Model();
+            Duct run = m.Duct(P(0, 0), P(20, 0), true);
+            Duct riser = m.Duct(P(10, 0, 12), P(10, 0, 20), true);
+            string msg = "";
+            FamilyInstance tee = new HYDuctConnect().NewTeeFittingHT(new[] { run, run, riser }, new[] { P(5, 0), P(15, 0), P(10, 0, 15) }, TeeNames, ref msg);
+            Assert.Equal("", msg);
+            Assert.Equal(Ids(Ducts(m)), Reached(tee));
+        }
+
+        // J9: Y tee from a name list through the wrapper; two branches at ±60°.
+        [Fact]
+        public void YShapeTeeJoinsMainAndTwoBranches()
+        {
+            Model m = new Model();
+            Duct main = m.Duct(P(-10, 0), P(-1, 0), true);
+            Duct d2 = m.Duct(P(1, 1.732), P(5, 8.66), true);
+            Duct d3 = m.Duct(P(1, -1.732), P(5, -8.66), true);
+            string msg = "";
+            Assert.True(new HYDuctConnect().IsConnecteddByYShapeTee(new[] { main, d2, d3 }, new[] { P(-5, 0), P(3, 5.196), P(3, -5.196) }, YNames, ref msg));
+            Assert.Equal(Ids(main, d2, d3), Reached(Fitting(m, YNames[0])));
+        }
+
+        // J9: the common Y tee writes its angle to parameters named by hidden strings (31.cs:570), so it stops there.
+        [Fact]
+        public void CommonTeeYStopsAtHiddenAngleParameter()
+        {
+            Model m = new Model();
+            Duct main = m.Duct(P(-10, 0), P(-1, 0), true);
+            Duct d2 = m.Duct(P(1, 1.732), P(5, 8.66), true);
+            Duct d3 = m.Duct(P(1, -1.732), P(5, -8.66), true);
+            string msg = "";
+            Assert.Null(new HYDuctConnect().NewCommonTeeFittingY(new[] { main, d2, d3 }, new[] { P(-5, 0), P(3, 5.196), P(3, -5.196) }, YNames[0], ref msg));
+            Assert.Equal(StringLookup.StringTable.X2K0jxwlr4(3582), msg);
+        }
+
+        // J10: maker cross through the wrapper, four ducts ending short of the crossing.
+        [Fact]
+        public void CrossJoinsFourDucts()
+        {
+            Model m = new Model();
+            Duct a1 = m.Duct(P(0, 0), P(9, 0), true);
+            Duct a2 = m.Duct(P(11, 0), P(20, 0), true);
+            Duct b1 = m.Duct(P(10, -10), P(10, -1), true);
+            Duct b2 = m.Duct(P(10, 1), P(10, 10), true);
+            string msg = "";
+            Assert.True(new HYDuctConnect().IsConnecteddByCross(new[] { a1, a2, b1, b2 }, new[] { P(5, 0), P(15, 0), P(10, -5), P(10, 5) }, CrossNames, ref msg));
+            Assert.Equal(Ids(a1, a2, b1, b2), Reached(Fitting(m, CrossNames[0])));
+        }
+
+        // J10: the duct type's routing cross; both through ducts are split at the crossing.
+        [Fact]
+        public void RoutingCrossSplitsTwoThroughDucts()
+        {
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Crosses, "连接件", "矩形四通");
+            Duct a = m.Duct(P(0, 0), P(20, 0));
+            Duct b = m.Duct(P(10, -10), P(10, 10));
+            Assert.True(new HYDuctConnect().NewCrossFitting(new List<Duct> { a, a, b, b }));
+            Assert.Equal(Ids(Ducts(m)), Joined(Assert.Single(m.Fittings())).Select(id => id.IntegerValue).OrderBy(i => i));
+        }
+
+        // J11: two collinear ducts of one size are merged.
+        [Fact]
+        public void SomeConnectMergesTwoCollinearDucts()
+        {
+            Model m = new Model();
+            Assert.True(new HYDuctConnect().NewSomeConnect(new[] { m.Duct(P(0, 0), P(10, 0)), m.Duct(P(12, 0), P(20, 0)) }));
+            Assert.Equal(20, ((LocationCurve)Assert.Single(Ducts(m)).Location).Curve.Length, 6);
+        }
+
+        // J11 with the legacy J5 tee: a run of two sizes and a branch get the routing tee.
+        [Fact]
+        public void SomeConnectTeesRunOfTwoSizes()
+        {
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Junctions, "连接件", "矩形三通");
+            Duct d1 = m.Duct(P(0, 0), P(10, 0));
+            Duct d2 = m.Duct(P(12, 0), P(20, 0));
+            d2.get_Parameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM).Set(300 * Mm);
+            Duct d3 = m.Duct(P(11, 2), P(11, 10));
+            Assert.True(new HYDuctConnect().NewSomeConnect(new[] { d1, d2, d3 }));
+            Assert.Equal(Ids(d1, d2, d3), Joined(Assert.Single(m.Fittings())).Select(id => id.IntegerValue).OrderBy(i => i));
+        }
+
+        // J11: the batch join pairs the picked ducts without sorting.
+        [Fact]
+        public void BatchFittingJoinsTwoDucts()
+        {
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
+            Duct d1 = m.Duct(P(0, 0), P(10, 0));
+            Duct d2 = m.Duct(P(12, 2), P(12, 12));
+            Assert.True(new HYDuctConnect().NewBeatchFitting(new[] { d1, d2 }));
+            Assert.Equal(Ids(d1, d2), Joined(Assert.Single(m.Fittings())).Select(id => id.IntegerValue).OrderBy(i => i));
+        }
+
+        // J6 rules: picks the T tee refuses before it places anything.
+        [Theory]
+        [InlineData(0, "主管与支管B相同,请重新选择支管B!")]
+        [InlineData(1, "支管A与支管B相同,请重新选择支管B!")]
+        [InlineData(2, "主管与支管A不平行，请重新选择支管A!")]
+        public void RoundAngleTeeRefusesBadPicks(int fault, string expected)
+        {
+            Model m = new Model();
+            Duct run = m.Duct(P(0, 0), P(20, 0), true);
+            Duct branch = m.Duct(P(10, 2), P(10, 10), true);
+            Duct other = m.Duct(P(12, 2), P(12, 10), true);
+            Duct[] ducts = { run, new[] { branch, branch, other }[fault], new[] { run, branch, branch }[fault] };
+            string msg = "";
+            Assert.False(new HYDuctConnect().IsConnecteddByRoundAngleTee(ducts, new[] { P(5, 0), P(15, 0), P(10, 5) }, TeeNames, ref msg));
+            Assert.Equal(expected, msg);
+            Assert.Empty(m.Fittings());
+        }
+
+        // J6: a slanted branch needs a family whose name holds hidden string 2364, which no shipped name can.
+        [Fact]
+        public void RoundAngleTeeRefusesSlantedBranch()
+        {
+            Model m = new Model();
+            Duct run = m.Duct(P(0, 0), P(20, 0), true);
+            Duct branch = m.Duct(P(11, 2), P(15, 10), true);
+            string msg = "";
+            Assert.False(new HYDuctConnect().IsConnecteddByRoundAngleTee(new[] { run, run, branch }, new[] { P(5, 0), P(15, 0), P(13, 6) }, TeeNames, ref msg));
+            Assert.Equal(StringLookup.StringTable.X2K0jxwlr4(2380), msg);
+        }
+
+        // J7: the riser picked as a main duct.
+        [Fact]
+        public void HTTeeRefusesMainPickedAsRiser()
+        {
+            Model m = new Model();
+            Duct run = m.Duct(P(0, 0), P(20, 0), true);
+            string msg = "";
+            Assert.Null(new HYDuctConnect().NewTeeFittingHT(new[] { run, m.Duct(P(10, 0, 12), P(10, 0, 20), true), run }, new[] { P(5, 0), P(10, 0, 15), P(15, 0) }, TeeNames, ref msg));
+            Assert.Equal("两个风管为同一个，请在竖向风管上指定点，生成斜三通更合适！", msg);
+        }
+
+        // J5, J8, J9, J10: a wrong number of picks gives each entry's own message.
+        [Fact]
+        public void WrongPickCountsGiveMessages()
+        {
+            Model m = new Model();
+            Duct d1 = m.Duct(P(0, 0), P(10, 0), true);
+            Duct d2 = m.Duct(P(12, 2), P(12, 12), true);
+            Duct[] two = { d1, d2 };
+            XYZ[] points = { P(5, 0), P(12, 5) };
+            HYDuctConnect connect = new HYDuctConnect();
+            string tee = "", f = "", y = "", cross = "";
+            Assert.Null(connect.NewTeeFittingY(two, points, m.Symbol("连接件", "矩形连接管径三通"), ref tee));
+            Assert.Null(connect.NewTeeFittingF(two, points, TeeNames, ref f));
+            Assert.Null(connect.NewTeeFittingY(two, points, YNames, ref y));
+            Assert.False(connect.IsConnecteddByCross(two, points, CrossNames, ref cross));
+            Assert.Equal(new[] { "风管数量不等3条和坐标数量不等3个，请检查选择的数据；", "选择的风管数量不是3个！", StringLookup.StringTable.X2K0jxwlr4(2200), "选择风管数量不匹配" }, new[] { tee, f, y, cross });
+        }
+
+        // J10: routing crosses need four ducts; lines that do not meet give false from both list overloads (C19).
+        [Fact]
+        public void RoutingCrossRules()
+        {
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Crosses, "连接件", "矩形四通");
+            Duct a = m.Duct(P(0, 0), P(20, 0));
+            Duct b = m.Duct(P(0, 5), P(20, 5));
+            HYDuctConnect connect = new HYDuctConnect();
+            Assert.Equal("创建四通失败！", Assert.Throws<Exception>(() => connect.NewCrossFitting(new List<Duct> { a, a, b })).Message);
+            Assert.False(connect.NewCrossFitting(new List<Duct> { a, a, b, b }));
+            IList<Duct> picked = new List<Duct> { a, a, b, b };
+            Assert.False(connect.NewCrossFitting(ref picked));
+            Assert.Empty(m.Fittings());
+        }
+
+        // J11 rules: too few ducts, and four ducts of mixed shapes.
+        [Fact]
+        public void SomeConnectRules()
+        {
+            Model m = new Model();
+            HYDuctConnect connect = new HYDuctConnect();
+            Assert.Equal("NewSomeConnect,参数为NULL 或者风管数量小于2", Assert.Throws<Exception>(() => connect.NewSomeConnect(new[] { m.Duct(P(0, 0), P(10, 0)) })).Message);
+            Duct[] mixed = { m.Duct(P(0, 2), P(9, 2)), m.Duct(P(11, 2), P(20, 2)), m.Duct(P(10, 3), P(10, 10), true), m.Duct(P(10, -10), P(10, 1)) };
+            Assert.Equal("'四个风管必须是同一类型风管'", Assert.Throws<Exception>(() => connect.NewSomeConnect(mixed)).Message);
+        }
+    }
+}
