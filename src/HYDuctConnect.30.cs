@@ -139,13 +139,13 @@ namespace WelviVio.HVAC
             {
                 //矩形转方形
                 String fileError = null;
-                familySymbol = connectDuct.GetFamilySymbol("风管转换_矩形转矩形_常规.rfa", doc, ref fileError);
+                familySymbol = connectDuct.GetFamilySymbol("风管转换_矩形转矩形_常规", doc, ref fileError);
             }
             else
             {
                 //圆形转方形
                 String fileError = null;
-                familySymbol = connectDuct.GetFamilySymbol("风管转换_圆形转矩形_常规.rfa", doc, ref fileError);
+                familySymbol = connectDuct.GetFamilySymbol("风管转换_圆形转矩形_常规", doc, ref fileError);
 
             }
             // The terminal's insertion point is captured before any resize or connection, so it
@@ -227,13 +227,13 @@ namespace WelviVio.HVAC
                 if (connector.Shape == ConnectorProfileType.Rectangular)
                 {
                     //矩形转方形
-                    getFileName = "风管转换_矩形转矩形_常规.rfa";
+                    getFileName = "风管转换_矩形转矩形_常规";
                     familySymbol = connectDuct.GetFamilySymbol(getFileName, doc, ref fileError);
                 }
                 else
                 {
                     //圆形转方形
-                    getFileName = "风管转换_圆形转矩形_常规.rfa";
+                    getFileName = "风管转换_圆形转矩形_常规";
                     familySymbol = connectDuct.GetFamilySymbol(getFileName, doc, ref fileError);
                 }
                 if (!familySymbol.IsActive)

@@ -240,7 +240,9 @@ namespace WelviVio.Revit
                 name = name.Substring(0, name.Length - 4);
             }
             List<FamilySymbol> symbols = new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().ToList();
-            return symbols.FirstOrDefault(s => s.Name == name) ?? symbols.FirstOrDefault(s => s.Family.Name == name);
+            // Also "family: type", the host's display name of a type.
+            return symbols.FirstOrDefault(s => s.Name == name) ?? symbols.FirstOrDefault(s => s.Family.Name == name)
+                ?? symbols.FirstOrDefault(s => s.Family.Name + ": " + s.Name == name);
         }
 
         // Finds the symbol in the document, else loads it from the duct fitting folder of the library.

@@ -1,0 +1,254 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
+using Autodesk.Revit.DB.Structure;
+using Xunit;
+using static WelviVio.HVAC.Tests.Model;
+
+namespace WelviVio.HVAC.Tests
+{
+    public class TerminalBatchTests
+    {
+        /// <summary>Duct types with cross, tee (also used as takeoff), elbow and transition rules.</summary>
+        private static Model Rules()
+        {
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Crosses, "连接件", "批量四通");
+            m.Rule(RoutingPreferenceRuleGroupType.Junctions, "连接件", "批量三通");
+            m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
+            m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "HY_体育场馆_665_变径管_方圆");
+            return m;
+        }
+
+        /// <summary>An instance at p turned about Z so that the family's +X faces 'facing'.</summary>
+        private static FamilyInstance Place(Model m, string folder, string name, XYZ p, XYZ facing)
+        {
+            FamilySymbol symbol = new FilteredElementCollector(m.Doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
+                .FirstOrDefault(s => s.Family.Name == name) ?? m.Symbol(folder, name);
+            symbol.Activate();
+            FamilyInstance fi = m.Doc.Create.NewFamilyInstance(p, symbol, m.Level, StructuralType.NonStructural);
+            ElementTransformUtils.RotateElement(m.Doc, fi.Id, Line.CreateBound(p, p + XYZ.BasisZ), Math.Atan2(facing.Y, facing.X));
+            return fi;
+        }
+
+        /// <summary>A side terminal whose connector faces the given direction.</summary>
+        private static FamilyInstance Side(Model m, XYZ p, XYZ facing) => Place(m, "风口", "批量侧送风口", p, facing);
+
+        /// <summary>A ceiling terminal below a duct, connector facing up.</summary>
+        private static FamilyInstance Ceiling(Model m, XYZ p) => Place(m, "风口", "批量下送风口", p, XYZ.BasisX);
+
+        private static Connector Conn(Element e) => (e as FamilyInstance)?.MEPModel.ConnectorManager.Connectors.Cast<Connector>().First();
+
+        private static FamilyInstance[] Named(Model m, string family) => m.Fittings().Where(f => f.Symbol.Family.Name == family).ToArray();
+
+        private static Duct[] Ducts(Model m) => new FilteredElementCollector(m.Doc).OfClass(typeof(Duct)).Cast<Duct>().ToArray();
+
+        // J19: two terminals facing each other across a duct.
+        [Fact]
+        public void CrossJoinsTwoOppositeTerminals()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance t1 = Side(m, P(5, 4), -XYZ.BasisY);
+            FamilyInstance t2 = Side(m, P(5, -4), XYZ.BasisY);
+            string msg = "";
+            Assert.True(new HYDuctConnect().DuctConnectAirTerminalCross(duct, t1, t2, ref msg));
+            FamilyInstance cross = Assert.Single(Named(m, "批量四通"));
+            Assert.Equal(4, Joined(cross).Distinct().Count());
+            Assert.Contains(duct.Id, Joined(cross));
+            Assert.Equal(4, Ducts(m).Length);
+            Assert.True(Conn(t1).IsConnected && Conn(t2).IsConnected);
+        }
+
+        [Fact]
+        public void BatchCrossReturnsBranchesAndKeepsOneHalf()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            Duct original = duct;
+            FamilyInstance t1 = Side(m, P(5, 4), -XYZ.BasisY);
+            FamilyInstance t2 = Side(m, P(5, -4), XYZ.BasisY);
+            XYZ end = P(10, 0);
+            IList<Duct> branches = new HYDuctConnect().DuctConnectAirTerminalCross(ref duct, t1, t2, ref end, 0, P(0, 0));
+            Assert.Equal(2, branches.Count);
+            Assert.Equal(new[] { Conn(t1).AllRefs.Cast<Connector>().Single().Owner.Id, Conn(t2).AllRefs.Cast<Connector>().Single().Owner.Id }, branches.Select(b => b.Id));
+            FamilyInstance cross = Assert.Single(Named(m, "批量四通"));
+            Assert.Contains(original.Id, Joined(cross));
+            Assert.Contains(duct.Id, Joined(cross));
+        }
+
+        [Fact]
+        public void CrossRefusesConnectedTerminal()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance t1 = Side(m, P(5, 4), -XYZ.BasisY);
+            FamilyInstance t2 = Side(m, P(5, -4), XYZ.BasisY);
+            Duct.Create(m.Doc, m.Rect.Id, m.Level.Id, Conn(t1), P(5, 6));
+            string msg = "";
+            Assert.False(new HYDuctConnect().DuctConnectAirTerminalCross(duct, t1, t2, ref msg, 1, P(0, 0)));
+            Assert.Equal("请查看管件是否已经连接", msg);
+            Assert.Empty(Named(m, "批量四通"));
+        }
+
+        // 23.cs:37 splits and makes both branches, then ConnectCrossFitting compares the shape with
+        // hidden names (24.cs:307/314) and returns without a cross; the method still says true.
+        [Fact]
+        public void AlignedCrossEndsAtHiddenShapeName()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance t1 = Side(m, P(5, 4), -XYZ.BasisY);
+            FamilyInstance t2 = Side(m, P(5, -4), XYZ.BasisY);
+            string msg = "";
+            Assert.True(new HYDuctConnect().DuctConnectAirTerminalCross(duct, t1, t2, ref msg, 1, P(0, 0)));
+            Assert.Equal(4, Ducts(m).Length);
+            Assert.Empty(Named(m, "批量四通"));
+        }
+
+        // Terminals 2 ft above the duct: risers and elbows are built, then the shape test against
+        // hidden names (24.cs:178/184) throws and the method returns null.
+        [Fact]
+        public void OffsetCrossBuildsElbowsThenEndsAtHiddenShapeName()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance t1 = Side(m, P(5, 4, 12), -XYZ.BasisY);
+            FamilyInstance t2 = Side(m, P(5, -4, 12), XYZ.BasisY);
+            XYZ end = P(10, 0);
+            Assert.Null(new HYDuctConnect().DuctCrossConnTerminal(ref duct, t1, t2, ref end, 0, P(0, 0), 1));
+            Assert.Equal(2, Named(m, "矩形弯头").Length);
+            Assert.Empty(Named(m, "批量四通"));
+        }
+
+        // J21: terminals along one side of a duct, joined by takeoffs.
+        [Fact]
+        public void ManyTerminalsAlongDuctByTakeoff()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(20, 0));
+            List<Element> terminals = new List<Element> { Side(m, P(5, 4), -XYZ.BasisY), Side(m, P(12, 4), -XYZ.BasisY) };
+            Assert.True(new HYDuctConnect().DuctConnectAirTerminalByRectangleN(ref duct, terminals, 0, 0, P(0, 0), 1));
+            Assert.Equal(2, Named(m, "批量三通").Length);
+            Assert.All(terminals, t => Assert.True(Conn(t).IsConnected));
+            Assert.All(Named(m, "批量三通"), f => Assert.Single(Joined(f)));
+        }
+
+        // J22: equipment with two connectors, ducts in line with them.
+        [Fact]
+        public void EquipmentJoinsDuctsByFlexAndTransition()
+        {
+            Model m = Rules();
+            FlexDuctType.Create(m.Doc, "矩形软管", ConnectorProfileType.Rectangular);
+            FamilyInstance unit = Place(m, "设备", "双口空调箱", P(0, 0), XYZ.BasisX);
+            Duct d1 = m.Duct(P(10, 0), P(20, 0));
+            Duct d2 = m.Duct(P(-10, 0), P(-20, 0));
+            List<Duct> ducts = new List<Duct> { d1, d2 };
+            Assert.True(new HYDuctConnect().NewBeatchDuctEquipment(unit, ducts));
+            Assert.Empty(ducts);
+            Assert.Equal(2, Joined(unit).Count(id => m.Doc.GetElement(id) is FlexDuct));
+            FamilyInstance[] transitions = Named(m, "HY_体育场馆_665_变径管_方圆");
+            Assert.Equal(2, transitions.Length);
+            Assert.Equal(new[] { d1.Id, d2.Id }, transitions.SelectMany(Joined).Where(id => id == d1.Id || id == d2.Id));
+        }
+
+        [Fact]
+        public void EquipmentRigidJoinsEachDuctByTransition()
+        {
+            Model m = Rules();
+            FamilyInstance unit = Place(m, "设备", "双口空调箱", P(0, 0), XYZ.BasisX);
+            Duct d1 = m.Duct(P(10, 0), P(20, 0));
+            Duct d2 = m.Duct(P(-10, 0), P(-20, 0));
+            Assert.True(new HYDuctConnect().NewBeatchDuctEquipment(unit, new List<Duct> { d1, d2 }, false, 300));
+            FamilyInstance[] transitions = Named(m, "HY_体育场馆_665_变径管_方圆");
+            Assert.Equal(new[] { d1.Id, d2.Id }, transitions.Select(t => Joined(t).First()));
+            Assert.All(transitions, t => Assert.Contains(unit.Id, Joined(t)));
+        }
+
+        // With flex the fitting symbol is looked up by hidden names (26.cs:511/516): none is found
+        // and placing a null symbol throws.
+        [Fact]
+        public void EquipmentFlexEndsAtHiddenFittingName()
+        {
+            Model m = Rules();
+            FamilyInstance unit = Place(m, "设备", "双口空调箱", P(0, 0), XYZ.BasisX);
+            List<Duct> ducts = new List<Duct> { m.Duct(P(10, 0), P(20, 0)) };
+            Assert.Throws<Autodesk.Revit.Exceptions.ArgumentNullException>(() => new HYDuctConnect().NewBeatchDuctEquipment(unit, ducts, true, 300));
+        }
+
+        [Fact]
+        public void EquipmentWithoutDuctsThrows()
+        {
+            Model m = Rules();
+            FamilyInstance unit = Place(m, "设备", "双口空调箱", P(0, 0), XYZ.BasisX);
+            Assert.Throws<ArgumentNullException>(() => new HYDuctConnect().NewBeatchDuctEquipment(unit, new List<Duct>()));
+        }
+
+        // J23: a ceiling terminal (mode 33) is joined by riser and takeoff; the side terminal
+        // (mode 22) loads its takeoff by a hidden family name (Util:188/192, 2959) and fails.
+        [Fact]
+        public void BatchTakeoffConnectsCeilingTerminal()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(20, 0));
+            FamilyInstance side = Side(m, P(5, 4), -XYZ.BasisY);
+            FamilyInstance ceiling = Ceiling(m, P(10, 0, 8));
+            Assert.Equal(1, new HYDuctConnectUtil().BatchConnTerminalByTakeOff(duct, new List<FamilyInstance> { side, ceiling }, 0, 1));
+            Duct riser = (Duct)Conn(ceiling).AllRefs.Cast<Connector>().Single().Owner;
+            Assert.Equal(new[] { riser.Id }, Joined(Assert.Single(Named(m, "批量三通"))));
+        }
+
+        [Fact]
+        public void SideTakeoffEndsAtHiddenFamilyName()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(20, 0));
+            string msg = "";
+            Assert.False(new HYDuctConnectUtil().DirectSideConnectTerminalNew(duct, Side(m, P(5, 4), -XYZ.BasisY), 22, 1, ref msg));
+            Assert.Equal("#13576", msg);
+            Assert.Empty(Named(m, "批量三通"));
+        }
+
+        // J24: the pair at x = 5 splits the duct and gets branches, then the cross shape test
+        // against hidden names (Util:780/786) throws; the count is 0.
+        [Fact]
+        public void BatchFittingEndsAtHiddenShapeName()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(20, 0));
+            List<FamilyInstance> terminals = new List<FamilyInstance> { Side(m, P(5, 4), -XYZ.BasisY), Side(m, P(5, -4), XYZ.BasisY), Side(m, P(12, 4), -XYZ.BasisY) };
+            Assert.Equal(0, new HYDuctConnectUtil().BatchConnTerminalByFitting(duct, terminals, P(0, 0), 0, 0, 1));
+            Assert.True(P(5, 0).IsAlmostEqualTo(((LocationCurve)duct.Location).Curve.GetEndPoint(1)));
+            Assert.Empty(Named(m, "批量四通"));
+        }
+
+        // J25: both joints take their takeoff family by the hidden name GetString(7164).
+        [Fact]
+        public void BatchJointEndsAtHiddenFamilyName()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(20, 0));
+            List<FamilyInstance> terminals = new List<FamilyInstance> { Side(m, P(5, 4), -XYZ.BasisY), Ceiling(m, P(10, 0, 8)) };
+            Assert.Equal(0, new HYDuctConnectUtil().BatchConnTerminalByJoint(duct, terminals, 0, 1));
+            Assert.Empty(Named(m, "批量三通"));
+        }
+
+        // CheckTerminalBeCovered decides which terminals the batch jobs take.
+        [Theory]
+        [InlineData(200, 4, "", 22)]
+        [InlineData(100, 4, "连接件尺寸大于风管尺寸，无法连接！", 22)]
+        [InlineData(200, 0, "", 33)]
+        public void CoveredTerminalMode(double heightMm, double side, string message, int mode)
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(20, 0));
+            duct.get_Parameter(BuiltInParameter.RBS_CURVE_HEIGHT_PARAM).Set(heightMm * Mm);
+            FamilyInstance terminal = side > 0 ? Side(m, P(5, side), -XYZ.BasisY) : Ceiling(m, P(5, 0, 8));
+            int connType = -1;
+            Assert.Equal(message, new HYDuctConnect().CheckTerminalBeCovered(duct, terminal, ref connType, true));
+            Assert.Equal(mode, connType);
+        }
+    }
+}
