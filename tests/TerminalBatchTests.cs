@@ -212,14 +212,17 @@ namespace WelviVio.HVAC.Tests
         }
 
         // J24: the pair at x = 5 splits the duct and gets branches, then the cross shape test
-        // against hidden names (Util:780/786) throws; the count is 0.
-        [Fact]
-        public void BatchFittingEndsAtHiddenShapeName()
+        // against hidden names (Util:780/786) throws; the count is 0. With top alignment (0) the
+        // branches sit above the axis and the split point comes from the plan projection (C32).
+        [Theory]
+        [InlineData(1)]
+        [InlineData(0)]
+        public void BatchFittingEndsAtHiddenShapeName(int alignType)
         {
             Model m = Rules();
             Duct duct = m.Duct(P(0, 0), P(20, 0));
             List<FamilyInstance> terminals = new List<FamilyInstance> { Side(m, P(5, 4), -XYZ.BasisY), Side(m, P(5, -4), XYZ.BasisY), Side(m, P(12, 4), -XYZ.BasisY) };
-            Assert.Equal(0, new HYDuctConnectUtil().BatchConnTerminalByFitting(duct, terminals, P(0, 0), 0, 0, 1));
+            Assert.Equal(0, new HYDuctConnectUtil().BatchConnTerminalByFitting(duct, terminals, P(0, 0), 0, 0, alignType));
             Assert.True(P(5, 0).IsAlmostEqualTo(((LocationCurve)duct.Location).Curve.GetEndPoint(1)));
             Assert.Empty(Named(m, "批量四通"));
         }
@@ -249,6 +252,162 @@ namespace WelviVio.HVAC.Tests
             int connType = -1;
             Assert.Equal(message, new HYDuctConnect().CheckTerminalBeCovered(duct, terminal, ref connType, true));
             Assert.Equal(mode, connType);
+        }
+
+        // J26: ConnectCoveredTerminalByTakeOff runs mode 33 through DuctConnectAirTerminalTakeOff
+        // (riser + takeoff); mode 55 does nothing.
+        [Theory]
+        [InlineData(33, true)]
+        [InlineData(55, false)]
+        public void CoveredTakeoffByMode(int connType, bool made)
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(20, 0));
+            FamilyInstance ceiling = Ceiling(m, P(10, 0, 8));
+            Assert.Equal(made, new HYDuctConnectUtil().ConnectCoveredTerminalByTakeOff(duct, ceiling, connType, 0, 1));
+            Assert.Equal(made, Conn(ceiling).IsConnected);
+            Assert.Equal(made ? 1 : 0, Named(m, "批量三通").Length);
+        }
+
+        // Joint modes 22 (DirectSideConnectTerminal) and 33 (DirectConnectTerminal) both take the
+        // takeoff family by the hidden name GetString(7164) (Util:2616, 1866 -> 2914/2924); 44 is no mode.
+        [Theory]
+        [InlineData(22)]
+        [InlineData(33)]
+        [InlineData(44)]
+        public void CoveredJointEndsAtHiddenFamilyName(int connType)
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(20, 0));
+            FamilyInstance terminal = connType == 22 ? Side(m, P(5, 4), -XYZ.BasisY) : Ceiling(m, P(5, 0, 8));
+            Assert.False(new HYDuctConnectUtil().ConnectCoveredTerminalByJoint(duct, terminal, connType, 0, 1));
+            Assert.Empty(Named(m, "批量三通"));
+        }
+
+        // DirectConnectTerminal: a null takeoff symbol from the hidden family name makes
+        // ConnectDucts throw its general failure (Util:3082), which is passed on.
+        [Fact]
+        public void DirectConnectEndsAtHiddenFamilyName()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(20, 0));
+            FamilyInstance ceiling = Ceiling(m, P(5, 0.5, 8));
+            string msg = "";
+            Exception e = Assert.Throws<Exception>(() => new HYDuctConnectUtil().DirectConnectTerminal(duct, ceiling, ref msg));
+            Assert.Equal("#13576", e.Message);
+            Assert.Equal("#13576", msg);
+        }
+
+        // The horizontal overload loads its takeoff by hidden names too (Util:1933 GetString(7164) -> 2947/2957).
+        [Fact]
+        public void DirectConnectHorizontalEndsAtHiddenFamilyName()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(20, 0));
+            FamilyInstance side = Side(m, P(5, 4), -XYZ.BasisY);
+            string msg = "";
+            IList<Element> made = null;
+            Assert.Throws<Exception>(() => new HYDuctConnectUtil().DirectConnectTerminal(duct, side, ref msg, out made));
+            Assert.Equal("#13576", msg);
+            Assert.Empty(Named(m, "批量三通"));
+        }
+
+        // Mode 33 builds the riser, a horizontal duct and their elbow before the hidden takeoff name.
+        [Theory]
+        [InlineData(22)]
+        [InlineData(33)]
+        public void DirectSideConnectEndsAtHiddenFamilyName(int connType)
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(20, 0));
+            FamilyInstance terminal = connType == 22 ? Side(m, P(5, 4), -XYZ.BasisY) : Ceiling(m, P(5, 3, 8));
+            string msg = "";
+            Assert.False(new HYDuctConnectUtil().DirectSideConnectTerminal(duct, terminal, connType, 1, ref msg));
+            Assert.Equal("#13576", msg);
+            Assert.Empty(Named(m, "批量三通"));
+        }
+
+        // J26 tee entries: BindDuctConnection compares the duct's shape name with hidden names
+        // (Util:1708/1722) and throws GetString(6376) (Util:1738).
+        [Fact]
+        public void CoveredTeeEndsAtHiddenShapeName()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(20, 0));
+            string msg = "";
+            Assert.Empty(new HYDuctConnectUtil().ConnectCoveredTerminalByTee(duct, Ceiling(m, P(5, 0, 8)), P(0, 0), 33, ref msg));
+            Assert.Equal("#6376", msg);
+            Assert.Null(new HYDuctConnectUtil().ConnectCoveredTerminalByTee(duct, null, P(0, 0), 33, ref msg));
+            Assert.Empty(Named(m, "批量三通"));
+        }
+
+        [Fact]
+        public void HorTerminalEndsAtHiddenShapeName()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(20, 0));
+            string msg = "";
+            Exception e = Assert.Throws<Exception>(() => new HYDuctConnectUtil().ConnectHorTerminal(duct, Side(m, P(5, 4), -XYZ.BasisY), P(0, 0), ref msg));
+            Assert.Equal("#6376", e.Message);
+        }
+
+        [Fact]
+        public void SideTerminalRefusesConnectedTerminal()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(20, 0));
+            FamilyInstance side = Side(m, P(5, 4), -XYZ.BasisY);
+            Duct.Create(m.Doc, m.Rect.Id, m.Level.Id, Conn(side), P(5, 6));
+            string msg = "";
+            Assert.Null(new HYDuctConnectUtil().ConnectSideTerminal(duct, side, P(0, 0), 1, ref msg));
+            Assert.Equal("#7142", msg);
+            Assert.Equal(2, Ducts(m).Length);
+        }
+
+        // J27: same shape copies the source duct; a round branch from a rectangular duct looks for
+        // its type by hidden markers (Util:2093) and keeps the source type; oval throws GetString(198).
+        [Theory]
+        [InlineData(ConnectorProfileType.Rectangular, "矩形风管")]
+        [InlineData(ConnectorProfileType.Round, "矩形风管")]
+        [InlineData(ConnectorProfileType.Oval, null)]
+        public void CreateDuctByShapeChoosesType(ConnectorProfileType shape, string typeName)
+        {
+            Model m = Rules();
+            Duct src = m.Duct(P(0, 0), P(10, 0));
+            HYDuctConnectUtil util = new HYDuctConnectUtil();
+            if (typeName == null)
+            {
+                Assert.Equal("#198", Assert.Throws<Exception>(() => util.CreateDuctByShape(src, shape, P(0, 5), P(3, 5))).Message);
+                return;
+            }
+            Duct made = util.CreateDuctByShape(src, shape, P(0, 5), P(3, 5));
+            Assert.Equal(typeName, made.DuctType.Name);
+            Assert.True(P(3, 5).IsAlmostEqualTo(((LocationCurve)made.Location).Curve.GetEndPoint(1)));
+        }
+
+        [Fact]
+        public void OrderSplitDuctsPutsHalfNearPointFirst()
+        {
+            Model m = Rules();
+            Duct d1 = m.Duct(P(0, 0), P(5, 0));
+            Duct d2 = m.Duct(P(5, 0), P(10, 0));
+            HYDuctConnectUtil util = new HYDuctConnectUtil();
+            Assert.Equal(new[] { d2.Id, d1.Id }, util.OrderSplitDucts(new[] { d1, d2 }, P(8, 3)).Select(d => d.Id));
+            Assert.Equal(new[] { d1.Id, d2.Id }, util.OrderSplitDucts(new[] { d1, d2 }, P(-3, 0)).Select(d => d.Id));
+            Assert.Empty(util.OrderSplitDucts(new[] { d1 }, P(8, 0)));
+        }
+
+        // Terminals beyond the end connector: the farthest ones (ties kept) are returned.
+        [Fact]
+        public void ProjectionInExtDuctFindsFarthest()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            Connector[] ends = duct.ConnectorManager.Connectors.Cast<Connector>().OrderBy(c => c.Origin.X).ToArray();
+            FamilyInstance a = Ceiling(m, P(14, 3, 8)), b = Ceiling(m, P(14, -3, 8)), c = Ceiling(m, P(12, 3, 8)), d = Ceiling(m, P(5, 3, 8));
+            Assert.True(new HYDuctConnectUtil().CheckProjectionInExtDuct(new[] { c, a, d, b }, ends[0], ends[1], out IList<FamilyInstance> far));
+            Assert.Equal(new[] { a.Id, b.Id }, far.Select(t => t.Id));
+            Assert.False(new HYDuctConnectUtil().CheckProjectionInExtDuct(new[] { d }, ends[0], ends[1], out far));
         }
     }
 }
