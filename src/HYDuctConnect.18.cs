@@ -261,7 +261,7 @@ namespace WelviVio.HVAC
                     }
                     else if (res.PositionType == 11)
                     {
-                        dstartV = CreatTerminalDuct(duct, res.Connector, ref VVD);
+                        dstartV = HYRevitTools.GetElementUnConnector(res.ConnDuct);
                         TCnt = hyduct.GetCloseConnector(res.Connector.Origin);
                         TCnt.ConnectTo(dstartV);
                         ret = true;
@@ -272,7 +272,7 @@ namespace WelviVio.HVAC
                     }
                     else if (res.PositionType == 12)
                     {
-                        dstartV = CreatTerminalDuct(duct, res.Connector, ref VVD);
+                        dstartV = HYRevitTools.GetElementUnConnector(res.ConnDuct);
                         TCnt = hyduct.GetCloseConnector(res.Connector.Origin);
                         doc.Create.NewTransitionFitting(dstartV, TCnt);
                         ret = true;
@@ -280,7 +280,7 @@ namespace WelviVio.HVAC
                     }
                     else if (res.PositionType == 13)
                     {
-                        dstartV = CreatTerminalDuct(duct, res.Connector, ref VVD);
+                        dstartV = HYRevitTools.GetElementUnConnector(res.ConnDuct);
                         TCnt = hyduct.GetCloseConnector(res.Connector.Origin);
 
                         V1 = HYRevitTools.NewDuct(hyduct.Piping, res.PointOnFace, res.Connector.Origin);

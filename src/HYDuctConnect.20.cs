@@ -328,7 +328,7 @@ namespace WelviVio.HVAC
                     list.Add(validConnector.Origin);
                     list.Add(this.GetConnectorOffsetPoint(validConnector));
                     HYPiping<Duct> hypiping = new HYPiping<Duct>(duct);
-                    if (duct.GetParameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM).AsDouble() != airTerminal.GetParameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM).AsDouble())
+                    if (duct.GetParameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM) != null && airTerminal.GetParameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM) != null && duct.GetParameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM).AsDouble() != airTerminal.GetParameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM).AsDouble())
                     {
                         XYZ dlineP = HYRevitTools.GetDLineP(list[0], list[1], hypiping.StartConnector.Origin, hypiping.EndConnector.Origin);
                         if (HYRevitTools.GetDLineP(hypiping.StartConnector.Origin, hypiping.EndConnector.Origin, list[0], list[1]).DistanceTo(dlineP) < hypiping.GetDiameter())

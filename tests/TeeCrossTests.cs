@@ -15,6 +15,13 @@ namespace WelviVio.HVAC.Tests
         private static readonly List<string> YNames = new List<string> { "HY_Bevel_RoundTeeJunction_圆形_上左_左上法兰", "HY_Bevel_RoundTeeJunction_圆形_上左_左下直接连接", "HY_Bevel_RoundTeeJunction_圆形_上左_左中法兰" };
         private static readonly List<string> CrossNames = new List<string> { "HY_Bevel_RoundCrossJunction_上直连法兰_左上法兰", "HY_Bevel_RoundCrossJunction_上直连法兰_左下直连", "HY_Bevel_RoundCrossJunction_上直连法兰_左中法兰" };
 
+        // F/HF tee names as 18.cs CollectTeeFittingInputs passes them (maker constants LBL_NEW_YTEE...); only the first is shipped.
+        private static readonly List<string> FNames = new List<string> { "Y型三通", "Y型三通(上)", "Y型三通(下)" };
+
+        // A rectangular T tee (ConnectDuctManage RightAngleTee) for the 6.cs entries, which take any family name.
+        private static readonly string RectTeeName = "HY_Standard_TeeJunction_方形_左上法兰";
+        private static readonly List<string> YCrossNames = new List<string> { "HY_Bevel_RoundCrossJunction_上左直连下左直连_左上法兰", "HY_Bevel_RoundCrossJunction_上左直连下左直连_左下直连", "HY_Bevel_RoundCrossJunction_上左直连下左直连_左中法兰" };
+
         private static Duct[] Ducts(Model m) => new FilteredElementCollector(m.Doc).OfClass(typeof(Duct)).Cast<Duct>().ToArray();
 
         private static FamilyInstance Fitting(Model m, string family) => Assert.Single(m.Fittings(), f => f.Symbol.Family.Name == family);
@@ -116,6 +123,77 @@ namespace WelviVio.HVAC.Tests
             Duct b = m.Duct(P(10, -10), P(10, 10));
             Assert.True(new HYDuctConnect().NewCrossFitting(new List<Duct> { a, a, b, b }));
             Assert.Equal(Ids(Ducts(m)), Joined(Assert.Single(m.Fittings())).Select(id => id.IntegerValue).OrderBy(i => i));
+        }
+
+        // J8: F tee; the stem duct meets one through duct picked twice as both branches (split at the stem).
+        [Fact]
+        public void FTeeSplitsBranchesAndJoinsStem()
+        {
+            Model m = new Model();
+            Duct main = m.Duct(P(0, 0), P(9, 0), true);
+            Duct branch = m.Duct(P(10, -10), P(10, 10), true);
+            string msg = "";
+            FamilyInstance tee = new HYDuctConnect().NewTeeFittingF(new[] { main, branch, branch }, new[] { P(5, 0), P(10, 5), P(10, -5) }, FNames, ref msg);
+            Assert.Equal("", msg);
+            Assert.Equal(3, Ducts(m).Length);
+            Assert.Equal(Ids(Ducts(m)), Reached(tee));
+        }
+
+        // J8: HF tee; a riser stem meets two horizontal branch ducts leaving in opposite directions.
+        [Fact]
+        public void HFTeeJoinsRiserAndTwoBranches()
+        {
+            Model m = new Model();
+            Duct riser = m.Duct(P(10, 0, 12), P(10, 0, 20), true);
+            Duct b1 = m.Duct(P(10, 1), P(10, 10), true);
+            Duct b2 = m.Duct(P(10, -10), P(10, -1), true);
+            string msg = "";
+            FamilyInstance tee = new HYDuctConnect().NewTeeFittingHF(new[] { riser, b1, b2 }, new[] { P(10, 0, 15), P(10, 5), P(10, -5) }, FNames, ref msg);
+            Assert.Equal("", msg);
+            Assert.Equal(Ids(riser, b1, b2), Reached(tee));
+        }
+
+        // J6 (6.cs): wide-edge T tee by family name; the run picked twice is split, the branch (off the moved tee's outlet) gets a transition.
+        [Fact]
+        public void NamedTTeeSplitsRunAndJoinsBranch()
+        {
+            Model m = new Model();
+            Duct run = m.Duct(P(0, 0), P(20, 0));
+            Duct branch = m.Duct(P(10, 2), P(10, 10));
+            string msg = "";
+            FamilyInstance tee = new HYDuctConnect().NewTeeFittingT(new[] { run, run, branch }, new[] { P(5, 0), P(15, 0), P(10, 5) }, RectTeeName, ref msg);
+            Assert.Equal("", msg);
+            Assert.Equal(3, Ducts(m).Length);
+            Assert.Equal(Ids(Ducts(m)), Reached(tee));
+        }
+
+        // J7 (6.cs): wide-edge HT tee by family name; a riser on two run ducts, all joined directly.
+        [Fact]
+        public void NamedHTTeeJoinsRiserToTwoRuns()
+        {
+            Model m = new Model();
+            Duct a1 = m.Duct(P(0, 0), P(9, 0));
+            Duct a2 = m.Duct(P(11, 0), P(20, 0));
+            Duct riser = m.Duct(P(10, 0, 12), P(10, 0, 20));
+            string msg = "";
+            FamilyInstance tee = new HYDuctConnect().NewTeeFittingHT(new[] { a1, a2, riser }, new[] { P(5, 0), P(15, 0), P(10, 0, 15) }, RectTeeName, ref msg);
+            Assert.Equal("", msg);
+            Assert.Equal(Ids(a1, a2, riser), Joined(tee).Select(id => id.IntegerValue).OrderBy(i => i));
+        }
+
+        // J10 (10.cs): angled cross; the run picked twice is split, two branches leave at ±45°.
+        [Fact]
+        public void AngledCrossSplitsRunAndJoinsTwoBranches()
+        {
+            Model m = new Model();
+            Duct run = m.Duct(P(0, 0), P(20, 0), true);
+            Duct s1 = m.Duct(P(11, 1), P(16, 6), true);
+            Duct s2 = m.Duct(P(11, -1), P(16, -6), true);
+            string msg = "";
+            FamilyInstance cross = new HYDuctConnect().NewCrossFittingY(new[] { run, run, s1, s2 }, new[] { P(5, 0), P(15, 0), P(13, 3), P(13, -3) }, YCrossNames, ref msg);
+            Assert.Equal("", msg);
+            Assert.Equal(4, Ducts(m).Length);
+            Assert.Equal(Ids(Ducts(m)), Reached(cross));
         }
 
         // J11: two collinear ducts of one size are merged.

@@ -15,7 +15,7 @@ namespace WelviVio.HVAC.Tests
         /// <summary>Places an air terminal with one supply connector facing dir (round when w == 0, diameter h).</summary>
         private static FamilyInstance Terminal(Model m, XYZ at, XYZ dir, double w = 400 * Mm, double h = 200 * Mm)
         {
-            string file = Path.Combine(Path.GetTempPath(), "hvac-terminal-" + Guid.NewGuid().ToString("N"), "风口.rfa");
+            string file = Path.Combine(Path.GetTempPath(), "hvac-terminal-" + Guid.NewGuid().ToString("N"), "风口" + m.Fittings().Length + ".rfa");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             string conn = w == 0 ? FormattableString.Invariant($"Round;0;0;{h / 2}") : FormattableString.Invariant($"Rectangular;{w};{h};0");
             File.WriteAllText(file, FormattableString.Invariant($"category=OST_DuctTerminal\nconnector=0,0,0;{dir.X},{dir.Y},{dir.Z};{conn};SupplyAir\n"));
@@ -174,6 +174,220 @@ namespace WelviVio.HVAC.Tests
             FamilyInstance terminal = Terminal(m, P(5, 0, 9), XYZ.BasisZ, 0, 150 * Mm);
             int connType = 0;
             Assert.Equal("族实例必须是带有矩形连接件。", new HYDuctConnect().CheckTerminalBeCovered(duct, terminal, ref connType));
+        }
+
+        [Theory]
+        [InlineData(0, true)]
+        [InlineData(1, false)]
+        [InlineData(2, true)]
+        [InlineData(3, true)]
+        [InlineData(4, false)]
+        public void ElbowEntriesJoinTerminalBesideDuctEnd(int entry, bool stubJoinsTerminal)
+        {
+            // New.cs:436, New.cs:752, 19.cs:32, 16.cs:181, 16.cs:279; New.cs:752 and 16.cs:279 never join the stub to the terminal.
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = Terminal(m, P(10, 5), new XYZ(0, -1, 0));
+            string msg = "";
+            HYDuctConnect hdc = new HYDuctConnect();
+            bool ok = entry == 0 ? hdc.DuctConnectTerminalByElbow(duct, terminal, ref msg, 0, P(2, 0))
+                : entry == 1 ? hdc.DuctConnectTerminalByElbow(duct, terminal, ref msg)
+                : entry == 2 ? hdc.ConnectAirTerminalByElbow(duct, terminal, ref msg)
+                : entry == 3 ? hdc.DuctConnectAirTerminalElbow(duct, terminal, 0)
+                : hdc.DuctConnectAirTerminalElbow(duct, terminal, 0, ref msg);
+            Assert.True(ok, msg);
+            ElementId[] joined = Joined(Assert.Single(Fittings(m)));
+            Assert.Equal(duct.Id, joined[0]);
+            Assert.Equal(stubJoinsTerminal, Joined(terminal).Contains(joined[1]));
+        }
+
+        [Theory]
+        [InlineData(0)]
+        [InlineData(1)]
+        [InlineData(2)]
+        [InlineData(3)]
+        public void TakeoffEntriesJoinRiserFromTerminalBelowDuct(int entry)
+        {
+            // 19.cs:487, 20.cs:21 (centre alignment), 20.cs:312, HYDuctConnectPro.cs:343.
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Junctions, "风管管件", "活动中心(飞心造)");
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = Terminal(m, P(5, 0, 7), XYZ.BasisZ);
+            string msg = "";
+            HYDuctConnect hdc = new HYDuctConnect();
+            bool ok = entry == 0 ? hdc.DuctConnectAirTerminalTakeOff(duct, terminal)
+                : entry == 1 ? hdc.DuctConnectAirTerminalTakeOff(duct, terminal, ref msg, 1)
+                : entry == 2 ? hdc.DuctConnectAirTerminalTakeOff(duct, terminal, ref msg)
+                : hdc.DuctConnectAirTerminalTakeOff(duct, terminal, false, 0)?.Id == Joined(terminal).Single();
+            Assert.True(ok, msg);
+            // The riser runs from the duct axis down to the terminal and ends in the takeoff.
+            Duct riser = (Duct)m.Doc.GetElement(Joined(terminal).Single());
+            Assert.Equal(riser.Id, Joined(Assert.Single(Fittings(m))).Single());
+            Assert.Equal(5, ((LocationCurve)riser.Location).Curve.GetEndPoint(0).X, 6);
+        }
+
+        [Theory]
+        [InlineData(22, false)]
+        [InlineData(33, true)]
+        public void SideTerminalTakeoffPutsTerminalOnTakeoff(int connType, bool nozzle)
+        {
+            // 20.cs:469 (ConnectDuctWithFitting) and 20.cs:522 (InsertTakeOffFitting) with the 暖通族 takeoff.
+            Model m = new Model();
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = Terminal(m, P(5, 3), new XYZ(0, -1, 0));
+            string msg = "";
+            HYDuctConnect hdc = new HYDuctConnect();
+            Assert.True(nozzle ? hdc.DuctConnSideTerminalTakeOff(duct, terminal, ref msg, connType, 0) : hdc.DuctConnSideTerminalTakeOff(duct, terminal, ref msg, connType));
+            FamilyInstance takeoff = Assert.Single(Fittings(m));
+            Assert.Equal("风管端部接头", takeoff.Symbol.Family.Name);
+            Assert.Equal(new[] { takeoff.Id }, Joined(terminal));
+        }
+
+        [Theory]
+        [InlineData(0, false)]
+        [InlineData(1, true)]
+        [InlineData(2, false)]
+        public void TeeEntriesSplitDuctAtTerminalAxis(int entry, bool branchJoinsTerminal)
+        {
+            // 22.cs:31 (branch never joined to the terminal), StringTable.cs:32, HYDuctConnectPro.cs:551 (returns true; the duct stands in).
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Junctions, "连接件", "矩形三通");
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = Terminal(m, P(5, 3), new XYZ(0, -1, 0));
+            XYZ end = P(10, 0);
+            Duct main = duct;
+            HYDuctConnect hdc = new HYDuctConnect();
+            Duct branch = entry == 0 ? hdc.DuctConnectAirTerminalTee(ref main, terminal, ref end, 0)
+                : entry == 1 ? hdc.DuctConnectAirTerminalTee(ref main, terminal, ref end, 0, P(0, 0))
+                : hdc.DuctConnectAirTerminalTee(duct, terminal) ? duct : null;
+            Assert.NotNull(branch);
+            Assert.Equal(branchJoinsTerminal, Joined(terminal).Contains(branch.Id));
+            if (entry == 1)
+            {
+                // StringTable.cs:151-153 asks for tees named after RectFrom DAZD/HD/HX; no shipped family has those names.
+                Assert.Empty(Fittings(m));
+                return;
+            }
+            ElementId[] joined = Joined(Assert.Single(Fittings(m)));
+            Assert.Equal(3, joined.Distinct().Count());
+            Assert.Contains(duct.Id, joined);
+            if (entry == 0)
+            {
+                // The batch step goes on from the split point with the half kept as the main duct.
+                Assert.Equal(new[] { duct.Id, branch.Id }, new[] { main.Id, joined[2] });
+                Assert.True(end.IsAlmostEqualTo(P(5, 0)));
+            }
+        }
+
+        [Fact]
+        public void TeeWithAlignmentSplitsDuctAtTerminalAxis()
+        {
+            // 28.cs:31 (beFlex passed); the HT tee it then places is not joined yet (message 2736 from CheckConnLocation, 6.cs:334).
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Junctions, "连接件", "矩形三通");
+            m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = Terminal(m, P(5, 3), new XYZ(0, -1, 0), 200 * Mm, 100 * Mm);
+            string msg = "";
+            Assert.True(new HYDuctConnect().ConnectAirTerminalByTee(duct, terminal, P(0, 0), ref msg, 1, false));
+            Assert.Equal(5, ((LocationCurve)duct.Location).Curve.Length, 6);
+            Duct branch = (Duct)m.Doc.GetElement(Joined(terminal).Single());
+            Assert.True(((LocationCurve)branch.Location).Curve.GetEndPoint(0).IsAlmostEqualTo(P(5, 0)));
+        }
+
+        [Fact]
+        public void TeeStepStopsAtHiddenShapeName()
+        {
+            // DuctTeeConnTerminal compares the duct shape with StringTable 190/7412 (22.cs:296, 302): it throws 6376 and returns null.
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Junctions, "连接件", "矩形三通");
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = Terminal(m, P(5, 3), new XYZ(0, -1, 0));
+            XYZ end = P(10, 0);
+            Assert.Null(new HYDuctConnect().DuctTeeConnTerminal(ref duct, terminal, ref end, 0, P(0, 0), 1));
+            Assert.Empty(Fittings(m));
+        }
+
+        [Fact]
+        public void TwoTerminalsBeyondDuctEndsAreRefused()
+        {
+            // 16.cs:335: both position codes (111) are below 200, message X2K0jxwlr4(5548).
+            Model m = new Model();
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance t1 = Terminal(m, P(15, 0), new XYZ(-1, 0, 0));
+            FamilyInstance t2 = Terminal(m, P(-5, 0), new XYZ(1, 0, 0));
+            string msg = "";
+            List<Duct> joined = null;
+            Assert.False(new HYDuctConnect().ConnectVerticalTerminal(t1, t2, duct, ref msg, ref joined));
+            Assert.Equal(StringLookup.StringTable.X2K0jxwlr4(5548), msg);
+            Assert.Empty(joined);
+        }
+
+        [Fact]
+        public void TerminalFacingDuctEndGetsOneStubJoinedToDuct()
+        {
+            // 18.cs:207 code 11: the stub CheckRelatePosition made (CreatTerminalDuct) is joined to the duct end.
+            Model m = new Model();
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = Terminal(m, P(15, 0), new XYZ(-1, 0, 0));
+            string msg = "";
+            Assert.True(new HYDuctConnect().ConnectVerticalTerminal(duct, terminal, null, ref msg), msg);
+            Duct stub = (Duct)m.Doc.GetElement(Joined(terminal).Single());
+            Assert.Contains(stub.ConnectorManager.Connectors.Cast<Connector>(), c => c.AllRefs.Cast<Connector>().Any(r => r.Owner.Id == duct.Id));
+        }
+
+        [Fact]
+        public void PositionCodesOfBothClassifiers()
+        {
+            Model m = new Model();
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance end = Terminal(m, P(15, 0), new XYZ(-1, 0, 0));
+            FamilyInstance below = Terminal(m, P(5, 0, 7), XYZ.BasisZ);
+            HYDuctConnect hdc = new HYDuctConnect();
+            Assert.Equal(new[] { 11, 111 }, new[] { hdc.CheckRelatePosition(duct, end).PositionType, hdc.CheckRelatePosition(end, duct).PositionType });
+            // 3 ft below: off the duct (29) and too far (200).
+            Assert.Equal(new[] { 29, 200 }, new[] { hdc.CheckRelatePosition(duct, below).PositionType, hdc.CheckRelatePosition(below, duct).PositionType });
+        }
+
+        [Fact]
+        public void ConnectorFacingRules()
+        {
+            Model m = new Model();
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance side = Terminal(m, P(12, 3), new XYZ(0, -1, 0));
+            FamilyInstance up = Terminal(m, P(5, 0, 9.5), XYZ.BasisZ, 800 * Mm, 200 * Mm);
+            FamilyInstance round = Terminal(m, P(5, 3, 9.5), XYZ.BasisZ, 0, 300 * Mm);
+            Connector s = side.MEPModel.ConnectorManager.Lookup(1), u = up.MEPModel.ConnectorManager.Lookup(1);
+            HYDuctConnect hdc = new HYDuctConnect();
+            Assert.Equal(new[] { true, false }, new[] { hdc.CheckTerminalIsSide(s), hdc.CheckTerminalIsSide(u) });
+            Assert.Equal(new[] { true, false }, new[] { hdc.IsVerTerminal(s), hdc.IsVerTerminal(u) });
+            Assert.True(hdc.IsVerTerminalNoRotate(s));
+            // Beyond the duct end the projection clamps to it (elbow); above the middle it does not.
+            Assert.Equal(new[] { true, false }, new[] { hdc.IsElbow(duct, side), hdc.IsElbow(duct, up) });
+            Assert.Equal(new[] { true, false }, new[] { hdc.DuctATerminalSharpCheck(duct, u), hdc.DuctATerminalSharpCheck(duct, round.MEPModel.ConnectorManager.Lookup(1)) });
+            // 800 mm wide over a 400 mm duct is bigger; the round one 3 ft aside is not under the duct.
+            Assert.Equal(new[] { true, false }, new[] { hdc.CheckTerminalSizeBiggerThanDuctSize(duct, up), hdc.CheckTerminalSizeBiggerThanDuctSize(duct, round) });
+            Assert.Equal(new[] { true, false }, new[] { hdc.CheckDuctCoverTerminalEx(duct, up), hdc.CheckDuctCoverTerminalEx(duct, round) });
+        }
+
+        [Fact]
+        public void TerminalIsTurnedAndMovedBeforeJoining()
+        {
+            Model m = new Model();
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = Terminal(m, P(12, 3), new XYZ(1, 0, 0));
+            Connector conn = terminal.MEPModel.ConnectorManager.Lookup(1);
+            HYDuctConnect hdc = new HYDuctConnect();
+            // Turned to face against faceVector, then moved onto the line through the given point.
+            hdc.RotateFamilyInstance(terminal, XYZ.BasisY, P(8, 0));
+            Assert.True(conn.CoordinateSystem.BasisZ.IsAlmostEqualTo(-XYZ.BasisY));
+            Assert.Equal(8, conn.Origin.X, 6);
+            // Code 11 sets it 1.5 duct sizes (400 mm) beyond the nearer duct end.
+            hdc.MoveTerminal(duct, terminal, 11);
+            Assert.True(conn.Origin.IsAlmostEqualTo(P(10 + 600 * Mm, 0)));
+            hdc.DuctSetParameter(duct);
+            Assert.Equal(new[] { 50 * Mm, 50 * Mm }, new[] { duct.Width, duct.Height });
         }
     }
 }

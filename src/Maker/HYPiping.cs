@@ -163,9 +163,10 @@ namespace WelviVio.Revit
         }
 
         // Position of connector c2 against connector c1:
-        // 1 = facing and on one axis (join directly), 0 = facing with a side offset and room for a transition,
-        // -2 = facing with a side offset but no room (too close), 2 = same direction (mirror the fitting and retry),
-        // -1 = missing, occupied or at an angle.
+        // 1 = facing and on one axis, the side offset within the smaller opening's half size (join directly;
+        // the duct end follows the fitting), 0 = facing with a larger side offset and room for a transition,
+        // -2 = facing with a larger side offset but no room (overlapping), 2 = same direction (mirror the fitting
+        // and retry), -1 = missing, occupied or at an angle.
         public int CheckConnLocation(Connector c1, Connector c2)
         {
             if (c1 == null || c2 == null || c1.IsConnected || c2.IsConnected)
@@ -185,12 +186,15 @@ namespace WelviVio.Revit
             XYZ v = c2.Origin - c1.Origin;
             double along = v.DotProduct(z1);
             double side = (v - z1 * along).GetLength();
-            if (side <= PointTol)
+            if (side <= Math.Min(HalfSize(c1), HalfSize(c2)) + PointTol)
             {
                 return 1;
             }
             return along > PointTol ? 0 : -2;
         }
+
+        private static double HalfSize(Connector c) =>
+            c.Shape == ConnectorProfileType.Round ? c.Radius : Math.Min(c.Width, c.Height) / 2;
 
         // Size relation of main p1 and branch p2: -1 = branch larger than main, 0 = same shape and size,
         // 1 = same shape and smaller branch, 2 = different shapes.

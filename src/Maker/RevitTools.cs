@@ -479,35 +479,9 @@ namespace WelviVio.Revit
             return t >= -tolerance && t <= start.DistanceTo(end) + tolerance ? duct : null;
         }
 
-        // Main (inlet) connector: of the two most opposite connectors, the one the others turn
-        // away from; on a tie the first.
-        public Connector GetTeeMainConnector(FamilyInstance tee)
-        {
-            IList<Connector> all = tee.GetConnectors();
-            if (all.Count < 3)
-            {
-                return all.FirstOrDefault();
-            }
-            int first = 0, second = 1;
-            double best = double.MaxValue;
-            for (int i = 0; i < all.Count; i++)
-            {
-                for (int j = i + 1; j < all.Count; j++)
-                {
-                    double dot = Axis(all[i]).DotProduct(Axis(all[j]));
-                    if (dot < best)
-                    {
-                        best = dot;
-                        first = i;
-                        second = j;
-                    }
-                }
-            }
-            IEnumerable<Connector> others = all.Where((c, k) => k != first && k != second);
-            double lean1 = others.Sum(c => Axis(c).DotProduct(Axis(all[first])));
-            double lean2 = others.Sum(c => Axis(c).DotProduct(Axis(all[second])));
-            return lean2 < lean1 - 1e-6 ? all[second] : all[first];
-        }
+        // Main (inlet) connector: the family's first connector (tee and cross families define
+        // the main inlet first; on an F tee that is the stem).
+        public Connector GetTeeMainConnector(FamilyInstance tee) => tee.GetConnectors().OrderBy(c => c.Id).FirstOrDefault();
 
         // The connector facing most nearly against the given direction.
         public Connector GetTeeOutConnector(FamilyInstance tee, XYZ mainDirection)
