@@ -353,7 +353,7 @@ namespace WelviVio.HVAC
                             if (hyf1.IsIntersection(hyf2.Piping))
                             {
                                 ducts4.Add(hyf1.Piping);
-                                ducts4.Add(hyf3.Piping);
+                                ducts4.Add(hyf4.Piping);
                                 ducts4.Add(hyf2.Piping);
                                 ducts4.Add(hyf2.Piping);
                                 NewCrossFitting(ducts4, null);
@@ -947,7 +947,7 @@ namespace WelviVio.HVAC
             bool bl = false;
             // Only the second duct decides whether both are treated as round. The first duct is
             // assumed to have the same shape, which callers check beforehand.
-            if ((null != hypip2.Piping.GetParameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM)))
+            if ((null != hypip2.Piping.GetParameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM)))
             { //判断为圆风管
                 // Exact double comparison with no tolerance, so sizes that differ only by rounding
                 // count as different.

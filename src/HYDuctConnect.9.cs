@@ -378,7 +378,7 @@ namespace WelviVio.HVAC
                                                                                         }
                                                                                         else
                                                                                         {
-                                                                                            num5 = this.SetConnectorParameters(familyInstance2, hYPiping4.Piping, 3, false);
+                                                                                            num5 = this.SetConnectorParameters(familyInstance2, hYPiping3.Piping, 3, false);
                                                                                             if (num5 != 0 && num5 != 1)
                                                                                             {
                                                                                                 connMSG = StringLookup.StringTable.GetString(3632);

@@ -316,5 +316,43 @@ namespace WelviVio.HVAC.Tests
             Duct[] mixed = { m.Duct(P(0, 2), P(9, 2)), m.Duct(P(11, 2), P(20, 2)), m.Duct(P(10, 3), P(10, 10), true), m.Duct(P(10, -10), P(10, 1)) };
             Assert.Equal("'四个风管必须是同一类型风管'", Assert.Throws<Exception>(() => connect.NewSomeConnect(mixed)).Message);
         }
+
+        // C1 (13.cs:356): four ducts, 1-4 on one line but of two widths, 2-3 merged; the cross joins 1, 4 and both halves of the merged duct.
+        [Fact]
+        public void SomeConnectCrossesRunOfTwoWidthsAndMergedPair()
+        {
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Crosses, "连接件", "矩形四通");
+            Duct d1 = m.Duct(P(0, 0), P(9, 0));
+            Duct d2 = m.Duct(P(10, -10), P(10, -1));
+            Duct d3 = m.Duct(P(10, 1), P(10, 10));
+            Duct d4 = m.Duct(P(11, 0), P(20, 0));
+            d4.get_Parameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM).Set(300 * Mm);
+            Assert.True(new HYDuctConnect().NewSomeConnect(new[] { d1, d2, d3, d4 }));
+            Assert.Equal(Ids(Ducts(m)), Joined(Assert.Single(m.Fittings())).Select(id => id.IntegerValue).OrderBy(i => i));
+        }
+
+        // C4 (13.cs:950): two collinear round ducts of one size are merged.
+        [Fact]
+        public void SomeConnectMergesTwoRoundDucts()
+        {
+            Model m = new Model();
+            Assert.True(new HYDuctConnect().NewSomeConnect(new[] { m.Duct(P(0, 0), P(10, 0), true), m.Duct(P(12, 0), P(20, 0), true) }));
+            Assert.Equal(20, ((LocationCurve)Assert.Single(Ducts(m)).Location).Curve.Length, 6);
+        }
+
+        // C2 (9.cs:381): the Y tee's third port takes the size of duct 3.
+        [Fact]
+        public void YShapeTeeSizesThirdPortFromDuct3()
+        {
+            Model m = new Model();
+            Duct main = m.Duct(P(-10, 0), P(-1, 0), true);
+            Duct d2 = m.Duct(P(1, 1.732), P(5, 8.66), true);
+            Duct d3 = m.Duct(P(1, -1.732), P(5, -8.66), true);
+            d3.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM).Set(200 * Mm);
+            string msg = "";
+            Assert.True(new HYDuctConnect().IsConnecteddByYShapeTee(new[] { main, d2, d3 }, new[] { P(-5, 0), P(3, 5.196), P(3, -5.196) }, Enumerable.Repeat(YNames[0], 3).ToList(), ref msg), msg);
+            Assert.Equal(200 * Mm, Fitting(m, YNames[0]).LookupParameter("直径3").AsDouble(), 6);
+        }
     }
 }
