@@ -425,12 +425,12 @@ namespace WelviVio.HVAC
                         // offsetP lies on the duct side facing the terminal, half the duct size
                         // from the centre. For example, a 400 mm duct puts it 200 mm out. V1 runs
                         // from there to the terminal.
-                        XYZ offsetP = res.PointOnDuct + (hyduct.GetWeightOrDiameter() / 2 * res.Connector.CoordinateSystem.BasisZ);
+                        XYZ offsetP = res.PointOnDuct - (hyduct.GetWeightOrDiameter() / 2 * res.Connector.CoordinateSystem.BasisZ);
                         XYZ offsetV = res.Connector.Origin;
                         V1 = HYRevitTools.NewDuct(hyduct.Piping, offsetP, offsetV);
                         SetDuctSizeFromConnector(res.Connector, V1, false);
-                        // V2 is a stub of the same half size on the far side of PointOnDuct. After
-                        // the tee, its end nearest offsetP is joined to V1 by a transition.
+                        // V2 is a stub from PointOnDuct to offsetP. After the tee, its end at
+                        // offsetP is joined to V1 by a transition.
                         XYZ offsetP2 = res.PointOnDuct - (hyduct.GetWeightOrDiameter() / 2 * res.Connector.CoordinateSystem.BasisZ);
                         V2 = HYRevitTools.NewDuct(hyduct.Piping, res.PointOnDuct, offsetP2);
 
@@ -488,7 +488,7 @@ namespace WelviVio.HVAC
                     }
                     else if (res.PositionType == 25)
                     {
-                        XYZ offsetP = res.PointOnDuct + (hyduct.GetWeightOrDiameter() / 2 * res.Connector.CoordinateSystem.BasisZ);
+                        XYZ offsetP = res.PointOnDuct - (hyduct.GetWeightOrDiameter() / 2 * res.Connector.CoordinateSystem.BasisZ);
                         XYZ offsetV = res.Connector.Origin;
                         V1 = HYRevitTools.NewDuct(hyduct.Piping, offsetP, offsetV);
                         SetDuctSizeFromConnector(res.Connector, V1, false);

@@ -522,7 +522,7 @@ namespace WelviVio.HVAC
 						dWidth = connTerminal.Width;
 					}
 				}
-				if (dDistance > dDuctWidth / 2 + dWidth / 2)
+				if (dDistance > dDuctHeight / 2 + dWidth / 2)
 				{
 					return false;
 				}

@@ -494,7 +494,7 @@ public partial class HYDuctConnect
                             if (teeTransConector != null)
                             {
                                 Parameter paramater = teeTransConector.GetParameter("最小Inches2d");
-                                if (!paramater.IsReadOnly)
+                                if (paramater != null && !paramater.IsReadOnly)
                                 {
                                     paramater.Set(0.1443569553805774);
                                 }
@@ -579,8 +579,8 @@ public partial class HYDuctConnect
                 // 水平管道长度
                 int n = 1;
                 // n is set by GetHorDuctEndPoint. Only n == 1 splits the main duct at norPoint1[0]
-                // and builds a tee; any other value joins the run to the old duct with
-                // OpenDuctFittingGE.
+                // and builds a tee; any other value joins the run to the old duct and the riser
+                // with elbows.
                 IList<XYZ> norPoint1 = GetIntersectionPoints(listPoint04[0], listPoint04[1], oldDuct, ref n);
                 // 创建风管造型对象 定义两根新风管
                 Duct newDuct1 = null;
@@ -667,8 +667,8 @@ public partial class HYDuctConnect
                     }
                     if (n != 1)//默认为1，与分开的端口重合
                     {
-                        ConnectDuctsWithElbow(oldDuct, ductCenterRect, norPoint1[0], doc);
-                        
+                        ConnectDuctsWithElbow(oldDuct, ductTeeChange, norPoint1[0], doc);
+                        ConnectDuctsWithElbow(ductCenterRect, ductCenterRound, norPoint1[1], doc);
                     }
                     else //默认商都是水平，与端口相连的那一端分开，在分割过程中分割模型不变还是从第一个端口新建的线,为了使立管水平需连接另外一端进行方位调整,那样会让立管木有方向
                     {

@@ -193,6 +193,7 @@ namespace WelviVio.HVAC
                             return null;
                         }
                         var fittingName = manage.GetFittingName(ductType);
+                        connMSG = "";
                         var ductFittingTransition = manage.GetFamilySymbol(fittingName, doc, ref connMSG);
                         if (!string.IsNullOrEmpty(connMSG))
                         {

@@ -389,5 +389,89 @@ namespace WelviVio.HVAC.Tests
             hdc.DuctSetParameter(duct);
             Assert.Equal(new[] { 50 * Mm, 50 * Mm }, new[] { duct.Width, duct.Height });
         }
+
+        [Fact]
+        public void TeeRouteFromDuctEndJoinsRoundTerminalRiser()
+        {
+            // 28.cs:31, run from the duct end (n = 0): elbows join the duct end to the stub and the run to the riser (seams C6).
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
+            m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "HY_体育场馆_665_变径管_方圆");
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = Terminal(m, P(10, 3, 13), -XYZ.BasisZ, 0, 200 * Mm);
+            string msg = "";
+            Assert.True(new HYDuctConnect().ConnectAirTerminalByTee(duct, terminal, P(0, 0), ref msg, 1, false));
+            Assert.Contains(Fittings(m), f => Joined(f).Contains(duct.Id));
+            Assert.Contains(Fittings(m), f => Joined(f).Contains(Joined(terminal).Single()));
+        }
+
+        [Fact]
+        public void VerticalTeeStubStartsOnTerminalSide()
+        {
+            // 18.cs:207 code 24: the tee stops at StringTable 2120 (11.cs:142), but V1 and V2 meet on the side facing the terminal (seams C8).
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "HY_体育场馆_665_变径管_方圆");
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = Terminal(m, P(5, 5, 11), new XYZ(0, -1, 0));
+            string msg = "";
+            Assert.False(new HYDuctConnect().ConnectVerticalTerminal(duct, terminal, null, ref msg));
+            Assert.Equal("主管被占用，请重新调整支管B!", msg);
+            FamilyInstance transition = Fittings(m).Single(f => f.Symbol.Family.Name == "HY_体育场馆_665_变径管_方圆");
+            Assert.All(transition.MEPModel.ConnectorManager.Connectors.Cast<Connector>(), c => Assert.Equal(200 * Mm, c.Origin.Y, 6));
+        }
+
+        [Fact]
+        public void LargerTerminalJoinsBranchByTransition()
+        {
+            // 28.cs:31 with routing families (isDefault): the transition has no "最小Inches2d" (seams C16).
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Junctions, "连接件", "HY_Standard_TeeJunction_方形_左上法兰");
+            m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "风管转换_矩形转矩形_常规");
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = Terminal(m, P(5, 3), new XYZ(0, -1, 0), 800 * Mm, 400 * Mm);
+            string msg = "";
+            Assert.True(new HYDuctConnect(true).ConnectAirTerminalByTee(duct, terminal, P(0, 0), ref msg, 1, false));
+            Assert.Equal(5, ((LocationCurve)duct.Location).Curve.Length, 6);
+            FamilyInstance transition = (FamilyInstance)m.Doc.GetElement(Joined(terminal).Single());
+            Assert.Equal("风管转换_矩形转矩形_常规", transition.Symbol.Family.Name);
+        }
+
+        [Fact]
+        public void SideTerminalAboveDuctIsNotCovered()
+        {
+            // 250 mm above the axis of a 200 mm high duct, a 200 mm high face does not reach it (seams C23).
+            Model m = new Model();
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = Terminal(m, P(5, 3, 10 + 250 * Mm), new XYZ(0, -1, 0), 200 * Mm, 200 * Mm);
+            Assert.False(new HYDuctConnect().CheckDuctCoverTerminalEx(duct, terminal));
+        }
+
+        [Fact]
+        public void OffsetDuctsTransitionIgnoresEarlierMessage()
+        {
+            // 32.cs:26: a message left from an earlier call no longer stops the join (seams C18).
+            Model m = new Model();
+            FamilySymbol elbow = m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
+            Duct d1 = m.Duct(P(0, 0), P(10, 0));
+            Duct d2 = m.Duct(P(10.5, 1), P(20, 1));
+            string msg = "earlier";
+            Assert.NotNull(new HYDuctConnect().NewLHWFitting(new List<Duct> { d1, d2 }, true, elbow, ref msg, false));
+            Assert.Equal(new[] { d1.Id, d2.Id }, Joined(Assert.Single(Fittings(m))));
+        }
+
+        [Fact]
+        public void TeeJoinsTerminalBesideRoundDuct()
+        {
+            // 21.cs:169 on a round duct: the first round tee name (…_圆接圆_上左直连) joins both halves and the branch.
+            Model m = new Model();
+            Duct duct = m.Duct(P(0, 0), P(10, 0), true);
+            FamilyInstance terminal = Terminal(m, P(5, 3), new XYZ(0, -1, 0), 0, 200 * Mm);
+            string msg = "";
+            Assert.True(new HYDuctConnect().ConnectAirTerminalByTee(duct, terminal, P(0, 0), ref msg, 0));
+            Assert.Equal("", msg);
+            ElementId[] joined = Joined(Assert.Single(Fittings(m)));
+            Assert.Equal(new[] { duct.Id, Joined(terminal).Single() }, new[] { joined[0], joined[2] });
+            Assert.Equal(3, joined.Distinct().Count());
+        }
     }
 }
