@@ -1,5 +1,4 @@
 // More of the maker's constants, messages, resources and settings, written from their callers.
-// Further maker library types (constants, messages, resources, settings) in the namespaces the call sites require.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
