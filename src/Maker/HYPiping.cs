@@ -631,14 +631,13 @@ namespace WelviVio.Revit
         // Parameter t of the point s1 + t * d1 nearest to the line s2 + u * d2; null if parallel.
         private static double? ClosestParameter(XYZ s1, XYZ d1, XYZ s2, XYZ d2)
         {
-            double a = d1.DotProduct(d1), b = d1.DotProduct(d2), c = d2.DotProduct(d2);
-            XYZ w = s1 - s2;
-            double den = a * c - b * b;
-            if (a < 1e-12 || c < 1e-12 || den <= AngleTol * AngleTol * a * c)
+            double t, u;
+            if (d1.CrossProduct(d2).GetLength() <= AngleTol * d1.GetLength() * d2.GetLength()
+                || !HYLine.ClosestParameters(s1, d1.Normalize(), s2, d2.Normalize(), out t, out u))
             {
                 return null;
             }
-            return (b * d2.DotProduct(w) - c * d1.DotProduct(w)) / den;
+            return t / d1.GetLength();
         }
 
         // End connectors ordered from the curve start.
