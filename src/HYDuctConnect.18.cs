@@ -225,7 +225,6 @@ namespace WelviVio.HVAC
             Duct V2 = null;
 
             HYRotateFamilyInstance rotate = new HYRotateFamilyInstance();
-            Duct VVD = null;
             Connector dstartV = null;
 
             try
