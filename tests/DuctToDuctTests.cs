@@ -231,6 +231,12 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(d1, link), JoinedIds(fittings[0]));
             Assert.Equal(Ids(d2, link), JoinedIds(fittings[1]));
             Assert.Equal(2, m.Fittings().Length);
+
+            // A second call on the joined pair is refused and its sub-transaction undoes the link it drew.
+            Assert.Null(new HYDuctConnect().NewLHWFitting(new[] { d1, d2 }, true, fs, ref msg));
+            Assert.StartsWith("风管拾取错误", msg);
+            Assert.Equal(3, new FilteredElementCollector(m.Doc).OfClass(typeof(Duct)).GetElementCount());
+            Assert.Equal(2, m.Fittings().Length);
         }
 
         [Fact]

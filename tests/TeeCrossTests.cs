@@ -48,6 +48,25 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(Ducts(m)), Joined(tee).Select(id => id.IntegerValue).OrderBy(i => i));
         }
 
+        // J5 (4.cs:424): a tee family without "连接管径" is placed, rolled back, and the routing tee joins the ducts instead.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void TeeYWithoutSizeParametersFallsBackToRoutingTee(bool runPickedTwice)
+        {
+            Model m = new Model();
+            FamilySymbol fs = m.Symbol("连接件", "矩形三通");
+            Duct run = m.Duct(P(0, 0), P(runPickedTwice ? 20 : 9, 0));
+            Duct run2 = runPickedTwice ? run : m.Duct(P(11, 0), P(20, 0));
+            Duct branch = m.Duct(P(10, 2), P(10, 10));
+            string msg = "";
+            FamilyInstance tee = new HYDuctConnect().NewTeeFittingY(new[] { run, run2, branch }, new[] { P(5, 0), P(15, 0), P(10, 5) }, fs, ref msg);
+            Assert.Equal("", msg);
+            Assert.Equal(tee.Id, Assert.Single(m.Fittings()).Id);
+            Assert.Equal(3, Ducts(m).Length);
+            Assert.Equal(Ids(Ducts(m)), Joined(tee).Select(id => id.IntegerValue).OrderBy(i => i));
+        }
+
         // J6: T tee through the ConnectDuctsByFitting wrapper; the offset branch gets a transition.
         [Fact]
         public void RoundAngleTeeSplitsMainAndJoinsBranch()

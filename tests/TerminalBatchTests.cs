@@ -109,9 +109,9 @@ namespace WelviVio.HVAC.Tests
         }
 
         // Terminals 2 ft above the duct: risers and elbows are built, then the shape test against
-        // hidden names (24.cs:178/184) throws and the method returns null.
+        // hidden names (24.cs:178/184) throws, the method returns null and the rollback undoes them.
         [Fact]
-        public void OffsetCrossBuildsElbowsThenEndsAtHiddenShapeName()
+        public void OffsetCrossEndsAtHiddenShapeName()
         {
             Model m = Rules();
             Duct duct = m.Duct(P(0, 0), P(10, 0));
@@ -119,7 +119,7 @@ namespace WelviVio.HVAC.Tests
             FamilyInstance t2 = Side(m, P(5, -4, 12), XYZ.BasisY);
             XYZ end = P(10, 0);
             Assert.Null(new HYDuctConnect().DuctCrossConnTerminal(ref duct, t1, t2, ref end, 0, P(0, 0), 1));
-            Assert.Equal(2, Named(m, "矩形弯头").Length);
+            Assert.Empty(Named(m, "矩形弯头"));
             Assert.Empty(Named(m, "批量四通"));
         }
 
@@ -223,7 +223,7 @@ namespace WelviVio.HVAC.Tests
             Duct duct = m.Duct(P(0, 0), P(20, 0));
             List<FamilyInstance> terminals = new List<FamilyInstance> { Side(m, P(5, 4), -XYZ.BasisY), Side(m, P(5, -4), XYZ.BasisY), Side(m, P(12, 4), -XYZ.BasisY) };
             Assert.Equal(0, new HYDuctConnectUtil().BatchConnTerminalByFitting(duct, terminals, P(0, 0), 0, 0, alignType));
-            Assert.True(P(5, 0).IsAlmostEqualTo(((LocationCurve)duct.Location).Curve.GetEndPoint(1)));
+            Assert.True(P(20, 0).IsAlmostEqualTo(((LocationCurve)duct.Location).Curve.GetEndPoint(1)));
             Assert.Empty(Named(m, "批量四通"));
         }
 

@@ -137,7 +137,7 @@ namespace WelviVio.HVAC.Tests
             string msg = "";
             Assert.True(new HYDuctConnect().ConnectAirTerminalByTee(duct, terminal, P(0, 0), ref msg, 0));
             Assert.Equal("主管被占用，请重新调整支管B!", msg);
-            Assert.Empty(Joined(Assert.Single(Fittings(m))));
+            Assert.Empty(Fittings(m));
         }
 
         [Theory]
