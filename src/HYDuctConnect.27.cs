@@ -52,6 +52,8 @@ namespace WelviVio.HVAC
 					List<Connector> lstConnConnector = new List<Connector>();
 					MEPCurve mepCurveNewSplit = null;
 					MEPCurve mepCurveOldSplit = null;
+					// The plan crossing has Z = 0; the run is split at its own point above or below it.
+					ptRealInter = new HYLine((splitMep.Location as LocationCurve).Curve as Line).IntersectionPoint(Line.CreateUnbound(ptRealInter, XYZ.BasisZ));
 					bool bSplitNew = SplitMepAtPoint(splitMep, ptRealInter, lstConnConnector, out mepCurveNewSplit, out mepCurveOldSplit);
 					MEPCurve mepCurveNew = null;
 					Connector connOld = null;

@@ -169,6 +169,23 @@ namespace WelviVio.HVAC.Tests
             Joins(m, PartType.Tee, run, rest, branch);
         }
 
+        [Fact]
+        public void TeeSplitsInclinedRunAboveCrossing()
+        {
+            Model m = WithRules();
+            Duct incl = m.Duct(P(0, 10, 4), P(20, 10, 14));
+            Duct level = m.Duct(P(8, 0, 5), P(8, 6, 5));
+            Assert.True(HYDuctConnect.ConnectInclinedMepTeeFitting(new List<MEPCurve> { incl, level }, Math.PI / 4, m.Doc));
+            // the inclined run is split at its own height over the plan crossing (8, 10)
+            Duct[] halves = { At(m, P(0, 10, 4), P(8, 10, 8)), At(m, P(8, 10, 8), P(20, 10, 14)) };
+            Duct leg = At(m, P(8, 10, 8), P(8, 7, 5));
+            Assert.Same(level, At(m, P(8, 0, 5), P(8, 7, 5)));
+            Assert.Equal(4, Ducts(m).Length);
+            Assert.Equal(2, m.Fittings().Length);
+            Joins(m, PartType.Tee, halves[0], halves[1], leg);
+            Joins(m, PartType.Elbow, leg, level);
+        }
+
         [Theory]
         [InlineData("level")] // neither duct is inclined
         [InlineData("leg parallel")] // the 45° leg runs parallel to the inclined run
