@@ -734,7 +734,9 @@ namespace WelviVio.HVAC
                         result = NewTakeOffFitting(ducts);
                         break;
                     default:
-                        result = GetNewDuct(pair, doc, 4).Count > 0;
+                        // 新建的风管再与两风管各用弯头连接
+                        List<Duct> links = GetNewDuct(pair, doc, 4).Select(hy => hy.Piping).Distinct().ToList();
+                        result = links.Count > 0 && pair.All(hy => links.Count(link => NewElbowFitting(new List<Duct> { hy.Piping, link })) > 0);
                         break;
                 }
             }

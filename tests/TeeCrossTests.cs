@@ -219,6 +219,21 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(d1, d2, d3), Joined(Assert.Single(m.Fittings())).Select(id => id.IntegerValue).OrderBy(i => i));
         }
 
+        // J11: two skew ducts get a link duct (GetNewDuct) joined to each of them by an elbow.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void SomeConnectLinksSkewDucts(bool round)
+        {
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
+            Duct d1 = round ? m.Duct(P(0, 0, 3), P(0, 12, 3), true) : m.Duct(P(0, 0), P(10, 0));
+            Duct d2 = round ? m.Duct(P(4, 16, 9), P(18, 16, 9), true) : m.Duct(P(14, 3, 4), P(14, 15, 4));
+            Assert.True(new HYDuctConnect().NewSomeConnect(new[] { d1, d2 }));
+            Duct link = Assert.Single(Ducts(m), d => d.Id != d1.Id && d.Id != d2.Id);
+            Assert.Equal(new[] { Ids(d1, link), Ids(d2, link) }, m.Fittings().Select(f => Joined(f).Select(id => id.IntegerValue).OrderBy(i => i).ToArray()).OrderBy(i => i[0]));
+        }
+
         // J11: the batch join pairs the picked ducts without sorting.
         [Fact]
         public void BatchFittingJoinsTwoDucts()
