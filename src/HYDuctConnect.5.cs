@@ -273,8 +273,9 @@ namespace WelviVio.HVAC
                 frtFam.MoveFamilyInstance(fInstance, fitTeeConMain.CoordinateSystem.BasisZ * 0.05);
                 frtFam.MoveFamilyInstance(fInstance, mainCon1.Origin - fitTeeConMain.Origin);
 
-                // Unbound vertical line through the intersection, used as the rotation axis.
-                Line axisLine = WelviVio.Revit.RevitExtension.HYLineEx.HYGetBound(interXYZ, interXYZ + new XYZ(0, 0, 1));
+                // Unbound vertical line through the main connector just placed on the main duct's
+                // end, used as the rotation axis, so the turns keep it there.
+                Line axisLine = WelviVio.Revit.RevitExtension.HYLineEx.HYGetBound(mainCon1.Origin, mainCon1.Origin + new XYZ(0, 0, 1));
                 axisLine.MakeUnbound();
 
                 double teeAngle = 0;

@@ -278,9 +278,9 @@ namespace WelviVio.HVAC
 
                     TT.MoveFamilyInstance(trunk, centerConnector.Origin.Subtract(mainConnector.Origin));
 
-                    // Unbound vertical axis through the tee point; corrective rotations turn only
-                    // in plan.
-                    var line_ = P_Final.HYGetBound(P_Final + new XYZ(0, 0, 1));
+                    // Unbound vertical axis through the main connector just placed on the duct end;
+                    // corrective rotations turn only in plan and keep it there.
+                    var line_ = centerConnector.Origin.HYGetBound(centerConnector.Origin + new XYZ(0, 0, 1));
                     //unboud
                     line_.MakeUnbound();
 

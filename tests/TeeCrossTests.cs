@@ -167,6 +167,38 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(Ducts(m)), Reached(tee));
         }
 
+        // J6, both entries: two run ducts along +Y, so the tee turns about its main port placed on the main duct's end.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void NamedTTeeTurnsOnMainDuctEnd(bool byName)
+        {
+            Model m = new Model();
+            Duct main = m.Duct(P(0, 0), P(0, 9));
+            Duct sideA = m.Duct(P(0, 11), P(0, 20));
+            Duct branch = m.Duct(P(2, 10), P(10, 10));
+            Duct[] ducts = { main, sideA, branch };
+            XYZ[] points = { P(0, 5), P(0, 15), P(5, 10) };
+            string msg = "";
+            HYDuctConnect connect = new HYDuctConnect();
+            FamilyInstance tee = byName ? connect.NewTeeFittingT(ducts, points, RectTeeName, ref msg) : connect.NewTeeFittingT(ducts, points, Enumerable.Repeat(RectTeeName, 3).ToList(), ref msg);
+            Assert.Equal("", msg);
+            Assert.Equal(Ids(ducts), Reached(tee));
+        }
+
+        // J6 (5.cs): a branch drawn to the main duct's centre line lies behind the tee's side port; a transition joins it.
+        [Fact]
+        public void TTeeJoinsBranchDrawnToMainAxis()
+        {
+            Model m = new Model();
+            Duct run = m.Duct(P(0, 0), P(20, 0));
+            Duct branch = m.Duct(P(10, 0), P(10, 10));
+            string msg = "";
+            FamilyInstance tee = new HYDuctConnect().NewTeeFittingT(new[] { run, run, branch }, new[] { P(5, 0), P(15, 0), P(10, 5) }, Enumerable.Repeat(RectTeeName, 3).ToList(), ref msg);
+            Assert.Equal("", msg);
+            Assert.Equal(Ids(Ducts(m)), Reached(tee));
+        }
+
         // J7 (6.cs): wide-edge HT tee by family name; a riser on two run ducts, all joined directly.
         [Fact]
         public void NamedHTTeeJoinsRiserToTwoRuns()

@@ -164,9 +164,9 @@ namespace WelviVio.Revit
 
         // Position of connector c2 against connector c1:
         // 1 = facing and on one axis, the side offset within the smaller opening's half size (join directly;
-        // the duct end follows the fitting), 0 = facing with a larger side offset and room for a transition,
-        // -2 = facing with a larger side offset but no room (overlapping), 2 = same direction (mirror the fitting
-        // and retry), -1 = missing, occupied or at an angle.
+        // the duct end follows the fitting), 0 = facing with a larger side offset (a stub and a transition; the
+        // duct end follows them, also when it lies behind c1, as a branch drawn to the main's centre line does),
+        // 2 = same direction (mirror the fitting and retry), -1 = missing, occupied or at an angle.
         public int CheckConnLocation(Connector c1, Connector c2)
         {
             if (c1 == null || c2 == null || c1.IsConnected || c2.IsConnected)
@@ -190,7 +190,7 @@ namespace WelviVio.Revit
             {
                 return 1;
             }
-            return along > PointTol ? 0 : -2;
+            return 0;
         }
 
         private static double HalfSize(Connector c) =>
