@@ -403,6 +403,8 @@ namespace WelviVio.HVAC
         {
             HYPiping<Duct> hyDuctSupport = new HYPiping<Duct>(ductSupport);
             HYPiping<Duct> hyDuctTemp = new HYPiping<Duct>(ductTemp);
+            // A riser has no top or bottom to align; moving it would lift it off its ends.
+            if (hyDuctTemp.IsZAxis()) return;
             // Offsets are treated as centerline elevations, so half the height reaches the top or
             // bottom face.
             double supDH = hyDuctSupport.GetHeightOrDiameter();

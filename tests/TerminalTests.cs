@@ -54,6 +54,25 @@ namespace WelviVio.HVAC.Tests
             // The riser from the terminal ends in the takeoff, which sits on the duct's bottom face.
             Assert.Equal(Joined(terminal), Joined(takeoff));
             Assert.Equal(10 - 100 * Mm, takeoff.MEPModel.ConnectorManager.Lookup(2).Origin.Z, 6);
+            // Top alignment leaves the riser on the duct axis and the terminal (issue 19.1).
+            Curve riser = ((LocationCurve)m.Doc.GetElement(Joined(terminal).Single()).Location).Curve;
+            Assert.Equal(new[] { 10.0, 7.0 }, new[] { riser.GetEndPoint(0).Z, riser.GetEndPoint(1).Z });
+        }
+
+        [Fact]
+        public void ElbowRiserToTerminalAboveDuctEndStaysOnItsEnds()
+        {
+            // HYDuctConnect.cs:92 with top alignment: the riser runs from the stub down to the duct end, an elbow at each.
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = Terminal(m, P(10, 5, 13.5), new XYZ(0, -1, 0));
+            string msg = "";
+            Assert.True(new HYDuctConnect().DuctConnectTerminalByElbow(duct, terminal, ref msg, 0), msg);
+            ElementId[][] joined = Fittings(m).Select(Joined).ToArray();
+            Assert.Equal(new[] { Joined(terminal).Single(), duct.Id }, new[] { joined[0][0], joined[1][0] });
+            Curve riser = ((LocationCurve)m.Doc.GetElement(joined[0].Intersect(joined[1]).Single()).Location).Curve;
+            Assert.Equal(new[] { 13.5, 10.0 }, new[] { riser.GetEndPoint(0).Z, riser.GetEndPoint(1).Z });
         }
 
         [Fact]
