@@ -67,6 +67,7 @@ namespace WelviVio.HVAC
                     if (terminalConnType == 0)
                     {
                         newDuct = HYRevit.HYRevitTools.NewDuct(hyPiping_Duct.Piping, interPnt, airConnector.Origin);
+                        ConnectNearConnector(airConnector, newDuct);
                     }
                     else
                     {
@@ -115,6 +116,7 @@ namespace WelviVio.HVAC
                         if (terminalConnType == 0)
                         {
                             newDuct = HYRevit.HYRevitTools.NewDuct(hyPiping_Duct.Piping, connectedPnt[1], airConnector.Origin);
+                            ConnectNearConnector(airConnector, newDuct);
                         }
                         else
                         {

@@ -136,6 +136,19 @@ namespace WelviVio.HVAC.Tests
             Assert.All(Named(m, "批量三通"), f => Assert.Single(Joined(f)));
         }
 
+        // The same by tees (connectType 1): each rigid branch is joined to its terminal (22.cs:31).
+        [Fact]
+        public void ManyTerminalsAlongDuctByTee()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(20, 0));
+            List<Element> terminals = new List<Element> { Side(m, P(5, 4), -XYZ.BasisY), Side(m, P(12, 4), -XYZ.BasisY) };
+            Assert.True(new HYDuctConnect().DuctConnectAirTerminalByRectangle(ref duct, terminals, 1, 0));
+            FamilyInstance[] tees = Named(m, "批量三通");
+            Assert.Equal(2, tees.Length);
+            Assert.All(terminals, t => Assert.Contains(tees, f => Joined(f).Contains(Conn(t).AllRefs.Cast<Connector>().Single().Owner.Id)));
+        }
+
         // J22: equipment with two connectors, ducts in line with them.
         [Fact]
         public void EquipmentJoinsDuctsByFlexAndTransition()

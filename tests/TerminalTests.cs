@@ -264,12 +264,12 @@ namespace WelviVio.HVAC.Tests
         }
 
         [Theory]
-        [InlineData(0, false)]
+        [InlineData(0, true)]
         [InlineData(1, true)]
         [InlineData(2, false)]
         public void TeeEntriesSplitDuctAtTerminalAxis(int entry, bool branchJoinsTerminal)
         {
-            // 22.cs:31 (branch never joined to the terminal), StringTable.cs:32, HYDuctConnectPro.cs:551 (returns true; the duct stands in).
+            // 22.cs:31, StringTable.cs:32, HYDuctConnectPro.cs:551 (returns true; the duct stands in).
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Junctions, "连接件", "矩形三通");
             Duct duct = m.Duct(P(0, 0), P(10, 0));
