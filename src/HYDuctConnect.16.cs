@@ -556,6 +556,9 @@ namespace WelviVio.HVAC
                                 // The return value is not used; the outcome is read from
                                 // connDucts, which this call refills with the duct or the pieces
                                 // it ends up with.
+                                // Each call makes its own stub, so the classification stubs go first.
+                                doc.DeleteElement(cvt1.ConnDuct);
+                                doc.DeleteElement(cvt2.ConnDuct);
                                 ConnectVerticalTerminal(terminal1, duct, ref connMSG, ref connDucts);
                                 Duct newCurDuct = null;
                                 if (connDucts != null && connDucts.Count > 0)

@@ -344,6 +344,23 @@ namespace WelviVio.HVAC.Tests
         }
 
         [Fact]
+        public void TwoTerminalsAtDifferentStationsGetOneStubEach()
+        {
+            // 16.cs:335 hands each terminal on to 17.cs:18 (code 220, takeoff) once the classification stubs are gone.
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Junctions, "风管管件", "活动中心(飞心造)");
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance t1 = Terminal(m, P(3, 1.5), new XYZ(0, -1, 0));
+            FamilyInstance t2 = Terminal(m, P(7, -1.5), XYZ.BasisY);
+            string msg = "";
+            List<Duct> joined = null;
+            Assert.True(new HYDuctConnect().ConnectVerticalTerminal(t1, t2, duct, ref msg, ref joined), msg);
+            Assert.Equal("", msg);
+            Assert.All(new[] { t1, t2 }, t => Assert.Contains(Fittings(m), f => Joined(f).Contains(Joined(t).Single())));
+            Assert.Equal(3, new FilteredElementCollector(m.Doc).OfClass(typeof(Duct)).Count());
+        }
+
+        [Fact]
         public void TerminalFacingDuctEndGetsOneStubJoinedToDuct()
         {
             // 18.cs:207 code 11: the stub CheckRelatePosition made (CreatTerminalDuct) is joined to the duct end.
