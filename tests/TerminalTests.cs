@@ -495,15 +495,19 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(new[] { d1.Id, d2.Id }, Joined(Assert.Single(Fittings(m))));
         }
 
-        [Fact]
-        public void TeeJoinsTerminalBesideRoundDuct()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TeeJoinsTerminalBesideRoundDuct(bool routing)
         {
             // 21.cs:169 on a round duct: the first round tee name (…_圆接圆_上左直连) joins both halves and the branch.
+            // With the routing flag 28.cs:31 gets there through 28.cs:555, whose empty name means the round tee names.
             Model m = new Model();
             Duct duct = m.Duct(P(0, 0), P(10, 0), true);
             FamilyInstance terminal = Terminal(m, P(5, 3), new XYZ(0, -1, 0), 0, 200 * Mm);
             string msg = "";
-            Assert.True(new HYDuctConnect().ConnectAirTerminalByTee(duct, terminal, P(0, 0), ref msg, 0));
+            Assert.True(routing ? new HYDuctConnect(true).ConnectAirTerminalByTee(duct, terminal, P(0, 0), ref msg, 0, false)
+                : new HYDuctConnect().ConnectAirTerminalByTee(duct, terminal, P(0, 0), ref msg, 0));
             Assert.Equal("", msg);
             ElementId[] joined = Joined(Assert.Single(Fittings(m)));
             Assert.Equal(new[] { duct.Id, Joined(terminal).Single() }, new[] { joined[0], joined[2] });

@@ -52,22 +52,25 @@ namespace WelviVio.Public
             return RoundAngleTee(ducts, points, fittingNames, ref message, false) != null;
         }
 
-        // Single-name form: the name becomes a one-entry list; alignType is not used by the tee routine.
+        // Single-name form: an empty name means the round tee names, one name stands at each index the tee
+        // routine reads (0-2); alignType is not used by the tee routine.
         public bool IsConnecteddByRoundAngleTee(IList<Duct> ducts, IList<XYZ> points, string fittingName, ref string message, ref FamilyInstance tee, int alignType, bool isDefault)
         {
-            tee = RoundAngleTee(ducts, points, new List<string> { fittingName }, ref message, isDefault);
+            tee = RoundAngleTee(ducts, points, Names(fittingName), ref message, isDefault);
             return tee != null;
         }
 
         public bool IsConnecteddByRoundAngleTee(IList<Duct> ducts, IList<XYZ> points, string fittingName, ref string message, int alignType, bool isDefault)
         {
-            return RoundAngleTee(ducts, points, new List<string> { fittingName }, ref message, isDefault) != null;
+            return RoundAngleTee(ducts, points, Names(fittingName), ref message, isDefault) != null;
         }
 
         public bool IsConnecteddByYShapeTee(IList<Duct> ducts, IList<XYZ> points, List<string> fittingNames, ref string message)
         {
             return new WelviVio.HVAC.HYDuctConnect().NewTeeFittingY(ducts, points, fittingNames, ref message) != null;
         }
+
+        private static List<string> Names(string name) => string.IsNullOrEmpty(name) ? new WelviVio.HVAC.ConnectDuctManage().GetRoundAngleTeeNames() : Enumerable.Repeat(name, 3).ToList();
 
         private static FamilyInstance RoundAngleTee(IList<Duct> ducts, IList<XYZ> points, List<string> fittingNames, ref string message, bool isDefault)
         {
