@@ -54,6 +54,25 @@ namespace WelviVio.HVAC.Tests
             // The riser from the terminal ends in the takeoff, which sits on the duct's bottom face.
             Assert.Equal(Joined(terminal), Joined(takeoff));
             Assert.Equal(10 - 100 * Mm, takeoff.MEPModel.ConnectorManager.Lookup(2).Origin.Z, 6);
+            // Top alignment leaves the riser on the duct axis and the terminal (issue 19.1).
+            Curve riser = ((LocationCurve)m.Doc.GetElement(Joined(terminal).Single()).Location).Curve;
+            Assert.Equal(new[] { 10.0, 7.0 }, new[] { riser.GetEndPoint(0).Z, riser.GetEndPoint(1).Z });
+        }
+
+        [Fact]
+        public void ElbowRiserToTerminalAboveDuctEndStaysOnItsEnds()
+        {
+            // HYDuctConnect.cs:92 with top alignment: the riser runs from the stub down to the duct end, an elbow at each.
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = Terminal(m, P(10, 5, 13.5), new XYZ(0, -1, 0));
+            string msg = "";
+            Assert.True(new HYDuctConnect().DuctConnectTerminalByElbow(duct, terminal, ref msg, 0), msg);
+            ElementId[][] joined = Fittings(m).Select(Joined).ToArray();
+            Assert.Equal(new[] { Joined(terminal).Single(), duct.Id }, new[] { joined[0][0], joined[1][0] });
+            Curve riser = ((LocationCurve)m.Doc.GetElement(joined[0].Intersect(joined[1]).Single()).Location).Curve;
+            Assert.Equal(new[] { 13.5, 10.0 }, new[] { riser.GetEndPoint(0).Z, riser.GetEndPoint(1).Z });
         }
 
         [Fact]
@@ -245,12 +264,12 @@ namespace WelviVio.HVAC.Tests
         }
 
         [Theory]
-        [InlineData(0, false)]
+        [InlineData(0, true)]
         [InlineData(1, true)]
         [InlineData(2, false)]
         public void TeeEntriesSplitDuctAtTerminalAxis(int entry, bool branchJoinsTerminal)
         {
-            // 22.cs:31 (branch never joined to the terminal), StringTable.cs:32, HYDuctConnectPro.cs:551 (returns true; the duct stands in).
+            // 22.cs:31, StringTable.cs:32, HYDuctConnectPro.cs:551 (returns true; the duct stands in).
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Junctions, "连接件", "矩形三通");
             Duct duct = m.Duct(P(0, 0), P(10, 0));
@@ -322,6 +341,23 @@ namespace WelviVio.HVAC.Tests
             Assert.False(new HYDuctConnect().ConnectVerticalTerminal(t1, t2, duct, ref msg, ref joined));
             Assert.Equal(StringLookup.StringTable.X2K0jxwlr4(5548), msg);
             Assert.Empty(joined);
+        }
+
+        [Fact]
+        public void TwoTerminalsAtDifferentStationsGetOneStubEach()
+        {
+            // 16.cs:335 hands each terminal on to 17.cs:18 (code 220, takeoff) once the classification stubs are gone.
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Junctions, "风管管件", "活动中心(飞心造)");
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance t1 = Terminal(m, P(3, 1.5), new XYZ(0, -1, 0));
+            FamilyInstance t2 = Terminal(m, P(7, -1.5), XYZ.BasisY);
+            string msg = "";
+            List<Duct> joined = null;
+            Assert.True(new HYDuctConnect().ConnectVerticalTerminal(t1, t2, duct, ref msg, ref joined), msg);
+            Assert.Equal("", msg);
+            Assert.All(new[] { t1, t2 }, t => Assert.Contains(Fittings(m), f => Joined(f).Contains(Joined(t).Single())));
+            Assert.Equal(3, new FilteredElementCollector(m.Doc).OfClass(typeof(Duct)).Count());
         }
 
         [Fact]
@@ -459,15 +495,19 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(new[] { d1.Id, d2.Id }, Joined(Assert.Single(Fittings(m))));
         }
 
-        [Fact]
-        public void TeeJoinsTerminalBesideRoundDuct()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TeeJoinsTerminalBesideRoundDuct(bool routing)
         {
             // 21.cs:169 on a round duct: the first round tee name (…_圆接圆_上左直连) joins both halves and the branch.
+            // With the routing flag 28.cs:31 gets there through 28.cs:555, whose empty name means the round tee names.
             Model m = new Model();
             Duct duct = m.Duct(P(0, 0), P(10, 0), true);
             FamilyInstance terminal = Terminal(m, P(5, 3), new XYZ(0, -1, 0), 0, 200 * Mm);
             string msg = "";
-            Assert.True(new HYDuctConnect().ConnectAirTerminalByTee(duct, terminal, P(0, 0), ref msg, 0));
+            Assert.True(routing ? new HYDuctConnect(true).ConnectAirTerminalByTee(duct, terminal, P(0, 0), ref msg, 0, false)
+                : new HYDuctConnect().ConnectAirTerminalByTee(duct, terminal, P(0, 0), ref msg, 0));
             Assert.Equal("", msg);
             ElementId[] joined = Joined(Assert.Single(Fittings(m)));
             Assert.Equal(new[] { duct.Id, Joined(terminal).Single() }, new[] { joined[0], joined[2] });
