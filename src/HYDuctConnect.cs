@@ -204,7 +204,8 @@ namespace WelviVio.HVAC
                     SetDuctSizeFromConnector(airTerminalCon, duct3, false);
                     doc.Regenerate();
 
-                    // alignType (0 top, 1 centre, 2 bottom) moves level ducts only; this vertical piece stays.
+                    // alignType is 0 for centred, 1 for straight and 2 for bend, and it sets the
+                    // elbow alignment of the vertical piece against the main duct.
                     SetConnectOffset(hyMainDuct.Piping, duct3, alignType);
 
                     //公用部分，当处理完一个立风管后，剩余的水平管进行最终处理
