@@ -33,10 +33,10 @@ internal static class Program
         Console.WriteLine("NewElbowFitting: " + ok + (msg == "" ? "" : " (" + msg + ")"));
         foreach (FamilyInstance fitting in new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>())
         {
-            Console.WriteLine("Fitting " + fitting.Id + " " + fitting.Symbol.FamilyName);
+            Console.WriteLine("Fitting " + fitting.Id + " " + fitting.Symbol.FamilyName + " at " + ((LocationPoint)fitting.Location).Point);
             foreach (Connector c in fitting.MEPModel.ConnectorManager.Connectors)
             {
-                string to = string.Join(", ", c.AllRefs.Cast<Connector>().Select(r => r.Owner.GetType().Name + " " + r.Owner.Id));
+                string to = string.Join(", ", c.AllRefs.Cast<Connector>().Select(r => r.Owner.GetType().Name + " " + r.Owner.Id + " (end at " + r.Origin + ")"));
                 Console.WriteLine("  connector at " + c.Origin + " -> " + (to == "" ? "nothing" : to));
             }
         }

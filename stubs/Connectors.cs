@@ -118,6 +118,11 @@ namespace Autodesk.Revit.DB
             {
                 throw new Exceptions.InvalidOperationException("Cannot connect a connector to itself or to its own element.");
             }
+            // Like the host, an end connector takes one partner.
+            if (!refs.Contains(connector) && ((ConnectorType == ConnectorType.End && IsConnected) || (connector.ConnectorType == ConnectorType.End && connector.IsConnected)))
+            {
+                throw new Exceptions.InvalidOperationException("The connector is already connected.");
+            }
             if (!refs.Contains(connector))
             {
                 refs.Add(connector);

@@ -75,21 +75,21 @@ namespace Autodesk.Revit.Creation
         {
             Connector[] c = { connector1, connector2 };
             Check("elbow", c, c.Length);
-            return Fitting("elbow", RoutingPreferenceRuleGroupType.Elbows, c, Meet(connector1, connector2) ?? Mid(connector1, connector2));
+            return Fitting("elbow", RoutingPreferenceRuleGroupType.Elbows, c, Meet(connector1, connector2));
         }
 
         public FamilyInstance NewTeeFitting(Connector connector1, Connector connector2, Connector connector3)
         {
             Connector[] c = { connector1, connector2, connector3 };
             Check("tee", c, c.Length);
-            return Fitting("tee", RoutingPreferenceRuleGroupType.Junctions, c, Meet(connector1, connector3) ?? Mid(connector1, connector2));
+            return Fitting("tee", RoutingPreferenceRuleGroupType.Junctions, c, Meet(connector1, connector3));
         }
 
         public FamilyInstance NewCrossFitting(Connector connector1, Connector connector2, Connector connector3, Connector connector4)
         {
             Connector[] c = { connector1, connector2, connector3, connector4 };
             Check("cross", c, c.Length);
-            return Fitting("cross", RoutingPreferenceRuleGroupType.Crosses, c, Meet(connector1, connector3) ?? Mid(connector1, connector2));
+            return Fitting("cross", RoutingPreferenceRuleGroupType.Crosses, c, Meet(connector1, connector3));
         }
 
         public FamilyInstance NewTransitionFitting(Connector connector1, Connector connector2)
@@ -102,18 +102,19 @@ namespace Autodesk.Revit.Creation
                 : s1 != ConnectorProfileType.Oval && s2 != ConnectorProfileType.Oval ? RoutingPreferenceRuleGroupType.TransitionsRectangularToRound
                 : s1 == ConnectorProfileType.Round || s2 == ConnectorProfileType.Round ? RoutingPreferenceRuleGroupType.TransitionsOvalToRound
                 : RoutingPreferenceRuleGroupType.TransitionsRectangularToOval;
-            return Fitting("transition", group, c, Mid(connector1, connector2));
+            return Fitting("transition", group, c, null);
         }
 
         public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2)
         {
             Connector[] c = { connector1, connector2 };
             Check("union", c, 1);
-            return Fitting("union", RoutingPreferenceRuleGroupType.Unions, c, Mid(connector1, connector2));
+            return Fitting("union", RoutingPreferenceRuleGroupType.Unions, c, null);
         }
 
-        // The takeoff sits on the side of the curve at the projection of the branch connector; its first connector
-        // is connected to the branch, its second faces into the curve and stays unconnected (the curve is not split).
+        // The takeoff sits on the side of the curve at the projection of the branch connector; the branch end is moved
+        // along its axis onto that tap, where the first connector is connected to it; the second faces into the curve
+        // and stays unconnected (the curve is not split).
         public FamilyInstance NewTakeoffFitting(Connector connector, MEPCurve curve)
         {
             if (curve == null)
@@ -142,7 +143,9 @@ namespace Autodesk.Revit.Creation
                 : (System.Math.Abs(n.DotProduct(main.BasisX)) * curve.Width + System.Math.Abs(n.DotProduct(main.BasisY)) * curve.Height) / 2;
             XYZ tap = foot.XYZPoint + n * half;
             FamilySymbol symbol = RuleSymbol("takeoff", connector, RoutingPreferenceRuleGroupType.Junctions, 1);
+            double[] moves = Moves("takeoff", new[] { connector }, tap, new[] { 0.0 });
             FamilyInstance fi = Place(symbol, connector, new Transform(tap, n, main.BasisZ, n.CrossProduct(main.BasisZ)));
+            Seat(connector, moves[0]);
             Attach(fi.connectorManager.items[0], connector);
             if (fi.connectorManager.items.Count > 1)
             {
@@ -231,11 +234,16 @@ namespace Autodesk.Revit.Creation
             return fi;
         }
 
-        // Instance with origin 'origin', X towards the first duct, Y towards the branch (the last connector for elbows);
-        // connector i sits on connectors[i], facing it.
-        private FamilyInstance Fitting(string kind, RoutingPreferenceRuleGroupType group, Connector[] connectors, XYZ origin)
+        // Instance with origin 'meet' (else midway between the first two connectors), X towards the first duct, Y towards
+        // the branch (the last connector for elbows); connector i sits on connectors[i], facing it. Like the host, at a
+        // meeting point the duct ends are first trimmed or extended along their own axes onto the fitting's ports, which
+        // lie at the family's connector distances from that point.
+        private FamilyInstance Fitting(string kind, RoutingPreferenceRuleGroupType group, Connector[] connectors, XYZ meet)
         {
             FamilySymbol symbol = RuleSymbol(kind, connectors[0], group, connectors.Length);
+            XYZ origin = meet ?? Mid(connectors[0], connectors[1]);
+            double[] moves = meet == null ? new double[connectors.Length]
+                : Moves(kind, connectors, meet, symbol.family.definition.Connectors.Select(d => d.Origin.GetLength()).ToArray());
             XYZ x = -connectors[0].cs.BasisZ;
             XYZ y = -connectors[System.Math.Min(2, connectors.Length - 1)].cs.BasisZ;
             y = y - x * y.DotProduct(x);
@@ -243,9 +251,33 @@ namespace Autodesk.Revit.Creation
             FamilyInstance fi = Place(symbol, connectors[0], new Transform(origin, x, y, x.CrossProduct(y)));
             for (int i = 0; i < connectors.Length; i++)
             {
+                Seat(connectors[i], moves[i]);
                 Attach(fi.connectorManager.items[i], connectors[i]);
             }
             return fi;
+        }
+
+        // How far each duct end moves along its axis to lie 'distances[i]' short of 'point'; a duct left too short fails.
+        private static double[] Moves(string kind, Connector[] ends, XYZ point, double[] distances)
+        {
+            double[] moves = new double[ends.Length];
+            for (int i = 0; i < ends.Length; i++)
+            {
+                moves[i] = (point - ends[i].Origin).DotProduct(ends[i].cs.BasisZ) - distances[i];
+                if (((MEPCurve)ends[i].Owner).line.Length + moves[i] < 1e-3)
+                {
+                    throw Failed(kind);
+                }
+            }
+            return moves;
+        }
+
+        private static void Seat(Connector end, double move)
+        {
+            if (move != 0)
+            {
+                end.Origin = end.Origin + end.cs.BasisZ * move;
+            }
         }
 
         private static void Attach(Connector fitting, Connector target)

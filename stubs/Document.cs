@@ -244,12 +244,28 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    // Moving a duct does not drag connected neighbours.
+    // Like the host, joints hold when an element moves: the duct ends joined to it follow onto its connectors, and the
+    // ends of a moved duct that are joined to a fitting or terminal stay on its connectors (the duct stretches).
     public static partial class ElementTransformUtils
     {
         public static void MoveElement(Document document, ElementId elementToMove, XYZ translation)
         {
-            Get(document, elementToMove).TransformBy(Transform.CreateTranslation(translation));
+            Element e = Get(document, elementToMove);
+            e.TransformBy(Transform.CreateTranslation(translation));
+            foreach (Connector c in e.OwnConnectors.ToList())
+            {
+                foreach (Connector r in c.refs.ToList())
+                {
+                    if (r.Owner is MEPCurve)
+                    {
+                        r.Origin = c.Origin;
+                    }
+                    else if (e is MEPCurve)
+                    {
+                        c.Origin = r.Origin;
+                    }
+                }
+            }
         }
 
         public static void MoveElements(Document document, ICollection<ElementId> elementsToMove, XYZ translation)

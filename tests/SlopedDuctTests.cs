@@ -22,10 +22,12 @@ namespace WelviVio.HVAC.Tests
 
         private static Duct[] Ducts(Model m) => new FilteredElementCollector(m.Doc).OfClass(typeof(Duct)).Cast<Duct>().ToArray();
 
-        // The duct laid from a to b (either way round).
-        private static Duct At(Model m, XYZ a, XYZ b) => Ducts(m).Single(d =>
-            L(d).GetEndPoint(0).IsAlmostEqualTo(a, 1e-6) && L(d).GetEndPoint(1).IsAlmostEqualTo(b, 1e-6) ||
-            L(d).GetEndPoint(0).IsAlmostEqualTo(b, 1e-6) && L(d).GetEndPoint(1).IsAlmostEqualTo(a, 1e-6));
+        // The duct laid from a to b (either way round); an end at a fitting is trimmed back to its port, 0.5 ft.
+        private static Duct At(Model m, XYZ a, XYZ b) => Ducts(m).Single(d => Ends(d, a, b) || Ends(d, b, a));
+
+        private static bool Ends(Duct d, XYZ a, XYZ b) => Near(L(d).GetEndPoint(0), a, b) && Near(L(d).GetEndPoint(1), b, a);
+
+        private static bool Near(XYZ end, XYZ p, XYZ other) => end.IsAlmostEqualTo(p, 1e-6) || end.IsAlmostEqualTo(p + (other - p).Normalize() * 0.5, 1e-6);
 
         // Asserts that exactly one fitting joins exactly these ducts.
         private static void Joins(Model m, PartType part, params Duct[] ducts) =>

@@ -274,9 +274,9 @@ namespace WelviVio.HVAC.Tests
             Assert.Contains(duct.Id, joined);
             if (entry == 0)
             {
-                // The batch step goes on from the split point with the half kept as the main duct.
+                // The batch step goes on from the tee's port (0.7 ft short of the split point) with the half kept as the main duct.
                 Assert.Equal(new[] { duct.Id, branch.Id }, new[] { main.Id, joined[2] });
-                Assert.True(end.IsAlmostEqualTo(P(5, 0)));
+                Assert.True(end.IsAlmostEqualTo(P(4.3, 0)));
             }
         }
 
@@ -345,9 +345,11 @@ namespace WelviVio.HVAC.Tests
             FamilyInstance end = Terminal(m, P(15, 0), new XYZ(-1, 0, 0));
             FamilyInstance below = Terminal(m, P(5, 0, 7), XYZ.BasisZ);
             HYDuctConnect hdc = new HYDuctConnect();
-            Assert.Equal(new[] { 11, 111 }, new[] { hdc.CheckRelatePosition(duct, end).PositionType, hdc.CheckRelatePosition(end, duct).PositionType });
+            // Each classifier leaves its stub duct joined to the terminal, which takes one; it goes before the other runs.
+            Func<Revit.ConnVerticalTerminal, int> code = r => { m.Doc.Delete(r.ConnDuct.Id); return r.PositionType; };
+            Assert.Equal(new[] { 11, 111 }, new[] { code(hdc.CheckRelatePosition(duct, end)), code(hdc.CheckRelatePosition(end, duct)) });
             // 3 ft below: off the duct (29) and too far (200).
-            Assert.Equal(new[] { 29, 200 }, new[] { hdc.CheckRelatePosition(duct, below).PositionType, hdc.CheckRelatePosition(below, duct).PositionType });
+            Assert.Equal(new[] { 29, 200 }, new[] { code(hdc.CheckRelatePosition(duct, below)), code(hdc.CheckRelatePosition(below, duct)) });
         }
 
         [Fact]
