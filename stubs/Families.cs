@@ -17,6 +17,7 @@ namespace Autodesk.Revit.DB
         internal ConnectorProfileType Shape;
         internal double Width, Height, Radius;
         internal DuctSystemType System;
+        internal List<string[]> Bindings;   // { role, parameter name } (FAMILY_FORMAT.md)
     }
 
     internal class ParameterDefinition
@@ -36,6 +37,7 @@ namespace Autodesk.Revit.DB
         internal List<string> Symbols = new List<string>();
         internal List<ParameterDefinition> Parameters = new List<ParameterDefinition>();
         internal List<ConnectorDefinition> Connectors = new List<ConnectorDefinition>();
+        private static readonly string[] Roles = { "diameter", "width", "height", "angle" };
 
         internal static FamilyDefinition Read(string path)
         {
@@ -75,7 +77,8 @@ namespace Autodesk.Revit.DB
                             Width = double.Parse(f[3], ci),
                             Height = double.Parse(f[4], ci),
                             Radius = double.Parse(f[5], ci),
-                            System = f.Length > 6 ? (DuctSystemType)Enum.Parse(typeof(DuctSystemType), f[6].Trim()) : DuctSystemType.UndefinedSystemType,
+                            System = f.Length > 6 && f[6].Trim() != "" ? (DuctSystemType)Enum.Parse(typeof(DuctSystemType), f[6].Trim()) : DuctSystemType.UndefinedSystemType,
+                            Bindings = f.Length > 7 ? f[7].Split(',').Select(b => b.Split(':').Select(t => t.Trim()).ToArray()).ToList() : new List<string[]>(),
                         };
                         def.Connectors.Add(c);
                         break;
@@ -84,6 +87,10 @@ namespace Autodesk.Revit.DB
             if (def.Symbols.Count == 0)
             {
                 def.Symbols.Add(def.Name);
+            }
+            if (def.Connectors.SelectMany(c => c.Bindings).Any(b => b.Length != 2 || !Roles.Contains(b[0]) || !def.Parameters.Any(p => p.Name == b[1])))
+            {
+                throw new InvalidDataException(path + ": a connector binding needs a role and a parameter declared by a param line.");
             }
             return def;
         }
@@ -252,7 +259,7 @@ namespace Autodesk.Revit.DB
 
         internal double LevelElevation => (doc?.GetElement(levelId) as Level)?.Elevation ?? 0;
 
-        // Connectors from the symbol's family, placed by the instance transform.
+        // Connectors from the symbol's family, placed by the instance transform; bound ports follow the instance's parameters.
         private void MakeConnectors()
         {
             connectorManager.items.Clear();
@@ -269,6 +276,37 @@ namespace Autodesk.Revit.DB
                     system = d.System,
                 };
                 connectorManager.items.Add(c);
+            }
+            foreach (Parameter p in parameters.Where(p => p.BuiltIn == BuiltInParameter.INVALID))
+            {
+                p.changed = q => Bind(q.Definition.Name);
+            }
+            Bind(null);
+        }
+
+        // Re-places the ports bound to the named parameter (every bound port for null) from its value, in the instance's
+        // transform (FAMILY_FORMAT.md): a size, or for an angle the direction turned about Z and the origin on it.
+        private void Bind(string name)
+        {
+            List<ConnectorDefinition> defs = symbol.family.definition.Connectors;
+            for (int i = 0; i < defs.Count; i++)
+            {
+                Connector c = connectorManager.items[i];
+                foreach (string[] b in defs[i].Bindings.Where(b => name == null || b[1] == name))
+                {
+                    double v = LookupParameter(b[1]).AsDouble();
+                    switch (b[0])
+                    {
+                        case "diameter": c.radius = v / 2; break;
+                        case "width": c.width = v; break;
+                        case "height": c.height = v; break;
+                        default:
+                            XYZ dir = new XYZ(Math.Cos(v), (defs[i].Direction.Y < 0 ? -1 : 1) * Math.Sin(v), 0);
+                            c.cs = transform.Multiply(Connector.Frame(dir * defs[i].Origin.GetLength(), dir, XYZ.BasisZ));
+                            c.cs.BasisX = c.cs.BasisY.CrossProduct(c.cs.BasisZ);
+                            break;
+                    }
+                }
             }
         }
 

@@ -30,6 +30,9 @@ namespace WelviVio.HVAC.Tests
             Assert.True(new HYDuctConnect().NewElbowFitting(new[] { d1, d2 }, ref msg));
             FamilyInstance elbow = Assert.Single(m.Fittings());
             Assert.Equal(new[] { d1.Id, d2.Id }, Joined(elbow).OrderBy(id => id.IntegerValue));
+            // The elbow sits at the corner (12, 0); the duct ends are trimmed onto its ports, 0.5 ft from it.
+            Assert.True(P(11.5, 0).IsAlmostEqualTo(((LocationCurve)d1.Location).Curve.GetEndPoint(1)));
+            Assert.True(P(12, 0.5).IsAlmostEqualTo(((LocationCurve)d2.Location).Curve.GetEndPoint(0)));
         }
 
         [Fact]

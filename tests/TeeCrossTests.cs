@@ -33,7 +33,8 @@ namespace WelviVio.HVAC.Tests
 
         private static int[] Ids(params Element[] elements) => elements.Select(e => e.Id.IntegerValue).OrderBy(i => i).ToArray();
 
-        // J5: a tee family with "连接管径" parameters, run picked twice (split), branch perpendicular.
+        // J5: a tee family with "连接管径" parameters, run picked twice (split), branch perpendicular; the ports take the
+        // 500 x 250 size written to them.
         [Fact]
         public void TeeYSplitsRunAndJoinsThreeDucts()
         {
@@ -41,6 +42,11 @@ namespace WelviVio.HVAC.Tests
             FamilySymbol fs = m.Symbol("连接件", "矩形连接管径三通");
             Duct run = m.Duct(P(0, 0), P(20, 0));
             Duct branch = m.Duct(P(10, 2), P(10, 10));
+            foreach (Duct d in new[] { run, branch })
+            {
+                d.get_Parameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM).Set(500 * Mm);
+                d.get_Parameter(BuiltInParameter.RBS_CURVE_HEIGHT_PARAM).Set(250 * Mm);
+            }
             string msg = "";
             FamilyInstance tee = new HYDuctConnect().NewTeeFittingY(new[] { run, run, branch }, new[] { P(5, 0), P(15, 0), P(10, 5) }, fs, ref msg);
             Assert.Equal("", msg);
@@ -73,16 +79,16 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(Ducts(m)), Reached(tee));
         }
 
-        // J9: Y tee from a name list through the wrapper; two branches at ±60°.
+        // J9: Y tee from a name list through the wrapper; two branches at ±30°, where the written angles turn the outlets.
         [Fact]
         public void YShapeTeeJoinsMainAndTwoBranches()
         {
             Model m = new Model();
             Duct main = m.Duct(P(-10, 0), P(-1, 0), true);
-            Duct d2 = m.Duct(P(1, 1.732), P(5, 8.66), true);
-            Duct d3 = m.Duct(P(1, -1.732), P(5, -8.66), true);
+            Duct d2 = m.Duct(P(1.732, 1), P(8.66, 5), true);
+            Duct d3 = m.Duct(P(1.732, -1), P(8.66, -5), true);
             string msg = "";
-            Assert.True(new HYDuctConnect().IsConnecteddByYShapeTee(new[] { main, d2, d3 }, new[] { P(-5, 0), P(3, 5.196), P(3, -5.196) }, YNames, ref msg));
+            Assert.True(new HYDuctConnect().IsConnecteddByYShapeTee(new[] { main, d2, d3 }, new[] { P(-5, 0), P(5.196, 3), P(5.196, -3) }, YNames, ref msg), msg);
             Assert.Equal(Ids(main, d2, d3), Reached(Fitting(m, YNames[0])));
         }
 
@@ -99,7 +105,8 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(StringLookup.StringTable.X2K0jxwlr4(3582), msg);
         }
 
-        // J10: maker cross through the wrapper, four ducts ending short of the crossing.
+        // J10: maker cross through the wrapper, four 400 mm ducts ending short of the crossing: the ports take the size
+        // written to them and the duct ends follow onto them, with no transitions.
         [Fact]
         public void CrossJoinsFourDucts()
         {
@@ -108,9 +115,15 @@ namespace WelviVio.HVAC.Tests
             Duct a2 = m.Duct(P(11, 0), P(20, 0), true);
             Duct b1 = m.Duct(P(10, -10), P(10, -1), true);
             Duct b2 = m.Duct(P(10, 1), P(10, 10), true);
+            foreach (Duct d in new[] { a1, a2, b1, b2 })
+            {
+                d.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM).Set(400 * Mm);
+            }
             string msg = "";
             Assert.True(new HYDuctConnect().IsConnecteddByCross(new[] { a1, a2, b1, b2 }, new[] { P(5, 0), P(15, 0), P(10, -5), P(10, 5) }, CrossNames, ref msg));
-            Assert.Equal(Ids(a1, a2, b1, b2), Reached(Fitting(m, CrossNames[0])));
+            FamilyInstance cross = Assert.Single(m.Fittings());
+            Assert.Equal(Ids(a1, a2, b1, b2), Joined(cross).Select(id => id.IntegerValue).OrderBy(i => i));
+            Assert.All(cross.MEPModel.ConnectorManager.Connectors.Cast<Connector>(), c => Assert.True(c.AllRefs.Cast<Connector>().Single().Origin.IsAlmostEqualTo(c.Origin)));
         }
 
         // J10: the duct type's routing cross; both through ducts are split at the crossing.

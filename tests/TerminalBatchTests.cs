@@ -364,6 +364,18 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(2, Ducts(m).Length);
         }
 
+        // J17 batch step (Pro.cs:343): a side terminal already joined takes no second duct; the step gives null.
+        [Fact]
+        public void BatchTakeoffStepRefusesJoinedTerminal()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(20, 0));
+            FamilyInstance side = Side(m, P(5, 4), -XYZ.BasisY);
+            Duct stub = Duct.Create(m.Doc, m.Rect.Id, m.Level.Id, Conn(side), P(5, 6));
+            Assert.Null(new HYDuctConnect().DuctConnectAirTerminalTakeOff(duct, side, true, 0));
+            Assert.Equal(new[] { stub.Id }, Conn(side).AllRefs.Cast<Connector>().Select(c => c.Owner.Id));
+        }
+
         // J27: same shape copies the source duct; a round branch from a rectangular duct looks for
         // its type by hidden markers (Util:2093) and keeps the source type; oval throws GetString(198).
         [Theory]
