@@ -22,12 +22,13 @@ namespace WelviVio.HVAC.Tests
 
         private static Duct[] Ducts(Model m) => new FilteredElementCollector(m.Doc).OfClass(typeof(Duct)).Cast<Duct>().ToArray();
 
-        // The duct laid from a to b (either way round); an end at a fitting is trimmed back to its port, 0.5 ft.
-        private static Duct At(Model m, XYZ a, XYZ b) => Ducts(m).Single(d => Ends(d, a, b) || Ends(d, b, a));
+        // The duct laid from a to b (either way round); an end at a fitting placed there is trimmed back to its port, 0.5 ft.
+        private static Duct At(Model m, XYZ a, XYZ b) => Ducts(m).Single(d => Ends(m, d, a, b) || Ends(m, d, b, a));
 
-        private static bool Ends(Duct d, XYZ a, XYZ b) => Near(L(d).GetEndPoint(0), a, b) && Near(L(d).GetEndPoint(1), b, a);
+        private static bool Ends(Model m, Duct d, XYZ a, XYZ b) => End(m, L(d).GetEndPoint(0), a, b) && End(m, L(d).GetEndPoint(1), b, a);
 
-        private static bool Near(XYZ end, XYZ p, XYZ other) => end.IsAlmostEqualTo(p, 1e-6) || end.IsAlmostEqualTo(p + (other - p).Normalize() * 0.5, 1e-6);
+        private static bool End(Model m, XYZ end, XYZ p, XYZ other) =>
+            end.IsAlmostEqualTo(m.Fittings().Any(f => ((LocationPoint)f.Location).Point.IsAlmostEqualTo(p, 1e-6)) ? p + (other - p).Normalize() * 0.5 : p, 1e-6);
 
         // Asserts that exactly one fitting joins exactly these ducts.
         private static void Joins(Model m, PartType part, params Duct[] ducts) =>
