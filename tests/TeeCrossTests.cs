@@ -60,6 +60,22 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(Ducts(m)), Reached(Fitting(m, TeeNames[0])));
         }
 
+        // J6: a smaller branch (Ø200 on Ø300) takes the second name of the style's list.
+        [Fact]
+        public void TeeByNameTakesSecondFamilyForSmallerBranch()
+        {
+            Model m = new Model();
+            Duct run = m.Duct(P(0, 0), P(20, 0), true);
+            Duct branch = m.Duct(P(10, 2), P(10, 10), true);
+            branch.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM).Set(200 * Mm);
+            List<string> names = new ConnectDuctManage().GetFittingNames(ConnectDuctStyle.TShapeTee);
+            string msg = "";
+            FamilyInstance tee = new HYDuctConnect().NewTeeFittingT(new[] { run, run, branch }, new[] { P(5, 0), P(15, 0), P(10, 5) }, names, ref msg);
+            Assert.Equal("", msg);
+            Assert.Equal(names[1], tee.Symbol.Family.Name);
+            Assert.Equal(Ids(Ducts(m)), Reached(tee));
+        }
+
         // J7: HT tee on a horizontal run with a riser.
         [Fact]
         public void HTTeeJoinsRiserToRun()
