@@ -127,17 +127,19 @@ namespace WelviVio.HVAC.Tests
         }
 
         [Fact]
-        public void TeeOnRectangularDuctStopsAtHiddenWidthName()
+        public void TeeJoinsTerminalBesideRectangularDuct()
         {
-            // NewTeeFittingT writes the tee's width under StringTable 2120 (HYDuctConnect.11.cs:142), which no family names.
+            // 21.cs:169 on a duct sized like the terminal: "H型三通: 标准" (loaded in the project) is sized through 高度1-3.
             Model m = new Model();
             m.Symbol("连接件", "H型三通");
             Duct duct = m.Duct(P(0, 0), P(10, 0));
             FamilyInstance terminal = Terminal(m, P(5, 3), new XYZ(0, -1, 0));
             string msg = "";
             Assert.True(new HYDuctConnect().ConnectAirTerminalByTee(duct, terminal, P(0, 0), ref msg, 0));
-            Assert.Equal("主管被占用，请重新调整支管B!", msg);
-            Assert.Empty(Joined(Assert.Single(Fittings(m))));
+            Assert.Equal("", msg);
+            ElementId[] joined = Joined(Assert.Single(Fittings(m)));
+            Assert.Equal(new[] { duct.Id, Joined(terminal).Single() }, new[] { joined[0], joined[2] });
+            Assert.Equal(3, joined.Distinct().Count());
         }
 
         [Theory]
@@ -283,7 +285,7 @@ namespace WelviVio.HVAC.Tests
         [Fact]
         public void TeeWithAlignmentSplitsDuctAtTerminalAxis()
         {
-            // 28.cs:31 (beFlex passed); the HT tee it then places is not joined yet (message 2736 from CheckConnLocation, 6.cs:334).
+            // 28.cs:31 (beFlex passed); the HT tee (AngleFittingOption.Teename_HT) joins both halves and the branch.
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Junctions, "连接件", "矩形三通");
             m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
@@ -294,6 +296,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(5, ((LocationCurve)duct.Location).Curve.Length, 6);
             Duct branch = (Duct)m.Doc.GetElement(Joined(terminal).Single());
             Assert.True(((LocationCurve)branch.Location).Curve.GetEndPoint(0).IsAlmostEqualTo(P(5, 0)));
+            Assert.Equal(3, Joined(Assert.Single(Fittings(m), f => f.Symbol.Family.Name == WelviVio.Revit.HVAC.AngleFittingOption.Teename_HT)).Distinct().Count());
         }
 
         [Fact]
