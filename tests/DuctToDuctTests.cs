@@ -235,10 +235,13 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(d2, link), JoinedIds(fittings[1]));
             Assert.Equal(2, m.Fittings().Length);
 
-            // A second call on the joined pair is refused and its sub-transaction undoes the link it drew.
-            Assert.Null(new HYDuctConnect().NewLHWFitting(new[] { d1, d2 }, true, fs, ref msg));
+            // A pair whose picked end is already joined is refused after the link is drawn; the rollback undoes the link.
+            Duct d3 = m.Duct(P(0, 20), P(10, 20));
+            Duct d4 = m.Duct(P(12.05, 22.05), P(22, 22.05));
+            m.Duct(P(10, 20), P(10, 15)).ConnectorManager.Lookup(0).ConnectTo(d3.ConnectorManager.Lookup(1));
+            Assert.Null(new HYDuctConnect().NewLHWFitting(new[] { d3, d4 }, true, fs, ref msg));
             Assert.StartsWith("风管拾取错误", msg);
-            Assert.Equal(3, new FilteredElementCollector(m.Doc).OfClass(typeof(Duct)).GetElementCount());
+            Assert.Equal(6, new FilteredElementCollector(m.Doc).OfClass(typeof(Duct)).GetElementCount());
             Assert.Equal(2, m.Fittings().Length);
         }
 

@@ -54,9 +54,10 @@ namespace WelviVio.HVAC.Tests
             // The riser from the terminal ends in the takeoff, which sits on the duct's bottom face.
             Assert.Equal(Joined(terminal), Joined(takeoff));
             Assert.Equal(10 - 100 * Mm, takeoff.MEPModel.ConnectorManager.Lookup(2).Origin.Z, 6);
-            // Top alignment leaves the riser on the duct axis and the terminal (issue 19.1).
+            // Top alignment leaves the riser between the takeoff's tap and the terminal (issue 19.1).
             Curve riser = ((LocationCurve)m.Doc.GetElement(Joined(terminal).Single()).Location).Curve;
-            Assert.Equal(new[] { 10.0, 7.0 }, new[] { riser.GetEndPoint(0).Z, riser.GetEndPoint(1).Z });
+            Assert.Equal(10 - 100 * Mm, riser.GetEndPoint(0).Z, 6);
+            Assert.Equal(7, riser.GetEndPoint(1).Z, 6);
         }
 
         [Fact]
@@ -72,7 +73,8 @@ namespace WelviVio.HVAC.Tests
             ElementId[][] joined = Fittings(m).Select(Joined).ToArray();
             Assert.Equal(new[] { Joined(terminal).Single(), duct.Id }, new[] { joined[0][0], joined[1][0] });
             Curve riser = ((LocationCurve)m.Doc.GetElement(joined[0].Intersect(joined[1]).Single()).Location).Curve;
-            Assert.Equal(new[] { 13.5, 10.0 }, new[] { riser.GetEndPoint(0).Z, riser.GetEndPoint(1).Z });
+            // from the stub's height (13.5) to the duct's (10), each end on its elbow's port 0.5 ft from the corner
+            Assert.Equal(new[] { 13.0, 10.5 }, new[] { riser.GetEndPoint(0).Z, riser.GetEndPoint(1).Z }.Select(z => Math.Round(z, 6)));
         }
 
         [Fact]
@@ -314,7 +316,7 @@ namespace WelviVio.HVAC.Tests
             Assert.True(new HYDuctConnect().ConnectAirTerminalByTee(duct, terminal, P(0, 0), ref msg, 1, false));
             Assert.Equal(5, ((LocationCurve)duct.Location).Curve.Length, 6);
             Duct branch = (Duct)m.Doc.GetElement(Joined(terminal).Single());
-            Assert.True(((LocationCurve)branch.Location).Curve.GetEndPoint(0).IsAlmostEqualTo(P(5, 0)));
+            Assert.True(((LocationCurve)branch.Location).Curve.GetEndPoint(0).IsAlmostEqualTo(P(5, 0.7)));   // on the tee's branch port
             Assert.Equal(3, Joined(Assert.Single(Fittings(m), f => f.Symbol.Family.Name == WelviVio.Revit.HVAC.AngleFittingOption.Teename_HT)).Distinct().Count());
         }
 
