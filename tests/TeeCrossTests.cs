@@ -73,7 +73,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(Ducts(m)), Joined(tee).Select(id => id.IntegerValue).OrderBy(i => i));
         }
 
-        // J6: T tee through the ConnectDuctsByFitting wrapper; the offset branch gets a transition.
+        // J6: T tee through the ConnectDuctsByFitting wrapper.
         [Fact]
         public void RoundAngleTeeSplitsMainAndJoinsBranch()
         {
@@ -99,6 +99,9 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal("", msg);
             Assert.Equal(names[1], tee.Symbol.Family.Name);
             Assert.Equal(Ids(Ducts(m)), Reached(tee));
+            Connector port = tee.MEPModel.ConnectorManager.Lookup(3);
+            Assert.Equal(200 * Mm, port.Radius * 2, 6);
+            Assert.Equal(branch.Id, Assert.Single(port.AllRefs.Cast<Connector>()).Owner.Id);
         }
 
         // J7: HT tee on a horizontal run with a riser.
