@@ -15,7 +15,7 @@ namespace WelviVio.HVAC.Tests
         private static readonly List<string> YNames = new List<string> { "HY_Bevel_RoundTeeJunction_圆形_上左_左上法兰", "HY_Bevel_RoundTeeJunction_圆形_上左_左下直接连接", "HY_Bevel_RoundTeeJunction_圆形_上左_左中法兰" };
         private static readonly List<string> CrossNames = new List<string> { "HY_Bevel_RoundCrossJunction_上直连法兰_左上法兰", "HY_Bevel_RoundCrossJunction_上直连法兰_左下直连", "HY_Bevel_RoundCrossJunction_上直连法兰_左中法兰" };
 
-        // F/HF tee names as 18.cs CollectTeeFittingInputs passes them (maker constants LBL_NEW_YTEE...); only the first is shipped.
+        // F/HF tee names as 18.cs CollectTeeFittingInputs passes them (maker constants LBL_NEW_YTEE...); [1] and [2] are rectangular (18.cs passes them for rectangular mains).
         private static readonly List<string> FNames = new List<string> { "Y型三通", "Y型三通(上)", "Y型三通(下)" };
 
         // A rectangular T tee (ConnectDuctManage RightAngleTee) for the 6.cs entries, which take any family name.
