@@ -243,7 +243,7 @@ namespace WelviVio.HVAC
                 vDuctPipe.ChangeFirstTransition(familySymbol);
                 doc.Regenerate();
 
-                var familySymbolYDF = connectDuct.GetFamilySymbol("风管转换_50直段.rfa", doc, ref fileError);
+                var familySymbolYDF = connectDuct.GetFamilySymbol("风管转换_50直段", doc, ref fileError);
                 if (familySymbolYDF != null)
                 {
                     // This checks and activates familySymbol, not familySymbolYDF, so the

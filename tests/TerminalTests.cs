@@ -178,12 +178,15 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(expected, msg);
         }
 
-        [Fact]
-        public void DuctJoinsLargerTerminalByTransition()
+        // A round terminal takes the round-to-rectangular transition (30.cs:236).
+        [Theory]
+        [InlineData(800)]
+        [InlineData(0)]
+        public void DuctJoinsLargerTerminalByTransition(int width)
         {
             Model m = new Model();
             Duct duct = m.Duct(P(10, 0), P(10, 4));
-            FamilyInstance terminal = Terminal(m, P(10, 5), new XYZ(0, -1, 0), 800 * Mm, 400 * Mm);
+            FamilyInstance terminal = Terminal(m, P(10, 5), new XYZ(0, -1, 0), width * Mm, 500 * Mm);
             new HYDuctConnect().ConnectDuctAndTerminal(duct, terminal.MEPModel.ConnectorManager.Lookup(1));
             FamilyInstance transition = Assert.Single(Fittings(m));
             Assert.Equal(new[] { duct.Id, terminal.Id }, Joined(transition).OrderBy(id => id.IntegerValue));
