@@ -62,6 +62,21 @@ namespace WelviVio.HVAC.Tests
             Assert.True(Conn(t1).IsConnected && Conn(t2).IsConnected);
         }
 
+        // 25.cs:132: with no family handed in, the batch step takes the shipped 矩形直管弯弯交叉管1 for two rectangular branches.
+        [Fact]
+        public void BatchCrossTakesShippedRectangularCross()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance t1 = Side(m, P(5, 4), -XYZ.BasisY);
+            FamilyInstance t2 = Side(m, P(5, -4), XYZ.BasisY);
+            XYZ end = P(10, 0);
+            Assert.Equal(2, new HYDuctConnect().DuctConnectAirTerminalCross(ref duct, t1, t2, ref end, 0, P(0, 0), null).Count);
+            FamilyInstance cross = Assert.Single(Named(m, "矩形直管弯弯交叉管1"));
+            Assert.Equal(4, Joined(cross).Distinct().Count());
+            Assert.True(Conn(t1).IsConnected && Conn(t2).IsConnected);
+        }
+
         [Fact]
         public void BatchCrossReturnsBranchesAndKeepsOneHalf()
         {

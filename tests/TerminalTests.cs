@@ -102,14 +102,34 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(duct.Id, Assert.Single(joined).Id);
         }
 
-        [Fact]
-        public void TransitionJoinsLargerTerminal()
+        [Theory]
+        [InlineData(800, "风管转换_矩形转矩形_常规")]
+        [InlineData(0, "风管转换_圆形转矩形_常规")]
+        public void TransitionJoinsLargerTerminal(int width, string family)
         {
             Model m = new Model();
             Duct duct = m.Duct(P(0, 0), P(10, 0));
-            FamilyInstance terminal = Terminal(m, P(10, 5), new XYZ(0, -1, 0), 800 * Mm, 400 * Mm);
+            FamilyInstance terminal = Terminal(m, P(10, 5), new XYZ(0, -1, 0), width * Mm, 500 * Mm);
             Duct branch = new HYDuctConnect().DuctTransitionConnectTerminal(duct, terminal, m.Doc, P(10, 5), P(10, 0), out FamilyInstance transition);
+            Assert.Equal(family, transition.Symbol.Family.Name);
             Assert.Equal(new[] { terminal.Id, branch.Id }, Joined(transition).OrderBy(id => id.IntegerValue));
+        }
+
+        // 29.cs:297/313: a terminal beside the duct takes the shipped takeoff of the duct's shape, at the end of an elbowed branch.
+        [Theory]
+        [InlineData(false, "直接头均匀送风段管-setup")]
+        [InlineData(true, "段管-均分3侧送+连管")]
+        public void TakeoffJoinsTerminalBesideDuct(bool round, string family)
+        {
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
+            Duct duct = m.Duct(P(0, 0), P(10, 0), round);
+            FamilyInstance terminal = Terminal(m, P(5, 3, 7), XYZ.BasisZ, 200 * Mm, 200 * Mm);
+            string msg = "";
+            Assert.True(new HYDuctConnect().DuctConnectAirTerminalTakeOff(duct, terminal, ref msg, 0, false), msg);
+            FamilyInstance takeoff = Assert.Single(Fittings(m), f => f.Symbol.Family.Name == family);
+            FamilyInstance elbow = Assert.Single(Fittings(m), f => f.Symbol.Family.Name == "矩形弯头");
+            Assert.Equal(new[] { Joined(terminal).Single(), Joined(takeoff).Single() }, Joined(elbow));
         }
 
         [Fact]
@@ -145,6 +165,21 @@ namespace WelviVio.HVAC.Tests
             Assert.True(new HYDuctConnect().DuctConnectAirTerminalTakeOff(duct, terminal, ref msg, 0, false));
             Assert.False(new HYDuctConnect().DuctConnectAirTerminalTakeOff(duct, terminal, ref msg, 0, false));
             Assert.Equal(WelviVio.Prompts.风口连接失败, msg);
+        }
+
+        [Fact]
+        public void HTTeeJoinsSmallerTerminalBesideRectangularDuct()
+        {
+            // 21.cs:257: a branch smaller than the duct takes the HT tee (AngleFittingOption.Teename_HT).
+            Model m = new Model();
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = Terminal(m, P(5, 3), new XYZ(0, -1, 0), 200 * Mm, 100 * Mm);
+            string msg = "";
+            Assert.True(new HYDuctConnect().ConnectAirTerminalByTee(duct, terminal, P(0, 0), ref msg, 0));
+            Assert.Equal("", msg);
+            FamilyInstance tee = Assert.Single(Fittings(m));
+            Assert.Equal(WelviVio.Revit.HVAC.AngleFittingOption.Teename_HT, tee.Symbol.Family.Name);
+            Assert.Equal(new[] { duct.Id, Joined(terminal).Single() }, Joined(tee).Take(3).Where((id, i) => i != 1));
         }
 
         [Fact]
