@@ -204,7 +204,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(riser, b1, b2), Reached(tee));
         }
 
-        // J6 (6.cs): wide-edge T tee by family name; the run picked twice is split, the branch (off the moved tee's outlet) gets a transition.
+        // J6 (6.cs): wide-edge T tee by family name; the run picked twice is split, the branch joins the tee's port directly.
         [Fact]
         public void NamedTTeeSplitsRunAndJoinsBranch()
         {
@@ -216,6 +216,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal("", msg);
             Assert.Equal(3, Ducts(m).Length);
             Assert.Equal(Ids(Ducts(m)), Reached(tee));
+            Assert.Equal(branch.Id, Assert.Single(tee.MEPModel.ConnectorManager.Lookup(3).AllRefs.Cast<Connector>()).Owner.Id);
         }
 
         // J6, both entries: two run ducts along +Y, so the tee turns about its main port placed on the main duct's end.
@@ -237,7 +238,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(ducts), Reached(tee));
         }
 
-        // J6 (5.cs): a branch drawn to the main duct's centre line lies behind the tee's side port; a transition joins it.
+        // J6 (5.cs): a branch drawn to the main duct's centre line lies behind the tee's side port, on its axis; it joins the port.
         [Fact]
         public void TTeeJoinsBranchDrawnToMainAxis()
         {
