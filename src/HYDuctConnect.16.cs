@@ -300,6 +300,7 @@ namespace WelviVio.HVAC
                     if (terminalConnType == 0)
                     {
                         newDuct = HYRevitTools.NewDuct(hyDuct.Piping, pointOnLine, conn.Origin);
+                        ConnectNearConnector(conn, newDuct);
                     }
                     else
                     {

@@ -836,6 +836,7 @@ namespace WelviVio.HVAC
                 }
 
                 doc.Create.NewElbowFitting(conn1, conn2);
+                ConnectNearConnector(airColn, tmpDuct);
                 ret = true;
             }
             catch (Exception)

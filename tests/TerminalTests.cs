@@ -238,14 +238,14 @@ namespace WelviVio.HVAC.Tests
         }
 
         [Theory]
-        [InlineData(0, true)]
-        [InlineData(1, false)]
-        [InlineData(2, true)]
-        [InlineData(3, true)]
-        [InlineData(4, false)]
-        public void ElbowEntriesJoinTerminalBesideDuctEnd(int entry, bool stubJoinsTerminal)
+        [InlineData(0)]
+        [InlineData(1)]
+        [InlineData(2)]
+        [InlineData(3)]
+        [InlineData(4)]
+        public void ElbowEntriesJoinTerminalBesideDuctEnd(int entry)
         {
-            // New.cs:436, New.cs:752, 19.cs:32, 16.cs:181, 16.cs:279; New.cs:752 and 16.cs:279 never join the stub to the terminal.
+            // New.cs:436, New.cs:752, 19.cs:32, 16.cs:181, 16.cs:279.
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
             Duct duct = m.Duct(P(0, 0), P(10, 0));
@@ -260,7 +260,9 @@ namespace WelviVio.HVAC.Tests
             Assert.True(ok, msg);
             ElementId[] joined = Joined(Assert.Single(Fittings(m)));
             Assert.Equal(duct.Id, joined[0]);
-            Assert.Equal(stubJoinsTerminal, Joined(terminal).Contains(joined[1]));
+            Assert.Equal(new[] { joined[1] }, Joined(terminal));
+            Connector port = terminal.MEPModel.ConnectorManager.Connectors.Cast<Connector>().Single();
+            Assert.True(port.Origin.IsAlmostEqualTo(port.AllRefs.Cast<Connector>().Single().Origin));
         }
 
         [Theory]
