@@ -244,8 +244,9 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    // Like the host, joints hold when an element moves: the duct ends joined to it follow onto its connectors, and the
-    // ends of a moved duct that are joined to a fitting or terminal stay on its connectors (the duct stretches).
+    // Like the host, joints hold when an element moves: the duct ends joined to it follow onto its connectors. A moved
+    // duct carries the fittings joined to it along, and the duct ends on their other ports follow (those ducts stretch);
+    // its ends joined to a terminal or equipment stay on its connectors (the duct stretches).
     public static partial class ElementTransformUtils
     {
         public static void MoveElement(Document document, ElementId elementToMove, XYZ translation)
@@ -259,6 +260,14 @@ namespace Autodesk.Revit.DB
                     if (r.Owner is MEPCurve)
                     {
                         r.Origin = c.Origin;
+                    }
+                    else if (e is MEPCurve && (r.Owner as FamilyInstance)?.MEPModel is MechanicalFitting)
+                    {
+                        r.Owner.TransformBy(Transform.CreateTranslation(translation));
+                        foreach (Connector f in r.Owner.OwnConnectors.Where(f => f != r))
+                        {
+                            f.refs.Where(o => o.Owner is MEPCurve).ToList().ForEach(o => o.Origin = f.Origin);
+                        }
                     }
                     else if (e is MEPCurve)
                     {

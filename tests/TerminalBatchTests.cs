@@ -297,6 +297,48 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(made ? 1 : 0, Named(m, "批量三通").Length);
         }
 
+        /// <summary>Every joined port of the fittings sits on its partner.</summary>
+        private static void AssertSeated(Model m) => Assert.All(m.Fittings().SelectMany(f => f.MEPModel.ConnectorManager.Connectors.Cast<Connector>()),
+            c => Assert.All(c.AllRefs.Cast<Connector>(), r => Assert.True(r.Origin.IsAlmostEqualTo(c.Origin, 1e-4))));
+
+        // Flex (terminalConnType 1): each riser ends 50 mm above its terminal on an H_弯头 outlet piece, type 斜三通
+        // for a rectangular outlet, joined to both (29.cs CreateTransitionDuct).
+        [Fact]
+        public void BatchTakeoffFlexJoinsOutletPiece()
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(20, 0));
+            List<FamilyInstance> terminals = new List<FamilyInstance> { Ceiling(m, P(6, 2, 8)), Ceiling(m, P(14, -2, 8)) };
+            Assert.Equal(2, new HYDuctConnectUtil().BatchConnTerminalByTakeOff(duct, terminals, 1, 1));
+            FamilyInstance[] pieces = Named(m, "H_弯头");
+            Assert.Equal(terminals.Select(t => t.Id), pieces.Select(f => Joined(f)[0]));
+            Assert.All(pieces, f => Assert.Equal("斜三通", f.Symbol.Name));
+            Assert.All(pieces, f => Assert.IsType<Duct>(m.Doc.GetElement(Joined(f)[1])));
+            Assert.Equal(2, Named(m, "矩形弯头").Length);
+            AssertSeated(m);
+        }
+
+        // SetConnectOffset (24.cs:402) moves the joined 200 high level branch to the top (0) or bottom (2) of a 400 high
+        // duct: its takeoff and elbow go with it, the riser stretches from the elbow to the terminal.
+        [Theory]
+        [InlineData(0, 10.328)]
+        [InlineData(2, 9.672)]
+        public void BatchTakeoffAlignsLevelBranch(int alignType, double z)
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(20, 0));
+            duct.get_Parameter(BuiltInParameter.RBS_CURVE_HEIGHT_PARAM).Set(400 * Mm);
+            FamilyInstance ceiling = Ceiling(m, P(6, 2, 8));
+            Assert.Equal(1, new HYDuctConnectUtil().BatchConnTerminalByTakeOff(duct, new List<FamilyInstance> { ceiling }, 0, alignType));
+            Duct riser = (Duct)Conn(ceiling).AllRefs.Cast<Connector>().Single().Owner;
+            FamilyInstance elbow = Assert.Single(Named(m, "矩形弯头"));
+            Duct level = (Duct)m.Doc.GetElement(Joined(elbow).Single(id => id != riser.Id));
+            Assert.All(level.ConnectorManager.Connectors.Cast<Connector>(), c => Assert.Equal(z, c.Origin.Z, 3));
+            Assert.Equal(2, m.Fittings().Count(f => f.MEPModel is MechanicalFitting && Joined(f).Contains(level.Id)));
+            Assert.Equal(new[] { z - 0.5, 8 }, riser.ConnectorManager.Connectors.Cast<Connector>().Select(c => Math.Round(c.Origin.Z, 3)));
+            AssertSeated(m);
+        }
+
         // Joint modes 22 (DirectSideConnectTerminal) and 33 (DirectConnectTerminal) both take the
         // takeoff family by the hidden name GetString(7164) (Util:2616, 1866 -> 2914/2924); 44 is no mode.
         [Theory]
