@@ -364,7 +364,7 @@ public partial class HYDuctConnect
                         }
 
 
-                        ((LocationPoint)tee.Location).Point = new XYZ(terminalConnect.Origin.X, terminalConnect.Origin.Y, ((LocationPoint)tee.Location).Point.Z);
+                        ((LocationPoint)tee.Location).Point = new XYZ(connPoint.X, connPoint.Y, ((LocationPoint)tee.Location).Point.Z);
 
                         if (!beFlex)
                         {

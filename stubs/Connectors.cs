@@ -123,6 +123,11 @@ namespace Autodesk.Revit.DB
             {
                 throw new Exceptions.InvalidOperationException("The connector is already connected.");
             }
+            // Like the host, a fitting joined to another fitting away from it moves onto it (its duct ends follow).
+            if (owner is FamilyInstance fi && fi.MEPModel is MechanicalFitting && connector.owner is FamilyInstance && !Origin.IsAlmostEqualTo(connector.Origin))
+            {
+                ElementTransformUtils.MoveElement(owner.Document, owner.Id, connector.Origin - Origin);
+            }
             if (!refs.Contains(connector))
             {
                 refs.Add(connector);

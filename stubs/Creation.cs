@@ -102,7 +102,10 @@ namespace Autodesk.Revit.Creation
                 : s1 != ConnectorProfileType.Oval && s2 != ConnectorProfileType.Oval ? RoutingPreferenceRuleGroupType.TransitionsRectangularToRound
                 : s1 == ConnectorProfileType.Round || s2 == ConnectorProfileType.Round ? RoutingPreferenceRuleGroupType.TransitionsOvalToRound
                 : RoutingPreferenceRuleGroupType.TransitionsRectangularToOval;
-            return Fitting("transition", group, c, null);
+            // Like the host, between duct ends apart it keeps its family's length: it sits on the first end, and the
+            // second is drawn along its axis onto the other port (as if both axes met at the first end).
+            bool apart = connector2.Owner is MEPCurve && !connector1.Origin.IsAlmostEqualTo(connector2.Origin);
+            return Fitting("transition", group, c, apart ? connector1.Origin : null);
         }
 
         public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2)
