@@ -366,7 +366,7 @@ namespace WelviVio.HVAC
             // a flex connection instead.
             if (terminalConnType == 0)
             {
-                duct1 = HYRevitTools.NewDuct(hyDuct.Piping, ptsnewTerminal[1], connector.Origin);
+                duct1 = CreateDuctByShape(hyDuct.Piping, connector.Shape, ptsnewTerminal[1], connector.Origin);
                 SetDuctSizeFromConnector(connector, duct1, false);
                 HYPiping<Duct> hyDuct1 = new HYPiping<Duct>(duct1);
                 Connector connDuct1 = hyDuct1.GetCloseConnector(connector.Origin, false);
@@ -385,8 +385,8 @@ namespace WelviVio.HVAC
             }
 
             // The offset duct runs from the main-duct point (index 0) to the corner (index 1) and
-            // takes the terminal connector's size.
-            duct2 = HYRevitTools.NewDuct(hyDuct.Piping, ptsnewTerminal[0], ptsnewTerminal[1]);
+            // takes the terminal connector's shape and size.
+            duct2 = CreateDuctByShape(hyDuct.Piping, connector.Shape, ptsnewTerminal[0], ptsnewTerminal[1]);
             SetDuctSizeFromConnector(connector, duct2, false);
             // Regenerate so that SetConnectOffset reads the new duct's actual offset.
             doc.Regenerate();

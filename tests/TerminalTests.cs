@@ -558,5 +558,57 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(new[] { duct.Id, Joined(terminal).Single() }, new[] { joined[0], joined[2] });
             Assert.Equal(3, joined.Distinct().Count());
         }
+
+        /// <summary>A round terminal (facing -Y at 'at') by 28.cs:31 on a 400x200 duct; every joint is between elements of the model, on the port's own spot.</summary>
+        private static (Model, FamilyInstance, FamilyInstance, FamilyInstance) RoundTerminalByTee(bool routing, int diameter, XYZ at)
+        {
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Junctions, "连接件", "HY_Standard_TeeJunction_方形_左上法兰");
+            m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
+            m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "风管转换_矩形转矩形_常规");
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = Terminal(m, at, new XYZ(0, -1, 0), 0, diameter * Mm);
+            string msg = "";
+            Assert.True(new HYDuctConnect(routing).ConnectAirTerminalByTee(duct, terminal, P(0, 0), ref msg, 0, false));
+            Assert.Equal("", msg);
+            Assert.All(m.Fittings().SelectMany(f => f.MEPModel.ConnectorManager.Connectors.Cast<Connector>()), c => Assert.All(c.AllRefs.Cast<Connector>(),
+                r => Assert.True(m.Doc.GetElement(r.Owner.Id) != null && r.Origin.IsAlmostEqualTo(c.Origin))));
+            // The tee joins both halves of the run and, on its branch port, the rectangular-to-round transition.
+            FamilyInstance tee = Assert.Single(Fittings(m), f => Joined(f).Contains(duct.Id));
+            FamilyInstance transition = Assert.Single(Fittings(m), f => f.Symbol.Family.Name == "TZD-TEEW40-Y-P");
+            Assert.Equal(transition.Id, Joined(tee)[2]);
+            Assert.Equal(3, Joined(tee).Distinct().Count());
+            return (m, terminal, tee, transition);
+        }
+
+        // 28.cs:107 (axes meet): the temporary ducts only lend the transition their ends; a riser runs on from it to the
+        // terminal, through ST-TEEWfl-Y-RS when the terminal is larger than the duct (issue 22.1).
+        [Theory]
+        [InlineData(true, 200)]
+        [InlineData(false, 150)]
+        [InlineData(false, 250)]
+        public void TeeJoinsRoundTerminalBesideRectangularDuct(bool routing, int diameter)
+        {
+            var (m, terminal, tee, transition) = RoundTerminalByTee(routing, diameter, P(5, 3));
+            Assert.True(((LocationPoint)tee.Location).Point.IsAlmostEqualTo(P(5, 0)));
+            Duct riser = (Duct)m.Doc.GetElement(Joined(transition).Single(id => id != tee.Id));
+            // The riser runs on from the transition, a fitting's length from the tee, to the terminal.
+            Curve curve = ((LocationCurve)riser.Location).Curve;
+            Assert.True(curve.GetEndPoint(0).Y < 1 && curve.GetEndPoint(1).IsAlmostEqualTo(P(5, 3)));
+            ElementId atTerminal = Joined(terminal).Single();
+            Assert.Equal(riser.Id, diameter > 200 ? Joined((FamilyInstance)m.Doc.GetElement(atTerminal))[0] : atTerminal);
+        }
+
+        // 28.cs:578 (terminal 3 ft above the duct level): the riser from the transition on the tee ends in an elbow,
+        // and a run goes on from it to the terminal (issue 22.2).
+        [Theory]
+        [InlineData(true, 200)]
+        [InlineData(false, 150)]
+        public void TeeJoinsRoundTerminalAboveRectangularDuctByRiser(bool routing, int diameter)
+        {
+            var (m, terminal, tee, transition) = RoundTerminalByTee(routing, diameter, P(5, 3, 13));
+            FamilyInstance elbow = Assert.Single(Fittings(m), f => f.Symbol.Family.Name == "矩形弯头");
+            Assert.Equal(new[] { Joined(transition).Single(id => id != tee.Id), Joined(terminal).Single() }, Joined(elbow));
+        }
     }
 }
