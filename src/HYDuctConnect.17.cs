@@ -321,7 +321,10 @@ namespace WelviVio.HVAC
                         connDucts.Add(duct);
                         break;
                 }
-                transaction.Commit();
+                if (flag)
+                {
+                    transaction.Commit();
+                }
                 return flag;
             }
             catch (Exception)
@@ -333,8 +336,8 @@ namespace WelviVio.HVAC
             finally
             {
                 // Anything not committed is rolled back here. That covers the early return for a
-                // missing connector and every exception. Failure cases that break out of the
-                // switch reach the commit instead.
+                // missing connector, every exception and the failure cases that break out of the
+                // switch, with the classification stub.
                 TransactionStatus transactionStatus = TransactionStatus.Uninitialized;
                 transactionStatus = transaction.GetStatus();
                 if (TransactionStatus.Committed != transactionStatus)

@@ -289,6 +289,9 @@ namespace WelviVio.HVAC
                         // end.
                         V2 = HYRevitTools.NewDuct(hyduct.Piping, res.PointOnFace, res.PointOnDuct);
                         SetDuctSizeFromConnector(dstartV, V2, false);
+                        // The stub has sized V2; V1 takes its place on the terminal.
+                        doc.DeleteElement(res.ConnDuct);
+                        ConnectNearConnector(res.Connector, V1);
 
                         rotate.MovePiping(V1);
 
@@ -323,6 +326,8 @@ namespace WelviVio.HVAC
                         XYZ MoveV = res.Connector.Origin + res.Connector.CoordinateSystem.BasisZ * 50 / 304.8;
                         V1 = HYRevitTools.NewDuct(hyduct.Piping, MoveV, res.Connector.Origin);
                         SetDuctSizeFromConnector(res.Connector, V1, false);
+                        doc.DeleteElement(res.ConnDuct);
+                        ConnectNearConnector(res.Connector, V1);
 
                         rotate.MovePiping(V1);
 
@@ -356,6 +361,8 @@ namespace WelviVio.HVAC
                         XYZ MoveV = res.Connector.Origin + res.Connector.CoordinateSystem.BasisZ * 50 / 304.8;
                         V1 = HYRevitTools.NewDuct(hyduct.Piping, MoveV, res.Connector.Origin);
                         SetDuctSizeFromConnector(res.Connector, V1, false);
+                        doc.DeleteElement(res.ConnDuct);
+                        ConnectNearConnector(res.Connector, V1);
 
                         rotate.MovePiping(V1);
                         HYPiping<Duct> hyduct1 = new HYPiping<Duct>(V1);
@@ -428,6 +435,8 @@ namespace WelviVio.HVAC
                         XYZ offsetV = res.Connector.Origin;
                         V1 = HYRevitTools.NewDuct(hyduct.Piping, offsetP, offsetV);
                         SetDuctSizeFromConnector(res.Connector, V1, false);
+                        doc.DeleteElement(res.ConnDuct);
+                        ConnectNearConnector(res.Connector, V1);
                         // V2 is a stub from PointOnDuct to offsetP. After the tee, its end at
                         // offsetP is joined to V1 by a transition.
                         XYZ offsetP2 = res.PointOnDuct - (hyduct.GetWeightOrDiameter() / 2 * res.Connector.CoordinateSystem.BasisZ);
@@ -491,6 +500,8 @@ namespace WelviVio.HVAC
                         XYZ offsetV = res.Connector.Origin;
                         V1 = HYRevitTools.NewDuct(hyduct.Piping, offsetP, offsetV);
                         SetDuctSizeFromConnector(res.Connector, V1, false);
+                        doc.DeleteElement(res.ConnDuct);
+                        ConnectNearConnector(res.Connector, V1);
 
                         // Unlike case 24, the stub direction comes from PointOnDuct toward
                         // PointOnFace rather than from the terminal axis, and the two are joined
@@ -553,9 +564,12 @@ namespace WelviVio.HVAC
                     return false;
                 }
 
-                // A failed tee only sets ret to false; the sub-transaction is still committed here
-                // when no exception was thrown.
-                sf.Commit();
+                // A failed tee sets ret to false and is not committed: the finally block rolls it
+                // back with the stub and the branch.
+                if (ret)
+                {
+                    sf.Commit();
+                }
             }
             catch (Exception)
             {

@@ -27,6 +27,42 @@ namespace WelviVio.HVAC.Tests
 
         private static FamilyInstance[] Fittings(Model m) => m.Fittings().Where(f => f.MEPModel is MechanicalFitting).ToArray();
 
+        private static Duct[] Ducts(Model m) => new FilteredElementCollector(m.Doc).OfClass(typeof(Duct)).Cast<Duct>().ToArray();
+
+        private static Connector[] Ports(Element e) => (e is Duct d ? d.ConnectorManager : ((FamilyInstance)e).MEPModel.ConnectorManager).Connectors.Cast<Connector>().ToArray();
+
+        /// <summary>
+        /// A branch built from the terminals to the main duct on the line y = 0, z = 10: every element is reached from the
+        /// terminal through joined ports, each joined duct end sits on its port, every duct off the main's line is joined
+        /// at both ends, and the branch reaches the main (or a takeoff, whose inner port is left open on the main's side).
+        /// </summary>
+        private static void AssertBranchToMain(Model m, FamilyInstance terminal)
+        {
+            HashSet<int> reached = new HashSet<int>();
+            Stack<Element> todo = new Stack<Element>(new[] { terminal });
+            while (todo.Count > 0)
+            {
+                Element e = todo.Pop();
+                if (reached.Add(e.Id.IntegerValue))
+                {
+                    foreach (Connector c in Ports(e))
+                    {
+                        foreach (Connector r in c.AllRefs)
+                        {
+                            Assert.True(r.Origin.IsAlmostEqualTo(c.Origin), "port off its duct end");
+                            todo.Push(r.Owner);
+                        }
+                    }
+                }
+            }
+            Func<XYZ, bool> onMain = p => Math.Abs(p.Y) < 1e-6 && Math.Abs(p.Z - 10) < 1e-6;
+            Func<Element, bool> isMain = e => e is Duct && Ports(e).All(c => onMain(c.Origin));
+            Assert.All(Ducts(m).Cast<Element>().Concat(m.Fittings()).Where(e => !isMain(e)), e => Assert.Contains(e.Id.IntegerValue, reached));
+            Assert.All(Ducts(m).Where(d => !isMain(d)), d => Assert.All(Ports(d), c => Assert.True(c.IsConnected)));
+            Assert.True(Ducts(m).Any(d => isMain(d) && reached.Contains(d.Id.IntegerValue)) || Fittings(m).SelectMany(Ports)
+                .Any(c => !c.IsConnected && onMain(c.Origin + c.CoordinateSystem.BasisZ * Math.Sqrt(c.Origin.Y * c.Origin.Y + (c.Origin.Z - 10) * (c.Origin.Z - 10)))));
+        }
+
         [Fact]
         public void ElbowJoinsTerminalBesideDuctEnd()
         {
@@ -199,6 +235,23 @@ namespace WelviVio.HVAC.Tests
         }
 
         [Theory]
+        [InlineData(14, 5, -1, 0)]
+        [InlineData(5, 1.5, 0, -1)]
+        public void VerticalTerminalBranchTakesStubPlace(double x, double y, double facingX, double facingY)
+        {
+            // 18.cs:207 codes 13 (two elbows to the duct end) and 21 (takeoff): the branch built goes on the terminal, the stub goes.
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
+            m.Rule(RoutingPreferenceRuleGroupType.Junctions, "连接件", "矩形三通");
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = Terminal(m, P(x, y), new XYZ(facingX, facingY, 0), 150 * Mm, 150 * Mm);
+            string msg = "";
+            Assert.True(new HYDuctConnect().ConnectVerticalTerminal(duct, terminal, null, ref msg), msg);
+            Assert.Equal("", msg);
+            AssertBranchToMain(m, terminal);
+        }
+
+        [Theory]
         [InlineData(-1, "风管在风口上方已封闭，请自行处理。")]
         [InlineData(0, "风管与末端连接点距离过大，无法连接。")]
         public void VerticalTerminalFacingAwayIsRefused(int facingX, string expected)
@@ -211,6 +264,9 @@ namespace WelviVio.HVAC.Tests
             List<Duct> joined = null;
             Assert.False(new HYDuctConnect().ConnectVerticalTerminal(terminal, duct, ref msg, ref joined));
             Assert.Equal(expected, msg);
+            // The refusal leaves the model as it was: the classification stub is rolled back.
+            Assert.Equal(duct.Id, Assert.Single(Ducts(m)).Id);
+            Assert.Empty(Joined(terminal));
         }
 
         // A round terminal takes the round-to-rectangular transition (30.cs:236).
@@ -487,18 +543,20 @@ namespace WelviVio.HVAC.Tests
         }
 
         [Fact]
-        public void VerticalTeeStubStartsOnTerminalSide()
+        public void VerticalTeeRefusalLeavesModelAsItWas()
         {
-            // 18.cs:207 code 24: the tee stops at StringTable 2120 (11.cs:142), but V1 and V2 meet on the side facing the terminal (seams C8).
+            // 18.cs:207 code 24: V1 runs sloped from the duct's side up to the terminal, so no port of the tee faces it (5.cs:344);
+            // the refusal rolls back the stub, V1, V2 and the split duct.
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "HY_体育场馆_665_变径管_方圆");
             Duct duct = m.Duct(P(0, 0), P(10, 0));
-            FamilyInstance terminal = Terminal(m, P(5, 5, 11), new XYZ(0, -1, 0));
+            FamilyInstance terminal = Terminal(m, P(5, 5, 12), new XYZ(0, -1, 0), 150 * Mm, 150 * Mm);
             string msg = "";
             Assert.False(new HYDuctConnect().ConnectVerticalTerminal(duct, terminal, null, ref msg));
             Assert.Equal("主管被占用，请重新调整支管B!", msg);
-            FamilyInstance transition = Fittings(m).Single(f => f.Symbol.Family.Name == "HY_体育场馆_665_变径管_方圆");
-            Assert.All(transition.MEPModel.ConnectorManager.Connectors.Cast<Connector>(), c => Assert.Equal(200 * Mm, c.Origin.Y, 6));
+            Assert.Equal(duct.Id, Assert.Single(Ducts(m)).Id);
+            Assert.Empty(Fittings(m));
+            Assert.Empty(Joined(terminal));
         }
 
         [Fact]
