@@ -15,7 +15,7 @@ namespace WelviVio.HVAC.Tests
         private static readonly List<string> YNames = new List<string> { "HY_Bevel_RoundTeeJunction_圆形_上左_左上法兰", "HY_Bevel_RoundTeeJunction_圆形_上左_左下直接连接", "HY_Bevel_RoundTeeJunction_圆形_上左_左中法兰" };
         private static readonly List<string> CrossNames = new List<string> { "HY_Bevel_RoundCrossJunction_上直连法兰_左上法兰", "HY_Bevel_RoundCrossJunction_上直连法兰_左下直连", "HY_Bevel_RoundCrossJunction_上直连法兰_左中法兰" };
 
-        // F/HF tee names as 18.cs CollectTeeFittingInputs passes them (maker constants LBL_NEW_YTEE...); [1] and [2] are rectangular (18.cs passes them for rectangular mains).
+        // F/HF tee names as 18.cs CollectTeeFittingInputs passes them for rectangular mains (maker constants LBL_NEW_YTEE...).
         private static readonly List<string> FNames = new List<string> { "Y型三通", "Y型三通(上)", "Y型三通(下)" };
 
         // A rectangular T tee (ConnectDuctManage RightAngleTee) for the 6.cs entries, which take any family name.
@@ -181,8 +181,8 @@ namespace WelviVio.HVAC.Tests
         public void FTeeSplitsBranchesAndJoinsStem()
         {
             Model m = new Model();
-            Duct main = m.Duct(P(0, 0), P(9, 0), true);
-            Duct branch = m.Duct(P(10, -10), P(10, 10), true);
+            Duct main = m.Duct(P(0, 0), P(9, 0));
+            Duct branch = m.Duct(P(10, -10), P(10, 10));
             string msg = "";
             FamilyInstance tee = new HYDuctConnect().NewTeeFittingF(new[] { main, branch, branch }, new[] { P(5, 0), P(10, 5), P(10, -5) }, FNames, ref msg);
             Assert.Equal("", msg);
@@ -195,9 +195,9 @@ namespace WelviVio.HVAC.Tests
         public void HFTeeJoinsRiserAndTwoBranches()
         {
             Model m = new Model();
-            Duct riser = m.Duct(P(10, 0, 12), P(10, 0, 20), true);
-            Duct b1 = m.Duct(P(10, 1), P(10, 10), true);
-            Duct b2 = m.Duct(P(10, -10), P(10, -1), true);
+            Duct riser = m.Duct(P(10, 0, 12), P(10, 0, 20));
+            Duct b1 = m.Duct(P(10, 1), P(10, 10));
+            Duct b2 = m.Duct(P(10, -10), P(10, -1));
             string msg = "";
             FamilyInstance tee = new HYDuctConnect().NewTeeFittingHF(new[] { riser, b1, b2 }, new[] { P(10, 0, 15), P(10, 5), P(10, -5) }, FNames, ref msg);
             Assert.Equal("", msg);

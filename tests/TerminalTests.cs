@@ -542,6 +542,29 @@ namespace WelviVio.HVAC.Tests
             Assert.Contains(Fittings(m), f => Joined(f).Contains(Joined(terminal).Single()));
         }
 
+        [Theory]
+        [InlineData(true, 10, false, "Y型三通(上)")]
+        [InlineData(true, 10, true, "斜三通")]
+        [InlineData(false, 10, false, "Y型三通(上)")]
+        [InlineData(false, 13, true, "斜三通")]
+        public void VerticalTerminalTeeTakesMenuFamily(bool entry18, double z, bool round, string family)
+        {
+            // 18.cs:207 code 23 and 17.cs:18 codes 212 (T tee) and 216 (HT tee, under an elbow): a branch smaller than the
+            // duct takes [1] of the menu names (StringConstDefine.LBL_NEW_*), a T tee with its branch at the inlet end.
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
+            m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "风管转换_矩形转矩形_常规");
+            Duct duct = m.Duct(P(0, 0), P(10, 0), round);
+            FamilyInstance terminal = Terminal(m, P(5, 3, z), new XYZ(0, -1, 0), 150 * Mm, 150 * Mm);
+            string msg = "";
+            List<Duct> joined = null;
+            HYDuctConnect hdc = new HYDuctConnect();
+            Assert.True(entry18 ? hdc.ConnectVerticalTerminal(duct, terminal, null, ref msg) : hdc.ConnectVerticalTerminal(terminal, duct, ref msg, ref joined), msg);
+            Assert.Equal("", msg);
+            Assert.Equal(3, Joined(Assert.Single(Fittings(m), f => f.Symbol.Family.Name == family)).Distinct().Count());
+            AssertBranchToMain(m, terminal);
+        }
+
         [Fact]
         public void VerticalTeeRefusalLeavesModelAsItWas()
         {
