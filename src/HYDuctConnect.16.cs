@@ -478,7 +478,7 @@ namespace WelviVio.HVAC
                                     {
                                         // A null fitting counts as failure, sets a message and
                                         // rolls back the whole call.
-                                        if (doc.Create.NewTakeoffFitting(hyDuct1.GetCloseConnector(cvt1.PointOnDuct, false), hyDuct1.Piping) == null)
+                                        if (doc.Create.NewTakeoffFitting(hyDuct1.GetCloseConnector(cvt1.PointOnDuct, false), hyDuct.Piping) == null)
                                         {
                                             connMSG = StringLookup.StringTable.X2K0jxwlr4(5348);
                                             return false;

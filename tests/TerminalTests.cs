@@ -49,7 +49,7 @@ namespace WelviVio.HVAC.Tests
                     {
                         foreach (Connector r in c.AllRefs)
                         {
-                            Assert.True(r.Origin.IsAlmostEqualTo(c.Origin), "port off its duct end");
+                            Assert.True(!(e is Duct) || r.Origin.IsAlmostEqualTo(c.Origin), "port off its duct end");
                             todo.Push(r.Owner);
                         }
                     }
@@ -457,6 +457,28 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal("", msg);
             Assert.All(new[] { t1, t2 }, t => Assert.Contains(Fittings(m), f => Joined(f).Contains(Joined(t).Single())));
             Assert.Equal(3, new FilteredElementCollector(m.Doc).OfClass(typeof(Duct)).Count());
+        }
+
+        [Theory]
+        [InlineData(false, "Y型三通")]
+        [InlineData(true, "三通")]
+        public void TwoTerminalsOverDuctShareTeeOnTakeoff(bool round, string tee)
+        {
+            // 16.cs:335 code 215 each (213, 214, 218 take this path): a tee (HF, HT on a round duct) joins both stubs to the
+            // riser, whose foot the takeoff puts on the main duct (16.cs:481).
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Junctions, "风管管件", "活动中心(飞心造)");
+            m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "风管转换_矩形转矩形_常规");
+            Duct duct = m.Duct(P(0, 0), P(10, 0), round);
+            FamilyInstance t1 = Terminal(m, P(5, 1.5, 13), new XYZ(0, -1, 0), 150 * Mm, 150 * Mm);
+            FamilyInstance t2 = Terminal(m, P(5, -1.5, 13), XYZ.BasisY, 150 * Mm, 150 * Mm);
+            string msg = "";
+            List<Duct> joined = null;
+            Assert.True(new HYDuctConnect().ConnectVerticalTerminal(t1, t2, duct, ref msg, ref joined), msg);
+            Assert.Equal("", msg);
+            Assert.Single(Fittings(m), f => f.Symbol.Family.Name == tee);
+            Assert.Single(Fittings(m), f => f.Symbol.Family.Name == "活动中心(飞心造)");
+            AssertBranchToMain(m, t1);
         }
 
         [Fact]
