@@ -149,11 +149,10 @@ namespace WelviVio.HVAC
                         instance.MovePiping(conn0.ConnDuct);
                         connDuct.Add(conn0.ConnDuct);
                         connDuct.Add(duct);
-                        // flag is set true whatever NewLHWFitting writes to connMSG.
-                        this.NewLHWFitting(connDuct, true, this.GetDuctFamilySymbol(duct), ref connMSG);
+                        // A refused offset (null, connMSG set) is rolled back with the stub.
+                        flag = this.NewLHWFitting(connDuct, true, this.GetDuctFamilySymbol(duct), ref connMSG) != null;
                         doc.Regenerate();
                         connDucts.Add(duct);
-                        flag = true;
                         break;
 
                     case 0xd3:

@@ -252,14 +252,16 @@ namespace WelviVio.HVAC.Tests
         }
 
         [Theory]
-        [InlineData(-1, "风管在风口上方已封闭，请自行处理。")]
-        [InlineData(0, "风管与末端连接点距离过大，无法连接。")]
-        public void VerticalTerminalFacingAwayIsRefused(int facingX, string expected)
+        [InlineData(-5, 0, 10, -1, 0, "风管在风口上方已封闭，请自行处理。")]
+        [InlineData(5, 3, 10, 0, 1, "风管与末端连接点距离过大，无法连接。")]
+        [InlineData(14, 0, 11.5, -1, 0, "两风管方向不相交无法进行连接专业处理，建议使用点连接方式！")]
+        public void VerticalTerminalFacingAwayIsRefused(double x, double y, double z, double facingX, double facingY, string expected)
         {
-            // Beyond the duct end facing along it (code 100), or beside the duct facing away (code 200).
+            // Beyond the duct end facing along it (code 100), beside the duct facing away (code 200), or over the duct's line
+            // beyond its end (code 122) so far that NewLHWFitting's 45 degree offset from the stub lands past the duct end.
             Model m = new Model();
             Duct duct = m.Duct(P(0, 0), P(10, 0));
-            FamilyInstance terminal = facingX != 0 ? Terminal(m, P(-5, 0), new XYZ(facingX, 0, 0)) : Terminal(m, P(5, 3), XYZ.BasisY);
+            FamilyInstance terminal = Terminal(m, P(x, y, z), new XYZ(facingX, facingY, 0));
             string msg = "";
             List<Duct> joined = null;
             Assert.False(new HYDuctConnect().ConnectVerticalTerminal(terminal, duct, ref msg, ref joined));
@@ -584,6 +586,25 @@ namespace WelviVio.HVAC.Tests
             Assert.True(entry18 ? hdc.ConnectVerticalTerminal(duct, terminal, null, ref msg) : hdc.ConnectVerticalTerminal(terminal, duct, ref msg, ref joined), msg);
             Assert.Equal("", msg);
             Assert.Equal(3, Joined(Assert.Single(Fittings(m), f => f.Symbol.Family.Name == family)).Distinct().Count());
+            AssertBranchToMain(m, terminal);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void VerticalTerminalOverDuctEndGetsOffset(bool round)
+        {
+            // 17.cs:18 code 122: NewLHWFitting joins the stub to the duct end with the duct type's accessory (18.cs:588,
+            // 矩形风管附件 / 圆形风管附件): a transition when they lie close (rectangular here), else two elbows and a duct.
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "风管转换_矩形转矩形_常规");
+            Duct duct = m.Duct(P(0, 0), P(10, 0), round);
+            FamilyInstance terminal = Terminal(m, P(11.5, 0, 11.5), new XYZ(-1, 0, 0), 150 * Mm, 150 * Mm);
+            string msg = "";
+            List<Duct> joined = null;
+            Assert.True(new HYDuctConnect().ConnectVerticalTerminal(terminal, duct, ref msg, ref joined), msg);
+            Assert.Equal("", msg);
+            Assert.Equal(round ? 2 : 0, Fittings(m).Count(f => f.Symbol.Family.Name == "圆形风管附件"));
             AssertBranchToMain(m, terminal);
         }
 
