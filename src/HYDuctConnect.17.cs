@@ -149,11 +149,10 @@ namespace WelviVio.HVAC
                         instance.MovePiping(conn0.ConnDuct);
                         connDuct.Add(conn0.ConnDuct);
                         connDuct.Add(duct);
-                        // flag is set true whatever NewLHWFitting writes to connMSG.
-                        this.NewLHWFitting(connDuct, true, this.GetDuctFamilySymbol(duct), ref connMSG);
+                        // A refused offset (null, connMSG set) is rolled back with the stub.
+                        flag = this.NewLHWFitting(connDuct, true, this.GetDuctFamilySymbol(duct), ref connMSG) != null;
                         doc.Regenerate();
                         connDucts.Add(duct);
-                        flag = true;
                         break;
 
                     case 0xd3:
@@ -321,7 +320,10 @@ namespace WelviVio.HVAC
                         connDucts.Add(duct);
                         break;
                 }
-                transaction.Commit();
+                if (flag)
+                {
+                    transaction.Commit();
+                }
                 return flag;
             }
             catch (Exception)
@@ -333,8 +335,8 @@ namespace WelviVio.HVAC
             finally
             {
                 // Anything not committed is rolled back here. That covers the early return for a
-                // missing connector and every exception. Failure cases that break out of the
-                // switch reach the commit instead.
+                // missing connector, every exception and the failure cases that break out of the
+                // switch, with the classification stub.
                 TransactionStatus transactionStatus = TransactionStatus.Uninitialized;
                 transactionStatus = transaction.GetStatus();
                 if (TransactionStatus.Committed != transactionStatus)

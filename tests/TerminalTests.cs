@@ -27,6 +27,42 @@ namespace WelviVio.HVAC.Tests
 
         private static FamilyInstance[] Fittings(Model m) => m.Fittings().Where(f => f.MEPModel is MechanicalFitting).ToArray();
 
+        private static Duct[] Ducts(Model m) => new FilteredElementCollector(m.Doc).OfClass(typeof(Duct)).Cast<Duct>().ToArray();
+
+        private static Connector[] Ports(Element e) => (e is Duct d ? d.ConnectorManager : ((FamilyInstance)e).MEPModel.ConnectorManager).Connectors.Cast<Connector>().ToArray();
+
+        /// <summary>
+        /// A branch built from the terminals to the main duct on the line y = 0, z = 10: every element is reached from the
+        /// terminal through joined ports, each joined duct end sits on its port, every duct off the main's line is joined
+        /// at both ends, and the branch reaches the main (or a takeoff, whose inner port is left open on the main's side).
+        /// </summary>
+        private static void AssertBranchToMain(Model m, FamilyInstance terminal)
+        {
+            HashSet<int> reached = new HashSet<int>();
+            Stack<Element> todo = new Stack<Element>(new[] { terminal });
+            while (todo.Count > 0)
+            {
+                Element e = todo.Pop();
+                if (reached.Add(e.Id.IntegerValue))
+                {
+                    foreach (Connector c in Ports(e))
+                    {
+                        foreach (Connector r in c.AllRefs)
+                        {
+                            Assert.True(!(e is Duct) || r.Origin.IsAlmostEqualTo(c.Origin), "port off its duct end");
+                            todo.Push(r.Owner);
+                        }
+                    }
+                }
+            }
+            Func<XYZ, bool> onMain = p => Math.Abs(p.Y) < 1e-6 && Math.Abs(p.Z - 10) < 1e-6;
+            Func<Element, bool> isMain = e => e is Duct && Ports(e).All(c => onMain(c.Origin));
+            Assert.All(Ducts(m).Cast<Element>().Concat(m.Fittings()).Where(e => !isMain(e)), e => Assert.Contains(e.Id.IntegerValue, reached));
+            Assert.All(Ducts(m).Where(d => !isMain(d)), d => Assert.All(Ports(d), c => Assert.True(c.IsConnected)));
+            Assert.True(Ducts(m).Any(d => isMain(d) && reached.Contains(d.Id.IntegerValue)) || Fittings(m).SelectMany(Ports)
+                .Any(c => !c.IsConnected && onMain(c.Origin + c.CoordinateSystem.BasisZ * Math.Sqrt(c.Origin.Y * c.Origin.Y + (c.Origin.Z - 10) * (c.Origin.Z - 10)))));
+        }
+
         [Fact]
         public void ElbowJoinsTerminalBesideDuctEnd()
         {
@@ -199,18 +235,40 @@ namespace WelviVio.HVAC.Tests
         }
 
         [Theory]
-        [InlineData(-1, "风管在风口上方已封闭，请自行处理。")]
-        [InlineData(0, "风管与末端连接点距离过大，无法连接。")]
-        public void VerticalTerminalFacingAwayIsRefused(int facingX, string expected)
+        [InlineData(14, 5, -1, 0)]
+        [InlineData(5, 1.5, 0, -1)]
+        public void VerticalTerminalBranchTakesStubPlace(double x, double y, double facingX, double facingY)
         {
-            // Beyond the duct end facing along it (code 100), or beside the duct facing away (code 200).
+            // 18.cs:207 codes 13 (two elbows to the duct end) and 21 (takeoff): the branch built goes on the terminal, the stub goes.
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
+            m.Rule(RoutingPreferenceRuleGroupType.Junctions, "连接件", "矩形三通");
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = Terminal(m, P(x, y), new XYZ(facingX, facingY, 0), 150 * Mm, 150 * Mm);
+            string msg = "";
+            Assert.True(new HYDuctConnect().ConnectVerticalTerminal(duct, terminal, null, ref msg), msg);
+            Assert.Equal("", msg);
+            AssertBranchToMain(m, terminal);
+        }
+
+        [Theory]
+        [InlineData(-5, 0, 10, -1, 0, "风管在风口上方已封闭，请自行处理。")]
+        [InlineData(5, 3, 10, 0, 1, "风管与末端连接点距离过大，无法连接。")]
+        [InlineData(14, 0, 11.5, -1, 0, "两风管方向不相交无法进行连接专业处理，建议使用点连接方式！")]
+        public void VerticalTerminalFacingAwayIsRefused(double x, double y, double z, double facingX, double facingY, string expected)
+        {
+            // Beyond the duct end facing along it (code 100), beside the duct facing away (code 200), or over the duct's line
+            // beyond its end (code 122) so far that NewLHWFitting's 45 degree offset from the stub lands past the duct end.
             Model m = new Model();
             Duct duct = m.Duct(P(0, 0), P(10, 0));
-            FamilyInstance terminal = facingX != 0 ? Terminal(m, P(-5, 0), new XYZ(facingX, 0, 0)) : Terminal(m, P(5, 3), XYZ.BasisY);
+            FamilyInstance terminal = Terminal(m, P(x, y, z), new XYZ(facingX, facingY, 0));
             string msg = "";
             List<Duct> joined = null;
             Assert.False(new HYDuctConnect().ConnectVerticalTerminal(terminal, duct, ref msg, ref joined));
             Assert.Equal(expected, msg);
+            // The refusal leaves the model as it was: the classification stub is rolled back.
+            Assert.Equal(duct.Id, Assert.Single(Ducts(m)).Id);
+            Assert.Empty(Joined(terminal));
         }
 
         // A round terminal takes the round-to-rectangular transition (30.cs:236).
@@ -405,6 +463,28 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(3, new FilteredElementCollector(m.Doc).OfClass(typeof(Duct)).Count());
         }
 
+        [Theory]
+        [InlineData(false, "Y型三通")]
+        [InlineData(true, "三通")]
+        public void TwoTerminalsOverDuctShareTeeOnTakeoff(bool round, string tee)
+        {
+            // 16.cs:335 code 215 each (213, 214, 218 take this path): a tee (HF, HT on a round duct) joins both stubs to the
+            // riser, whose foot the takeoff puts on the main duct (16.cs:481).
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Junctions, "风管管件", "活动中心(飞心造)");
+            m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "风管转换_矩形转矩形_常规");
+            Duct duct = m.Duct(P(0, 0), P(10, 0), round);
+            FamilyInstance t1 = Terminal(m, P(5, 1.5, 13), new XYZ(0, -1, 0), 150 * Mm, 150 * Mm);
+            FamilyInstance t2 = Terminal(m, P(5, -1.5, 13), XYZ.BasisY, 150 * Mm, 150 * Mm);
+            string msg = "";
+            List<Duct> joined = null;
+            Assert.True(new HYDuctConnect().ConnectVerticalTerminal(t1, t2, duct, ref msg, ref joined), msg);
+            Assert.Equal("", msg);
+            Assert.Single(Fittings(m), f => f.Symbol.Family.Name == tee);
+            Assert.Single(Fittings(m), f => f.Symbol.Family.Name == "活动中心(飞心造)");
+            AssertBranchToMain(m, t1);
+        }
+
         [Fact]
         public void TerminalFacingDuctEndGetsOneStubJoinedToDuct()
         {
@@ -488,19 +568,63 @@ namespace WelviVio.HVAC.Tests
             Assert.Contains(Fittings(m), f => Joined(f).Contains(Joined(terminal).Single()));
         }
 
-        [Fact]
-        public void VerticalTeeStubStartsOnTerminalSide()
+        [Theory]
+        [InlineData(true, 10, false, "Y型三通(上)")]
+        [InlineData(true, 10, true, "斜三通")]
+        [InlineData(false, 10, false, "Y型三通(上)")]
+        [InlineData(false, 13, true, "斜三通")]
+        public void VerticalTerminalTeeTakesMenuFamily(bool entry18, double z, bool round, string family)
         {
-            // 18.cs:207 code 24: the tee stops at StringTable 2120 (11.cs:142), but V1 and V2 meet on the side facing the terminal (seams C8).
+            // 18.cs:207 code 23 and 17.cs:18 codes 212 (T tee) and 216 (HT tee, under an elbow): a branch smaller than the
+            // duct takes [1] of the menu names (StringConstDefine.LBL_NEW_*), a T tee with its branch at the inlet end.
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
+            m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "风管转换_矩形转矩形_常规");
+            Duct duct = m.Duct(P(0, 0), P(10, 0), round);
+            FamilyInstance terminal = Terminal(m, P(5, 3, z), new XYZ(0, -1, 0), 150 * Mm, 150 * Mm);
+            string msg = "";
+            List<Duct> joined = null;
+            HYDuctConnect hdc = new HYDuctConnect();
+            Assert.True(entry18 ? hdc.ConnectVerticalTerminal(duct, terminal, null, ref msg) : hdc.ConnectVerticalTerminal(terminal, duct, ref msg, ref joined), msg);
+            Assert.Equal("", msg);
+            Assert.Equal(3, Joined(Assert.Single(Fittings(m), f => f.Symbol.Family.Name == family)).Distinct().Count());
+            AssertBranchToMain(m, terminal);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void VerticalTerminalOverDuctEndGetsOffset(bool round)
+        {
+            // 17.cs:18 code 122: NewLHWFitting joins the stub to the duct end with the duct type's accessory (18.cs:588,
+            // 矩形风管附件 / 圆形风管附件): a transition when they lie close (rectangular here), else two elbows and a duct.
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "风管转换_矩形转矩形_常规");
+            Duct duct = m.Duct(P(0, 0), P(10, 0), round);
+            FamilyInstance terminal = Terminal(m, P(11.5, 0, 11.5), new XYZ(-1, 0, 0), 150 * Mm, 150 * Mm);
+            string msg = "";
+            List<Duct> joined = null;
+            Assert.True(new HYDuctConnect().ConnectVerticalTerminal(terminal, duct, ref msg, ref joined), msg);
+            Assert.Equal("", msg);
+            Assert.Equal(round ? 2 : 0, Fittings(m).Count(f => f.Symbol.Family.Name == "圆形风管附件"));
+            AssertBranchToMain(m, terminal);
+        }
+
+        [Fact]
+        public void VerticalTeeRefusalLeavesModelAsItWas()
+        {
+            // 18.cs:207 code 24: V1 runs sloped from the duct's side up to the terminal, so no port of the tee faces it (5.cs:344);
+            // the refusal rolls back the stub, V1, V2 and the split duct.
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "HY_体育场馆_665_变径管_方圆");
             Duct duct = m.Duct(P(0, 0), P(10, 0));
-            FamilyInstance terminal = Terminal(m, P(5, 5, 11), new XYZ(0, -1, 0));
+            FamilyInstance terminal = Terminal(m, P(5, 5, 12), new XYZ(0, -1, 0), 150 * Mm, 150 * Mm);
             string msg = "";
             Assert.False(new HYDuctConnect().ConnectVerticalTerminal(duct, terminal, null, ref msg));
             Assert.Equal("主管被占用，请重新调整支管B!", msg);
-            FamilyInstance transition = Fittings(m).Single(f => f.Symbol.Family.Name == "HY_体育场馆_665_变径管_方圆");
-            Assert.All(transition.MEPModel.ConnectorManager.Connectors.Cast<Connector>(), c => Assert.Equal(200 * Mm, c.Origin.Y, 6));
+            Assert.Equal(duct.Id, Assert.Single(Ducts(m)).Id);
+            Assert.Empty(Fittings(m));
+            Assert.Empty(Joined(terminal));
         }
 
         [Fact]
