@@ -117,12 +117,17 @@ namespace Autodesk.Revit.Creation
 
         // The takeoff sits on the side of the curve at the projection of the branch connector; the branch end is moved
         // along its axis onto that tap, where the first connector is connected to it; the second faces into the curve
-        // and stays unconnected (the curve is not split).
+        // and stays unconnected (the curve is not split). Like the host, a branch end already joined hands its joint to
+        // the takeoff: its partner is let go.
         public FamilyInstance NewTakeoffFitting(Connector connector, MEPCurve curve)
         {
             if (curve == null)
             {
                 throw new Autodesk.Revit.Exceptions.ArgumentNullException("curve");
+            }
+            foreach (Connector partner in connector?.AllRefs.Cast<Connector>().ToList() ?? new List<Connector>())
+            {
+                connector.DisconnectFrom(partner);
             }
             Check("takeoff", new[] { connector }, 1);
             if (connector.Owner == curve)

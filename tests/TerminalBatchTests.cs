@@ -297,6 +297,38 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(made ? 1 : 0, Named(m, "批量三通").Length);
         }
 
+        // A terminal touching the duct is moved onto its face and takes the takeoff straight on (29.cs:106, 20.cs:345,
+        // 19.cs:524; 17.cs code 220 runs 20.cs:312): the takeoff takes the joint of the temporary riser's end.
+        [Theory]
+        [InlineData(0, "活动中心(飞心造)")]
+        [InlineData(1, "四通")]
+        [InlineData(2, "四通")]
+        [InlineData(3, "RevitSamplesDuctTextTakeOff")]
+        [InlineData(4, "四通")]
+        public void TouchingTerminalTakesTakeoffOnDuctFace(int entry, string family)
+        {
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Junctions, "风管管件", "活动中心(飞心造)");
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = entry == 4 ? Side(m, P(5, 0.8), -XYZ.BasisY) : Ceiling(m, P(5, 0, 9.4));
+            string msg = "";
+            List<Duct> joined = null;
+            HYDuctConnect hdc = new HYDuctConnect();
+            Assert.True(entry == 0 ? hdc.DuctConnectAirTerminalTakeOff(duct, terminal, ref msg, 1, false)
+                : entry == 1 ? hdc.DuctConnectAirTerminalTakeOff(duct, terminal, ref msg, 1)
+                : entry == 2 ? hdc.DuctConnectAirTerminalTakeOff(duct, terminal, ref msg)
+                : entry == 3 ? hdc.DuctConnectAirTerminalTakeOff(duct, terminal)
+                : hdc.ConnectVerticalTerminal(terminal, duct, ref msg, ref joined), msg);
+            Assert.Equal("", msg);
+            XYZ face = entry == 4 ? P(5, 200 * Mm) : P(5, 0, 10 - 100 * Mm);
+            Assert.True(Conn(terminal).Origin.IsAlmostEqualTo(face));
+            FamilyInstance takeoff = Assert.Single(Named(m, family));
+            Assert.Equal(new[] { terminal.Id }, Joined(takeoff));
+            Connector inner = takeoff.MEPModel.ConnectorManager.Connectors.Cast<Connector>().Single(c => !c.IsConnected);
+            Assert.True(inner.Origin.IsAlmostEqualTo(face) && inner.CoordinateSystem.BasisZ.IsAlmostEqualTo((P(5, 0) - face).Normalize()));
+            Assert.Equal(duct.Id, Assert.Single(Ducts(m)).Id);
+        }
+
         /// <summary>Every joined port of the fittings sits on its partner.</summary>
         private static void AssertSeated(Model m) => Assert.All(m.Fittings().SelectMany(f => f.MEPModel.ConnectorManager.Connectors.Cast<Connector>()),
             c => Assert.All(c.AllRefs.Cast<Connector>(), r => Assert.True(r.Origin.IsAlmostEqualTo(c.Origin, 1e-4))));
