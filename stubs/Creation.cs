@@ -125,9 +125,12 @@ namespace Autodesk.Revit.Creation
             {
                 throw new Autodesk.Revit.Exceptions.ArgumentNullException("curve");
             }
-            foreach (Connector partner in connector?.AllRefs.Cast<Connector>().ToList() ?? new List<Connector>())
+            if (connector != null)
             {
-                connector.DisconnectFrom(partner);
+                foreach (Connector partner in connector.refs.ToList())
+                {
+                    connector.DisconnectFrom(partner);
+                }
             }
             Check("takeoff", new[] { connector }, 1);
             if (connector.Owner == curve)
