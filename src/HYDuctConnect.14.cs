@@ -522,7 +522,7 @@ namespace WelviVio.HVAC
                         {
                             angle = Math.Abs(angle) - Math.PI / 2;
                         }
-                        else if (Math.PI < cRangle && cRangle < 3 * Math.PI / 2)
+                        else if (-Math.PI < cRangle && cRangle < -Math.PI / 2)
                         {
                             angle = Math.Abs(angle) - Math.PI;
                         }
