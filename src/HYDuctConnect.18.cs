@@ -241,7 +241,7 @@ namespace WelviVio.HVAC
                 }
 
                 // Connection work runs only when terminal1 yields a connector and terminal2 does
-                // not; a missing first connector returns false.
+                // not; any other case returns false.
                 if (ptnt != null && ptnt2 == null)
                 {
                     // Analysis runs inside the sub-transaction because it creates a terminal duct
@@ -559,7 +559,7 @@ namespace WelviVio.HVAC
                         doc.Regenerate();
                     }
                 }
-                else if (ptnt == null || ptnt2 == null)
+                else
                 {
                     return false;
                 }
