@@ -541,7 +541,7 @@ namespace WelviVio.HVAC
                     {
                         Family family = null;
                         //加载并获取“RevitSamplesDuctTextTakeOff”前派瓦
-                        var isLoad = doc.LoadFamily(UnifiedModified.GetTakeOffFittingPath() + "RevitSamplesDuctTextTakeOff", out family);
+                        var isLoad = doc.LoadFamily(UnifiedModified.GetTakeOffFittingPath() + "RevitSamplesDuctTextTakeOff.rfa", out family);
                         if (isLoad)
                         {
                             foreach (var item in family.GetSymbols())
