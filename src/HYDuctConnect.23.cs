@@ -74,7 +74,7 @@ namespace WelviVio.HVAC
                 // Direct case: both terminal lines cross the main duct's axis at one point within
                 // Revit's tolerance, so a single cross fitting can sit there. If only one line
                 // crosses, neither branch runs and false is returned.
-                if (jiaoPoint1 != null && jiaoPoint1.IsAlmostEqualTo(jiaoPoint2))
+                if (jiaoPoint1 != null && jiaoPoint2 != null && jiaoPoint1.IsAlmostEqualTo(jiaoPoint2))
                 {
                     Duct terminalDuct1 = CreateAndConnectDuct(jiaoPoint1, airTerminal1_1, ductP1);
                     Duct terminalDuct2 = CreateAndConnectDuct(jiaoPoint1, airTerminal2_2, ductP1);
@@ -225,7 +225,7 @@ namespace WelviVio.HVAC
                 curve3.MakeUnbound();
                 XYZ jiaoPoint1 = IntersectCurves(curve1, curve2);
                 XYZ jiaoPoint2 = IntersectCurves(curve3, curve2);
-                if (jiaoPoint1 != null && jiaoPoint1.IsAlmostEqualTo(jiaoPoint2))
+                if (jiaoPoint1 != null && jiaoPoint2 != null && jiaoPoint1.IsAlmostEqualTo(jiaoPoint2))
                 {
                     Duct terminalDuct1 = HYRevitTools.NewDuct(ductP1.Piping, jiaoPoint1, airTerminal1_1.Origin);
                     SetDuctSizeFromConnector(airTerminal1_1, terminalDuct1, false);
@@ -390,7 +390,7 @@ namespace WelviVio.HVAC
                 curve3.MakeUnbound();
                 XYZ jiaoPoint1 = IntersectCurves(curve1, curve2);
                 XYZ jiaoPoint2 = IntersectCurves(curve3, curve2);
-                if (jiaoPoint1 != null && jiaoPoint1.IsAlmostEqualTo(jiaoPoint2))
+                if (jiaoPoint1 != null && jiaoPoint2 != null && jiaoPoint1.IsAlmostEqualTo(jiaoPoint2))
                 {
                     Duct terminalDuct1 = null;
                     // terminalConnType 0 runs a straight duct from the fitting point to the
