@@ -149,24 +149,24 @@ namespace WelviVio.HVAC
                         {
                             tempDucts.Add(ductsTest[0]);
                             hyDuct = new HYPiping<Duct>(ductsTest[0]);
-                            locations.Add(HYRevitTools.GetElementCurve(ductsTest[0], 0) + HYRevitTools.GetElementCurve(ductsTest[0], 1) / 2);
+                            locations.Add((HYRevitTools.GetElementCurve(ductsTest[0], 0) + HYRevitTools.GetElementCurve(ductsTest[0], 1)) / 2);
                             tempDucts.Add(ductsTest[1]);
                             hyDuctTest2 = new HYPiping<Duct>(ductsTest[1]);
-                            locations.Add(HYRevitTools.GetElementCurve(ductsTest[1], 0) + HYRevitTools.GetElementCurve(ductsTest[1], 1) / 2);
+                            locations.Add((HYRevitTools.GetElementCurve(ductsTest[1], 0) + HYRevitTools.GetElementCurve(ductsTest[1], 1)) / 2);
                         }
                         else
                         {
                             tempDucts.Add(ductsTest[1]);
                             hyDuct = new HYPiping<Duct>(ductsTest[1]);
-                            locations.Add(HYRevitTools.GetElementCurve(ductsTest[1], 0) + HYRevitTools.GetElementCurve(ductsTest[1], 1) / 2);
+                            locations.Add((HYRevitTools.GetElementCurve(ductsTest[1], 0) + HYRevitTools.GetElementCurve(ductsTest[1], 1)) / 2);
                             tempDucts.Add(ductsTest[0]);
                             hyDuctTest2 = new HYPiping<Duct>(ductsTest[0]);
-                            locations.Add(HYRevitTools.GetElementCurve(ductsTest[0], 0) + HYRevitTools.GetElementCurve(ductsTest[0], 1) / 2);
+                            locations.Add((HYRevitTools.GetElementCurve(ductsTest[0], 0) + HYRevitTools.GetElementCurve(ductsTest[0], 1)) / 2);
                         }
                         tempDucts.Add(hyDuct2.Piping);
-                        locations.Add(HYRevitTools.GetElementCurve(hyDuct2.Piping, 0) + HYRevitTools.GetElementCurve(hyDuct2.Piping, 1) / 2);
+                        locations.Add((HYRevitTools.GetElementCurve(hyDuct2.Piping, 0) + HYRevitTools.GetElementCurve(hyDuct2.Piping, 1)) / 2);
                         tempDucts.Add(hyDuct4.Piping);
-                        locations.Add(HYRevitTools.GetElementCurve(hyDuct4.Piping, 0) + HYRevitTools.GetElementCurve(hyDuct4.Piping, 1) / 2);
+                        locations.Add((HYRevitTools.GetElementCurve(hyDuct4.Piping, 0) + HYRevitTools.GetElementCurve(hyDuct4.Piping, 1)) / 2);
 
                         crossNames = new List<string>();
                         // The shape name of the main duct's start connector picks the fitting
@@ -222,11 +222,11 @@ namespace WelviVio.HVAC
                             tempDucts = new List<Duct>();
                             locations = new List<XYZ>();
                             tempDucts.Add(hyDuct.Piping);
-                            locations.Add(HYRevitTools.GetElementCurve(hyDuct.Piping, 0) + HYRevitTools.GetElementCurve(hyDuct.Piping, 1) / 2);
+                            locations.Add((HYRevitTools.GetElementCurve(hyDuct.Piping, 0) + HYRevitTools.GetElementCurve(hyDuct.Piping, 1)) / 2);
                             tempDucts.Add(hyDuct2.Piping);
-                            locations.Add(HYRevitTools.GetElementCurve(hyDuct2.Piping, 0) + HYRevitTools.GetElementCurve(hyDuct2.Piping, 1) / 2);
+                            locations.Add((HYRevitTools.GetElementCurve(hyDuct2.Piping, 0) + HYRevitTools.GetElementCurve(hyDuct2.Piping, 1)) / 2);
                             tempDucts.Add(hyDuct4.Piping);
-                            locations.Add(HYRevitTools.GetElementCurve(hyDuct4.Piping, 0) + HYRevitTools.GetElementCurve(hyDuct4.Piping, 1) / 2);
+                            locations.Add((HYRevitTools.GetElementCurve(hyDuct4.Piping, 0) + HYRevitTools.GetElementCurve(hyDuct4.Piping, 1)) / 2);
                             ConnectDuctManage connectDuctTypeName = new ConnectDuctManage();
                             crossNames = connectDuctTypeName.GetYShapeTeeNames();
                             connectOperator.IsConnecteddByYShapeTee(tempDucts, locations, crossNames, ref connectorName);
@@ -238,11 +238,11 @@ namespace WelviVio.HVAC
                             locations = new List<XYZ>();
 
                             tempDucts.Add(hyDuct2.Piping);
-                            locations.Add(HYRevitTools.GetElementCurve(hyDuct2.Piping, 0) + HYRevitTools.GetElementCurve(hyDuct2.Piping, 1) / 2);
+                            locations.Add((HYRevitTools.GetElementCurve(hyDuct2.Piping, 0) + HYRevitTools.GetElementCurve(hyDuct2.Piping, 1)) / 2);
                             tempDucts.Add(hyDuct4.Piping);
-                            locations.Add(HYRevitTools.GetElementCurve(hyDuct4.Piping, 0) + HYRevitTools.GetElementCurve(hyDuct4.Piping, 1) / 2);
+                            locations.Add((HYRevitTools.GetElementCurve(hyDuct4.Piping, 0) + HYRevitTools.GetElementCurve(hyDuct4.Piping, 1)) / 2);
                             tempDucts.Add(hyDuct.Piping);
-                            locations.Add(HYRevitTools.GetElementCurve(hyDuct.Piping, 0) + HYRevitTools.GetElementCurve(hyDuct.Piping, 1) / 2);
+                            locations.Add((HYRevitTools.GetElementCurve(hyDuct.Piping, 0) + HYRevitTools.GetElementCurve(hyDuct.Piping, 1)) / 2);
                             crossNames.Add(
                                 StringLookup.StringTable.GetName(6302)
                             );
