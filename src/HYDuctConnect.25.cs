@@ -170,7 +170,7 @@ namespace WelviVio.HVAC
                 // Both terminal lines cross the main duct's line at the same point, so each branch
                 // can run straight from that point to its terminal and all four legs meet there in
                 // one cross.
-                if (intersect != null && intersect.IsAlmostEqualTo(intersect2))
+                if (intersect != null && intersect2 != null && intersect.IsAlmostEqualTo(intersect2))
                 {
                     Autodesk.Revit.DB.Mechanical.Duct duct2 = null;
                     if (terminalConnType == 0)
@@ -237,24 +237,24 @@ namespace WelviVio.HVAC
                             hypiping = new HYPiping<Autodesk.Revit.DB.Mechanical.Duct>(list6[0]);
                             // list4 is filled in step with list3, one point per duct in the same
                             // order. Keep the two lists aligned when adding or reordering ducts.
-                            list4.Add(HYRevitTools.GetElementCurve(list6[0], 0) + HYRevitTools.GetElementCurve(list6[0], 1) / 2.0);
+                            list4.Add((HYRevitTools.GetElementCurve(list6[0], 0) + HYRevitTools.GetElementCurve(list6[0], 1)) / 2.0);
                             list3.Add(list6[1]);
                             hypiping4 = new HYPiping<Autodesk.Revit.DB.Mechanical.Duct>(list6[1]);
-                            list4.Add(HYRevitTools.GetElementCurve(list6[1], 0) + HYRevitTools.GetElementCurve(list6[1], 1) / 2.0);
+                            list4.Add((HYRevitTools.GetElementCurve(list6[1], 0) + HYRevitTools.GetElementCurve(list6[1], 1)) / 2.0);
                         }
                         else
                         {
                             list3.Add(list6[1]);
                             hypiping = new HYPiping<Autodesk.Revit.DB.Mechanical.Duct>(list6[1]);
-                            list4.Add(HYRevitTools.GetElementCurve(list6[1], 0) + HYRevitTools.GetElementCurve(list6[1], 1) / 2.0);
+                            list4.Add((HYRevitTools.GetElementCurve(list6[1], 0) + HYRevitTools.GetElementCurve(list6[1], 1)) / 2.0);
                             list3.Add(list6[0]);
                             hypiping4 = new HYPiping<Autodesk.Revit.DB.Mechanical.Duct>(list6[0]);
-                            list4.Add(HYRevitTools.GetElementCurve(list6[0], 0) + HYRevitTools.GetElementCurve(list6[0], 1) / 2.0);
+                            list4.Add((HYRevitTools.GetElementCurve(list6[0], 0) + HYRevitTools.GetElementCurve(list6[0], 1)) / 2.0);
                         }
                         list3.Add(duct2);
-                        list4.Add(HYRevitTools.GetElementCurve(duct2, 0) + HYRevitTools.GetElementCurve(duct2, 1) / 2.0);
+                        list4.Add((HYRevitTools.GetElementCurve(duct2, 0) + HYRevitTools.GetElementCurve(duct2, 1)) / 2.0);
                         list3.Add(duct3);
-                        list4.Add(HYRevitTools.GetElementCurve(duct3, 0) + HYRevitTools.GetElementCurve(duct3, 1) / 2.0);
+                        list4.Add((HYRevitTools.GetElementCurve(duct3, 0) + HYRevitTools.GetElementCurve(duct3, 1)) / 2.0);
                         list5 = new System.Collections.Generic.List<string>();
                         // The shape name of the main duct's start connector chooses the fitting
                         // for all four legs. Round fittings take their cross names from
@@ -384,24 +384,24 @@ namespace WelviVio.HVAC
                                 {
                                     list3.Add(list10[0]);
                                     hypiping = new HYPiping<Autodesk.Revit.DB.Mechanical.Duct>(list10[0]);
-                                    list4.Add(HYRevitTools.GetElementCurve(list10[0], 0) + HYRevitTools.GetElementCurve(list10[0], 1) / 2.0);
+                                    list4.Add((HYRevitTools.GetElementCurve(list10[0], 0) + HYRevitTools.GetElementCurve(list10[0], 1)) / 2.0);
                                     list3.Add(list10[1]);
                                     hypiping9 = new HYPiping<Autodesk.Revit.DB.Mechanical.Duct>(list10[1]);
-                                    list4.Add(HYRevitTools.GetElementCurve(list10[1], 0) + HYRevitTools.GetElementCurve(list10[1], 1) / 2.0);
+                                    list4.Add((HYRevitTools.GetElementCurve(list10[1], 0) + HYRevitTools.GetElementCurve(list10[1], 1)) / 2.0);
                                 }
                                 else
                                 {
                                     list3.Add(list10[1]);
                                     hypiping = new HYPiping<Autodesk.Revit.DB.Mechanical.Duct>(list10[1]);
-                                    list4.Add(HYRevitTools.GetElementCurve(list10[1], 0) + HYRevitTools.GetElementCurve(list10[1], 1) / 2.0);
+                                    list4.Add((HYRevitTools.GetElementCurve(list10[1], 0) + HYRevitTools.GetElementCurve(list10[1], 1)) / 2.0);
                                     list3.Add(list10[0]);
                                     hypiping9 = new HYPiping<Autodesk.Revit.DB.Mechanical.Duct>(list10[0]);
-                                    list4.Add(HYRevitTools.GetElementCurve(list10[0], 0) + HYRevitTools.GetElementCurve(list10[0], 1) / 2.0);
+                                    list4.Add((HYRevitTools.GetElementCurve(list10[0], 0) + HYRevitTools.GetElementCurve(list10[0], 1)) / 2.0);
                                 }
                                 list3.Add(hypiping6.Piping);
-                                list4.Add(HYRevitTools.GetElementCurve(hypiping6.Piping, 0) + HYRevitTools.GetElementCurve(hypiping6.Piping, 1) / 2.0);
+                                list4.Add((HYRevitTools.GetElementCurve(hypiping6.Piping, 0) + HYRevitTools.GetElementCurve(hypiping6.Piping, 1)) / 2.0);
                                 list3.Add(hypiping8.Piping);
-                                list4.Add(HYRevitTools.GetElementCurve(hypiping8.Piping, 0) + HYRevitTools.GetElementCurve(hypiping8.Piping, 1) / 2.0);
+                                list4.Add((HYRevitTools.GetElementCurve(hypiping8.Piping, 0) + HYRevitTools.GetElementCurve(hypiping8.Piping, 1)) / 2.0);
                                 list5 = new System.Collections.Generic.List<string>();
                                 if (connectorSharpName == "圆形")
                                 {
@@ -446,11 +446,11 @@ namespace WelviVio.HVAC
                                 list3 = new System.Collections.Generic.List<Autodesk.Revit.DB.Mechanical.Duct>();
                                 list4 = new System.Collections.Generic.List<Autodesk.Revit.DB.XYZ>();
                                 list3.Add(hypiping.Piping);
-                                list4.Add(HYRevitTools.GetElementCurve(hypiping.Piping, 0) + HYRevitTools.GetElementCurve(hypiping.Piping, 1) / 2.0);
+                                list4.Add((HYRevitTools.GetElementCurve(hypiping.Piping, 0) + HYRevitTools.GetElementCurve(hypiping.Piping, 1)) / 2.0);
                                 list3.Add(hypiping6.Piping);
-                                list4.Add(HYRevitTools.GetElementCurve(hypiping6.Piping, 0) + HYRevitTools.GetElementCurve(hypiping6.Piping, 1) / 2.0);
+                                list4.Add((HYRevitTools.GetElementCurve(hypiping6.Piping, 0) + HYRevitTools.GetElementCurve(hypiping6.Piping, 1)) / 2.0);
                                 list3.Add(hypiping8.Piping);
-                                list4.Add(HYRevitTools.GetElementCurve(hypiping8.Piping, 0) + HYRevitTools.GetElementCurve(hypiping8.Piping, 1) / 2.0);
+                                list4.Add((HYRevitTools.GetElementCurve(hypiping8.Piping, 0) + HYRevitTools.GetElementCurve(hypiping8.Piping, 1)) / 2.0);
                                 ConnectDuctManage connectDuctManage3 = new ConnectDuctManage();
                                 list5 = connectDuctManage3.GetYShapeTeeNames();
                                 connectDuctsByFitting.IsConnecteddByYShapeTee(list3, list4, list5, ref text);
@@ -460,11 +460,11 @@ namespace WelviVio.HVAC
                                 list3 = new System.Collections.Generic.List<Autodesk.Revit.DB.Mechanical.Duct>();
                                 list4 = new System.Collections.Generic.List<Autodesk.Revit.DB.XYZ>();
                                 list3.Add(hypiping6.Piping);
-                                list4.Add(HYRevitTools.GetElementCurve(hypiping6.Piping, 0) + HYRevitTools.GetElementCurve(hypiping6.Piping, 1) / 2.0);
+                                list4.Add((HYRevitTools.GetElementCurve(hypiping6.Piping, 0) + HYRevitTools.GetElementCurve(hypiping6.Piping, 1)) / 2.0);
                                 list3.Add(hypiping8.Piping);
-                                list4.Add(HYRevitTools.GetElementCurve(hypiping8.Piping, 0) + HYRevitTools.GetElementCurve(hypiping8.Piping, 1) / 2.0);
+                                list4.Add((HYRevitTools.GetElementCurve(hypiping8.Piping, 0) + HYRevitTools.GetElementCurve(hypiping8.Piping, 1)) / 2.0);
                                 list3.Add(hypiping.Piping);
-                                list4.Add(HYRevitTools.GetElementCurve(hypiping.Piping, 0) + HYRevitTools.GetElementCurve(hypiping.Piping, 1) / 2.0);
+                                list4.Add((HYRevitTools.GetElementCurve(hypiping.Piping, 0) + HYRevitTools.GetElementCurve(hypiping.Piping, 1)) / 2.0);
                                 list5.Add("矩形斜三通");
                                 list5.Add("矩形顺水三通");
                                 list5.Add("矩形大小头三通");
