@@ -229,7 +229,7 @@ namespace WelviVio.HVAC
 						{
 							closeConnector3 = hYPiping3.GetDistanceConnector(item3.Origin);
 						}
-						if (closeConnector3 == null || closeConnector3.IsConnected)
+						if (closeConnector3 == null || closeConnector3.IsConnected || item3.IsConnected)
 						{
 							continue;
 						}
