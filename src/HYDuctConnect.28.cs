@@ -305,9 +305,9 @@ public partial class HYDuctConnect
 
                         // One reference point per duct is given to the tee helpers so they can
                         // tell the three ducts apart. The order matches listDuct.
-                        listExceptPoint.Add(HYRevitTools.GetElementCurve(listDuct[0], 0) + HYRevitTools.GetElementCurve(listDuct[0], 1) / 2);
-                        listExceptPoint.Add(HYRevitTools.GetElementCurve(listDuct[1], 0) + HYRevitTools.GetElementCurve(listDuct[1], 1) / 2);
-                        listExceptPoint.Add(HYRevitTools.GetElementCurve(listDuct[2], 0) + HYRevitTools.GetElementCurve(listDuct[2], 1) / 2);
+                        listExceptPoint.Add((HYRevitTools.GetElementCurve(listDuct[0], 0) + HYRevitTools.GetElementCurve(listDuct[0], 1)) / 2);
+                        listExceptPoint.Add((HYRevitTools.GetElementCurve(listDuct[1], 0) + HYRevitTools.GetElementCurve(listDuct[1], 1)) / 2);
+                        listExceptPoint.Add((HYRevitTools.GetElementCurve(listDuct[2], 0) + HYRevitTools.GetElementCurve(listDuct[2], 1)) / 2);
 
                         FamilyInstance tee = null;
 
@@ -546,9 +546,9 @@ public partial class HYDuctConnect
 
                         oldDuct = new HYPiping<Duct>(listDuct[0]);
 
-                        listExceptPoint.Add(HYRevitTools.GetElementCurve(listDuct[0], 0) + HYRevitTools.GetElementCurve(listDuct[0], 1) / 2);
-                        listExceptPoint.Add(HYRevitTools.GetElementCurve(listDuct[1], 0) + HYRevitTools.GetElementCurve(listDuct[1], 1) / 2);
-                        listExceptPoint.Add(HYRevitTools.GetElementCurve(listDuct[2], 0) + HYRevitTools.GetElementCurve(listDuct[2], 1) / 2);
+                        listExceptPoint.Add((HYRevitTools.GetElementCurve(listDuct[0], 0) + HYRevitTools.GetElementCurve(listDuct[0], 1)) / 2);
+                        listExceptPoint.Add((HYRevitTools.GetElementCurve(listDuct[1], 0) + HYRevitTools.GetElementCurve(listDuct[1], 1)) / 2);
+                        listExceptPoint.Add((HYRevitTools.GetElementCurve(listDuct[2], 0) + HYRevitTools.GetElementCurve(listDuct[2], 1)) / 2);
 
                         if (oldShapeName == "圆形")
                         {
@@ -692,9 +692,9 @@ public partial class HYDuctConnect
 
                         oldDuct = new HYPiping<Duct>(listDuct[0]);
 
-                        listExceptPoint.Add(HYRevitTools.GetElementCurve(listDuct[0], 0) + HYRevitTools.GetElementCurve(listDuct[0], 1) / 2);
-                        listExceptPoint.Add(HYRevitTools.GetElementCurve(listDuct[1], 0) + HYRevitTools.GetElementCurve(listDuct[1], 1) / 2);
-                        listExceptPoint.Add(HYRevitTools.GetElementCurve(listDuct[2], 0) + HYRevitTools.GetElementCurve(listDuct[2], 1) / 2);
+                        listExceptPoint.Add((HYRevitTools.GetElementCurve(listDuct[0], 0) + HYRevitTools.GetElementCurve(listDuct[0], 1)) / 2);
+                        listExceptPoint.Add((HYRevitTools.GetElementCurve(listDuct[1], 0) + HYRevitTools.GetElementCurve(listDuct[1], 1)) / 2);
+                        listExceptPoint.Add((HYRevitTools.GetElementCurve(listDuct[2], 0) + HYRevitTools.GetElementCurve(listDuct[2], 1)) / 2);
 
                         FamilyInstance tee = null;
 
@@ -844,9 +844,9 @@ public partial class HYDuctConnect
 
                         oldDuct = new HYPiping<Duct>(listDuct[0]);
 
-                        listExceptPoint.Add(HYRevitTools.GetElementCurve(listDuct[0], 0) + HYRevitTools.GetElementCurve(listDuct[0], 1) / 2);
-                        listExceptPoint.Add(HYRevitTools.GetElementCurve(listDuct[1], 0) + HYRevitTools.GetElementCurve(listDuct[1], 1) / 2);
-                        listExceptPoint.Add(HYRevitTools.GetElementCurve(listDuct[2], 0) + HYRevitTools.GetElementCurve(listDuct[2], 1) / 2);
+                        listExceptPoint.Add((HYRevitTools.GetElementCurve(listDuct[0], 0) + HYRevitTools.GetElementCurve(listDuct[0], 1)) / 2);
+                        listExceptPoint.Add((HYRevitTools.GetElementCurve(listDuct[1], 0) + HYRevitTools.GetElementCurve(listDuct[1], 1)) / 2);
+                        listExceptPoint.Add((HYRevitTools.GetElementCurve(listDuct[2], 0) + HYRevitTools.GetElementCurve(listDuct[2], 1)) / 2);
 
                         FamilyInstance tee = null;
 
