@@ -246,11 +246,10 @@ namespace WelviVio.HVAC
                 var familySymbolYDF = connectDuct.GetFamilySymbol("风管转换_50直段", doc, ref fileError);
                 if (familySymbolYDF != null)
                 {
-                    // This checks and activates familySymbol, not familySymbolYDF, so the
-                    // straight-section symbol stays inactive unless something else activates it.
-                    if (!familySymbol.IsActive)
+                    // The straight-section symbol is activated before it is set as a routing choice.
+                    if (!familySymbolYDF.IsActive)
                     {
-                        familySymbol.Activate();
+                        familySymbolYDF.Activate();
                     }
                     vDuctPipe.ChangeFirstTYDF(familySymbolYDF);
                     doc.Regenerate();
