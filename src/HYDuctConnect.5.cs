@@ -25,7 +25,7 @@ namespace WelviVio.HVAC
         [MethodImpl(MethodImplOptions.NoInlining)]
         public FamilyInstance NewTeeFittingT(IList<Duct> ducts, IList<XYZ> xyzs, List<string> listName, ref string connMSG)
         {
-            // The sub-transaction stays null until the fitting is created, so failures before that
+            // The sub-transaction stays null until the model is first changed, so failures before that
             // point have nothing to roll back.
             SubTransaction subTrans = null;
             FamilyInstance returnInstance = null;
@@ -141,6 +141,9 @@ namespace WelviVio.HVAC
                         return returnInstance;
                     }
 
+                    subTrans = new SubTransaction(doc);
+                    subTrans.Start();
+
                     IList<Duct> listD = new List<Duct>();
                     // Split the single duct at the intersection. After sorting by distance to
                     // xyzs[0], the nearer piece becomes main and the other becomes side A.
@@ -223,8 +226,11 @@ namespace WelviVio.HVAC
 
                 ConnectHelper ch = new ConnectHelper();
                 // Every model change from here on belongs to this sub-transaction.
-                subTrans = new SubTransaction(doc);
-                subTrans.Start();
+                if (subTrans == null)
+                {
+                    subTrans = new SubTransaction(doc);
+                    subTrans.Start();
+                }
 
                 UnifiedModified.ActivateFamilySymbol(fs2);
                 FamilyInstance fInstance = doc.Create.NewFamilyInstance(interXYZ, fs2, StructuralType.NonStructural);
