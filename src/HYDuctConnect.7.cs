@@ -102,6 +102,8 @@ public partial class HYDuctConnect
 					connMSG = "干管在主管线上指定";
 					return Fi;
 				}
+				ST = new SubTransaction(doc);
+				ST.Start();
 				IList<Duct> list = new List<Duct>();
 				list = DuctMain.Separate(cp);
 				RotateFI.MovePiping(list[0]);
@@ -127,11 +129,17 @@ public partial class HYDuctConnect
 			}
 			string fn = "";
 			// Any flag except -1 picks a fitting name. 0 picks listName[0], 2 picks listName[2],
-			// and 1 or any other value picks listName[1]. Only Count > 0 was checked above.
+			// and 1 or any other value picks listName[1]; a list too short for the pick is refused.
 			int checkFlag = DuctMain.CheckDuctsRelation(DuctMain.Piping, DuctDropOut.Piping);
 			if (checkFlag == -1)
 			{
 				connMSG = "三通管件至少存在一个干管";
+				return Fi;
+			}
+			int nameIndex = (checkFlag == 0) ? 0 : ((checkFlag == 2) ? 2 : 1);
+			if (listName.Count <= nameIndex)
+			{
+				connMSG = "风管类型命名为空，请输入对应的风管类型";
 				return Fi;
 			}
 			if (checkFlag == 0)
@@ -166,8 +174,11 @@ public partial class HYDuctConnect
 			ConnectHelper connectHelper = new ConnectHelper();
 			// From here on, the finally block rolls back every return that is not the commit, so a
 			// failed check also removes the placed tee.
-			ST = new SubTransaction(doc);
-			ST.Start();
+			if (ST == null)
+			{
+				ST = new SubTransaction(doc);
+				ST.Start();
+			}
 			UnifiedModified.ActivateFamilySymbol(familySymbol);
 			FamilyInstance teeFi = doc.Create.NewFamilyInstance(cp, familySymbol, StructuralType.NonStructural);
 			doc.Regenerate();
