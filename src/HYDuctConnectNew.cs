@@ -180,7 +180,7 @@ namespace WelviVio.HVAC
                     {
                         ret.PositionType = 217;
                     }
-                    if ((dis - ductW1) < 0.00984251968503937)
+                    else if ((dis - ductW1) < 0.00984251968503937)
                     {
                         ret.PositionType = 220;
                     }
@@ -297,7 +297,7 @@ namespace WelviVio.HVAC
             double connSecArea = 0;
             if (hYPipingDuct.Shape == ConnectorSharp.Round)
             {
-                ductSecArea = Math.PI * ductWidth * ductHeight;
+                ductSecArea = Math.PI * ductWidth * ductHeight / 4;
             }
             else
             {
@@ -306,7 +306,7 @@ namespace WelviVio.HVAC
 
             if (conn.Shape == ConnectorSharp.Round)
             {
-                connSecArea = Math.PI * connWidth * connHeight;
+                connSecArea = Math.PI * connWidth * connHeight / 4;
             }
             else
             {
