@@ -477,8 +477,8 @@ namespace WelviVio.HVAC
                 // Runs on every exit. A sub-transaction that was not committed, including after
                 // the catch returns null, is rolled back.
                 TransactionStatus status = TransactionStatus.Uninitialized;
-                status = subTrans.GetStatus();
-                if (TransactionStatus.Committed != status)
+                status = subTrans != null ? subTrans.GetStatus() : TransactionStatus.Uninitialized;
+                if (subTrans != null && TransactionStatus.Committed != status)
                 {
                     subTrans.RollBack();//operation  is undo
                 }
