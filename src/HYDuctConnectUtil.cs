@@ -372,7 +372,7 @@ namespace WelviVio.HVAC
             endTerminals = new List<FamilyInstance>();
             XYZ terminalPoint = null;
             // The search radius starts at the main duct's width or diameter. Only terminals whose
-            // scaled projected distance is below this value, or exactly equal to it, are
+            // projected distance is below this value, or exactly equal to it, are
             // collected.
             double minDistance = HYRevitTools.GetDuctWidthorDiameter(mainDuct);
             double distance = 0d;
@@ -381,10 +381,8 @@ namespace WelviVio.HVAC
             foreach (FamilyInstance item in terminals)
             {
                 terminalPoint = (item.Location as LocationPoint).Point;
-                // Projection distances are in Revit feet and are scaled by 0.3048 (1 ft = 0.3048).
-                // A terminal whose projection lies 10 ft from the start connector gives 3.048
-                // here.
-                distance = mainLine.GetProject(terminalPoint).DistanceTo(startConnector.Origin) * 0.3048;
+                // Projection distances are in Revit feet, the same unit as the duct width.
+                distance = mainLine.GetProject(terminalPoint).DistanceTo(startConnector.Origin);
                 // A strictly smaller distance replaces the candidate list. An exact tie adds to
                 // it, so several terminals at the same projected spot can be returned together.
                 if (distance < minDistance)
@@ -404,7 +402,7 @@ namespace WelviVio.HVAC
             foreach (FamilyInstance item in terminals)
             {
                 terminalPoint = (item.Location as LocationPoint).Point;
-                distance = mainLine.GetProject(terminalPoint).DistanceTo(endConnector.Origin) * 0.3048;
+                distance = mainLine.GetProject(terminalPoint).DistanceTo(endConnector.Origin);
                 if (distance < minDistance)
                 {
                     minDistance = distance;
@@ -925,7 +923,7 @@ namespace WelviVio.HVAC
             segHoriDuct.MakeUnBound();
             var fiarr = terminals.ToArray();
             bool circumJudge = true;
-            // Rectangular mains use the terminal connector width as the grouping tolerance. Round
+            // Rectangular mains use the terminal connector width, or diameter, as the grouping tolerance. Round
             // mains read it from a family parameter, or use 0 if the parameter is missing. Because
             // it is compared with the gap between centres, it acts as a half-size allowance.
             if (startConnector.Shape == ConnectorProfileType.Rectangular)
@@ -951,7 +949,7 @@ namespace WelviVio.HVAC
                 double halfContainSize = 0;
                 if (circumJudge)
                 {
-                    halfContainSize = tempInstanceC.Width;
+                    halfContainSize = tempInstanceC.Shape == ConnectorProfileType.Round ? tempInstanceC.Radius * 2 : tempInstanceC.Width;
                 }
                 else
                 {
@@ -975,7 +973,7 @@ namespace WelviVio.HVAC
                     // Two terminals join when their projections coincide within 0.0001 ft, or lie
                     // closer than the tolerance. For example, with a 0.5 ft wide terminal, another
                     // one whose projection is 0.4 ft away joins the group.
-                    if (fInstanceTrans.IsAlmostEqualTo(sInstanceTrans, 0.0001) || acc < halfContainSize)
+                    if (!vistorFamilyInstance.Contains(fiarr[j]) && (fInstanceTrans.IsAlmostEqualTo(sInstanceTrans, 0.0001) || acc < halfContainSize))
                     {
                         tempInstance.Add(fiarr[j]);
                         vistorFamilyInstance.Add(fiarr[j]);
@@ -2703,7 +2701,7 @@ namespace WelviVio.HVAC
             double mainHeight = mainDuct.GetHeightOrDiameter();
             double mainHeightC = mainDuct.StartConnector.Origin.Z;
             Connector termainalConnector = HYRevitTools.GetElementConnector(Domain.DomainHvac, terminalF);
-            double ductHeight = termainalConnector.Height;
+            double ductHeight = termainalConnector.Shape == ConnectorProfileType.Round ? termainalConnector.Radius * 2 : termainalConnector.Height;
             double ductHeightC = termainalConnector.Origin.Z;
             XYZ zAxies = new XYZ(0, 0, 1);
             double moveZ = 0;
@@ -3035,6 +3033,7 @@ namespace WelviVio.HVAC
                 // The routing rules are saved first, because changing the preferred take-off below
                 // alters the duct type for the rest of the document.
                 IList<RoutingPreferenceRule> rules = UnifiedModified.GetSegmentRuleFitting(ducts[0].DuctType, 6);
+                IList<RoutingPreferenceRule> rulesTwo = UnifiedModified.GetSegmentRuleFitting(ducts[1].DuctType, 6);
                 if (!hyPipingOne.CheckFirstTakeOff(fs.FamilyName))
                 {
                     hyPipingOne.ChangeFirstTakeOff(fs);
@@ -3070,6 +3069,7 @@ namespace WelviVio.HVAC
                         throw new Exception(StringTable.GetString(348));
                     }
                 }
+                UnifiedModified.SetSegmentRuleFitting(ducts[1].DuctType, 6, rulesTwo);
                 UnifiedModified.SetSegmentRuleFitting(ducts[0].DuctType, 6, rules);
                 return fitting;
             }
