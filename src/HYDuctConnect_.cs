@@ -86,6 +86,11 @@ namespace WelviVio.HVAC
 
                 XYZ xyz = WelviVio.Revit.HYRevitTools.GetDLineP(start2, end2, start, end);
                 XYZ xyz1 = WelviVio.Revit.HYRevitTools.GetDLineP(start3, end3, start, end);
+                if (xyz == null || xyz1 == null)
+                {
+                    connMSG = "求交点失败";
+                    return familyInstance1;
+                }
                 // Both points found for the second pair against the first run must lie within
                 // twice the larger diameter of that pair. With diameters 0.5 and 0.8 they may be
                 // at most 1.6 apart.
@@ -97,6 +102,11 @@ namespace WelviVio.HVAC
                 // Same limit the other way round, using the first pair's diameters.
                 XYZ xyz2 = WelviVio.Revit.HYRevitTools.GetDLineP(start, end, start2, end2);
                 XYZ xyz3 = WelviVio.Revit.HYRevitTools.GetDLineP(start, end, start3, end3);
+                if (xyz2 == null || xyz3 == null)
+                {
+                    connMSG = "求交点失败";
+                    return familyInstance1;
+                }
                 if (xyz2.DistanceTo(xyz3) > (GetLargerDiameter(oriDuctEndPipin, oriDuctStartPipin) * 2))
                 {
                     connMSG = "Start线与EndStart点超出范围";
