@@ -133,9 +133,9 @@ namespace WelviVio.HVAC
                         hyduct = new HYPiping<Duct>(ductList[0]);
                         // Each of the three entries is built from that duct's curve points at
                         // index 0 and 1, in the same order as ductList.
-                        teeCenterArr.Add(WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[0], 0) + WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[0], 1) / 2);
-                        teeCenterArr.Add(WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[1], 0) + WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[1], 1) / 2);
-                        teeCenterArr.Add(WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[2], 0) + WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[2], 1) / 2);
+                        teeCenterArr.Add((WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[0], 0) + WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[0], 1)) / 2);
+                        teeCenterArr.Add((WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[1], 0) + WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[1], 1)) / 2);
+                        teeCenterArr.Add((WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[2], 0) + WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[2], 1)) / 2);
                         // The connector shape name is compared with the round and rectangular names. A shape
                         // that is neither round nor rectangular throws here, and the catch turns
                         // that into a null return with everything rolled back.
@@ -263,9 +263,9 @@ namespace WelviVio.HVAC
                                 teeNames = new List<string>();
                                 //根据不同类型风管
                                 hyduct = new HYPiping<Duct>(ductList[0]);
-                                teeCenterArr.Add(WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[0], 0) + WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[0], 1) / 2);
-                                teeCenterArr.Add(WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[1], 0) + WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[1], 1) / 2);
-                                teeCenterArr.Add(WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[2], 0) + WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[2], 1) / 2);
+                                teeCenterArr.Add((WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[0], 0) + WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[0], 1)) / 2);
+                                teeCenterArr.Add((WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[1], 0) + WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[1], 1)) / 2);
+                                teeCenterArr.Add((WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[2], 0) + WelviVio.Revit.HYRevitTools.GetElementCurve(ductList[2], 1)) / 2);
                                 if (type == "圆形")
                                 {
                                     ConnectDuctManage cdm = new ConnectDuctManage();
@@ -399,7 +399,7 @@ namespace WelviVio.HVAC
                 // A cross is only built when both outlets meet the main duct at the same point. If
                 // one outlet meets it and the other does not, neither branch is taken, nothing is
                 // drawn and result stays false.
-                if (!(intersectPoint is null) && intersectPoint.IsAlmostEqualTo(intersectPoint2))
+                if (!(intersectPoint is null) && !(intersectPoint2 is null) && intersectPoint.IsAlmostEqualTo(intersectPoint2))
                 {
                     Duct conDuct = WelviVio.Revit.HYRevitTools.NewDuct(hyduct.Piping, intersectPoint, con1.Origin);
                     SetDuctSizeFromConnector(con1, conDuct, false);
