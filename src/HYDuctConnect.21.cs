@@ -239,9 +239,9 @@ namespace WelviVio.HVAC
 
                         ptom = new Revit.HYPiping<Duct>(nridtsteL[0]);
 
-                        connectPS.Add(HYRevitTools.GetElementCurve(nridtsteL[0],0)+HYRevitTools.GetElementCurve(nridtsteL[0],1)/2);
-                        connectPS.Add(HYRevitTools.GetElementCurve(nridtsteL[1], 0) + HYRevitTools.GetElementCurve(nridtsteL[1], 1) / 2);
-                        connectPS.Add(HYRevitTools.GetElementCurve(nridtsteL[2], 0) + HYRevitTools.GetElementCurve(nridtsteL[2], 1) / 2);
+                        connectPS.Add((HYRevitTools.GetElementCurve(nridtsteL[0],0)+HYRevitTools.GetElementCurve(nridtsteL[0],1))/2);
+                        connectPS.Add((HYRevitTools.GetElementCurve(nridtsteL[1], 0) + HYRevitTools.GetElementCurve(nridtsteL[1], 1)) / 2);
+                        connectPS.Add((HYRevitTools.GetElementCurve(nridtsteL[2], 0) + HYRevitTools.GetElementCurve(nridtsteL[2], 1)) / 2);
 						// The tee family set is chosen by the shape name of the main duct's start
 						// connector. Any other name throws.
 						if (namescoret == "圆形")
@@ -317,9 +317,9 @@ namespace WelviVio.HVAC
 						connectedDuctS = new List<string>();
 
                         ptom = new Revit.HYPiping<Duct>(nridtsteL[0]);
-                        connectPS.Add(HYRevitTools.GetElementCurve(nridtsteL[0], 0) + HYRevitTools.GetElementCurve(nridtsteL[0], 1) / 2);
-                        connectPS.Add(HYRevitTools.GetElementCurve(nridtsteL[1], 0) + HYRevitTools.GetElementCurve(nridtsteL[1], 1) / 2);
-                        connectPS.Add(HYRevitTools.GetElementCurve(nridtsteL[2], 0) + HYRevitTools.GetElementCurve(nridtsteL[2], 1) / 2);
+                        connectPS.Add((HYRevitTools.GetElementCurve(nridtsteL[0], 0) + HYRevitTools.GetElementCurve(nridtsteL[0], 1)) / 2);
+                        connectPS.Add((HYRevitTools.GetElementCurve(nridtsteL[1], 0) + HYRevitTools.GetElementCurve(nridtsteL[1], 1)) / 2);
+                        connectPS.Add((HYRevitTools.GetElementCurve(nridtsteL[2], 0) + HYRevitTools.GetElementCurve(nridtsteL[2], 1)) / 2);
                         if (namescoret == "圆形")
                         {
                             var connectDuctManage = new ConnectDuctManage();
