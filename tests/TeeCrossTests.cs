@@ -371,6 +371,26 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal("两个风管为同一个，请在竖向风管上指定点，生成斜三通更合适！", msg);
         }
 
+        // J6/J7: with the run picked twice, a refusal after the split (a family that is not there, a name list too short
+        // for the smaller branch) leaves the run whole.
+        [Theory]
+        [InlineData(false, "文件不存在")]
+        [InlineData(true, "风管类型命名为空，请输入对应的风管类型")]
+        public void TeeRefusalAfterSplitLeavesRunWhole(bool riser, string expected)
+        {
+            Model m = new Model();
+            Duct run = m.Duct(P(0, 0), P(20, 0), true);
+            Duct branch = riser ? m.Duct(P(10, 0, 12), P(10, 0, 20), true) : m.Duct(P(10, 2), P(10, 10), true);
+            branch.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM).Set(200 * Mm);
+            string msg = "";
+            HYDuctConnect connect = new HYDuctConnect();
+            Assert.Null(riser ? connect.NewTeeFittingHT(new[] { run, run, branch }, new[] { P(5, 0), P(15, 0), P(10, 0, 15) }, TeeNames.Take(1).ToList(), ref msg)
+                : connect.NewTeeFittingT(new[] { run, run, branch }, new[] { P(5, 0), P(15, 0), P(10, 5) }, new List<string> { "无此族", "无此族", "无此族" }, ref msg));
+            Assert.Equal(expected, msg);
+            Assert.Equal(Ids(run, branch), Ids(Ducts(m)));
+            Assert.True(P(20, 0).IsAlmostEqualTo(((LocationCurve)run.Location).Curve.GetEndPoint(1)));
+        }
+
         // J5, J8, J9, J10: a wrong number of picks gives each entry's own message.
         [Fact]
         public void WrongPickCountsGiveMessages()

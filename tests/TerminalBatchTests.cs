@@ -94,6 +94,30 @@ namespace WelviVio.HVAC.Tests
             Assert.Contains(duct.Id, Joined(cross));
         }
 
+        // A second terminal whose line runs along the duct meets it nowhere: the cross entries (23.cs:196, StringTable:366,
+        // 23.cs:364, 25.cs:133) draw nothing and say so, without throwing.
+        [Theory]
+        [InlineData(0)]
+        [InlineData(1)]
+        [InlineData(2)]
+        [InlineData(3)]
+        public void CrossRefusesTerminalAlongDuct(int entry)
+        {
+            Model m = Rules();
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance t1 = Side(m, P(5, 4), -XYZ.BasisY);
+            FamilyInstance t2 = Side(m, P(12, 1), -XYZ.BasisX);
+            string msg = "";
+            XYZ end = P(10, 0);
+            HYDuctConnect connect = new HYDuctConnect();
+            Assert.True(entry == 0 ? !connect.DuctConnectAirTerminalCross(duct, t1, t2, ref msg)
+                : entry == 1 ? !connect.DuctConnectAirTerminalCross(duct, t1, t2)
+                : entry == 2 ? connect.DuctConnectAirTerminalCross(ref duct, t1, t2, ref end, 0, null).Count == 0
+                : connect.DuctConnectAirTerminalCross(ref duct, t1, t2, ref end, 0, P(0, 0)).Count == 0);
+            Assert.Single(Ducts(m));
+            Assert.Empty(m.Fittings().Where(f => f.Id != t1.Id && f.Id != t2.Id));
+        }
+
         [Fact]
         public void CrossRefusesConnectedTerminal()
         {
@@ -228,13 +252,17 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(new[] { riser.Id }, Joined(Assert.Single(Named(m, "批量三通"))));
         }
 
-        [Fact]
-        public void SideTakeoffEndsAtHiddenFamilyName()
+        // A round terminal is aligned by its diameter and goes as far as a rectangular one.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void SideTakeoffEndsAtHiddenFamilyName(bool round)
         {
             Model m = Rules();
             Duct duct = m.Duct(P(0, 0), P(20, 0));
             string msg = "";
-            Assert.False(new HYDuctConnectUtil().DirectSideConnectTerminalNew(duct, Side(m, P(5, 4), -XYZ.BasisY), 22, 1, ref msg));
+            FamilyInstance terminal = round ? TerminalTests.Terminal(m, P(5, 4, 9.5), -XYZ.BasisY, 0, 150 * Mm) : Side(m, P(5, 4), -XYZ.BasisY);
+            Assert.False(new HYDuctConnectUtil().DirectSideConnectTerminalNew(duct, terminal, 22, 1, ref msg));
             Assert.Equal("#13576", msg);
             Assert.Empty(Named(m, "批量三通"));
         }

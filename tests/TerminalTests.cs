@@ -13,7 +13,7 @@ namespace WelviVio.HVAC.Tests
     public class TerminalTests
     {
         /// <summary>Places an air terminal with one supply connector facing dir (round when w == 0, diameter h).</summary>
-        private static FamilyInstance Terminal(Model m, XYZ at, XYZ dir, double w = 400 * Mm, double h = 200 * Mm)
+        internal static FamilyInstance Terminal(Model m, XYZ at, XYZ dir, double w = 400 * Mm, double h = 200 * Mm)
         {
             string file = Path.Combine(Path.GetTempPath(), "hvac-terminal-" + Guid.NewGuid().ToString("N"), "风口" + m.Fittings().Length + ".rfa");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
@@ -625,6 +625,21 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(duct.Id, Assert.Single(Ducts(m)).Id);
             Assert.Empty(Fittings(m));
             Assert.Empty(Joined(terminal));
+        }
+
+        [Fact]
+        public void VerticalEntryRefusesSecondTerminal()
+        {
+            // 18.cs:207 joins one terminal; handed two, it says false and builds nothing.
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance t1 = Terminal(m, P(14, 5), new XYZ(-1, 0, 0), 150 * Mm, 150 * Mm);
+            FamilyInstance t2 = Terminal(m, P(5, 1.5), new XYZ(0, -1, 0), 150 * Mm, 150 * Mm);
+            string msg = "";
+            Assert.False(new HYDuctConnect().ConnectVerticalTerminal(duct, t1, t2, ref msg));
+            Assert.Equal(duct.Id, Assert.Single(Ducts(m)).Id);
+            Assert.Empty(Joined(t1).Concat(Joined(t2)));
         }
 
         [Fact]
