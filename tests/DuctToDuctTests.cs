@@ -218,7 +218,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(StringLookup.StringTable.GetString(348), e.Message);
         }
 
-        // J4 (3.cs:204): ducts farther apart than 1.5 x the width get a 45° link duct and two elbows.
+        // J4 (Offset.cs:204): ducts farther apart than 1.5 x the width get a 45° link duct and two elbows.
         [Fact]
         public void OffsetJoinsParallelDuctsWithLinkAndTwoElbows()
         {
@@ -282,7 +282,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Empty(m.Fittings());
         }
 
-        // J4 (3.cs:485, 3.cs:103, 3.cs:24): a link duct between the projections of the facing ends, elbows from the duct types.
+        // J4 (Offset.cs:485, Offset.cs:103, Offset.cs:24): a link duct between the projections of the facing ends, elbows from the duct types.
         [Fact]
         public void OffsetOverloadsLinkThroughProjectedDuct()
         {
@@ -304,7 +304,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(6, m.Fittings().Length);
         }
 
-        // J4 (32.cs:26): the link duct runs at the user angle (45°); elbows without "d" fit, so no prompt is shown.
+        // J4 (OffsetFamily.cs:26): the link duct runs at the user angle (45°); elbows without "d" fit, so no prompt is shown.
         [Fact]
         public void OffsetAtUserAngleJoinsWithTwoElbows()
         {

@@ -15,10 +15,10 @@ namespace WelviVio.HVAC.Tests
         private static readonly List<string> YNames = new List<string> { "HY_Bevel_RoundTeeJunction_圆形_上左_左上法兰", "HY_Bevel_RoundTeeJunction_圆形_上左_左下直接连接", "HY_Bevel_RoundTeeJunction_圆形_上左_左中法兰" };
         private static readonly List<string> CrossNames = new List<string> { "HY_Bevel_RoundCrossJunction_上直连法兰_左上法兰", "HY_Bevel_RoundCrossJunction_上直连法兰_左下直连", "HY_Bevel_RoundCrossJunction_上直连法兰_左中法兰" };
 
-        // F/HF tee names as 18.cs CollectTeeFittingInputs passes them for rectangular mains (maker constants LBL_NEW_YTEE...).
+        // F/HF tee names as VerticalTerminalFittings.cs CollectTeeFittingInputs passes them for rectangular mains (maker constants LBL_NEW_YTEE...).
         private static readonly List<string> FNames = new List<string> { "Y型三通", "Y型三通(上)", "Y型三通(下)" };
 
-        // A rectangular T tee (ConnectDuctManage RightAngleTee) for the 6.cs entries, which take any family name.
+        // A rectangular T tee (ConnectDuctManage RightAngleTee) for the TeeTByName.cs entries, which take any family name.
         private static readonly string RectTeeName = "HY_Standard_TeeJunction_方形_左上法兰";
         private static readonly List<string> YCrossNames = new List<string> { "HY_Bevel_RoundCrossJunction_上左直连下左直连_左上法兰", "HY_Bevel_RoundCrossJunction_上左直连下左直连_左下直连", "HY_Bevel_RoundCrossJunction_上左直连下左直连_左中法兰" };
 
@@ -54,7 +54,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(Ducts(m)), Joined(tee).Select(id => id.IntegerValue).OrderBy(i => i));
         }
 
-        // J5 (4.cs:424): a tee family without "连接管径" is placed, rolled back, and the routing tee joins the ducts instead.
+        // J5 (TeeY.cs:424): a tee family without "连接管径" is placed, rolled back, and the routing tee joins the ducts instead.
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -130,7 +130,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(main, d2, d3), Reached(Fitting(m, YNames[0])));
         }
 
-        // J9: the common Y tee writes its angle to parameters named by hidden strings (31.cs:570), so it stops there.
+        // J9: the common Y tee writes its angle to parameters named by hidden strings (CommonTeeY.cs:570), so it stops there.
         [Fact]
         public void CommonTeeYStopsAtHiddenAngleParameter()
         {
@@ -204,7 +204,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(riser, b1, b2), Reached(tee));
         }
 
-        // J6 (6.cs): wide-edge T tee by family name; the run picked twice is split, the branch joins the tee's port directly.
+        // J6 (TeeTByName.cs): wide-edge T tee by family name; the run picked twice is split, the branch joins the tee's port directly.
         [Fact]
         public void NamedTTeeSplitsRunAndJoinsBranch()
         {
@@ -238,7 +238,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(ducts), Reached(tee));
         }
 
-        // J6 (5.cs): a branch drawn to the main duct's centre line lies behind the tee's side port, on its axis; it joins the port.
+        // J6 (TeeT.cs): a branch drawn to the main duct's centre line lies behind the tee's side port, on its axis; it joins the port.
         [Fact]
         public void TTeeJoinsBranchDrawnToMainAxis()
         {
@@ -251,7 +251,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(Ducts(m)), Reached(tee));
         }
 
-        // J7 (6.cs): wide-edge HT tee by family name; a riser on two run ducts, all joined directly.
+        // J7 (TeeTByName.cs): wide-edge HT tee by family name; a riser on two run ducts, all joined directly.
         [Fact]
         public void NamedHTTeeJoinsRiserToTwoRuns()
         {
@@ -265,7 +265,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(a1, a2, riser), Joined(tee).Select(id => id.IntegerValue).OrderBy(i => i));
         }
 
-        // J10 (10.cs): angled cross; the run picked twice is split, two branches leave at ±45°.
+        // J10 (CrossY.cs): angled cross; the run picked twice is split, two branches leave at ±45°.
         [Fact]
         public void AngledCrossSplitsRunAndJoinsTwoBranches()
         {
@@ -436,7 +436,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal("'四个风管必须是同一类型风管'", Assert.Throws<Exception>(() => connect.NewSomeConnect(mixed)).Message);
         }
 
-        // C1 (13.cs:356): four ducts, 1-4 on one line but of two widths, 2-3 merged; the cross joins 1, 4 and both halves of the merged duct.
+        // C1 (SomeConnect.cs:356): four ducts, 1-4 on one line but of two widths, 2-3 merged; the cross joins 1, 4 and both halves of the merged duct.
         [Fact]
         public void SomeConnectCrossesRunOfTwoWidthsAndMergedPair()
         {
@@ -451,7 +451,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(Ducts(m)), Joined(Assert.Single(m.Fittings())).Select(id => id.IntegerValue).OrderBy(i => i));
         }
 
-        // C4 (13.cs:950): two collinear round ducts of one size are merged.
+        // C4 (SomeConnect.cs:950): two collinear round ducts of one size are merged.
         [Fact]
         public void SomeConnectMergesTwoRoundDucts()
         {
@@ -460,7 +460,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(20, ((LocationCurve)Assert.Single(Ducts(m)).Location).Curve.Length, 6);
         }
 
-        // C2 (9.cs:381): the Y tee's third port takes the size of duct 3.
+        // C2 (TeeYByName.cs:381): the Y tee's third port takes the size of duct 3.
         [Fact]
         public void YShapeTeeSizesThirdPortFromDuct3()
         {

@@ -62,7 +62,7 @@ namespace WelviVio.HVAC.Tests
             Assert.True(Conn(t1).IsConnected && Conn(t2).IsConnected);
         }
 
-        // 25.cs:132: with no family handed in, the batch step takes the shipped 矩形直管弯弯交叉管1 for two rectangular branches.
+        // TerminalCrossBatch.cs:132: with no family handed in, the batch step takes the shipped 矩形直管弯弯交叉管1 for two rectangular branches.
         [Fact]
         public void BatchCrossTakesShippedRectangularCross()
         {
@@ -94,8 +94,8 @@ namespace WelviVio.HVAC.Tests
             Assert.Contains(duct.Id, Joined(cross));
         }
 
-        // A second terminal whose line runs along the duct meets it nowhere: the cross entries (23.cs:196, StringTable:366,
-        // 23.cs:364, 25.cs:133) draw nothing and say so, without throwing.
+        // A second terminal whose line runs along the duct meets it nowhere: the cross entries (TerminalCross.cs:196, TerminalTeeCross.cs:366,
+        // TerminalCross.cs:364, TerminalCrossBatch.cs:133) draw nothing and say so, without throwing.
         [Theory]
         [InlineData(0)]
         [InlineData(1)]
@@ -132,8 +132,8 @@ namespace WelviVio.HVAC.Tests
             Assert.Empty(Named(m, "批量四通"));
         }
 
-        // 23.cs:37 splits and makes both branches, then ConnectCrossFitting compares the shape with
-        // hidden names (24.cs:307/314) and returns without a cross; the method still says true.
+        // TerminalCross.cs:37 splits and makes both branches, then ConnectCrossFitting compares the shape with
+        // hidden names (TerminalCrossFitting.cs:307/314) and returns without a cross; the method still says true.
         [Fact]
         public void AlignedCrossEndsAtHiddenShapeName()
         {
@@ -148,7 +148,7 @@ namespace WelviVio.HVAC.Tests
         }
 
         // Terminals 2 ft above the duct: risers and elbows are built, then the shape test against
-        // hidden names (24.cs:178/184) throws, the method returns null and the rollback undoes them.
+        // hidden names (TerminalCrossFitting.cs:178/184) throws, the method returns null and the rollback undoes them.
         [Fact]
         public void OffsetCrossEndsAtHiddenShapeName()
         {
@@ -175,7 +175,7 @@ namespace WelviVio.HVAC.Tests
             Assert.All(Named(m, "批量三通"), f => Assert.Single(Joined(f)));
         }
 
-        // The same by tees (connectType 1): each rigid branch is joined to its terminal (22.cs:31).
+        // The same by tees (connectType 1): each rigid branch is joined to its terminal (TerminalTeeBatch.cs:31).
         [Fact]
         public void ManyTerminalsAlongDuctByTee()
         {
@@ -219,7 +219,7 @@ namespace WelviVio.HVAC.Tests
             Assert.All(transitions, t => Assert.Contains(unit.Id, Joined(t)));
         }
 
-        // With flex the fitting symbol is looked up by hidden names (26.cs:511/516): none is found
+        // With flex the fitting symbol is looked up by hidden names (Equipment.cs:511/516): none is found
         // and placing a null symbol throws.
         [Fact]
         public void EquipmentFlexEndsAtHiddenFittingName()
@@ -325,8 +325,8 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(made ? 1 : 0, Named(m, "批量三通").Length);
         }
 
-        // A terminal touching the duct is moved onto its face and takes the takeoff straight on (29.cs:106, 20.cs:345,
-        // 19.cs:524; 17.cs code 220 runs 20.cs:312): the takeoff takes the joint of the temporary riser's end.
+        // A terminal touching the duct is moved onto its face and takes the takeoff straight on (TerminalTakeOffAligned.cs:106, TerminalTakeOff.cs:345,
+        // TerminalElbowTakeOff.cs:524; VerticalTerminal.cs code 220 runs TerminalTakeOff.cs:312): the takeoff takes the joint of the temporary riser's end.
         [Theory]
         [InlineData(0, "活动中心(飞心造)")]
         [InlineData(1, "四通")]
@@ -362,7 +362,7 @@ namespace WelviVio.HVAC.Tests
             c => Assert.All(c.AllRefs.Cast<Connector>(), r => Assert.True(r.Origin.IsAlmostEqualTo(c.Origin, 1e-4))));
 
         // Flex (terminalConnType 1): each riser ends 50 mm above its terminal on an H_弯头 outlet piece, type 斜三通
-        // for a rectangular outlet, joined to both (29.cs CreateTransitionDuct).
+        // for a rectangular outlet, joined to both (TerminalTakeOffAligned.cs CreateTransitionDuct).
         [Fact]
         public void BatchTakeoffFlexJoinsOutletPiece()
         {
@@ -378,7 +378,7 @@ namespace WelviVio.HVAC.Tests
             AssertSeated(m);
         }
 
-        // SetConnectOffset (24.cs:402) moves the joined 200 high level branch to the top (0) or bottom (2) of a 400 high
+        // SetConnectOffset (TerminalCrossFitting.cs:402) moves the joined 200 high level branch to the top (0) or bottom (2) of a 400 high
         // duct: its takeoff and elbow go with it, the riser stretches from the elbow to the terminal.
         [Theory]
         [InlineData(0, 10.328)]

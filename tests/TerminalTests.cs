@@ -151,7 +151,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(new[] { terminal.Id, branch.Id }, Joined(transition).OrderBy(id => id.IntegerValue));
         }
 
-        // 29.cs:297/313: a terminal beside the duct takes the shipped takeoff of the duct's shape, at the end of an elbowed branch.
+        // TerminalTakeOffAligned.cs:297/313: a terminal beside the duct takes the shipped takeoff of the duct's shape, at the end of an elbowed branch.
         [Theory]
         [InlineData(false, "直接头均匀送风段管-setup")]
         [InlineData(true, "段管-均分3侧送+连管")]
@@ -206,7 +206,7 @@ namespace WelviVio.HVAC.Tests
         [Fact]
         public void HTTeeJoinsSmallerTerminalBesideRectangularDuct()
         {
-            // 21.cs:257: a branch smaller than the duct takes the HT tee (AngleFittingOption.Teename_HT).
+            // TerminalTee.cs:257: a branch smaller than the duct takes the HT tee (AngleFittingOption.Teename_HT).
             Model m = new Model();
             Duct duct = m.Duct(P(0, 0), P(10, 0));
             FamilyInstance terminal = Terminal(m, P(5, 3), new XYZ(0, -1, 0), 200 * Mm, 100 * Mm);
@@ -221,7 +221,7 @@ namespace WelviVio.HVAC.Tests
         [Fact]
         public void TeeJoinsTerminalBesideRectangularDuct()
         {
-            // 21.cs:169 on a duct sized like the terminal: "H型三通: 标准" (loaded in the project) is sized through 高度1-3.
+            // TerminalTee.cs:169 on a duct sized like the terminal: "H型三通: 标准" (loaded in the project) is sized through 高度1-3.
             Model m = new Model();
             m.Symbol("连接件", "H型三通");
             Duct duct = m.Duct(P(0, 0), P(10, 0));
@@ -239,7 +239,7 @@ namespace WelviVio.HVAC.Tests
         [InlineData(5, 1.5, 0, -1)]
         public void VerticalTerminalBranchTakesStubPlace(double x, double y, double facingX, double facingY)
         {
-            // 18.cs:207 codes 13 (two elbows to the duct end) and 21 (takeoff): the branch built goes on the terminal, the stub goes.
+            // VerticalTerminalFittings.cs:207 codes 13 (two elbows to the duct end) and 21 (takeoff): the branch built goes on the terminal, the stub goes.
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
             m.Rule(RoutingPreferenceRuleGroupType.Junctions, "连接件", "矩形三通");
@@ -271,7 +271,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Empty(Joined(terminal));
         }
 
-        // A round terminal takes the round-to-rectangular transition (30.cs:236).
+        // A round terminal takes the round-to-rectangular transition (TerminalTransition.cs:236).
         [Theory]
         [InlineData(800)]
         [InlineData(0)]
@@ -303,7 +303,7 @@ namespace WelviVio.HVAC.Tests
         [InlineData(4)]
         public void ElbowEntriesJoinTerminalBesideDuctEnd(int entry)
         {
-            // New.cs:436, New.cs:752, 19.cs:32, 16.cs:181, 16.cs:279.
+            // New.cs:436, New.cs:752, TerminalElbowTakeOff.cs:32, TerminalElbow.cs:181, TerminalElbow.cs:279.
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
             Duct duct = m.Duct(P(0, 0), P(10, 0));
@@ -330,7 +330,7 @@ namespace WelviVio.HVAC.Tests
         [InlineData(3)]
         public void TakeoffEntriesJoinRiserFromTerminalBelowDuct(int entry)
         {
-            // 19.cs:487, 20.cs:21 (centre alignment), 20.cs:312, HYDuctConnectPro.cs:343.
+            // TerminalElbowTakeOff.cs:487, TerminalTakeOff.cs:21 (centre alignment), TerminalTakeOff.cs:312, HYDuctConnectPro.cs:343.
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Junctions, "风管管件", "活动中心(飞心造)");
             Duct duct = m.Duct(P(0, 0), P(10, 0));
@@ -353,7 +353,7 @@ namespace WelviVio.HVAC.Tests
         [InlineData(33, true)]
         public void SideTerminalTakeoffPutsTerminalOnTakeoff(int connType, bool nozzle)
         {
-            // 20.cs:469 (ConnectDuctWithFitting) and 20.cs:522 (InsertTakeOffFitting) with the 暖通族 takeoff.
+            // TerminalTakeOff.cs:469 (ConnectDuctWithFitting) and TerminalTakeOff.cs:522 (InsertTakeOffFitting) with the 暖通族 takeoff.
             Model m = new Model();
             Duct duct = m.Duct(P(0, 0), P(10, 0));
             FamilyInstance terminal = Terminal(m, P(5, 3), new XYZ(0, -1, 0));
@@ -371,7 +371,7 @@ namespace WelviVio.HVAC.Tests
         [InlineData(2, false)]
         public void TeeEntriesSplitDuctAtTerminalAxis(int entry, bool branchJoinsTerminal)
         {
-            // 22.cs:31, StringTable.cs:32, HYDuctConnectPro.cs:551 (returns true; the duct stands in).
+            // TerminalTeeBatch.cs:31, StringTable.cs:32, HYDuctConnectPro.cs:551 (returns true; the duct stands in).
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Junctions, "连接件", "矩形三通");
             Duct duct = m.Duct(P(0, 0), P(10, 0));
@@ -404,7 +404,7 @@ namespace WelviVio.HVAC.Tests
         [Fact]
         public void TeeWithAlignmentSplitsDuctAtTerminalAxis()
         {
-            // 28.cs:31 (beFlex passed); the HT tee (AngleFittingOption.Teename_HT) joins both halves and the branch.
+            // TerminalBranchTee.cs:31 (beFlex passed); the HT tee (AngleFittingOption.Teename_HT) joins both halves and the branch.
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Junctions, "连接件", "矩形三通");
             m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
@@ -421,7 +421,7 @@ namespace WelviVio.HVAC.Tests
         [Fact]
         public void TeeStepStopsAtHiddenShapeName()
         {
-            // DuctTeeConnTerminal compares the duct shape with StringTable 190/7412 (22.cs:296, 302): it throws 6376 and returns null.
+            // DuctTeeConnTerminal compares the duct shape with StringTable 190/7412 (TerminalTeeBatch.cs:296, 302): it throws 6376 and returns null.
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Junctions, "连接件", "矩形三通");
             Duct duct = m.Duct(P(0, 0), P(10, 0));
@@ -434,7 +434,7 @@ namespace WelviVio.HVAC.Tests
         [Fact]
         public void TwoTerminalsBeyondDuctEndsAreRefused()
         {
-            // 16.cs:335: both position codes (111) are below 200, message X2K0jxwlr4(5548).
+            // TerminalElbow.cs:335: both position codes (111) are below 200, message X2K0jxwlr4(5548).
             Model m = new Model();
             Duct duct = m.Duct(P(0, 0), P(10, 0));
             FamilyInstance t1 = Terminal(m, P(15, 0), new XYZ(-1, 0, 0));
@@ -449,7 +449,7 @@ namespace WelviVio.HVAC.Tests
         [Fact]
         public void TwoTerminalsAtDifferentStationsGetOneStubEach()
         {
-            // 16.cs:335 hands each terminal on to 17.cs:18 (code 220, takeoff) once the classification stubs are gone.
+            // TerminalElbow.cs:335 hands each terminal on to VerticalTerminal.cs:18 (code 220, takeoff) once the classification stubs are gone.
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Junctions, "风管管件", "活动中心(飞心造)");
             Duct duct = m.Duct(P(0, 0), P(10, 0));
@@ -468,8 +468,8 @@ namespace WelviVio.HVAC.Tests
         [InlineData(true, "三通")]
         public void TwoTerminalsOverDuctShareTeeOnTakeoff(bool round, string tee)
         {
-            // 16.cs:335 code 215 each (213, 214, 218 take this path): a tee (HF, HT on a round duct) joins both stubs to the
-            // riser, whose foot the takeoff puts on the main duct (16.cs:481).
+            // TerminalElbow.cs:335 code 215 each (213, 214, 218 take this path): a tee (HF, HT on a round duct) joins both stubs to the
+            // riser, whose foot the takeoff puts on the main duct (TerminalElbow.cs:481).
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Junctions, "风管管件", "活动中心(飞心造)");
             m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "风管转换_矩形转矩形_常规");
@@ -488,7 +488,7 @@ namespace WelviVio.HVAC.Tests
         [Fact]
         public void TerminalFacingDuctEndGetsOneStubJoinedToDuct()
         {
-            // 18.cs:207 code 11: the stub CheckRelatePosition made (CreatTerminalDuct) is joined to the duct end.
+            // VerticalTerminalFittings.cs:207 code 11: the stub CheckRelatePosition made (CreatTerminalDuct) is joined to the duct end.
             Model m = new Model();
             Duct duct = m.Duct(P(0, 0), P(10, 0));
             FamilyInstance terminal = Terminal(m, P(15, 0), new XYZ(-1, 0, 0));
@@ -556,7 +556,7 @@ namespace WelviVio.HVAC.Tests
         [Fact]
         public void TeeRouteFromDuctEndJoinsRoundTerminalRiser()
         {
-            // 28.cs:31, run from the duct end (n = 0): elbows join the duct end to the stub and the run to the riser (seams C6).
+            // TerminalBranchTee.cs:31, run from the duct end (n = 0): elbows join the duct end to the stub and the run to the riser (seams C6).
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
             m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "HY_体育场馆_665_变径管_方圆");
@@ -575,7 +575,7 @@ namespace WelviVio.HVAC.Tests
         [InlineData(false, 13, true, "斜三通")]
         public void VerticalTerminalTeeTakesMenuFamily(bool entry18, double z, bool round, string family)
         {
-            // 18.cs:207 code 23 and 17.cs:18 codes 212 (T tee) and 216 (HT tee, under an elbow): a branch smaller than the
+            // VerticalTerminalFittings.cs:207 code 23 and VerticalTerminal.cs:18 codes 212 (T tee) and 216 (HT tee, under an elbow): a branch smaller than the
             // duct takes [1] of the menu names (StringConstDefine.LBL_NEW_*), a T tee with its branch at the inlet end.
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
@@ -596,7 +596,7 @@ namespace WelviVio.HVAC.Tests
         [InlineData(true)]
         public void VerticalTerminalOverDuctEndGetsOffset(bool round)
         {
-            // 17.cs:18 code 122: NewLHWFitting joins the stub to the duct end with the duct type's accessory (18.cs:588,
+            // VerticalTerminal.cs:18 code 122: NewLHWFitting joins the stub to the duct end with the duct type's accessory (VerticalTerminalFittings.cs:588,
             // 矩形风管附件 / 圆形风管附件): a transition when they lie close (rectangular here), else two elbows and a duct.
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "风管转换_矩形转矩形_常规");
@@ -613,7 +613,7 @@ namespace WelviVio.HVAC.Tests
         [Fact]
         public void VerticalTeeRefusalLeavesModelAsItWas()
         {
-            // 18.cs:207 code 24: V1 runs sloped from the duct's side up to the terminal, so no port of the tee faces it (5.cs:344);
+            // VerticalTerminalFittings.cs:207 code 24: V1 runs sloped from the duct's side up to the terminal, so no port of the tee faces it (TeeT.cs:344);
             // the refusal rolls back the stub, V1, V2 and the split duct.
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "HY_体育场馆_665_变径管_方圆");
@@ -630,7 +630,7 @@ namespace WelviVio.HVAC.Tests
         [Fact]
         public void VerticalEntryRefusesSecondTerminal()
         {
-            // 18.cs:207 joins one terminal; handed two, it says false and builds nothing.
+            // VerticalTerminalFittings.cs:207 joins one terminal; handed two, it says false and builds nothing.
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
             Duct duct = m.Duct(P(0, 0), P(10, 0));
@@ -645,7 +645,7 @@ namespace WelviVio.HVAC.Tests
         [Fact]
         public void LargerTerminalJoinsBranchByTransition()
         {
-            // 28.cs:31 with routing families (isDefault): the transition has no "最小Inches2d" (seams C16).
+            // TerminalBranchTee.cs:31 with routing families (isDefault): the transition has no "最小Inches2d" (seams C16).
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Junctions, "连接件", "HY_Standard_TeeJunction_方形_左上法兰");
             m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "风管转换_矩形转矩形_常规");
@@ -671,7 +671,7 @@ namespace WelviVio.HVAC.Tests
         [Fact]
         public void OffsetDuctsTransitionIgnoresEarlierMessage()
         {
-            // 32.cs:26: a message left from an earlier call no longer stops the join (seams C18).
+            // OffsetFamily.cs:26: a message left from an earlier call no longer stops the join (seams C18).
             Model m = new Model();
             FamilySymbol elbow = m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
             Duct d1 = m.Duct(P(0, 0), P(10, 0));
@@ -686,8 +686,8 @@ namespace WelviVio.HVAC.Tests
         [InlineData(true)]
         public void TeeJoinsTerminalBesideRoundDuct(bool routing)
         {
-            // 21.cs:169 on a round duct: the first round tee name (…_圆接圆_上左直连) joins both halves and the branch.
-            // With the routing flag 28.cs:31 gets there through 28.cs:555, whose empty name means the round tee names.
+            // TerminalTee.cs:169 on a round duct: the first round tee name (…_圆接圆_上左直连) joins both halves and the branch.
+            // With the routing flag TerminalBranchTee.cs:31 gets there through TerminalBranchTee.cs:555, whose empty name means the round tee names.
             Model m = new Model();
             Duct duct = m.Duct(P(0, 0), P(10, 0), true);
             FamilyInstance terminal = Terminal(m, P(5, 3), new XYZ(0, -1, 0), 0, 200 * Mm);
@@ -700,7 +700,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(3, joined.Distinct().Count());
         }
 
-        /// <summary>A round terminal (facing -Y at 'at') by 28.cs:31 on a 400x200 duct; every joint is between elements of the model, on the port's own spot.</summary>
+        /// <summary>A round terminal (facing -Y at 'at') by TerminalBranchTee.cs:31 on a 400x200 duct; every joint is between elements of the model, on the port's own spot.</summary>
         private static (Model, FamilyInstance, FamilyInstance, FamilyInstance) RoundTerminalByTee(bool routing, int diameter, XYZ at)
         {
             Model m = new Model();
@@ -722,7 +722,7 @@ namespace WelviVio.HVAC.Tests
             return (m, terminal, tee, transition);
         }
 
-        // 28.cs:107 (axes meet): the temporary ducts only lend the transition their ends; a riser runs on from it to the
+        // TerminalBranchTee.cs:107 (axes meet): the temporary ducts only lend the transition their ends; a riser runs on from it to the
         // terminal, through ST-TEEWfl-Y-RS when the terminal is larger than the duct (issue 22.1).
         [Theory]
         [InlineData(true, 200)]
@@ -740,7 +740,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(riser.Id, diameter > 200 ? Joined((FamilyInstance)m.Doc.GetElement(atTerminal))[0] : atTerminal);
         }
 
-        // 28.cs:578 (terminal 3 ft above the duct level): the riser from the transition on the tee ends in an elbow,
+        // TerminalBranchTee.cs:578 (terminal 3 ft above the duct level): the riser from the transition on the tee ends in an elbow,
         // and a run goes on from it to the terminal (issue 22.2).
         [Theory]
         [InlineData(true, 200)]
