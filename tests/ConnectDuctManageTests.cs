@@ -31,7 +31,7 @@ namespace WelviVio.HVAC.Tests
 
         private static Button StyleButton(Control parent, ConnectDuctStyle style) => Add(parent, new Button { Tag = style.ToString() });
 
-        // J28: a style button in a shown dialog.
+        // A style button in a shown dialog.
         [Fact]
         public void SelectButtonClicksAndFocusesTheButton()
         {
@@ -125,7 +125,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(30, manage.GetTextNullTextBox2(d.box).Location.Y);
         }
 
-        // J29: names and pictures.
+        // Names and pictures.
         [Fact]
         public void GetFittingNamesListsTheFamiliesOfAStyle()
         {
@@ -137,7 +137,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal("", manage.GetFittingName(ConnectDuctStyle.Empty));
         }
 
-        // Every family a tee or cross style loads is recognised as that style again (C30).
+        // Every family a tee or cross style loads is recognised as that style again.
         [Theory]
         [InlineData(ConnectDuctStyle.TShapeTee)]
         [InlineData(ConnectDuctStyle.RoundAngleTee)]
@@ -159,7 +159,7 @@ namespace WelviVio.HVAC.Tests
             string folder = Path.Combine(Product.FamilyImageLocation, "连接件");
             Assert.Equal(Path.Combine(folder, "T形三通立点选中.png"), manage.GetImageName(ConnectDuctStyle.TShapeTee, true));
             Assert.Equal(Path.Combine(folder, ".png"), manage.GetImageName(ConnectDuctStyle.Empty, false));
-            // The plain picture is the selected one without "选中" (C31).
+            // The plain picture is the selected one without "选中".
             Assert.Equal(manage.GetImageName(ConnectDuctStyle.CircleSquare, true), manage.GetImageName(ConnectDuctStyle.CircleSquare, false).Replace(".png", "选中.png"));
         }
 
@@ -171,7 +171,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Throws<ArgumentException>(() => manage.GetDuctConnStyle("Elbow"));
         }
 
-        // J30: loading fitting families.
+        // Loading fitting families.
         [Fact]
         public void GetFamilySymbolLoadsTheFamilyOnce()
         {

@@ -44,7 +44,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal("两根风管之间的位置产生错位，无法执行弯头连接。", msg);
         }
 
-        // J1: the picked-point entry sets the symbol as the ducts' first elbow and joins the picked ends.
+        // The picked-point entry sets the symbol as the ducts' first elbow and joins the picked ends.
         [Fact]
         public void ElbowFromPickedPointsJoinsPickedEnds()
         {
@@ -108,7 +108,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal("检查弯头连接件是否被占用！", msg);
         }
 
-        // J2: two collinear ducts of different widths get a reducer between their facing ends.
+        // Two collinear ducts of different widths get a reducer between their facing ends.
         [Fact]
         public void TransitionJoinsCollinearDuctsOfDifferentSize()
         {
@@ -167,7 +167,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(expected, msg);
         }
 
-        // J3: the branch end nearest the main duct is tapped into the side of the main duct.
+        // The branch end nearest the main duct is tapped into the side of the main duct.
         [Fact]
         public void TakeoffTapsBranchIntoMainDuct()
         {
@@ -218,7 +218,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(StringLookup.StringTable.GetString(348), e.Message);
         }
 
-        // J4 (Offset.cs:204): ducts farther apart than 1.5 x the width get a 45° link duct and two elbows.
+        // Offset.cs:204: ducts farther apart than 1.5 x the width get a 45° link duct and two elbows.
         [Fact]
         public void OffsetJoinsParallelDuctsWithLinkAndTwoElbows()
         {
@@ -282,7 +282,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Empty(m.Fittings());
         }
 
-        // J4 (Offset.cs:485, Offset.cs:103, Offset.cs:24): a link duct between the projections of the facing ends, elbows from the duct types.
+        // Offset.cs:485, Offset.cs:103, Offset.cs:24: a link duct between the projections of the facing ends, elbows from the duct types.
         [Fact]
         public void OffsetOverloadsLinkThroughProjectedDuct()
         {
@@ -304,7 +304,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(6, m.Fittings().Length);
         }
 
-        // J4 (OffsetFamily.cs:26): the link duct runs at the user angle (45°); elbows without "d" fit, so no prompt is shown.
+        // OffsetFamily.cs:26: the link duct runs at the user angle (45°); elbows without "d" fit, so no prompt is shown.
         [Fact]
         public void OffsetAtUserAngleJoinsWithTwoElbows()
         {
@@ -320,7 +320,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Contains(d2.Id, Joined(fittings[1]));
         }
 
-        // J13: the two duct ends at the break are joined to the accessory's free connectors.
+        // The two duct ends at the break are joined to the accessory's free connectors.
         [Fact]
         public void AccessoryJoinsBothDuctEnds()
         {

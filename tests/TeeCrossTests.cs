@@ -33,7 +33,7 @@ namespace WelviVio.HVAC.Tests
 
         private static int[] Ids(params Element[] elements) => elements.Select(e => e.Id.IntegerValue).OrderBy(i => i).ToArray();
 
-        // J5: a tee family with "连接管径" parameters, run picked twice (split), branch perpendicular; the ports take the
+        // A tee family with "连接管径" parameters, run picked twice (split), branch perpendicular; the ports take the
         // 500 x 250 size written to them.
         [Fact]
         public void TeeYSplitsRunAndJoinsThreeDucts()
@@ -54,7 +54,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(Ducts(m)), Joined(tee).Select(id => id.IntegerValue).OrderBy(i => i));
         }
 
-        // J5 (TeeY.cs:424): a tee family without "连接管径" is placed, rolled back, and the routing tee joins the ducts instead.
+        // TeeY.cs:424: a tee family without "连接管径" is placed, rolled back, and the routing tee joins the ducts instead.
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -73,7 +73,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(Ducts(m)), Joined(tee).Select(id => id.IntegerValue).OrderBy(i => i));
         }
 
-        // J6: T tee through the ConnectDuctsByFitting wrapper.
+        // T tee through the ConnectDuctsByFitting wrapper.
         [Fact]
         public void RoundAngleTeeSplitsMainAndJoinsBranch()
         {
@@ -85,7 +85,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(Ducts(m)), Reached(Fitting(m, TeeNames[0])));
         }
 
-        // J6: a smaller branch (Ø200 on Ø300) takes the second name of the style's list.
+        // A smaller branch (Ø200 on Ø300) takes the second name of the style's list.
         [Fact]
         public void TeeByNameTakesSecondFamilyForSmallerBranch()
         {
@@ -104,7 +104,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(branch.Id, Assert.Single(port.AllRefs.Cast<Connector>()).Owner.Id);
         }
 
-        // J7: HT tee on a horizontal run with a riser.
+        // HT tee on a horizontal run with a riser.
         [Fact]
         public void HTTeeJoinsRiserToRun()
         {
@@ -117,7 +117,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(Ducts(m)), Reached(tee));
         }
 
-        // J9: Y tee from a name list through the wrapper; two branches at ±30°, where the written angles turn the outlets.
+        // Y tee from a name list through the wrapper; two branches at ±30°, where the written angles turn the outlets.
         [Fact]
         public void YShapeTeeJoinsMainAndTwoBranches()
         {
@@ -130,7 +130,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(main, d2, d3), Reached(Fitting(m, YNames[0])));
         }
 
-        // J9: the common Y tee writes its angle to parameters named by hidden strings (CommonTeeY.cs:570), so it stops there.
+        // The common Y tee writes its angle to parameters named by hidden strings (CommonTeeY.cs:570), so it stops there.
         [Fact]
         public void CommonTeeYStopsAtHiddenAngleParameter()
         {
@@ -143,7 +143,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(StringLookup.StringTable.X2K0jxwlr4(3582), msg);
         }
 
-        // J10: maker cross through the wrapper, four 400 mm ducts ending short of the crossing: the ports take the size
+        // Maker cross through the wrapper, four 400 mm ducts ending short of the crossing: the ports take the size
         // written to them and the duct ends follow onto them, with no transitions.
         [Fact]
         public void CrossJoinsFourDucts()
@@ -164,7 +164,7 @@ namespace WelviVio.HVAC.Tests
             Assert.All(cross.MEPModel.ConnectorManager.Connectors.Cast<Connector>(), c => Assert.True(c.AllRefs.Cast<Connector>().Single().Origin.IsAlmostEqualTo(c.Origin)));
         }
 
-        // J10: the duct type's routing cross; both through ducts are split at the crossing.
+        // The duct type's routing cross; both through ducts are split at the crossing.
         [Fact]
         public void RoutingCrossSplitsTwoThroughDucts()
         {
@@ -176,7 +176,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(Ducts(m)), Joined(Assert.Single(m.Fittings())).Select(id => id.IntegerValue).OrderBy(i => i));
         }
 
-        // J8: F tee; the stem duct meets one through duct picked twice as both branches (split at the stem).
+        // F tee; the stem duct meets one through duct picked twice as both branches (split at the stem).
         [Fact]
         public void FTeeSplitsBranchesAndJoinsStem()
         {
@@ -190,7 +190,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(Ducts(m)), Reached(tee));
         }
 
-        // J8: HF tee; a riser stem meets two horizontal branch ducts leaving in opposite directions.
+        // HF tee; a riser stem meets two horizontal branch ducts leaving in opposite directions.
         [Fact]
         public void HFTeeJoinsRiserAndTwoBranches()
         {
@@ -204,7 +204,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(riser, b1, b2), Reached(tee));
         }
 
-        // J6 (TeeTByName.cs): wide-edge T tee by family name; the run picked twice is split, the branch joins the tee's port directly.
+        // TeeTByName.cs: wide-edge T tee by family name; the run picked twice is split, the branch joins the tee's port directly.
         [Fact]
         public void NamedTTeeSplitsRunAndJoinsBranch()
         {
@@ -219,7 +219,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(branch.Id, Assert.Single(tee.MEPModel.ConnectorManager.Lookup(3).AllRefs.Cast<Connector>()).Owner.Id);
         }
 
-        // J6, both entries: two run ducts along +Y, so the tee turns about its main port placed on the main duct's end.
+        // Both entries: two run ducts along +Y, so the tee turns about its main port placed on the main duct's end.
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
@@ -238,7 +238,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(ducts), Reached(tee));
         }
 
-        // J6 (TeeT.cs): a branch drawn to the main duct's centre line lies behind the tee's side port, on its axis; it joins the port.
+        // TeeT.cs: a branch drawn to the main duct's centre line lies behind the tee's side port, on its axis; it joins the port.
         [Fact]
         public void TTeeJoinsBranchDrawnToMainAxis()
         {
@@ -251,7 +251,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(Ducts(m)), Reached(tee));
         }
 
-        // J7 (TeeTByName.cs): wide-edge HT tee by family name; a riser on two run ducts, all joined directly.
+        // TeeTByName.cs: wide-edge HT tee by family name; a riser on two run ducts, all joined directly.
         [Fact]
         public void NamedHTTeeJoinsRiserToTwoRuns()
         {
@@ -265,7 +265,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(a1, a2, riser), Joined(tee).Select(id => id.IntegerValue).OrderBy(i => i));
         }
 
-        // J10 (CrossY.cs): angled cross; the run picked twice is split, two branches leave at ±45°.
+        // CrossY.cs: angled cross; the run picked twice is split, two branches leave at ±45°.
         [Fact]
         public void AngledCrossSplitsRunAndJoinsTwoBranches()
         {
@@ -280,7 +280,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(Ducts(m)), Reached(cross));
         }
 
-        // J11: two collinear ducts of one size are merged.
+        // Two collinear ducts of one size are merged.
         [Fact]
         public void SomeConnectMergesTwoCollinearDucts()
         {
@@ -289,7 +289,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(20, ((LocationCurve)Assert.Single(Ducts(m)).Location).Curve.Length, 6);
         }
 
-        // J11 with the legacy J5 tee: a run of two sizes and a branch get the routing tee.
+        // With the legacy tee: a run of two sizes and a branch get the routing tee.
         [Fact]
         public void SomeConnectTeesRunOfTwoSizes()
         {
@@ -303,7 +303,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(d1, d2, d3), Joined(Assert.Single(m.Fittings())).Select(id => id.IntegerValue).OrderBy(i => i));
         }
 
-        // J11: two skew ducts get a link duct (GetNewDuct) joined to each of them by an elbow.
+        // Two skew ducts get a link duct (GetNewDuct) joined to each of them by an elbow.
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
@@ -318,7 +318,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(new[] { Ids(d1, link), Ids(d2, link) }, m.Fittings().Select(f => Joined(f).Select(id => id.IntegerValue).OrderBy(i => i).ToArray()).OrderBy(i => i[0]));
         }
 
-        // J11: the batch join pairs the picked ducts without sorting.
+        // The batch join pairs the picked ducts without sorting.
         [Fact]
         public void BatchFittingJoinsTwoDucts()
         {
@@ -330,7 +330,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(d1, d2), Joined(Assert.Single(m.Fittings())).Select(id => id.IntegerValue).OrderBy(i => i));
         }
 
-        // J6 rules: picks the T tee refuses before it places anything.
+        // Picks the T tee refuses before it places anything.
         [Theory]
         [InlineData(0, "主管与支管B相同,请重新选择支管B!")]
         [InlineData(1, "支管A与支管B相同,请重新选择支管B!")]
@@ -348,7 +348,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Empty(m.Fittings());
         }
 
-        // J6: a slanted branch needs a family whose name holds hidden string 2364, which no shipped name can.
+        // A slanted branch needs a family whose name holds hidden string 2364, which no shipped name can.
         [Fact]
         public void RoundAngleTeeRefusesSlantedBranch()
         {
@@ -360,7 +360,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(StringLookup.StringTable.X2K0jxwlr4(2380), msg);
         }
 
-        // J7: the riser picked as a main duct.
+        // The riser picked as a main duct.
         [Fact]
         public void HTTeeRefusesMainPickedAsRiser()
         {
@@ -371,7 +371,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal("两个风管为同一个，请在竖向风管上指定点，生成斜三通更合适！", msg);
         }
 
-        // J6/J7: with the run picked twice, a refusal after the split (a family that is not there, a name list too short
+        // With the run picked twice, a refusal after the split (a family that is not there, a name list too short
         // for the smaller branch) leaves the run whole.
         [Theory]
         [InlineData(false, "文件不存在")]
@@ -391,7 +391,7 @@ namespace WelviVio.HVAC.Tests
             Assert.True(P(20, 0).IsAlmostEqualTo(((LocationCurve)run.Location).Curve.GetEndPoint(1)));
         }
 
-        // J5, J8, J9, J10: a wrong number of picks gives each entry's own message.
+        // A wrong number of picks gives each entry's own message.
         [Fact]
         public void WrongPickCountsGiveMessages()
         {
@@ -409,7 +409,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(new[] { "风管数量不等3条和坐标数量不等3个，请检查选择的数据；", "选择的风管数量不是3个！", StringLookup.StringTable.X2K0jxwlr4(2200), "选择风管数量不匹配" }, new[] { tee, f, y, cross });
         }
 
-        // J10: routing crosses need four ducts; lines that do not meet give false from both list overloads (C19).
+        // Routing crosses need four ducts; lines that do not meet give false from both list overloads.
         [Fact]
         public void RoutingCrossRules()
         {
@@ -425,7 +425,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Empty(m.Fittings());
         }
 
-        // J11 rules: too few ducts, and four ducts of mixed shapes.
+        // Too few ducts, and four ducts of mixed shapes.
         [Fact]
         public void SomeConnectRules()
         {
@@ -436,7 +436,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal("'四个风管必须是同一类型风管'", Assert.Throws<Exception>(() => connect.NewSomeConnect(mixed)).Message);
         }
 
-        // C1 (SomeConnect.cs:356): four ducts, 1-4 on one line but of two widths, 2-3 merged; the cross joins 1, 4 and both halves of the merged duct.
+        // SomeConnect.cs:356: four ducts, 1-4 on one line but of two widths, 2-3 merged; the cross joins 1, 4 and both halves of the merged duct.
         [Fact]
         public void SomeConnectCrossesRunOfTwoWidthsAndMergedPair()
         {
@@ -451,7 +451,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(Ducts(m)), Joined(Assert.Single(m.Fittings())).Select(id => id.IntegerValue).OrderBy(i => i));
         }
 
-        // C4 (SomeConnect.cs:950): two collinear round ducts of one size are merged.
+        // SomeConnect.cs:950: two collinear round ducts of one size are merged.
         [Fact]
         public void SomeConnectMergesTwoRoundDucts()
         {
@@ -460,7 +460,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(20, ((LocationCurve)Assert.Single(Ducts(m)).Location).Curve.Length, 6);
         }
 
-        // C2 (TeeYByName.cs:381): the Y tee's third port takes the size of duct 3.
+        // TeeYByName.cs:381: the Y tee's third port takes the size of duct 3.
         [Fact]
         public void YShapeTeeSizesThirdPortFromDuct3()
         {

@@ -45,7 +45,7 @@ namespace WelviVio.HVAC.Tests
 
         private static Duct[] Ducts(Model m) => new FilteredElementCollector(m.Doc).OfClass(typeof(Duct)).Cast<Duct>().ToArray();
 
-        // J19: two terminals facing each other across a duct.
+        // Two terminals facing each other across a duct.
         [Fact]
         public void CrossJoinsTwoOppositeTerminals()
         {
@@ -162,7 +162,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Empty(Named(m, "批量四通"));
         }
 
-        // J21: terminals along one side of a duct, joined by takeoffs.
+        // Terminals along one side of a duct, joined by takeoffs.
         [Fact]
         public void ManyTerminalsAlongDuctByTakeoff()
         {
@@ -188,7 +188,7 @@ namespace WelviVio.HVAC.Tests
             Assert.All(terminals, t => Assert.Contains(tees, f => Joined(f).Contains(Conn(t).AllRefs.Cast<Connector>().Single().Owner.Id)));
         }
 
-        // J22: equipment with two connectors, ducts in line with them.
+        // Equipment with two connectors, ducts in line with them.
         [Fact]
         public void EquipmentJoinsDuctsByFlexAndTransition()
         {
@@ -238,7 +238,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Throws<ArgumentNullException>(() => new HYDuctConnect().NewBeatchDuctEquipment(unit, new List<Duct>()));
         }
 
-        // J23: a ceiling terminal (mode 33) is joined by riser and takeoff; the side terminal
+        // A ceiling terminal (mode 33) is joined by riser and takeoff; the side terminal
         // (mode 22) loads its takeoff by a hidden family name (Util:188/192, 2959) and fails.
         [Fact]
         public void BatchTakeoffConnectsCeilingTerminal()
@@ -267,9 +267,9 @@ namespace WelviVio.HVAC.Tests
             Assert.Empty(Named(m, "批量三通"));
         }
 
-        // J24: the pair at x = 5 splits the duct and gets branches, then the cross shape test
+        // The pair at x = 5 splits the duct and gets branches, then the cross shape test
         // against hidden names (Util:780/786) throws; the count is 0. With top alignment (0) the
-        // branches sit above the axis and the split point comes from the plan projection (C32).
+        // branches sit above the axis and the split point comes from the plan projection.
         [Theory]
         [InlineData(1)]
         [InlineData(0)]
@@ -283,7 +283,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Empty(Named(m, "批量四通"));
         }
 
-        // J25: both joints take their takeoff family by the hidden name GetString(7164).
+        // Both joints take their takeoff family by the hidden name GetString(7164).
         [Fact]
         public void BatchJointEndsAtHiddenFamilyName()
         {
@@ -310,7 +310,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(mode, connType);
         }
 
-        // J26: ConnectCoveredTerminalByTakeOff runs mode 33 through DuctConnectAirTerminalTakeOff
+        // ConnectCoveredTerminalByTakeOff runs mode 33 through DuctConnectAirTerminalTakeOff
         // (riser + takeoff); mode 55 does nothing.
         [Theory]
         [InlineData(33, true)]
@@ -457,7 +457,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Empty(Named(m, "批量三通"));
         }
 
-        // J26 tee entries: BindDuctConnection compares the duct's shape name with hidden names
+        // Tee entries: BindDuctConnection compares the duct's shape name with hidden names
         // (Util:1708/1722) and throws GetString(6376) (Util:1738).
         [Fact]
         public void CoveredTeeEndsAtHiddenShapeName()
@@ -494,7 +494,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(2, Ducts(m).Length);
         }
 
-        // J17 batch step (Pro.cs:343): a side terminal already joined takes no second duct; the step gives null.
+        // Batch step (Pro.cs:343): a side terminal already joined takes no second duct; the step gives null.
         [Fact]
         public void BatchTakeoffStepRefusesJoinedTerminal()
         {
@@ -506,7 +506,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(new[] { stub.Id }, Conn(side).AllRefs.Cast<Connector>().Select(c => c.Owner.Id));
         }
 
-        // J27: same shape copies the source duct; a round branch from a rectangular duct looks for
+        // Same shape copies the source duct; a round branch from a rectangular duct looks for
         // its type by hidden markers (Util:2093) and keeps the source type; oval throws GetString(198).
         [Theory]
         [InlineData(ConnectorProfileType.Rectangular, "矩形风管")]

@@ -90,7 +90,7 @@ namespace WelviVio.HVAC.Tests
             // The riser from the terminal ends in the takeoff, which sits on the duct's bottom face.
             Assert.Equal(Joined(terminal), Joined(takeoff));
             Assert.Equal(10 - 100 * Mm, takeoff.MEPModel.ConnectorManager.Lookup(2).Origin.Z, 6);
-            // Top alignment leaves the riser between the takeoff's tap and the terminal (issue 19.1).
+            // Top alignment leaves the riser between the takeoff's tap and the terminal.
             Curve riser = ((LocationCurve)m.Doc.GetElement(Joined(terminal).Single()).Location).Curve;
             Assert.Equal(10 - 100 * Mm, riser.GetEndPoint(0).Z, 6);
             Assert.Equal(7, riser.GetEndPoint(1).Z, 6);
@@ -556,7 +556,7 @@ namespace WelviVio.HVAC.Tests
         [Fact]
         public void TeeRouteFromDuctEndJoinsRoundTerminalRiser()
         {
-            // TerminalBranchTee.cs:31, run from the duct end (n = 0): elbows join the duct end to the stub and the run to the riser (seams C6).
+            // TerminalBranchTee.cs:31, run from the duct end (n = 0): elbows join the duct end to the stub and the run to the riser.
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
             m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "HY_体育场馆_665_变径管_方圆");
@@ -645,7 +645,7 @@ namespace WelviVio.HVAC.Tests
         [Fact]
         public void LargerTerminalJoinsBranchByTransition()
         {
-            // TerminalBranchTee.cs:31 with routing families (isDefault): the transition has no "最小Inches2d" (seams C16).
+            // TerminalBranchTee.cs:31 with routing families (isDefault): the transition has no "最小Inches2d".
             Model m = new Model();
             m.Rule(RoutingPreferenceRuleGroupType.Junctions, "连接件", "HY_Standard_TeeJunction_方形_左上法兰");
             m.Rule(RoutingPreferenceRuleGroupType.Transitions, "连接件", "风管转换_矩形转矩形_常规");
@@ -661,7 +661,7 @@ namespace WelviVio.HVAC.Tests
         [Fact]
         public void SideTerminalAboveDuctIsNotCovered()
         {
-            // 250 mm above the axis of a 200 mm high duct, a 200 mm high face does not reach it (seams C23).
+            // 250 mm above the axis of a 200 mm high duct, a 200 mm high face does not reach it.
             Model m = new Model();
             Duct duct = m.Duct(P(0, 0), P(10, 0));
             FamilyInstance terminal = Terminal(m, P(5, 3, 10 + 250 * Mm), new XYZ(0, -1, 0), 200 * Mm, 200 * Mm);
@@ -671,7 +671,7 @@ namespace WelviVio.HVAC.Tests
         [Fact]
         public void OffsetDuctsTransitionIgnoresEarlierMessage()
         {
-            // OffsetFamily.cs:26: a message left from an earlier call no longer stops the join (seams C18).
+            // OffsetFamily.cs:26: a message left from an earlier call no longer stops the join.
             Model m = new Model();
             FamilySymbol elbow = m.Rule(RoutingPreferenceRuleGroupType.Elbows, "连接件", "矩形弯头");
             Duct d1 = m.Duct(P(0, 0), P(10, 0));
@@ -723,7 +723,7 @@ namespace WelviVio.HVAC.Tests
         }
 
         // TerminalBranchTee.cs:107 (axes meet): the temporary ducts only lend the transition their ends; a riser runs on from it to the
-        // terminal, through ST-TEEWfl-Y-RS when the terminal is larger than the duct (issue 22.1).
+        // terminal, through ST-TEEWfl-Y-RS when the terminal is larger than the duct.
         [Theory]
         [InlineData(true, 200)]
         [InlineData(false, 150)]
@@ -741,7 +741,7 @@ namespace WelviVio.HVAC.Tests
         }
 
         // TerminalBranchTee.cs:578 (terminal 3 ft above the duct level): the riser from the transition on the tee ends in an elbow,
-        // and a run goes on from it to the terminal (issue 22.2).
+        // and a run goes on from it to the terminal.
         [Theory]
         [InlineData(true, 200)]
         [InlineData(false, 150)]
