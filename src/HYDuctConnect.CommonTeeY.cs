@@ -36,7 +36,7 @@ namespace WelviVio.HVAC
                 // with the ducts by index, so both lists must have the same order.
                 if (ducts.Count != 3 || xyzs.Count != 3)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(2200);
+                    connMSG = StringLookup.StringTable.GetString(2200);
                     return fi;
                 }
                 doc = ducts[0].Document;
@@ -48,25 +48,25 @@ namespace WelviVio.HVAC
                 //a.ducts不能为同一根管
                 if (hyDuct1.Piping.Id.Equals(hyDuct2.Piping.Id) && hyDuct1.Piping.Id.Equals(hyDuct3.Piping.Id))
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(2228);
+                    connMSG = StringLookup.StringTable.GetString(2228);
                     return fi;
                 }
                 //b.主管 第1，3管不能相同   
                 if (hyDuct1.Piping.Id.Equals(hyDuct3.Piping.Id))
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(2260);
+                    connMSG = StringLookup.StringTable.GetString(2260);
                     return fi;
                 }
                 //c.主管 第1，2管不能相同   
                 if (hyDuct1.Piping.Id.Equals(hyDuct2.Piping.Id))
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(2972);
+                    connMSG = StringLookup.StringTable.GetString(2972);
                     return fi;
                 }
                 //d.主管 第3，2管不能相同   
                 if (hyDuct2.Piping.Id.Equals(hyDuct3.Piping.Id))
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(2302);
+                    connMSG = StringLookup.StringTable.GetString(2302);
                     return fi;
                 }
                 // An empty fitting name skips the tee entirely and hands the ducts to
@@ -96,12 +96,12 @@ namespace WelviVio.HVAC
                 //e.主管的方向不能平行或垂直
                 if (hdc.IsVertical(hdc3.Line) || hdc.IsParallel(hdc3.Line, 0.0001))
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(3154);
+                    connMSG = StringLookup.StringTable.GetString(3154);
                     return fi;
                 }
                 if (hdc.IsVertical(hyDuct2Line) || hdc.IsParallel(hyDuct2Line, 0.0001))
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(3204);
+                    connMSG = StringLookup.StringTable.GetString(3204);
                     return fi;
                 }
                 // The placement point is where the lines through ducts 3 and 1 cross; null means
@@ -110,14 +110,14 @@ namespace WelviVio.HVAC
                 //h.找三条风管延伸交汇的点（即新创建三通放置的点）
                 if (hyDuct1T == null)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(2454);
+                    connMSG = StringLookup.StringTable.GetString(2454);
                     return fi;
                 }
                 // Compared by UniqueId as a second guard, since duct 2 and duct 3 are already
                 // compared by Id above.
                 if (hyDuct3.Piping.UniqueId == hyDuct2.Piping.UniqueId)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(3254);
+                    connMSG = StringLookup.StringTable.GetString(3254);
                     return fi;
                 }
                 //4.复制一份hyDuct2
@@ -139,12 +139,12 @@ namespace WelviVio.HVAC
                 // 120 on each side.
                 if (hyDuct1M2 - 119 < 0 || hyDuct1M2 - 151 > 0)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(3290);
+                    connMSG = StringLookup.StringTable.GetString(3290);
                     return fi;
                 }
                 if (hyDuct1M3 - 119 < 0 || hyDuct1M3 - 151 > 0)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(3358);
+                    connMSG = StringLookup.StringTable.GetString(3358);
                     return fi;
                 }
                 // The three directions must lie in one plane, which makes the angles sum to 360;
@@ -152,7 +152,7 @@ namespace WelviVio.HVAC
                 // give a smaller sum and are rejected.
                 if (Math.Abs(hyDuct1M2 + hyDuct1M3 + hyDuct2M3 - 360) > 0.0001)// 误差值考虑：120+120+120=360
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(3426);
+                    connMSG = StringLookup.StringTable.GetString(3426);
                     return fi;
                 }
                 //7.获取相应的族
@@ -169,7 +169,7 @@ namespace WelviVio.HVAC
                         connMSG = tryToggleMessage;
                         return fi;
                     }
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(2602);
+                    connMSG = StringLookup.StringTable.GetString(2602);
                     return fi;
                 }
                 //8.找到距离交汇点最近的标高，用来创建三通族实例
@@ -197,8 +197,8 @@ namespace WelviVio.HVAC
                 int ductShape = _CDM.GetDuctShape(ducts[0]);
 
 
-                Parameter spec1 = teeFi.GetParameter(StringLookup.StringTable.X2K0jxwlr4(2840));
-                Parameter spec2 = teeFi.GetParameter(StringLookup.StringTable.X2K0jxwlr4(2854));
+                Parameter spec1 = teeFi.GetParameter(StringLookup.StringTable.GetString(2840));
+                Parameter spec2 = teeFi.GetParameter(StringLookup.StringTable.GetString(2854));
                 Parameter para1 = null;
                 Parameter para2 = null;
                 Parameter para3 = null;
@@ -229,7 +229,7 @@ namespace WelviVio.HVAC
                 int resultType1 = hyDuct1.CheckDuctsRelation(hyDuct1.Piping, hyDuct2T.Piping);
                 if (resultType1 == -1)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(2580);
+                    connMSG = StringLookup.StringTable.GetString(2580);
                     return fi;
                 }
                 if (spec1 != null)
@@ -250,7 +250,7 @@ namespace WelviVio.HVAC
                 int resultType2 = hyDuct1.CheckDuctsRelation(hyDuct1.Piping, hyDuct3.Piping);
                 if (resultType2 == -1)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(2580);
+                    connMSG = StringLookup.StringTable.GetString(2580);
                     return fi;
                 }
                 if (spec2 != null)
@@ -273,13 +273,13 @@ namespace WelviVio.HVAC
                 int changeResult1 = SetConnectorParameters(teeFi, hyDuct1.Piping, 1, false);
                 if (changeResult1 != 0 && changeResult1 != 1)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(3482);
+                    connMSG = StringLookup.StringTable.GetString(3482);
                     return fi;
                 }
                 int changeResult2 = SetConnectorParameters(teeFi, hyDuct2T.Piping, 2, false);
                 if (changeResult2 != 0 && changeResult2 != 1)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(3532);
+                    connMSG = StringLookup.StringTable.GetString(3532);
                     return fi;
                 }
                 // The fitting angle is the deviation from straight, converted to radians; for
@@ -288,19 +288,19 @@ namespace WelviVio.HVAC
                 int changeResult3 = SetFittingParameter(teeFi, (180.0 - hyDuct1M2) * Math.PI / 180, 5, ductShape);
                 if (changeResult3 != 0)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(3582);
+                    connMSG = StringLookup.StringTable.GetString(3582);
                     return fi;
                 }
                 int changeResult4 = SetConnectorParameters(teeFi, hyDuct3.Piping, 3, false);
                 if (changeResult4 != 0 && changeResult4 != 1)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(3632);
+                    connMSG = StringLookup.StringTable.GetString(3632);
                     return fi;
                 }
                 int changeResult5 = SetFittingParameter(teeFi, (180.0 - hyDuct1M3) * Math.PI / 180, 6, ductShape);
                 if (changeResult5 != 0)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(3682);
+                    connMSG = StringLookup.StringTable.GetString(3682);
                     return fi;
                 }
                 // Shift the tee 0.05 along its main connector direction before it is rotated and
@@ -343,7 +343,7 @@ namespace WelviVio.HVAC
                     IList<Connector> con = MirrorFittingAndFindConnectors(teeMainConnector, hyDuct2TConn, hyDuct3TConn, ref teeFi);
                     if (con.Count <= 0)
                     {
-                        connMSG = StringLookup.StringTable.X2K0jxwlr4(2712);
+                        connMSG = StringLookup.StringTable.GetString(2712);
                         return fi;
                     }
                     teeBranchConnector1 = con[1];
@@ -360,12 +360,12 @@ namespace WelviVio.HVAC
                 isClose = hyDuct1.CheckConnLocation(teeBranchConnector2, hyDuct3TConn);
                 if (isClose == -1)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(2736);
+                    connMSG = StringLookup.StringTable.GetString(2736);
                     return fi;
                 }
                 else if (isClose == -2)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(2758);
+                    connMSG = StringLookup.StringTable.GetString(2758);
                     return fi;
                 }
                 Connector trans = null;
@@ -405,7 +405,7 @@ namespace WelviVio.HVAC
                             changeResult3 = SetConnectorParameters(teeFi, hyDuct2T.Piping, 2, false);
                             if (changeResult3 != 0 && changeResult3 != 1)
                             {
-                                connMSG = StringLookup.StringTable.X2K0jxwlr4(2618);
+                                connMSG = StringLookup.StringTable.GetString(2618);
                                 return fi;
                             }
                             transConnector1.ConnectTo(hyDuct2TConn);
@@ -455,7 +455,7 @@ namespace WelviVio.HVAC
                             changeResult4 = SetConnectorParameters(teeFi, hyDuct2T.Piping, 2, false);
                             if (changeResult4 != 0 && changeResult4 != 1)
                             {
-                                connMSG = StringLookup.StringTable.X2K0jxwlr4(2618);
+                                connMSG = StringLookup.StringTable.GetString(2618);
                                 return fi;
                             }
                             transConnector1.ConnectTo(hyDuct2TConn);
@@ -482,7 +482,7 @@ namespace WelviVio.HVAC
                         changeResult4 = SetConnectorParameters(teeFi, hyDuct2T.Piping, 2, false);
                         if (changeResult4 != 0 && changeResult4 != 1)
                         {
-                            connMSG = StringLookup.StringTable.X2K0jxwlr4(2618);
+                            connMSG = StringLookup.StringTable.GetString(2618);
                             return fi;
                         }
                         transConnector1.ConnectTo(hyDuct2TConn);
@@ -498,7 +498,7 @@ namespace WelviVio.HVAC
                 }
                 else
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(2776);
+                    connMSG = StringLookup.StringTable.GetString(2776);
                     return fi;
                 }
                 //最后，对三通的方向进行 顺时针旋转
@@ -548,36 +548,36 @@ namespace WelviVio.HVAC
             switch (paramType)
             {
                 case 1:
-                    param = fi.GetParameter(StringLookup.StringTable.X2K0jxwlr4(4674));
+                    param = fi.GetParameter(StringLookup.StringTable.GetString(4674));
                     break;
                 case 2:
-                    param = fi.GetParameter(StringLookup.StringTable.X2K0jxwlr4(4686));
+                    param = fi.GetParameter(StringLookup.StringTable.GetString(4686));
                     break;
                 case 3:
-                    param = fi.GetParameter(StringLookup.StringTable.X2K0jxwlr4(4726));
+                    param = fi.GetParameter(StringLookup.StringTable.GetString(4726));
                     break;
                 case 4:
-                    param = fi.GetParameter(StringLookup.StringTable.X2K0jxwlr4(4740));
+                    param = fi.GetParameter(StringLookup.StringTable.GetString(4740));
                     break;
                 // Types 5 and 6 look up the same names as types 3 and 4, whatever the shape.
                 case 5:
                     if (shape == 0)
                     {
-                        param = fi.GetParameter(StringLookup.StringTable.X2K0jxwlr4(4726));
+                        param = fi.GetParameter(StringLookup.StringTable.GetString(4726));
                     }
                     else
                     {
-                        param = fi.GetParameter(StringLookup.StringTable.X2K0jxwlr4(4726));
+                        param = fi.GetParameter(StringLookup.StringTable.GetString(4726));
                     }
                     break;
                 case 6:
                     if (shape == 0)
                     {
-                        param = fi.GetParameter(StringLookup.StringTable.X2K0jxwlr4(4740));
+                        param = fi.GetParameter(StringLookup.StringTable.GetString(4740));
                     }
                     else
                     {
-                        param = fi.GetParameter(StringLookup.StringTable.X2K0jxwlr4(4740));
+                        param = fi.GetParameter(StringLookup.StringTable.GetString(4740));
                     }
                     break;
             }

@@ -139,35 +139,35 @@ namespace WelviVio.HVAC
                 switch (connectorIndex)
                 {
                     case 1:
-                        paramConnectHeight = fitting.GetParameter(StringLookup.StringTable.X2K0jxwlr4(2120));
+                        paramConnectHeight = fitting.GetParameter(StringLookup.StringTable.GetString(2120));
                         if (paramConnectHeight != null && !paramConnectHeight.IsReadOnly)
                         {
                             ret = paramConnectHeight.Set(paramH.AsDouble());
                         }
                         break;
                     case 2:
-                        paramConnectHeight = fitting.GetParameter(StringLookup.StringTable.X2K0jxwlr4(4632));
+                        paramConnectHeight = fitting.GetParameter(StringLookup.StringTable.GetString(4632));
                         if (paramConnectHeight != null && !paramConnectHeight.IsReadOnly)
                         {
                             ret = paramConnectHeight.Set(paramH.AsDouble());
                         }
                         break;
                     case 3:
-                        paramConnectHeight = fitting.GetParameter(StringLookup.StringTable.X2K0jxwlr4(4646));
+                        paramConnectHeight = fitting.GetParameter(StringLookup.StringTable.GetString(4646));
                         if (paramConnectHeight != null && !paramConnectHeight.IsReadOnly)
                         {
                             ret = paramConnectHeight.Set(paramH.AsDouble());
                         }
                         break;
                     case 4:
-                        paramConnectHeight = fitting.GetParameter(StringLookup.StringTable.X2K0jxwlr4(4646));
+                        paramConnectHeight = fitting.GetParameter(StringLookup.StringTable.GetString(4646));
                         if (paramConnectHeight != null && !paramConnectHeight.IsReadOnly)
                         {
                             ret = paramConnectHeight.Set(paramH.AsDouble());
                         }
                         break;
                     case 5:
-                        paramConnectHeight = fitting.GetParameter(StringLookup.StringTable.X2K0jxwlr4(4660));
+                        paramConnectHeight = fitting.GetParameter(StringLookup.StringTable.GetString(4660));
                         if (paramConnectHeight != null && !paramConnectHeight.IsReadOnly)
                         {
                             ret = paramConnectHeight.Set(paramH.AsDouble());
@@ -353,7 +353,7 @@ namespace WelviVio.HVAC
                     // named through the string table.
                     var paramP1 = fitting.GetParameter(ParamId.H_W_P2);
                     if (paramP1 != null && !paramP1.IsReadOnly) { paramP1.Set(param2.AsDouble()); }
-                    var paramP2 = fitting.GetParameter(StringLookup.StringTable.X2K0jxwlr4(4632));
+                    var paramP2 = fitting.GetParameter(StringLookup.StringTable.GetString(4632));
                     if (paramP2 != null && !paramP2.IsReadOnly) { paramP2.Set(param1.AsDouble()); }
                 }
                 if (angle > 0.0001)
@@ -382,7 +382,7 @@ namespace WelviVio.HVAC
                 {
                     var paramP1 = fitting.GetParameter(ParamId.H_W_P3);
                     if (paramP1 != null && !paramP1.IsReadOnly) { paramP1.Set(param2.AsDouble()); }
-                    var paramP2 = fitting.GetParameter(StringLookup.StringTable.X2K0jxwlr4(4646));
+                    var paramP2 = fitting.GetParameter(StringLookup.StringTable.GetString(4646));
                     if (paramP2 != null && !paramP2.IsReadOnly) { paramP2.Set(param1.AsDouble()); }
                 }
                 if (angle > 0.0001)

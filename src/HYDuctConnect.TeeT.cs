@@ -81,7 +81,7 @@ namespace WelviVio.HVAC
 
                 if (listName.Count <= 0)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(2344);
+                    connMSG = StringLookup.StringTable.GetString(2344);
                     return returnInstance;
                 }
 
@@ -91,9 +91,9 @@ namespace WelviVio.HVAC
                 // If main and side B are not perpendicular, the first family name must contain
                 // lookup string 2364. This is the same string that turns on the 25–90° check
                 // below.
-                if (!mainCheckLine.IsVertical(sideBLine.Line) && !listName[0].Contains(StringLookup.StringTable.X2K0jxwlr4(2364)))
+                if (!mainCheckLine.IsVertical(sideBLine.Line) && !listName[0].Contains(StringLookup.StringTable.GetString(2364)))
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(2380);
+                    connMSG = StringLookup.StringTable.GetString(2380);
                     return returnInstance;
                 }
 
@@ -257,7 +257,7 @@ namespace WelviVio.HVAC
                 // connector. If main faces +X and side B faces −Y, the result is 90.
                 double angle = mainCon1.CoordinateSystem.BasisZ.AngleTo(-1.0 * sideBCon1.CoordinateSystem.BasisZ) * 180 / Math.PI;
 
-                if (name.Contains(StringLookup.StringTable.X2K0jxwlr4(2364)))
+                if (name.Contains(StringLookup.StringTable.GetString(2364)))
                 {
                     // Families whose name contains lookup string 2364 only accept angles from 25°
                     // to 90°.

@@ -320,7 +320,7 @@ namespace WelviVio.HVAC
                         IList<Connector> repairedConnectors = MirrorFittingAndFindConnectors(mainConnector, out1Connector, out2Connector, ref trunk);
                         if (repairedConnectors.Count <= 0)
                         {
-                            connMSG = StringLookup.StringTable.X2K0jxwlr4(2712);
+                            connMSG = StringLookup.StringTable.GetString(2712);
                             return fitting;
                         }
                         // Repaired list order is main, straight-through, side.
@@ -331,12 +331,12 @@ namespace WelviVio.HVAC
                     locationType = centerEx.CheckConnLocation(outConnector2, out2Connector);
                     if (locationType == -1)
                     {
-                        connMSG = StringLookup.StringTable.X2K0jxwlr4(2736);
+                        connMSG = StringLookup.StringTable.GetString(2736);
                         return fitting;
                     }
                     if (locationType == -2)
                     {
-                        connMSG = StringLookup.StringTable.X2K0jxwlr4(2758);
+                        connMSG = StringLookup.StringTable.GetString(2758);
                         return fitting;
                     }
 
@@ -415,7 +415,7 @@ namespace WelviVio.HVAC
                     }
                     else
                     {
-                        connMSG = StringLookup.StringTable.X2K0jxwlr4(2776);
+                        connMSG = StringLookup.StringTable.GetString(2776);
                         return fitting;
                     }
 
@@ -579,14 +579,14 @@ namespace WelviVio.HVAC
                 haveM = SetConnectorParameters(trunk, out1Ex.Piping, 2, IsConnRiser);
                 if (haveM != (0) && haveM != (1))
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(2880);
+                    connMSG = StringLookup.StringTable.GetString(2880);
                     return fitting;
                 }
 
                 haveM = SetConnectorParameters(trunk, out2Ex.Piping, 3, false);
                 if (haveM != (0) && haveM != (1))
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(2926);
+                    connMSG = StringLookup.StringTable.GetString(2926);
                     return fitting;
                 }
 

@@ -373,7 +373,7 @@ namespace WelviVio.HVAC
                     // heights differ by more than this are refused with a message.
                     if (Math.Abs(cvt1.Connector.Origin.Z - cvt2.Connector.Origin.Z) > 0.016404199475065617)
                     {
-                        connMSG = StringLookup.StringTable.X2K0jxwlr4(5324);
+                        connMSG = StringLookup.StringTable.GetString(5324);
                         return false;
                     }
                     else
@@ -481,7 +481,7 @@ namespace WelviVio.HVAC
                                         // rolls back the whole call.
                                         if (doc.Create.NewTakeoffFitting(hyDuct1.GetCloseConnector(cvt1.PointOnDuct, false), hyDuct.Piping) == null)
                                         {
-                                            connMSG = StringLookup.StringTable.X2K0jxwlr4(5348);
+                                            connMSG = StringLookup.StringTable.GetString(5348);
                                             return false;
                                         }
 
@@ -490,7 +490,7 @@ namespace WelviVio.HVAC
                                     {
                                         if (doc.Create.NewElbowFitting(hyDuct1.GetCloseConnector(cvt1.PointOnDuct, false), hyDuct.GetCloseConnector(cvt1.PointOnDuct, false)) == null)
                                         {
-                                            connMSG = StringLookup.StringTable.X2K0jxwlr4(5348);
+                                            connMSG = StringLookup.StringTable.GetString(5348);
                                             return false;
                                         }
                                     }
@@ -539,7 +539,7 @@ namespace WelviVio.HVAC
                                     {
                                         if (doc.Create.NewElbowFitting(hyDuct1.GetCloseConnector(cvt1.PointOnDuct, false), hyDuct.GetCloseConnector(cvt1.PointOnDuct, false)) == null)
                                         {
-                                            connMSG = StringLookup.StringTable.X2K0jxwlr4(5394);
+                                            connMSG = StringLookup.StringTable.GetString(5394);
                                             return false;
                                         }
                                     }
@@ -548,7 +548,7 @@ namespace WelviVio.HVAC
                                 }
                                 else
                                 {
-                                    connMSG = StringLookup.StringTable.X2K0jxwlr4(5448);
+                                    connMSG = StringLookup.StringTable.GetString(5448);
                                     return false;
                                 }
                             }
@@ -588,14 +588,14 @@ namespace WelviVio.HVAC
                                 }
                                 else
                                 {
-                                    connMSG = StringLookup.StringTable.X2K0jxwlr4(5502);
+                                    connMSG = StringLookup.StringTable.GetString(5502);
                                     return false;
                                 }
                             }
                         }
                         else
                         {
-                            connMSG = StringLookup.StringTable.X2K0jxwlr4(5548);
+                            connMSG = StringLookup.StringTable.GetString(5548);
                             return false;
                         }
                     }
@@ -611,7 +611,7 @@ namespace WelviVio.HVAC
             }
             catch (Exception)
             {
-                connMSG = StringLookup.StringTable.X2K0jxwlr4(5612);
+                connMSG = StringLookup.StringTable.GetString(5612);
                 result = false;
                 return result;
             }

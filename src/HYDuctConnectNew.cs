@@ -450,7 +450,7 @@ namespace WelviVio.HVAC
                 // Otherwise the call returns false with message 0.
                 if (Math.Abs(Math.PI / 2 - angle) > 0.017453292519943295)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(0);
+                    connMSG = StringLookup.StringTable.GetString(0);
                     return ret;
 
                 }
@@ -475,7 +475,7 @@ namespace WelviVio.HVAC
 
                 if (hDirStart == null || hDirEnd == null)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(34);
+                    connMSG = StringLookup.StringTable.GetString(34);
                     return ret;
 
                 }
@@ -508,13 +508,13 @@ namespace WelviVio.HVAC
 
                     if (conn1 == null || conn1.IsConnected)
                     {
-                        connMSG = StringLookup.StringTable.X2K0jxwlr4(58);
+                        connMSG = StringLookup.StringTable.GetString(58);
                         return ret;
 
                     }
                     if (conn2 == null)
                     {
-                        connMSG = StringLookup.StringTable.X2K0jxwlr4(90);
+                        connMSG = StringLookup.StringTable.GetString(90);
                         return ret;
 
                     }
@@ -529,7 +529,7 @@ namespace WelviVio.HVAC
                     // diameter. Otherwise message 118 is returned and nothing is created.
                     if (hDuct.GetWeightOrDiameter() * 2 > dis)
                     {
-                        connMSG = StringLookup.StringTable.X2K0jxwlr4(118);
+                        connMSG = StringLookup.StringTable.GetString(118);
                         return ret;
 
                     }
@@ -646,10 +646,10 @@ namespace WelviVio.HVAC
                         trans.Start();
                         //弯头的创建
                         ConnectDuctManage manager = new ConnectDuctManage();
-                        elbowSymbol = manager.GetFamilySymbol(StringLookup.StringTable.X2K0jxwlr4(6412), doc, ref errMsg);
+                        elbowSymbol = manager.GetFamilySymbol(StringLookup.StringTable.GetString(6412), doc, ref errMsg);
                         if (elbowSymbol == null)
                         {
-                            throw new Exception(StringLookup.StringTable.X2K0jxwlr4(6740));
+                            throw new Exception(StringLookup.StringTable.GetString(6740));
                         }
                         UnifiedModified.ActivateFamilySymbol(elbowSymbol);
                         doc.Regenerate();
@@ -670,7 +670,7 @@ namespace WelviVio.HVAC
                 // failure throws instead of returning.
                 if (!hd1.ChangeFirstElbow(elbowSymbol))
                 {
-                    throw new Exception(StringLookup.StringTable.X2K0jxwlr4(1096));
+                    throw new Exception(StringLookup.StringTable.GetString(1096));
                 }
             }
             FamilySymbol elbowSymbol1 = doc.GetElementById(hd2.Piping.DuctType.RoutingPreferenceManager.GetRule(
@@ -682,7 +682,7 @@ namespace WelviVio.HVAC
                 elbowSymbol1 = elbowSymbol;
                 if (!hd2.ChangeFirstElbow(elbowSymbol1))
                 {
-                    throw new Exception(StringLookup.StringTable.X2K0jxwlr4(1096));
+                    throw new Exception(StringLookup.StringTable.GetString(1096));
                 }
             }
 
@@ -696,10 +696,10 @@ namespace WelviVio.HVAC
                 if (transitionSymbol == null)
                 {
                     ConnectDuctManage manager = new ConnectDuctManage();
-                    transitionSymbol = manager.GetFamilySymbol(StringLookup.StringTable.X2K0jxwlr4(6776), doc, ref errMsg);
+                    transitionSymbol = manager.GetFamilySymbol(StringLookup.StringTable.GetString(6776), doc, ref errMsg);
                     if (transitionSymbol == null)
                     {
-                        throw new Exception(StringLookup.StringTable.X2K0jxwlr4(6788));
+                        throw new Exception(StringLookup.StringTable.GetString(6788));
                     }
                 }
                 hd1.ChangeFirstTransition(transitionSymbol);
@@ -729,7 +729,7 @@ namespace WelviVio.HVAC
             foreach (Element item in collector)
             {
                 elbowSymbol1 = item as FamilySymbol;
-                if (elbowSymbol1 != null && elbowSymbol1.Family.Name.Contains(StringLookup.StringTable.X2K0jxwlr4(6824)))
+                if (elbowSymbol1 != null && elbowSymbol1.Family.Name.Contains(StringLookup.StringTable.GetString(6824)))
                 {
                     elbowSymbol = elbowSymbol1;
                     isCorrect = true;
@@ -762,7 +762,7 @@ namespace WelviVio.HVAC
                 double angle = airColn.CoordinateSystem.BasisZ.AngleTo(hDuct.EndConnector.Direction);//注意角度有方向
                 if (Math.Abs(Math.PI / 2 - angle) > 0.017453292519943295)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(0);
+                    connMSG = StringLookup.StringTable.GetString(0);
                     return ret;
                 }
 
@@ -782,13 +782,13 @@ namespace WelviVio.HVAC
 
                 if (hDirStart == null || hDirEnd == null)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(34);
+                    connMSG = StringLookup.StringTable.GetString(34);
                     return ret;
                 }
                 //2.判断单位向量是否相交
                 if (hDirStart.DistanceTo(hDirEnd) > 0.00984251968503937)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(6832);
+                    connMSG = StringLookup.StringTable.GetString(6832);
                     return ret;
 
                 }
@@ -798,7 +798,7 @@ namespace WelviVio.HVAC
                 var dir = hDirEnd.Subtract(outIntersections[0]).Normalize();//注意角度有方向
                 if (!airColn.CoordinateSystem.BasisZ.IsAlmostEqualTo(dir, 0.001))
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(6888);
+                    connMSG = StringLookup.StringTable.GetString(6888);
                     return ret;
                 }
                 #endregion
@@ -824,13 +824,13 @@ namespace WelviVio.HVAC
                 // cannot join a connector that is already used.
                 if (conn1 == null || conn1.IsConnected)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(58);
+                    connMSG = StringLookup.StringTable.GetString(58);
                     return ret;
 
                 }
                 if (conn2 == null)
                 {
-                    connMSG = StringLookup.StringTable.X2K0jxwlr4(90);
+                    connMSG = StringLookup.StringTable.GetString(90);
                     return ret;
 
                 }

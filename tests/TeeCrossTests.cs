@@ -140,7 +140,7 @@ namespace WelviVio.HVAC.Tests
             Duct d3 = m.Duct(P(1, -1.732), P(5, -8.66), true);
             string msg = "";
             Assert.Null(new HYDuctConnect().NewCommonTeeFittingY(new[] { main, d2, d3 }, new[] { P(-5, 0), P(3, 5.196), P(3, -5.196) }, YNames[0], ref msg));
-            Assert.Equal(StringLookup.StringTable.X2K0jxwlr4(3582), msg);
+            Assert.Equal(StringLookup.StringTable.GetString(3582), msg);
         }
 
         // Maker cross through the wrapper, four 400 mm ducts ending short of the crossing: the ports take the size
@@ -357,7 +357,7 @@ namespace WelviVio.HVAC.Tests
             Duct branch = m.Duct(P(11, 2), P(15, 10), true);
             string msg = "";
             Assert.False(new HYDuctConnect().IsConnecteddByRoundAngleTee(new[] { run, run, branch }, new[] { P(5, 0), P(15, 0), P(13, 6) }, TeeNames, ref msg));
-            Assert.Equal(StringLookup.StringTable.X2K0jxwlr4(2380), msg);
+            Assert.Equal(StringLookup.StringTable.GetString(2380), msg);
         }
 
         // The riser picked as a main duct.
@@ -406,7 +406,7 @@ namespace WelviVio.HVAC.Tests
             Assert.Null(connect.NewTeeFittingF(two, points, TeeNames, ref f));
             Assert.Null(connect.NewTeeFittingY(two, points, YNames, ref y));
             Assert.False(connect.IsConnecteddByCross(two, points, CrossNames, ref cross));
-            Assert.Equal(new[] { "风管数量不等3条和坐标数量不等3个，请检查选择的数据；", "选择的风管数量不是3个！", StringLookup.StringTable.X2K0jxwlr4(2200), "选择风管数量不匹配" }, new[] { tee, f, y, cross });
+            Assert.Equal(new[] { "风管数量不等3条和坐标数量不等3个，请检查选择的数据；", "选择的风管数量不是3个！", StringLookup.StringTable.GetString(2200), "选择风管数量不匹配" }, new[] { tee, f, y, cross });
         }
 
         // Routing crosses need four ducts; lines that do not meet give false from both list overloads.

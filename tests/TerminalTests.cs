@@ -434,7 +434,7 @@ namespace WelviVio.HVAC.Tests
         [Fact]
         public void TwoTerminalsBeyondDuctEndsAreRefused()
         {
-            // TerminalElbow.cs:335: both position codes (111) are below 200, message X2K0jxwlr4(5548).
+            // TerminalElbow.cs:335: both position codes (111) are below 200, message GetString(5548).
             Model m = new Model();
             Duct duct = m.Duct(P(0, 0), P(10, 0));
             FamilyInstance t1 = Terminal(m, P(15, 0), new XYZ(-1, 0, 0));
@@ -442,7 +442,7 @@ namespace WelviVio.HVAC.Tests
             string msg = "";
             List<Duct> joined = null;
             Assert.False(new HYDuctConnect().ConnectVerticalTerminal(t1, t2, duct, ref msg, ref joined));
-            Assert.Equal(StringLookup.StringTable.X2K0jxwlr4(5548), msg);
+            Assert.Equal(StringLookup.StringTable.GetString(5548), msg);
             Assert.Empty(joined);
         }
 

@@ -11,13 +11,12 @@ namespace StringLookup
 {
     /// <summary>
     /// The maker's string table. Its data is not part of the project, so every id gives a fixed
-    /// opaque text made from the id alone; the three names are one lookup.
+    /// opaque text made from the id alone; the two names are one lookup.
     /// </summary>
     public static class StringTable
     {
         public static string GetString(int id) => "#" + id;
         public static string GetName(int id) => GetString(id);
-        public static string X2K0jxwlr4(int id) => GetString(id);
     }
 }
 namespace WelviVio
