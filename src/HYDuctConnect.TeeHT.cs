@@ -196,7 +196,7 @@ public partial class HYDuctConnect
 			}
 			// This is the angle between the main connector and the reversed branch connector, in
 			// degrees. A perpendicular branch gives 90.
-			double angleDeg = ductMainClosedConnector.CoordinateSystem.BasisZ.AngleTo(-1.0 * ductDropOutClosedConnector.CoordinateSystem.BasisZ) * 180.0 / 3.1415926535897931;
+			double angleDeg = ductMainClosedConnector.CoordinateSystem.BasisZ.AngleTo(-1.0 * ductDropOutClosedConnector.CoordinateSystem.BasisZ) * 180.0 / Math.PI;
 			if (fn.Contains("小变径") && (angleDeg > 90.0 || angleDeg < 25.0))
 			{
 				connMSG = "小变径与支管夹角不在合适范围25-90度以内";

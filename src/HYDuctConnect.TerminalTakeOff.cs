@@ -197,7 +197,7 @@ namespace WelviVio.HVAC
                                 // This turns the riser by π/2 minus the main duct's angle to the X
                                 // axis. For example, a main duct at π/6 (30°) gives a turn of π/3
                                 // (60°).
-                                hypiping4.Rotate(1.5707963267948966 - num2);
+                                hypiping4.Rotate(Math.PI / 2 - num2);
                             }
                             // The riser and the horizontal run meet with an elbow at the corner
                             // point [1].
@@ -407,7 +407,7 @@ namespace WelviVio.HVAC
                         if (!hypiping.IsYAxis())
                         {
                             double num = hypiping.GetXAxisAngle();
-                            hypiping3.Rotate(1.5707963267948966 - num);
+                            hypiping3.Rotate(Math.PI / 2 - num);
                         }
                         document.Create.NewTakeoffFitting(hypiping3.GetAppropriateConnector(intersection), hypiping.Piping);
                         flag = true;
@@ -429,7 +429,7 @@ namespace WelviVio.HVAC
                             if (!hypiping.IsYAxis())
                             {
                                 double num3 = hypiping.GetXAxisAngle();
-                                hypiping4.Rotate(1.5707963267948966 - num3);
+                                hypiping4.Rotate(Math.PI / 2 - num3);
                             }
                             // A rectangular horizontal run lying along X is turned 90° before the
                             // elbow so that its cross-section matches the riser's.
