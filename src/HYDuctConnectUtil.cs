@@ -923,9 +923,10 @@ namespace WelviVio.HVAC
             segHoriDuct.MakeUnBound();
             var fiarr = terminals.ToArray();
             bool circumJudge = true;
-            // Rectangular mains use the terminal connector width, or diameter, as the grouping tolerance. Round
-            // mains read it from a family parameter, or use 0 if the parameter is missing. Because
-            // it is compared with the gap between centres, it acts as a half-size allowance.
+            // Rectangular mains use the terminal connector width, or diameter, as the grouping
+            // tolerance. Round mains read it from a family parameter, or use 0 if the parameter is
+            // missing. Because it is compared with the gap between centres, it acts as a half-size
+            // allowance.
             if (startConnector.Shape == ConnectorProfileType.Rectangular)
             {
                 circumJudge = true;
