@@ -32,13 +32,13 @@ namespace WelviVio.HVAC
 					connMSG = "此设备不能进行自动连接";
 					return false;
 				}
-				IList<XYZ> pointsL = new List<XYZ>();
-				pointsL.Add(connectorFree.Origin);
-				pointsL.Add(GetConnectorOffsetPoint(connectorFree));
-				WelviVio.Revit.HYPiping<Duct> ptom = new Revit.HYPiping<Duct>(duct);
-				var curveConn = Revit.RevitExtension.HYLineEx.HYGetBound(pointsL[0], pointsL[1]);
+				IList<XYZ> terminalLinePoints = new List<XYZ>();
+				terminalLinePoints.Add(connectorFree.Origin);
+				terminalLinePoints.Add(GetConnectorOffsetPoint(connectorFree));
+				WelviVio.Revit.HYPiping<Duct> mainDuct = new Revit.HYPiping<Duct>(duct);
+				var curveConn = Revit.RevitExtension.HYLineEx.HYGetBound(terminalLinePoints[0], terminalLinePoints[1]);
 				var curveDuct = Revit.RevitExtension.HYLineEx.HYGetBound(
-					ptom.StartConnector.Origin, ptom.EndConnector.Origin);
+					mainDuct.StartConnector.Origin, mainDuct.EndConnector.Origin);
 				// Both lines are made unbound so a meeting point is found even when it lies beyond
 				// either segment. A null result means the lines do not meet, which takes the elbow
 				// path.
@@ -49,26 +49,26 @@ namespace WelviVio.HVAC
                 if (projectP != null)
 				{
 					var neDuct = HYRevitTools.NewDuct(
-						ptom.Piping, projectP, connectorFree.Origin);
+						mainDuct.Piping, projectP, connectorFree.Origin);
 					SetDuctSizeFromConnector(connectorFree, neDuct, false);
 					// Regenerates so the resized branch's connectors are current before the outlet
 					// is attached.
 					doc.Regenerate();
 					ConnectNearConnector(connectorFree, neDuct);
-					WelviVio.Revit.HYPiping<Duct> scndptb = new Revit.HYPiping<Duct>(neDuct);
-					// Splitting keeps one half in ptom and returns the other as element 1. The tee
+					WelviVio.Revit.HYPiping<Duct> branchPiping = new Revit.HYPiping<Duct>(neDuct);
+					// Splitting keeps one half in mainDuct and returns the other as element 1. The tee
 					// joins those two halves and the branch. A null split leaves the branch drawn
 					// and returns false.
-					var constSpliced = ptom.Separate(projectP);
+					var constSpliced = mainDuct.Separate(projectP);
 					doc.Regenerate();
 					if (constSpliced != null)
 					{
-						WelviVio.Revit.HYPiping<Duct> etimpdpt2 = 
+						WelviVio.Revit.HYPiping<Duct> otherHalfPiping = 
 							new WelviVio.Revit.HYPiping<Duct>(constSpliced[1]);
 						doc.Create.NewTeeFitting(
-							ptom.GetAppropriateConnector(projectP),
-							etimpdpt2.GetAppropriateConnector(projectP),
-							scndptb.GetAppropriateConnector(projectP));
+							mainDuct.GetAppropriateConnector(projectP),
+							otherHalfPiping.GetAppropriateConnector(projectP),
+							branchPiping.GetAppropriateConnector(projectP));
 						bl = true;
 					}
 					else
@@ -80,42 +80,42 @@ namespace WelviVio.HVAC
 				{
 					// Starts at 1. The tee path runs only while GetIntersectionPoints leaves it at
 					// 1 and returns at least two points.
-					var islended = 1;
-					var retunn_w = GetIntersectionPoints(pointsL[0], pointsL[1], ptom, ref islended);
-					if (islended == 1 && retunn_w != null && retunn_w.Count > 1)
+					var ductSplitCase = 1;
+					var intersectionPoints = GetIntersectionPoints(terminalLinePoints[0], terminalLinePoints[1], mainDuct, ref ductSplitCase);
+					if (ductSplitCase == 1 && intersectionPoints != null && intersectionPoints.Count > 1)
 					{
 						// Point 0 lies on the main duct and point 1 is the corner. The riser runs
 						// from 0 to 1 and the branch runs from 1 to the outlet, so the elbow goes
 						// at 1 and the tee at 0.
-						var neDuct = HYRevitTools.NewDuct(ptom.Piping, retunn_w[1],
+						var neDuct = HYRevitTools.NewDuct(mainDuct.Piping, intersectionPoints[1],
 							connectorFree.Origin);
 						SetDuctSizeFromConnector(connectorFree, neDuct, false);
-						var quartveS = HYRevitTools.NewDuct(ptom.Piping, retunn_w[0],
-							retunn_w[1]);
+						var riserDuct = HYRevitTools.NewDuct(mainDuct.Piping, intersectionPoints[0],
+							intersectionPoints[1]);
 						SetDuctSizeFromConnector(connectorFree, 
-							quartveS, false);
+							riserDuct, false);
 						doc.Regenerate();
 						ConnectNearConnector(connectorFree, neDuct);
-						WelviVio.Revit.HYPiping<Duct> scndptb = new Revit.HYPiping<Duct>(neDuct);
-						WelviVio.Revit.HYPiping<Duct> etimpdpt2 =
-							new Revit.HYPiping<Duct>(quartveS);
-						if (etimpdpt2.IsXAxis() && etimpdpt2.IsRect())
+						WelviVio.Revit.HYPiping<Duct> branchPiping = new Revit.HYPiping<Duct>(neDuct);
+						WelviVio.Revit.HYPiping<Duct> riserPiping =
+							new Revit.HYPiping<Duct>(riserDuct);
+						if (riserPiping.IsXAxis() && riserPiping.IsRect())
 						{
-							etimpdpt2.Rotate90();
+							riserPiping.Rotate90();
 						}
 						doc.Create.NewElbowFitting(
-							scndptb.GetAppropriateConnector(retunn_w[1]),
-							etimpdpt2.GetAppropriateConnector(retunn_w[1]));
-						var splD = ptom.Separate(retunn_w[0]);
+							branchPiping.GetAppropriateConnector(intersectionPoints[1]),
+							riserPiping.GetAppropriateConnector(intersectionPoints[1]));
+						var splitDucts = mainDuct.Separate(intersectionPoints[0]);
 						doc.Regenerate();
-						if (splD != null)
+						if (splitDucts != null)
 						{
-							var ngspltduct2 = new WelviVio.Revit.HYPiping<Duct>(
-								splD[1]);
+							var otherHalfPiping = new WelviVio.Revit.HYPiping<Duct>(
+								splitDucts[1]);
 							doc.Create.NewTeeFitting(
-								ptom.GetAppropriateConnector(retunn_w[0]),
-								ngspltduct2.GetAppropriateConnector(retunn_w[0]),
-								etimpdpt2.GetAppropriateConnector(retunn_w[0]));
+								mainDuct.GetAppropriateConnector(intersectionPoints[0]),
+								otherHalfPiping.GetAppropriateConnector(intersectionPoints[0]),
+								riserPiping.GetAppropriateConnector(intersectionPoints[0]));
 							bl = true;
 						}
 						else
@@ -147,10 +147,10 @@ namespace WelviVio.HVAC
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public Connector GetValidConnector(FamilyInstance airTerminal)
 		{
-			Connector airTnotL = null;
+			Connector validConnector = null;
 			if (airTerminal == null)
 			{
-				return airTnotL;
+				return validConnector;
 			}
 			var ductConnectorS = HYRevitTools.GetElementConnector(
 				airTerminal, Domain.DomainHvac);
@@ -158,10 +158,10 @@ namespace WelviVio.HVAC
 			{
 				if (ductConnector.Shape != ConnectorProfileType.Invalid)
 				{
-					airTnotL = ductConnector;
+					validConnector = ductConnector;
 				}
 			}
-			return airTnotL;
+			return validConnector;
 		}
 
 		//主风管连接新风口 （有三通）
@@ -173,96 +173,96 @@ namespace WelviVio.HVAC
 			
 			connMSG = string.Empty;
 
-			Duct toL = null;
-			SubTransaction strptn = null;
+			Duct riserDuctToMove = null;
+			SubTransaction subTransaction = null;
 			try
 			{
 				Document doc = duct.Document;
 				Connector connectorFree = GetValidConnector(airTerminal);
-				strptn = new SubTransaction(doc);
-				strptn.Start();
-				IList<XYZ> pointsL = new List<XYZ>();
-				pointsL.Add(connectorFree.Origin);
-				pointsL.Add(GetConnectorOffsetPoint(connectorFree));
-				WelviVio.Revit.HYPiping<Duct> ptom = new Revit.HYPiping<Duct>(duct);
-				var curveConn = Revit.RevitExtension.HYLineEx.HYGetBound(pointsL[0], pointsL[1]);
+				subTransaction = new SubTransaction(doc);
+				subTransaction.Start();
+				IList<XYZ> terminalLinePoints = new List<XYZ>();
+				terminalLinePoints.Add(connectorFree.Origin);
+				terminalLinePoints.Add(GetConnectorOffsetPoint(connectorFree));
+				WelviVio.Revit.HYPiping<Duct> mainDuct = new Revit.HYPiping<Duct>(duct);
+				var curveConn = Revit.RevitExtension.HYLineEx.HYGetBound(terminalLinePoints[0], terminalLinePoints[1]);
 				var curveDuct = Revit.RevitExtension.HYLineEx.HYGetBound(
-					ptom.StartConnector.Origin, ptom.EndConnector.Origin);
+					mainDuct.StartConnector.Origin, mainDuct.EndConnector.Origin);
 				curveConn.MakeUnbound();
 				curveDuct.MakeUnbound();
-				IList<Duct> nridtsteL = new List<Duct>();
-				var connectedDuctS = new List<string>();
+				IList<Duct> teeDucts = new List<Duct>();
+				var teeFamilyNames = new List<string>();
 				IList<XYZ> connectPS = new List<XYZ>();
 				var projectP = IntersectCurves(curveConn, curveDuct);
-				var connectandS = new HYRotateFamilyInstance();
-				var htDctM = new WelviVio.Public.ConnectDuctsByFitting();
-				var namescoret = HYRevitTools.GetConnectorSharpName(ptom.StartConnector.Connector);
+				var rotateHelper = new HYRotateFamilyInstance();
+				var fittingConnector = new WelviVio.Public.ConnectDuctsByFitting();
+				var connectorShapeName = HYRevitTools.GetConnectorSharpName(mainDuct.StartConnector.Connector);
                
                 if (projectP != null)
 				{
 					Duct neDuct = null;
                     neDuct = HYRevitTools.NewDuct(
-                      ptom.Piping, projectP, connectorFree.Origin);
+                      mainDuct.Piping, projectP, connectorFree.Origin);
                     doc.Regenerate();
                     SetDuctSizeFromConnector(connectorFree, neDuct, false);
-                    WelviVio.Revit.HYPiping<Duct> scndptb = new Revit.HYPiping<Duct>(neDuct);
+                    WelviVio.Revit.HYPiping<Duct> branchPiping = new Revit.HYPiping<Duct>(neDuct);
                     // Turns the branch by π minus the main duct's angle to X. For a main duct at
                     // 30°, the branch turns 150°.
-                    if (!ptom.IsYAxis())
+                    if (!mainDuct.IsYAxis())
                     {
-                        var axisangle = ptom.GetXAxisAngle();
-                        scndptb.Rotate(Math.PI - axisangle);
+                        var axisangle = mainDuct.GetXAxisAngle();
+                        branchPiping.Rotate(Math.PI - axisangle);
                     }
-                    var neConnd = scndptb.GetCloseConnector(connectorFree.Origin, false);
+                    var branchEndConnector = branchPiping.GetCloseConnector(connectorFree.Origin, false);
                     // If the outlet connector's Y basis still is not parallel to the branch end's,
                     // a further quarter turn is made before connecting.
-                    if (!AreBasisYParallel(connectorFree, neConnd))
+                    if (!AreBasisYParallel(connectorFree, branchEndConnector))
                     {
-                        scndptb.Rotate(Math.PI / 2);
+                        branchPiping.Rotate(Math.PI / 2);
                     }
-                    neConnd.ConnectTo(connectorFree);
+                    branchEndConnector.ConnectTo(connectorFree);
 
 					//连接三通
-					var ducTS = ptom.Separate(projectP);
+					var splitDucts = mainDuct.Separate(projectP);
 					doc.Regenerate();
-					if (ducTS != null)
+					if (splitDucts != null)
 					{
-                        connectandS.MovePiping(ducTS[0]);
-						connectandS.MovePiping(ducTS[1]);
-						nridtsteL = new List<Duct>();
+                        rotateHelper.MovePiping(splitDucts[0]);
+						rotateHelper.MovePiping(splitDucts[1]);
+						teeDucts = new List<Duct>();
 						connectPS = new List<XYZ>();
 						// The list ends up as [half nearest globalPoint, other half, branch]. The
 						// tee helpers and the connect points below depend on this order.
-						nridtsteL = OrderSplitDucts(ducTS, globalPoint);
-						nridtsteL.Add(neDuct);
-						connectedDuctS = new List<string>();
+						teeDucts = OrderSplitDucts(splitDucts, globalPoint);
+						teeDucts.Add(neDuct);
+						teeFamilyNames = new List<string>();
 
-                        ptom = new Revit.HYPiping<Duct>(nridtsteL[0]);
+                        mainDuct = new Revit.HYPiping<Duct>(teeDucts[0]);
 
-                        connectPS.Add((HYRevitTools.GetElementCurve(nridtsteL[0],0)+HYRevitTools.GetElementCurve(nridtsteL[0],1))/2);
-                        connectPS.Add((HYRevitTools.GetElementCurve(nridtsteL[1], 0) + HYRevitTools.GetElementCurve(nridtsteL[1], 1)) / 2);
-                        connectPS.Add((HYRevitTools.GetElementCurve(nridtsteL[2], 0) + HYRevitTools.GetElementCurve(nridtsteL[2], 1)) / 2);
+                        connectPS.Add((HYRevitTools.GetElementCurve(teeDucts[0],0)+HYRevitTools.GetElementCurve(teeDucts[0],1))/2);
+                        connectPS.Add((HYRevitTools.GetElementCurve(teeDucts[1], 0) + HYRevitTools.GetElementCurve(teeDucts[1], 1)) / 2);
+                        connectPS.Add((HYRevitTools.GetElementCurve(teeDucts[2], 0) + HYRevitTools.GetElementCurve(teeDucts[2], 1)) / 2);
 						// The tee family set is chosen by the shape name of the main duct's start
 						// connector. Any other name throws.
-						if (namescoret == "圆形")
+						if (connectorShapeName == "圆形")
 						{
 							var connectDuctManage = new ConnectDuctManage();
-							connectedDuctS = connectDuctManage.GetRoundAngleTeeNames();
-							htDctM.IsConnecteddByRoundAngleTee(nridtsteL, connectPS, connectedDuctS, ref connMSG);
+							teeFamilyNames = connectDuctManage.GetRoundAngleTeeNames();
+							fittingConnector.IsConnecteddByRoundAngleTee(teeDucts, connectPS, teeFamilyNames, ref connMSG);
 						}
-						else if (namescoret == "矩形")
+						else if (connectorShapeName == "矩形")
 						{
-							connectedDuctS.Add("H型三通: 标准");
-							connectedDuctS.Add("HT型三通：半圆弧");
-							connectedDuctS.Add("T型三通: 标准");
+							teeFamilyNames.Add("H型三通: 标准");
+							teeFamilyNames.Add("HT型三通：半圆弧");
+							teeFamilyNames.Add("T型三通: 标准");
 							// A riser branch gets the HT tee and a level branch gets the T tee.
 							if (HYRevitTools.IsRiserDuct(neDuct))
 							{
-                                NewTeeFittingHT(nridtsteL, connectPS, connectedDuctS,ref connMSG);
+                                NewTeeFittingHT(teeDucts, connectPS, teeFamilyNames,ref connMSG);
 							}
 							else
 							{
-								NewTeeFittingT(nridtsteL, connectPS, connectedDuctS,ref connMSG);
+								NewTeeFittingT(teeDucts, connectPS, teeFamilyNames,ref connMSG);
 							}
 
 						}
@@ -270,101 +270,101 @@ namespace WelviVio.HVAC
 						{
 							throw new Exception("主风管规格不是标准的矩形风管，矩形风管使用的规格为：T型标准风管、圆弧风管！");
 						}
-                        HYPiping<Duct> hyDuct = new HYPiping<Duct>(nridtsteL[1]);
+                        HYPiping<Duct> hyDuct = new HYPiping<Duct>(teeDucts[1]);
                         doc.Regenerate();
                     }
                 }
 				else
 				{
-					var intrP = 1;
-					var reselementS = GetIntersectionPoints(pointsL[0], pointsL[1], ptom, ref intrP);
+					var ductSplitCase = 1;
+					var intersectionPoints = GetIntersectionPoints(terminalLinePoints[0], terminalLinePoints[1], mainDuct, ref ductSplitCase);
 
-					Duct neDuct = null;Duct quartvS = null;
-					CreateConnectedDucts(ref neDuct, ref quartvS, ptom, connectorFree, 
-						reselementS,0,alignType);
+					Duct neDuct = null;Duct riserDuct = null;
+					CreateConnectedDucts(ref neDuct, ref riserDuct, mainDuct, connectorFree, 
+						intersectionPoints,0,alignType);
 
-					WelviVio.Revit.HYPiping<Duct> scndptb = new Revit.HYPiping<Duct>(neDuct);
-					WelviVio.Revit.HYPiping<Duct> etimpdpt2 = new Revit.HYPiping<Duct>(quartvS);
-					if (etimpdpt2.IsXAxis() && etimpdpt2.IsRect())
+					WelviVio.Revit.HYPiping<Duct> branchPiping = new Revit.HYPiping<Duct>(neDuct);
+					WelviVio.Revit.HYPiping<Duct> riserPiping = new Revit.HYPiping<Duct>(riserDuct);
+					if (riserPiping.IsXAxis() && riserPiping.IsRect())
 					{
-						etimpdpt2.Rotate90();
-						SetConnectOffset(ptom.Piping, quartvS, alignType);
+						riserPiping.Rotate90();
+						SetConnectOffset(mainDuct.Piping, riserDuct, alignType);
 					}
-					if (!ptom.IsYAxis())
+					if (!mainDuct.IsYAxis())
 					{
-						var axisangle = ptom.GetXAxisAngle();
-						scndptb.Rotate(Math.PI - axisangle);
+						var axisangle = mainDuct.GetXAxisAngle();
+						branchPiping.Rotate(Math.PI - axisangle);
 					}
 
-					ConnectDuctsWithElbow(scndptb, etimpdpt2, reselementS[1], doc);
+					ConnectDuctsWithElbow(branchPiping, riserPiping, intersectionPoints[1], doc);
 					// When the intersection helper sets this to anything but 1, the riser is
 					// joined to the main duct with an elbow instead of splitting it for a tee.
-					if (intrP != 1)
+					if (ductSplitCase != 1)
 					{
-						ConnectDuctsWithElbow(ptom, etimpdpt2, reselementS[0], doc);
+						ConnectDuctsWithElbow(mainDuct, riserPiping, intersectionPoints[0], doc);
 					}
 					else
 					{
-						var ducTS33 = ptom.Separate(reselementS[0]);
+						var splitDucts = mainDuct.Separate(intersectionPoints[0]);
 						doc.Regenerate();
-						connectandS.MovePiping(ducTS33[0]);
-						connectandS.MovePiping(ducTS33[1]);
+						rotateHelper.MovePiping(splitDucts[0]);
+						rotateHelper.MovePiping(splitDucts[1]);
 
-						nridtsteL = new List<Duct>();
+						teeDucts = new List<Duct>();
 						connectPS = new List<XYZ>();
-						nridtsteL = OrderSplitDucts(ducTS33, globalPoint);
-						nridtsteL.Add(quartvS);
-						connectedDuctS = new List<string>();
+						teeDucts = OrderSplitDucts(splitDucts, globalPoint);
+						teeDucts.Add(riserDuct);
+						teeFamilyNames = new List<string>();
 
-                        ptom = new Revit.HYPiping<Duct>(nridtsteL[0]);
-                        connectPS.Add((HYRevitTools.GetElementCurve(nridtsteL[0], 0) + HYRevitTools.GetElementCurve(nridtsteL[0], 1)) / 2);
-                        connectPS.Add((HYRevitTools.GetElementCurve(nridtsteL[1], 0) + HYRevitTools.GetElementCurve(nridtsteL[1], 1)) / 2);
-                        connectPS.Add((HYRevitTools.GetElementCurve(nridtsteL[2], 0) + HYRevitTools.GetElementCurve(nridtsteL[2], 1)) / 2);
-                        if (namescoret == "圆形")
+                        mainDuct = new Revit.HYPiping<Duct>(teeDucts[0]);
+                        connectPS.Add((HYRevitTools.GetElementCurve(teeDucts[0], 0) + HYRevitTools.GetElementCurve(teeDucts[0], 1)) / 2);
+                        connectPS.Add((HYRevitTools.GetElementCurve(teeDucts[1], 0) + HYRevitTools.GetElementCurve(teeDucts[1], 1)) / 2);
+                        connectPS.Add((HYRevitTools.GetElementCurve(teeDucts[2], 0) + HYRevitTools.GetElementCurve(teeDucts[2], 1)) / 2);
+                        if (connectorShapeName == "圆形")
                         {
                             var connectDuctManage = new ConnectDuctManage();
-                            connectedDuctS = connectDuctManage.GetRoundAngleTeeNames();
-                            htDctM.IsConnecteddByRoundAngleTee(nridtsteL, connectPS, connectedDuctS, ref connMSG);
+                            teeFamilyNames = connectDuctManage.GetRoundAngleTeeNames();
+                            fittingConnector.IsConnecteddByRoundAngleTee(teeDucts, connectPS, teeFamilyNames, ref connMSG);
                         }
-                        else if (namescoret == "矩形")
+                        else if (connectorShapeName == "矩形")
                         {
-                            connectedDuctS.Add("H型三通: 标准");
-                            connectedDuctS.Add("HT型三通：半圆弧");
-                            connectedDuctS.Add("T型三通: 标准");
-							if (HYRevitTools.IsRiserDuct(quartvS))
+                            teeFamilyNames.Add("H型三通: 标准");
+                            teeFamilyNames.Add("HT型三通：半圆弧");
+                            teeFamilyNames.Add("T型三通: 标准");
+							if (HYRevitTools.IsRiserDuct(riserDuct))
 							{
-								NewTeeFittingHT(nridtsteL, connectPS, connectedDuctS,ref connMSG );
+								NewTeeFittingHT(teeDucts, connectPS, teeFamilyNames,ref connMSG );
 							}
 							else
 							{
-								NewTeeFittingT(nridtsteL, connectPS, connectedDuctS, ref connMSG);
+								NewTeeFittingT(teeDucts, connectPS, teeFamilyNames, ref connMSG);
 							}
                         }
                         else
                         {
                             throw new Exception("主风管规格不是标准的矩形风管，矩形风管使用的规格为：T型标准风管、圆弧风管！");
                         }
-                        HYPiping<Duct> hyDuct = new HYPiping<Duct>(nridtsteL[1]);
+                        HYPiping<Duct> hyDuct = new HYPiping<Duct>(teeDucts[1]);
                         doc.Regenerate();
-						toL = etimpdpt2.Piping;
-						connectandS.MovePiping(toL);
+						riserDuctToMove = riserPiping.Piping;
+						rotateHelper.MovePiping(riserDuctToMove);
                     }
 				}
 				doc.Regenerate();
 				
-				strptn.Commit();
+				subTransaction.Commit();
 				bl = true;
 			}
 			catch (Exception ex)
 			{
 				bl = false;
-				var txturl = ex.Message;
+				var errorMessage = ex.Message;
 			}
 			finally
 			{
-				if (strptn != null && TransactionStatus.Committed != strptn.GetStatus())
+				if (subTransaction != null && TransactionStatus.Committed != subTransaction.GetStatus())
 				{
-					strptn.RollBack();
+					subTransaction.RollBack();
 				}
 				
 			}
@@ -381,11 +381,11 @@ namespace WelviVio.HVAC
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public IList<Duct> OrderSplitDucts(IList<Duct> mainDucts, XYZ globalPoint)
 		{
-			IList<Duct> nster = new List<Duct>();
+			IList<Duct> orderedDucts = new List<Duct>();
 			
 			if (mainDucts == null || mainDucts.Count<2)
 			{
-				return nster;
+				return orderedDucts;
 			}
 			var dct1 = new WelviVio.Revit.HYPiping<Duct>(mainDucts[0]);
 			var dct2 = new WelviVio.Revit.HYPiping<Duct>(mainDucts[1]);
@@ -398,13 +398,13 @@ namespace WelviVio.HVAC
 
 			if (line1.IsPointOnLine(project1))
 			{
-				nster.Add(mainDucts[0]);
-				nster.Add(mainDucts[1]);
+				orderedDucts.Add(mainDucts[0]);
+				orderedDucts.Add(mainDucts[1]);
 			}
 			else if (line2.IsPointOnLine(project2))
 			{
-				nster.Add(mainDucts[1]);
-				nster.Add(mainDucts[0]);
+				orderedDucts.Add(mainDucts[1]);
+				orderedDucts.Add(mainDucts[0]);
 			}
 			else
 			{
@@ -412,16 +412,16 @@ namespace WelviVio.HVAC
 				var xyz2 = (HYRevitTools.GetElementCurve(mainDucts[1], 0) + HYRevitTools.GetElementCurve(mainDucts[1], 1))/2;
 				if (xyz1.DistanceTo(globalPoint) <= xyz2.DistanceTo(globalPoint))
 				{
-					nster.Add(mainDucts[0]);
-					nster.Add(mainDucts[1]);
+					orderedDucts.Add(mainDucts[0]);
+					orderedDucts.Add(mainDucts[1]);
 				}
 				else
 				{
-					nster.Add(mainDucts[1]);
-					nster.Add(mainDucts[0]);
+					orderedDucts.Add(mainDucts[1]);
+					orderedDucts.Add(mainDucts[0]);
 				}
 			}
-			return nster;
+			return orderedDucts;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -437,22 +437,22 @@ namespace WelviVio.HVAC
 					connMSG = "此设备不能进行自动连接";
 					return false;
 				}
-				WelviVio.Revit.HYPiping<Duct> ptom = new Revit.HYPiping<Duct>(duct);
-				IList<XYZ> pointsL = new List<XYZ>();
-				pointsL.Add(connectorFree.Origin);
-				pointsL.Add(GetConnectorOffsetPoint(connectorFree));
-				var curveConn = Revit.RevitExtension.HYLineEx.HYGetBound(pointsL[0], pointsL[1]);
+				WelviVio.Revit.HYPiping<Duct> mainDuct = new Revit.HYPiping<Duct>(duct);
+				IList<XYZ> terminalLinePoints = new List<XYZ>();
+				terminalLinePoints.Add(connectorFree.Origin);
+				terminalLinePoints.Add(GetConnectorOffsetPoint(connectorFree));
+				var curveConn = Revit.RevitExtension.HYLineEx.HYGetBound(terminalLinePoints[0], terminalLinePoints[1]);
 				var curveDuct = Revit.RevitExtension.HYLineEx.HYGetBound(
-					ptom.StartConnector.Origin, ptom.EndConnector.Origin);
-                HYLine hYLine = new HYLine(ptom.StartConnector.Origin, ptom.EndConnector.Origin);
+					mainDuct.StartConnector.Origin, mainDuct.EndConnector.Origin);
+                HYLine hYLine = new HYLine(mainDuct.StartConnector.Origin, mainDuct.EndConnector.Origin);
 				hYLine.MakeUnBound();
 				var projectP = hYLine.GetProject(connectorFree.Origin);
 				// The projection must be at least 1.5 diameters from both ends. For a 0.5 diameter
 				// the limit is 0.75.
-				var psD = ptom.GetDiameter() * 1.5;
-				var disStart = ptom.StartConnector.Origin.DistanceTo(projectP);
-				var disEnd = ptom.EndConnector.Origin.DistanceTo(projectP);
-                if (hYLine.IsPointOnLineExtension(projectP) || disStart < psD || disEnd < psD)
+				var minEndDistance = mainDuct.GetDiameter() * 1.5;
+				var disStart = mainDuct.StartConnector.Origin.DistanceTo(projectP);
+				var disEnd = mainDuct.EndConnector.Origin.DistanceTo(projectP);
+                if (hYLine.IsPointOnLineExtension(projectP) || disStart < minEndDistance || disEnd < minEndDistance)
 				{
 					connMSG = "在直线上，而不是在直线夹角处，不能自动连接";
 					return false;
@@ -466,8 +466,8 @@ namespace WelviVio.HVAC
 				var angleTolerance = Math.PI / 180;
 				// The outlet is refused when its connector faces the same way as either end of the
 				// main duct, within 1° (π/180 ≈ 0.01745 rad).
-				if (ptom.StartConnector.Connector.CoordinateSystem.BasisZ.IsAlmostEqualTo(connectorFree.CoordinateSystem.BasisZ, angleTolerance)
-					|| ptom.EndConnector.Connector.CoordinateSystem.BasisZ.IsAlmostEqualTo(connectorFree.CoordinateSystem.BasisZ, angleTolerance))
+				if (mainDuct.StartConnector.Connector.CoordinateSystem.BasisZ.IsAlmostEqualTo(connectorFree.CoordinateSystem.BasisZ, angleTolerance)
+					|| mainDuct.EndConnector.Connector.CoordinateSystem.BasisZ.IsAlmostEqualTo(connectorFree.CoordinateSystem.BasisZ, angleTolerance))
 				{
 					connMSG = StringLookup.StringTable.GetString(7500);
 					return false;
@@ -475,28 +475,28 @@ namespace WelviVio.HVAC
 				if (projectP1 != null)
 				{
 					var neDuct = HYRevitTools.NewDuct(
-						ptom.Piping, projectP1, connectorFree.Origin);
+						mainDuct.Piping, projectP1, connectorFree.Origin);
 					SetDuctSizeFromConnector(connectorFree, neDuct, false);
 					doc.Regenerate();
 					ConnectNearConnector(connectorFree, neDuct);
-					WelviVio.Revit.HYPiping<Duct> scndptb = new Revit.HYPiping<Duct>(neDuct);
-					if (!ptom.IsYAxis())
+					WelviVio.Revit.HYPiping<Duct> branchPiping = new Revit.HYPiping<Duct>(neDuct);
+					if (!mainDuct.IsYAxis())
 					{
-						var axisangle = ptom.GetXAxisAngle();
+						var axisangle = mainDuct.GetXAxisAngle();
 						// This overload turns by π/2 minus the angle. A main duct at 30° gives a
 						// 60° turn.
-						scndptb.Rotate(Math.PI / 2 - axisangle);
+						branchPiping.Rotate(Math.PI / 2 - axisangle);
 					}
 
-					var constSpliced = ptom.Separate(projectP1);
+					var constSpliced = mainDuct.Separate(projectP1);
 					doc.Regenerate();
 					if (constSpliced != null)
 					{
-                        HYPiping<Duct> etimpdpt2 = new WelviVio.Revit.HYPiping<Duct>(constSpliced[1]);
+                        HYPiping<Duct> otherHalfPiping = new WelviVio.Revit.HYPiping<Duct>(constSpliced[1]);
 						doc.Create.NewTeeFitting(
-							ptom.GetAppropriateConnector(projectP1),
-							etimpdpt2.GetAppropriateConnector(projectP1),
-							scndptb.GetAppropriateConnector(projectP1));
+							mainDuct.GetAppropriateConnector(projectP1),
+							otherHalfPiping.GetAppropriateConnector(projectP1),
+							branchPiping.GetAppropriateConnector(projectP1));
 						bl = true;
 						return bl;
 					}
@@ -506,47 +506,47 @@ namespace WelviVio.HVAC
 				// Closest points between the two lines: projects is on the main duct and
 				// projectsConn is on the outlet's line. The riser runs between them.
 				var projects = HYRevitTools.GetDLineP(
-					pointsL[0], pointsL[1], ptom.StartConnector.Origin, ptom.EndConnector.Origin);
+					terminalLinePoints[0], terminalLinePoints[1], mainDuct.StartConnector.Origin, mainDuct.EndConnector.Origin);
 				var projectsConn = HYRevitTools.GetDLineP(
-					ptom.StartConnector.Origin, ptom.EndConnector.Origin, pointsL[0], pointsL[1]);
+					mainDuct.StartConnector.Origin, mainDuct.EndConnector.Origin, terminalLinePoints[0], terminalLinePoints[1]);
 				// The two closest points must be at least twice the main duct's diameter apart.
 				// For a 0.5 diameter they need 1.0.
-				if (projectsConn.DistanceTo(projects) < ptom.GetDiameter() * 2)
+				if (projectsConn.DistanceTo(projects) < mainDuct.GetDiameter() * 2)
 				{
 					connMSG = "连接线必须长于风管直径的1.5倍";
 					return false;
 				}
 				var neDuctConn = HYRevitTools.NewDuct(
-					ptom.Piping, projectsConn, connectorFree.Origin);
+					mainDuct.Piping, projectsConn, connectorFree.Origin);
 				SetDuctSizeFromConnector(connectorFree, neDuctConn, false);
-				var nsrisin = HYRevitTools.NewDuct(
-					ptom.Piping, projects, projectsConn);
-				SetDuctSizeFromConnector(connectorFree, nsrisin, false);
+				var riserDuct = HYRevitTools.NewDuct(
+					mainDuct.Piping, projects, projectsConn);
+				SetDuctSizeFromConnector(connectorFree, riserDuct, false);
 				doc.Regenerate();
 				ConnectNearConnector(connectorFree, neDuctConn);
-				var quartveS = new WelviVio.Revit.HYPiping<Duct>(neDuctConn);
-				var scndptbR = new Revit.HYPiping<Duct>(nsrisin);
-				if (!ptom.IsYAxis())
+				var outletBranchPiping = new WelviVio.Revit.HYPiping<Duct>(neDuctConn);
+				var riserPiping = new Revit.HYPiping<Duct>(riserDuct);
+				if (!mainDuct.IsYAxis())
 				{
-					var axisangle = ptom.GetXAxisAngle();
-					quartveS.Rotate(Math.PI / 2 - axisangle);
+					var axisangle = mainDuct.GetXAxisAngle();
+					outletBranchPiping.Rotate(Math.PI / 2 - axisangle);
 				}
-				if (scndptbR.IsXAxis() && scndptbR.IsRect())
+				if (riserPiping.IsXAxis() && riserPiping.IsRect())
 				{
-					scndptbR.Rotate90();
+					riserPiping.Rotate90();
 				}
 				doc.Create.NewElbowFitting(
-					quartveS.GetAppropriateConnector(projectsConn),
-					scndptbR.GetAppropriateConnector(projectsConn));
-				var splE = ptom.Separate(projects);
+					outletBranchPiping.GetAppropriateConnector(projectsConn),
+					riserPiping.GetAppropriateConnector(projectsConn));
+				var splitDucts = mainDuct.Separate(projects);
 				doc.Regenerate();
-				if (splE != null)
+				if (splitDucts != null)
 				{
-					var ngspltduct2 = new WelviVio.Revit.HYPiping<Duct>(splE[1]);
+					var otherHalfPiping = new WelviVio.Revit.HYPiping<Duct>(splitDucts[1]);
 					doc.Create.NewTeeFitting(
-						ptom.GetAppropriateConnector(projects),
-						ngspltduct2.GetAppropriateConnector(projects),
-						scndptbR.GetAppropriateConnector(projects));
+						mainDuct.GetAppropriateConnector(projects),
+						otherHalfPiping.GetAppropriateConnector(projects),
+						riserPiping.GetAppropriateConnector(projects));
 					bl = true;
 				}
 				
@@ -569,36 +569,36 @@ namespace WelviVio.HVAC
 		/// unless the first duct's summed end distance is at least 0.0001 larger than the second's.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private Duct PickDuctNearestPoint(WelviVio.Revit.HYPiping<Duct> scndptb,
-			WelviVio.Revit.HYPiping<Duct> etimpdpt2, ref XYZ intrPoint)
+		private Duct PickDuctNearestPoint(WelviVio.Revit.HYPiping<Duct> firstPiping,
+			WelviVio.Revit.HYPiping<Duct> secondPiping, ref XYZ intrPoint)
 		{
 			Duct ductT = null;
-			var dis1 = (scndptb.StartConnector.Origin.DistanceTo(intrPoint) +scndptb.EndConnector.Origin.DistanceTo(intrPoint));
-			var dis2 = (etimpdpt2.StartConnector.Origin.DistanceTo(intrPoint) + etimpdpt2.EndConnector.Origin.DistanceTo(intrPoint));
+			var dis1 = (firstPiping.StartConnector.Origin.DistanceTo(intrPoint) +firstPiping.EndConnector.Origin.DistanceTo(intrPoint));
+			var dis2 = (secondPiping.StartConnector.Origin.DistanceTo(intrPoint) + secondPiping.EndConnector.Origin.DistanceTo(intrPoint));
 			if (dis1- dis2<0.0001)
 			{
-				ductT = etimpdpt2.Piping;
-				if (etimpdpt2.StartConnector.Origin.DistanceTo(intrPoint)>
-					etimpdpt2.EndConnector.Origin.DistanceTo(intrPoint))
+				ductT = secondPiping.Piping;
+				if (secondPiping.StartConnector.Origin.DistanceTo(intrPoint)>
+					secondPiping.EndConnector.Origin.DistanceTo(intrPoint))
 				{
-					intrPoint = etimpdpt2.EndConnector.Origin;
+					intrPoint = secondPiping.EndConnector.Origin;
 				}
 				else
 				{
-					intrPoint = etimpdpt2.StartConnector.Origin;
+					intrPoint = secondPiping.StartConnector.Origin;
 				}
 			}
 			else
 			{
-				ductT = scndptb.Piping;
-				if (scndptb.StartConnector.Origin.DistanceTo(intrPoint) >
-				   scndptb.EndConnector.Origin.DistanceTo(intrPoint))
+				ductT = firstPiping.Piping;
+				if (firstPiping.StartConnector.Origin.DistanceTo(intrPoint) >
+				   firstPiping.EndConnector.Origin.DistanceTo(intrPoint))
 				{
-					intrPoint = scndptb.EndConnector.Origin;
+					intrPoint = firstPiping.EndConnector.Origin;
 				}
 				else
 				{
-					intrPoint = scndptb.StartConnector.Origin;
+					intrPoint = firstPiping.StartConnector.Origin;
 				}
 			}
 			return ductT;
@@ -607,17 +607,17 @@ namespace WelviVio.HVAC
 		/// Moves intrPoint onto the duct's nearer end. A tie takes the end connector.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private Duct PickDuctNearestEnd(WelviVio.Revit.HYPiping<Duct> scndptb, ref XYZ intrPoint)
+		private Duct PickDuctNearestEnd(WelviVio.Revit.HYPiping<Duct> ductPiping, ref XYZ intrPoint)
 		{
-			Duct ductT = scndptb.Piping;
-			if (scndptb.StartConnector.Origin.DistanceTo(intrPoint) <
-			   scndptb.EndConnector.Origin.DistanceTo(intrPoint))
+			Duct ductT = ductPiping.Piping;
+			if (ductPiping.StartConnector.Origin.DistanceTo(intrPoint) <
+			   ductPiping.EndConnector.Origin.DistanceTo(intrPoint))
 			{
-				intrPoint = scndptb.StartConnector.Origin;
+				intrPoint = ductPiping.StartConnector.Origin;
 			}
 			else
 			{
-				intrPoint = scndptb.EndConnector.Origin;
+				intrPoint = ductPiping.EndConnector.Origin;
 			}
 			return ductT;
 		}

@@ -212,15 +212,15 @@ namespace WelviVio.HVAC
             Document doc = duct.Document;
 
             HYPiping<Duct> hyduct = new HYPiping<Duct>(duct);
-            Connector ptnt = null;
-            Connector ptnt2 = null;
+            Connector terminal1Connector = null;
+            Connector terminal2Connector = null;
 
             ConnVerticalTerminal res = new ConnVerticalTerminal();
 
             ConnVerticalTerminal res2 = new ConnVerticalTerminal();
 
             SubTransaction sf = new SubTransaction(doc);
-            Connector TCnt = null;
+            Connector ductEndConnector = null;
             Duct V1 = null;
             Duct V2 = null;
 
@@ -233,16 +233,16 @@ namespace WelviVio.HVAC
 
                 if (terminal1 != null)
                 {
-                    ptnt = HYRevitTools.GetElementConnector(Domain.DomainHvac, terminal1);
+                    terminal1Connector = HYRevitTools.GetElementConnector(Domain.DomainHvac, terminal1);
                 }
                 if (terminal2 != null)
                 {
-                    ptnt2 = HYRevitTools.GetElementConnector(Domain.DomainHvac, terminal2);
+                    terminal2Connector = HYRevitTools.GetElementConnector(Domain.DomainHvac, terminal2);
                 }
 
                 // Connection work runs only when terminal1 yields a connector and terminal2 does
                 // not; any other case returns false.
-                if (ptnt != null && ptnt2 == null)
+                if (terminal1Connector != null && terminal2Connector == null)
                 {
                     // Analysis runs inside the sub-transaction because it creates a terminal duct
                     // that must be rolled back on the failure returns below.
@@ -261,8 +261,8 @@ namespace WelviVio.HVAC
                     else if (res.PositionType == 11)
                     {
                         dstartV = HYRevitTools.GetElementUnConnector(res.ConnDuct);
-                        TCnt = hyduct.GetCloseConnector(res.Connector.Origin);
-                        TCnt.ConnectTo(dstartV);
+                        ductEndConnector = hyduct.GetCloseConnector(res.Connector.Origin);
+                        ductEndConnector.ConnectTo(dstartV);
                         ret = true;
                         // Regenerate so the new connection is in the model before the terminal is
                         // moved along its X axis.
@@ -272,15 +272,15 @@ namespace WelviVio.HVAC
                     else if (res.PositionType == 12)
                     {
                         dstartV = HYRevitTools.GetElementUnConnector(res.ConnDuct);
-                        TCnt = hyduct.GetCloseConnector(res.Connector.Origin);
-                        doc.Create.NewTransitionFitting(dstartV, TCnt);
+                        ductEndConnector = hyduct.GetCloseConnector(res.Connector.Origin);
+                        doc.Create.NewTransitionFitting(dstartV, ductEndConnector);
                         ret = true;
                         doc.Regenerate();
                     }
                     else if (res.PositionType == 13)
                     {
                         dstartV = HYRevitTools.GetElementUnConnector(res.ConnDuct);
-                        TCnt = hyduct.GetCloseConnector(res.Connector.Origin);
+                        ductEndConnector = hyduct.GetCloseConnector(res.Connector.Origin);
 
                         V1 = HYRevitTools.NewDuct(hyduct.Piping, res.PointOnFace, res.Connector.Origin);
                         SetDuctSizeFromConnector(res.Connector, V1, false);
@@ -297,14 +297,14 @@ namespace WelviVio.HVAC
 
                         HYPiping<Duct> hyVV1 = new HYPiping<Duct>(V1);
                         HYPiping<Duct> hyVV2 = new HYPiping<Duct>(V2);
-                        Connector ptnvph1 = hyVV1.GetCloseConnector(res.PointOnFace);
-                        Connector ptnvph2 = hyVV2.GetCloseConnector(res.PointOnFace);
+                        Connector terminalLegConnector = hyVV1.GetCloseConnector(res.PointOnFace);
+                        Connector ductLegConnector = hyVV2.GetCloseConnector(res.PointOnFace);
 
-                        doc.Create.NewElbowFitting(ptnvph1, ptnvph2);
+                        doc.Create.NewElbowFitting(terminalLegConnector, ductLegConnector);
 
-                        ptnvph2 = hyVV2.GetCloseConnector(res.PointOnDuct);
+                        ductLegConnector = hyVV2.GetCloseConnector(res.PointOnDuct);
 
-                        doc.Create.NewElbowFitting(TCnt, ptnvph2);
+                        doc.Create.NewElbowFitting(ductEndConnector, ductLegConnector);
 
                         ret = true;
                         doc.Regenerate();
@@ -348,9 +348,9 @@ namespace WelviVio.HVAC
                         }
                         else
                         {
-                            TCnt = hyduct.GetCloseConnector(MoveV);
-                            Connector ptren = hyduct1.GetCloseConnector(MoveV);
-                            doc.Create.NewElbowFitting(TCnt, ptren);
+                            ductEndConnector = hyduct.GetCloseConnector(MoveV);
+                            Connector branchConnector = hyduct1.GetCloseConnector(MoveV);
+                            doc.Create.NewElbowFitting(ductEndConnector, branchConnector);
 
                             ret = true;
                             doc.Regenerate();
@@ -418,9 +418,9 @@ namespace WelviVio.HVAC
                         }
                         else
                         {
-                            TCnt = hyduct.GetCloseConnector(MoveV);
-                            Connector ptren = hyduct1.GetCloseConnector(MoveV);
-                            doc.Create.NewElbowFitting(TCnt, ptren);
+                            ductEndConnector = hyduct.GetCloseConnector(MoveV);
+                            Connector branchConnector = hyduct1.GetCloseConnector(MoveV);
+                            doc.Create.NewElbowFitting(ductEndConnector, branchConnector);
 
                             ret = true;
                             doc.Regenerate();
