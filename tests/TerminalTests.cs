@@ -628,6 +628,19 @@ namespace WelviVio.HVAC.Tests
         }
 
         [Fact]
+        public void TerminalStubTakesSmallerSection()
+        {
+            // CreatTerminalDuct compares section areas: a Ø300 duct (0.071 m²) is smaller than a 400 x 200 outlet (0.08 m²).
+            Model m = new Model();
+            Duct duct = m.Duct(P(0, 0), P(10, 0), true);
+            Connector outlet = Terminal(m, P(5, 4), -XYZ.BasisY).MEPModel.ConnectorManager.Connectors.Cast<Connector>().Single();
+            Duct stub = null;
+            new HYDuctConnect().CreatTerminalDuct(duct, outlet, ref stub);
+            Assert.Equal(300 * Mm, stub.Diameter, 6);
+            Assert.Equal(stub.Id, outlet.AllRefs.Cast<Connector>().Single().Owner.Id);
+        }
+
+        [Fact]
         public void VerticalEntryRefusesSecondTerminal()
         {
             // VerticalTerminalFittings.cs:207 joins one terminal; handed two, it says false and builds nothing.
