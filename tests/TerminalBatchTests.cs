@@ -115,7 +115,7 @@ namespace WelviVio.HVAC.Tests
                 : entry == 2 ? connect.DuctConnectAirTerminalCross(ref duct, t1, t2, ref end, 0, null).Count == 0
                 : connect.DuctConnectAirTerminalCross(ref duct, t1, t2, ref end, 0, P(0, 0)).Count == 0);
             Assert.Single(Ducts(m));
-            Assert.Empty(m.Fittings().Where(f => f.Id != t1.Id && f.Id != t2.Id));
+            Assert.DoesNotContain(m.Fittings(), f => f.Id != t1.Id && f.Id != t2.Id);
         }
 
         [Fact]
