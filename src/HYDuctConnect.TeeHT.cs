@@ -142,22 +142,7 @@ public partial class HYDuctConnect
 				connMSG = "风管类型命名为空，请输入对应的风管类型";
 				return Fi;
 			}
-			if (checkFlag == 0)
-			{
-				fn = listName[0];
-			}
-			else if (checkFlag == 1)
-			{
-				fn = listName[1];
-			}
-			else if (checkFlag == 2)
-			{
-				fn = listName[2];
-			}
-			else
-			{
-				fn = listName[1];
-			}
+			fn = listName[nameIndex];
 			string loadMSG = "";
 			ConnectDuctManage connectDuctManage = new ConnectDuctManage();
 			FamilySymbol familySymbol = connectDuctManage.GetFamilySymbol(fn, doc, ref loadMSG);
