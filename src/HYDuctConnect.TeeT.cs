@@ -181,7 +181,7 @@ namespace WelviVio.HVAC
                 string name = "";
 
                 // -1 rejects the duct sizes. Results 0, 1 and 2 pick that index in listName, and
-                // any other result uses index 1. listName must hold at least udir + 1 names.
+                // any other result uses index 1; a list too short for the pick is refused.
                 int udir = main.CheckDuctsRelation(main.Piping, sideB.Piping);
 
                 if (udir == -1)
@@ -189,22 +189,13 @@ namespace WelviVio.HVAC
                     connMSG = "管径错误，不满足连接关系，请重新选择支管B!";
                     return returnInstance;
                 }
-                else if (udir == 0)
+                int nameIndex = (udir == 0) ? 0 : ((udir == 2) ? 2 : 1);
+                if (listName.Count <= nameIndex)
                 {
-                    name = listName[0];
+                    connMSG = StringLookup.StringTable.GetString(2344);
+                    return returnInstance;
                 }
-                else if (udir == 1)
-                {
-                    name = listName[1];
-                }
-                else if (udir == 2)
-                {
-                    name = listName[2];
-                }
-                else
-                {
-                    name = listName[1];
-                }
+                name = listName[nameIndex];
 
                 string strFL2 = "";
                 ConnectDuctManage cdm2 = new ConnectDuctManage();

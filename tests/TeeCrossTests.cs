@@ -374,9 +374,10 @@ namespace WelviVio.HVAC.Tests
         // With the run picked twice, a refusal after the split (a family that is not there, a name list too short
         // for the smaller branch) leaves the run whole.
         [Theory]
-        [InlineData(false, "文件不存在")]
-        [InlineData(true, "风管类型命名为空，请输入对应的风管类型")]
-        public void TeeRefusalAfterSplitLeavesRunWhole(bool riser, string expected)
+        [InlineData(false, 3, "文件不存在")]
+        [InlineData(false, 1, "#2344")]
+        [InlineData(true, 1, "风管类型命名为空，请输入对应的风管类型")]
+        public void TeeRefusalAfterSplitLeavesRunWhole(bool riser, int names, string expected)
         {
             Model m = new Model();
             Duct run = m.Duct(P(0, 0), P(20, 0), true);
@@ -384,8 +385,8 @@ namespace WelviVio.HVAC.Tests
             branch.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM).Set(200 * Mm);
             string msg = "";
             HYDuctConnect connect = new HYDuctConnect();
-            Assert.Null(riser ? connect.NewTeeFittingHT(new[] { run, run, branch }, new[] { P(5, 0), P(15, 0), P(10, 0, 15) }, TeeNames.Take(1).ToList(), ref msg)
-                : connect.NewTeeFittingT(new[] { run, run, branch }, new[] { P(5, 0), P(15, 0), P(10, 5) }, new List<string> { "无此族", "无此族", "无此族" }, ref msg));
+            Assert.Null(riser ? connect.NewTeeFittingHT(new[] { run, run, branch }, new[] { P(5, 0), P(15, 0), P(10, 0, 15) }, TeeNames.Take(names).ToList(), ref msg)
+                : connect.NewTeeFittingT(new[] { run, run, branch }, new[] { P(5, 0), P(15, 0), P(10, 5) }, Enumerable.Repeat("无此族", names).ToList(), ref msg));
             Assert.Equal(expected, msg);
             Assert.Equal(Ids(run, branch), Ids(Ducts(m)));
             Assert.True(P(20, 0).IsAlmostEqualTo(((LocationCurve)run.Location).Curve.GetEndPoint(1)));
