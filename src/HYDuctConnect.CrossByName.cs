@@ -114,11 +114,6 @@ namespace WelviVio.HVAC
                 }
                 bool jxz1 = heng.IsPointOnLine(xyz);
                 bool jxz2 = shu1.IsPointOnLine(xyz2);
-                if (xyz == null || xyz2 == null)
-                {
-                    connMSG = "求交点失败";
-                    return familyInstance1;
-                }
 
                 //映射同一条风管
                 WelviVio.Revit.HYRotateFamilyInstance thYRotateFamilyInstance = new WelviVio.Revit.HYRotateFamilyInstance();
