@@ -98,10 +98,6 @@ namespace WelviVio.HVAC
                             MEPCurve BranchMep1 = null;
                             MEPCurve BranchMep2 = null;
                             bool bSucceed = SplitMepAtPoint(newMepCv, pSharePoint, lstBranchCon, out BranchMep1, out BranchMep2);
-                            if (!bSucceed)
-                            {
-                                return false;
-                            }
                             if (bSucceed)
                             {
                                 
@@ -277,6 +273,10 @@ namespace WelviVio.HVAC
                                         ConnectToNewMep(lstConeMep2, splitMepCv);
                                     }
                                 }
+                            }
+                            else
+                            {
+                                return false;
                             }
                         }
                         else
