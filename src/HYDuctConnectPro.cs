@@ -476,9 +476,7 @@ namespace WelviVio.HVAC
             {
                 // Runs on every exit. A sub-transaction that was not committed, including after
                 // the catch returns null, is rolled back.
-                TransactionStatus status = TransactionStatus.Uninitialized;
-                status = subTrans != null ? subTrans.GetStatus() : TransactionStatus.Uninitialized;
-                if (subTrans != null && TransactionStatus.Committed != status)
+                if (subTrans != null && TransactionStatus.Committed != subTrans.GetStatus())
                 {
                     subTrans.RollBack();//operation  is undo
                 }
@@ -656,9 +654,7 @@ namespace WelviVio.HVAC
             }
             finally
             {
-                TransactionStatus status = TransactionStatus.Uninitialized;
-                status = subTrans.GetStatus();
-                if (subTrans != null && TransactionStatus.Committed != status)
+                if (subTrans != null && TransactionStatus.Committed != subTrans.GetStatus())
                 {
                     subTrans.RollBack();//operation  is undo
                 }
