@@ -110,12 +110,13 @@ namespace WelviVio.HVAC
                         }
                         XYZ end = this.GetConnectorOffsetPoint(validConnector, -1);
                         // The temporary branch exists only to supply a connector for
-                        // NewTakeoffFitting. The fitting must be created before the branch is
-                        // deleted at 96, and the fitting's free end is then joined straight to the
-                        // outlet at 97.
+                        // NewTakeoffFitting. The fitting is created and the branch aligned before
+                        // the branch is deleted, and the fitting's free end is then joined straight
+                        // to the outlet.
                         Duct duct2 = this.CreateAndConnectDuct(end, validConnector, hypiping);
                         HYPiping<Duct> hypiping2 = new HYPiping<Duct>(duct2);
                         FamilyInstance familyInstance = document.Create.NewTakeoffFitting(hypiping2.GetAppropriateConnector(validConnector.Origin), hypiping.Piping);
+                        this.SetConnectOffset(hypiping.Piping, duct2, alignType);
                         document.DeleteElement(duct2);
                         HYRevitTools.GetElementUnConnector(familyInstance).ConnectTo(validConnector);
                         // The symbol is assigned only after the fitting is created and connected,
@@ -123,7 +124,6 @@ namespace WelviVio.HVAC
                         // preferences choose.
                         familyInstance.Symbol = takeOffFitting;
                         document.Regenerate();
-                        this.SetConnectOffset(hypiping.Piping, duct2, alignType);
                         flag = true;
                     }
                     else if (intersection != null)

@@ -147,12 +147,13 @@ namespace WelviVio.HVAC
                     XYZ fCenter = GetConnectorOffsetPoint(c, -1);
 
                     // The temporary riser exists only to supply a connector for NewTakeoffFitting.
-                    // It is deleted right after the fitting is created, before the fitting is
-                    // joined to the outlet.
+                    // It is aligned and then deleted right after the fitting is created, before
+                    // the fitting is joined to the outlet.
                     Duct tempDuct = CreateAndConnectDuct(fCenter, c, mt);
                     HYPiping<Duct> tempMT = new HYPiping<Duct>(tempDuct);
 
                     FamilyInstance ins = d.Create.NewTakeoffFitting(tempMT.GetAppropriateConnector(c.Origin), mt.Piping);
+                    SetConnectOffset(mt.Piping, tempDuct, alignType); //连接主干线
 
                     RevitDocumentExtension.DeleteElement(d, tempDuct);
 
@@ -161,9 +162,6 @@ namespace WelviVio.HVAC
                     HYRevitTools.GetElementUnConnector(ins).ConnectTo(c);
                     ins.Symbol = ductFittingFamily;
                     d.Regenerate();
-                    // Here tempDuct has already been deleted, yet it is still passed on to
-                    // ConnectHotCenter.
-                    SetConnectOffset(mt.Piping, tempDuct, alignType); //连接主干线
 
                     b = true;
                 }

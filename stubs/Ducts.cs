@@ -20,8 +20,9 @@ namespace Autodesk.Revit.DB
 
         internal MEPCurve() { }
 
-        public ConnectorManager ConnectorManager => connectorManager;
-        public override Location Location => location;
+        // A deleted duct can no longer be read, as in the host.
+        public ConnectorManager ConnectorManager => deleted ? throw new Exceptions.InvalidObjectException("The referenced object is not valid.") : connectorManager;
+        public override Location Location => deleted ? throw new Exceptions.InvalidObjectException("The referenced object is not valid.") : location;
         public override ElementId LevelId => levelParam.AsElementId();
         public override ElementId GetTypeId() => typeParam.AsElementId();
         public override string Name { get => CurveType?.Name; set { } }

@@ -12,6 +12,10 @@ namespace Autodesk.Revit.Exceptions
         public InvalidOperationException() { }
         public InvalidOperationException(string message) : base(message) { }
     }
+    public partial class InvalidObjectException : InvalidOperationException
+    {
+        public InvalidObjectException(string message) : base(message) { }
+    }
     public partial class ArgumentException : ApplicationException
     {
         public ArgumentException() { }
