@@ -198,15 +198,16 @@ namespace WelviVio.HVAC {
             }
             finally
             {
-                if (fiNew != null)
-                {
-                    doc.DeleteElement(fiNew);
-                }
                 // Rolling back an uncommitted subtransaction undoes the splits and the fitting
-                // after any failure.
+                // after any failure. The probe is deleted after the rollback, which would
+                // otherwise restore it.
                 if (tran != null && TransactionStatus.Committed != tran.GetStatus())
                 {
                     tran.RollBack();
+                }
+                if (fiNew != null)
+                {
+                    doc.DeleteElement(fiNew);
                 }
             }
 

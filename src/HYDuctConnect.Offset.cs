@@ -180,12 +180,6 @@ namespace WelviVio.HVAC
 			}
 			finally
 			{
-				// The probe instance is deleted on every path, success included.
-				if (fi != null)
-				{
-					familyDoc.DeleteElement(fi);
-				}
-
 				if (subTrans != null)
 				{
 					TransactionStatus status = new TransactionStatus();
@@ -194,6 +188,13 @@ namespace WelviVio.HVAC
 					{
 						subTrans.RollBack();
 					}
+				}
+
+				// The probe instance is deleted on every path, success included, after the
+				// rollback, which would otherwise restore it.
+				if (fi != null)
+				{
+					familyDoc.DeleteElement(fi);
 				}
 			}
 		}

@@ -131,12 +131,6 @@ namespace WelviVio.HVAC
             }
             finally
             {
-                // Runs on success and failure alike. newFitting is only the probe instance, never
-                // the returned tee.
-                if (newFitting != null)
-                {
-                    doc.DeleteElement(newFitting);
-                }
                 if (subTran != null)
                 {
                     TransactionStatus status = subTran.GetStatus();
@@ -144,6 +138,12 @@ namespace WelviVio.HVAC
                     {
                         subTran.RollBack();
                     }
+                }
+                // Runs on success and failure alike, after the rollback, which would otherwise
+                // restore it. newFitting is only the probe instance, never the returned tee.
+                if (newFitting != null)
+                {
+                    doc.DeleteElement(newFitting);
                 }
             }
         }

@@ -426,6 +426,38 @@ namespace WelviVio.HVAC.Tests
             Assert.Empty(m.Fittings());
         }
 
+        // A failure after the sub-transaction starts leaves no probe instance (placed at the origin to read the
+        // family's shape) and no split: Cross.cs (an arm off its line), TeeY.cs (a branch not at right angles),
+        // Offset.cs (two ducts on one line give a link duct of no length).
+        [Theory]
+        [InlineData("cross")]
+        [InlineData("tee")]
+        [InlineData("offset")]
+        public void FailureLeavesNoProbeFitting(string entry)
+        {
+            Model m = new Model();
+            Duct a = m.Duct(P(0, 0), P(20, 0));
+            Duct b = m.Duct(P(10, -10), P(10, -1));
+            HYDuctConnect connect = new HYDuctConnect();
+            if (entry == "cross")
+            {
+                Duct c = m.Duct(P(12, 1), P(15, 10));
+                Assert.ThrowsAny<Exception>(() => connect.NewCrossFitting(new[] { a, a, b, c }, new[] { P(5, 0), P(15, 0), P(10, -5), P(12, 5) }, m.Symbol("连接件", "矩形四通")));
+            }
+            else if (entry == "tee")
+            {
+                Duct c = m.Duct(P(22, 1), P(25, 10));
+                Assert.ThrowsAny<Exception>(() => connect.NewTeeFitting(new[] { b, a, c }, new[] { P(10, -5), P(5, 0), P(23, 5) }, m.Symbol("连接件", "矩形三通")));
+            }
+            else
+            {
+                Duct c = m.Duct(P(22, 0), P(30, 0));
+                Assert.ThrowsAny<Exception>(() => connect.NewLHWFitting(new[] { a, c }, true, m.Symbol("连接件", "矩形弯头")));
+            }
+            Assert.Empty(m.Fittings());
+            Assert.Equal(3, Ducts(m).Length);
+        }
+
         // Too few ducts, and four ducts of mixed shapes.
         [Fact]
         public void SomeConnectRules()
