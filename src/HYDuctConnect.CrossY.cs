@@ -75,13 +75,13 @@ namespace WelviVio.HVAC
                 }
                 Autodesk.Revit.DB.XYZ runningduct_center = HYRevitTools.GetDLineP(globalbase_systemduct, globalend_systemduct, global_base_point, global_end_point);
                 Autodesk.Revit.DB.XYZ systemduct_center = HYRevitTools.GetDLineP(global_base_point, global_end_point, globalbase_systemduct, globalend_systemduct);
-                bool is_runningconnection = line_runningduct.IsPointOnLine(runningduct_center);
-                bool is_systemconnection = linesystemduct.IsPointOnLine(systemduct_center);
                 if (runningduct_center == null || systemduct_center == null)
                 {
                     connMSG = ConnLang.ChadiansiSimpInd;
                     return result;
                 }
+                bool is_runningconnection = line_runningduct.IsPointOnLine(runningduct_center);
+                bool is_systemconnection = linesystemduct.IsPointOnLine(systemduct_center);
                 //同一个连接对象
                 if (running_duct.Piping.UniqueId == running_other_duct.Piping.UniqueId)
                 {

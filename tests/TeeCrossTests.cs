@@ -280,6 +280,20 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(Ids(Ducts(m)), Reached(cross));
         }
 
+        // CrossY.cs: a system duct parallel to the run has no crossing point; refused with the message, nothing split.
+        [Fact]
+        public void AngledCrossRefusesParallelBranch()
+        {
+            Model m = new Model();
+            Duct run = m.Duct(P(0, 0), P(20, 0), true);
+            Duct s1 = m.Duct(P(11, 3), P(16, 3), true);
+            Duct s2 = m.Duct(P(11, -1), P(16, -6), true);
+            string msg = "";
+            Assert.Null(new HYDuctConnect().NewCrossFittingY(new[] { run, run, s1, s2 }, new[] { P(5, 0), P(15, 0), P(13, 3), P(13, -3) }, YCrossNames, ref msg));
+            Assert.Equal(WelviVio.ConnectionJudgmentPro.ConnLang.ChadiansiSimpInd, msg);
+            Assert.Equal(3, Ducts(m).Length);
+        }
+
         // Two collinear ducts of one size are merged.
         [Fact]
         public void SomeConnectMergesTwoCollinearDucts()
