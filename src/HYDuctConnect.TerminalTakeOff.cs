@@ -14,7 +14,7 @@ namespace WelviVio.HVAC
         /// <summary>
         /// This connects an air terminal to a duct with a takeoff and, on the aligned and elbow
         /// paths, finishes with CreateDuctToCurveByAlignType using alignType. It returns false with
-        /// connMSG set when the outlet is already connected, the branch would overlap, or no route
+        /// connMSG set when the outlet has no free connector, the branch would overlap, or no route
         /// fits. Exceptions from Revit calls are rethrown to the caller.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -26,10 +26,10 @@ namespace WelviVio.HVAC
             {
                 Document document = duct.Document;
                 Connector validConnector = this.GetValidConnector(airTerminal);
-                if (validConnector != null && validConnector.IsConnected)
+                if (validConnector == null || validConnector.IsConnected)
                 {
-                    // This is the refusal message for an outlet whose connector is already
-                    // connected.
+                    // This is the refusal message for an outlet with no duct connector or one
+                    // that is already connected.
                     connMSG = "风口已连接！取消操作。";
                     result = false;
                 }
@@ -317,7 +317,7 @@ namespace WelviVio.HVAC
             {
                 Document document = duct.Document;
                 Connector validConnector = this.GetValidConnector(airTerminal);
-                if (validConnector != null && validConnector.IsConnected)
+                if (validConnector == null || validConnector.IsConnected)
                 {
                     connMSG = "风口已连接！取消操作。";
                     result = false;
@@ -474,7 +474,7 @@ namespace WelviVio.HVAC
             {
                 Document document = duct.Document;
                 Connector elementConnector = HYRevitTools.GetElementConnector(Domain.DomainHvac, sideTerminal);
-                if (elementConnector != null && elementConnector.IsConnected)
+                if (elementConnector == null || elementConnector.IsConnected)
                 {
                     connMSG = "风口已连接！取消操作。";
                     result2 = false;
@@ -527,7 +527,7 @@ namespace WelviVio.HVAC
             {
                 Document document = duct.Document;
                 Connector elementConnector = HYRevitTools.GetElementConnector(Domain.DomainHvac, sideTerminal);
-                if (elementConnector != null && elementConnector.IsConnected)
+                if (elementConnector == null || elementConnector.IsConnected)
                 {
                     connMSG = "侧滑塞风口已连接！取消操作。";
                     result2 = false;

@@ -55,11 +55,10 @@ namespace WelviVio.HVAC
             try
             {
                 Autodesk.Revit.DB.Document d = duct.Document;
-                // Everything below c assumes it is non-null. The guard here only rejects a
-                // connector that is already connected; a null c is not stopped and fails at
-                // c.Origin.
+                // Everything below c assumes it is non-null, so a missing connector is rejected
+                // here with one that is already connected.
                 Connector c = GetValidConnector(airTerminal);
-                if (c != null && c.IsConnected)
+                if (c == null || c.IsConnected)
                 {
                     connMSG = Prompts.风口连接失败; //末端上的风口已被占用(H)！
                     return false;

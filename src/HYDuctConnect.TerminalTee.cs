@@ -26,9 +26,9 @@ namespace WelviVio.HVAC
 			{
 				Document doc = duct.Document;
 				Connector connectorFree = GetValidConnector(airTerminal);
-				if (connectorFree != null && connectorFree.IsConnected)
+				if (connectorFree == null || connectorFree.IsConnected)
 				{
-					// An outlet whose connector is already connected is never linked again.
+					// An outlet with no duct connector, or one already connected, is not linked.
 					connMSG = "此设备不能进行自动连接";
 					return false;
 				}
@@ -432,7 +432,7 @@ namespace WelviVio.HVAC
 			{
 				Document doc = duct.Document;
 				Connector connectorFree = GetValidConnector(airTerminal);
-				if (connectorFree != null && connectorFree.IsConnected)
+				if (connectorFree == null || connectorFree.IsConnected)
 				{
 					connMSG = "此设备不能进行自动连接";
 					return false;

@@ -764,5 +764,37 @@ namespace WelviVio.HVAC.Tests
             FamilyInstance elbow = Assert.Single(Fittings(m), f => f.Symbol.Family.Name == "矩形弯头");
             Assert.Equal(new[] { Joined(transition).Single(id => id != tee.Id), Joined(terminal).Single() }, Joined(elbow));
         }
+
+        // A terminal with no duct connector is refused with the entry's message, and nothing is drawn.
+        [Theory]
+        [InlineData(0, "此设备不能进行自动连接")]
+        [InlineData(1, "风口已连接！取消操作。")]
+        [InlineData(2, "风口已连接！取消操作。")]
+        [InlineData(3, "风口连接失败，末端风口已被占用！")]
+        [InlineData(4, "风口已连接！取消操作。")]
+        [InlineData(5, "侧滑塞风口已连接！取消操作。")]
+        public void TerminalWithoutConnectorIsRefused(int entry, string expected)
+        {
+            Model m = new Model();
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            string file = Path.Combine(Path.GetTempPath(), "hvac-terminal-" + Guid.NewGuid().ToString("N"), "无接口风口.rfa");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "category=OST_DuctTerminal\n");
+            m.Doc.LoadFamily(file, out Family family);
+            FamilySymbol symbol = (FamilySymbol)m.Doc.GetElement(family.GetFamilySymbolIds().First());
+            symbol.Activate();
+            FamilyInstance terminal = m.Doc.Create.NewFamilyInstance(P(5, 3), symbol, m.Level, StructuralType.NonStructural);
+            string msg = "";
+            HYDuctConnect hdc = new HYDuctConnect();
+            Assert.False(entry == 0 ? hdc.DuctConnectAirTerminalTee(duct, terminal, ref msg)
+                : entry == 1 ? hdc.DuctConnectAirTerminalTakeOff(duct, terminal, ref msg, 1)
+                : entry == 2 ? hdc.DuctConnectAirTerminalTakeOff(duct, terminal, ref msg)
+                : entry == 3 ? hdc.DuctConnectAirTerminalTakeOff(duct, terminal, ref msg, 1, false)
+                : entry == 4 ? hdc.DuctConnSideTerminalTakeOff(duct, terminal, ref msg, 11)
+                : hdc.DuctConnSideTerminalTakeOff(duct, terminal, ref msg, 11, 0));
+            Assert.Equal(expected, msg);
+            Assert.Equal(duct.Id, Assert.Single(Ducts(m)).Id);
+            Assert.Empty(Fittings(m));
+        }
     }
 }
