@@ -426,9 +426,16 @@ namespace WelviVio.HVAC
                                     {
                                         CollectCrossFittingInputs(hyDuct.Piping, hyDuct.Piping, cvt1.ConnDuct, cvt2.ConnDuct, ref connectDucts, ref connectPoints, ref connectPtFormParame, 2);
                                         NewCrossFitting(connectDucts, connectPoints, connectPtFormParame, ref connMSG);
-                                        result = true;
-                                        doc.Regenerate();
-                                        connDucts.Add(curDuct);
+                                        if (string.IsNullOrEmpty(connMSG))
+                                        {
+                                            result = true;
+                                            doc.Regenerate();
+                                            connDucts.Add(curDuct);
+                                        }
+                                        else
+                                        {
+                                            return false;
+                                        }
                                     }
                                     else
                                     {
@@ -554,13 +561,16 @@ namespace WelviVio.HVAC
                             }
                             else
                             {
-                                // The return value is not used; the outcome is read from
-                                // connDucts, which this call refills with the duct or the pieces
-                                // it ends up with.
+                                // A terminal that cannot be connected fails the whole call; the
+                                // duct to go on with is read from connDucts, which this call
+                                // refills with the duct or the pieces it ends up with.
                                 // Each call makes its own stub, so the classification stubs go first.
                                 doc.DeleteElement(cvt1.ConnDuct);
                                 doc.DeleteElement(cvt2.ConnDuct);
-                                ConnectVerticalTerminal(terminal1, duct, ref connMSG, ref connDucts);
+                                if (!ConnectVerticalTerminal(terminal1, duct, ref connMSG, ref connDucts))
+                                {
+                                    return false;
+                                }
                                 Duct newCurDuct = null;
                                 if (connDucts != null && connDucts.Count > 0)
                                 {
@@ -584,7 +594,10 @@ namespace WelviVio.HVAC
 
                                 if (newCurDuct != null)
                                 {
-                                    ConnectVerticalTerminal(terminal2, newCurDuct, ref connMSG, ref connDucts);
+                                    if (!ConnectVerticalTerminal(terminal2, newCurDuct, ref connMSG, ref connDucts))
+                                    {
+                                        return false;
+                                    }
                                 }
                                 else
                                 {

@@ -311,12 +311,12 @@ namespace WelviVio.HVAC
                         }
                         break;
 
-                    // The duct in ConnDuct is deleted before the takeoff join. flag is not
-                    // touched, so this case returns true unless something throws.
+                    // The duct in ConnDuct is deleted before the takeoff join, whose result
+                    // decides the outcome.
                     case 0xd9:
                     case 220:
                         doc.DeleteElement(conn0.ConnDuct);
-                        this.DuctConnectAirTerminalTakeOff(duct, terminal1, ref connMSG);
+                        flag = this.DuctConnectAirTerminalTakeOff(duct, terminal1, ref connMSG);
                         connDucts.Add(duct);
                         break;
                 }

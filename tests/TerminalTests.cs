@@ -463,6 +463,25 @@ namespace WelviVio.HVAC.Tests
             Assert.Equal(3, new FilteredElementCollector(m.Doc).OfClass(typeof(Duct)).Count());
         }
 
+        [Fact]
+        public void TwoTerminalsAreRefusedWhenOneCannotBeJoined()
+        {
+            // TerminalElbow.cs:335: the first terminal joins by its takeoff (code 220), the second faces away (code 200);
+            // the call fails with the second's message and the first is rolled back too.
+            Model m = new Model();
+            m.Rule(RoutingPreferenceRuleGroupType.Junctions, "风管管件", "活动中心(飞心造)");
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance t1 = Terminal(m, P(3, 0.8), new XYZ(0, -1, 0));
+            FamilyInstance t2 = Terminal(m, P(7, 0.8), XYZ.BasisY);
+            string msg = "";
+            List<Duct> joined = null;
+            Assert.False(new HYDuctConnect().ConnectVerticalTerminal(t1, t2, duct, ref msg, ref joined));
+            Assert.Equal("风管与末端连接点距离过大，无法连接。", msg);
+            Assert.Equal(duct.Id, Assert.Single(Ducts(m)).Id);
+            Assert.Empty(Fittings(m));
+            Assert.Empty(Joined(t1));
+        }
+
         [Theory]
         [InlineData(false, "Y型三通")]
         [InlineData(true, "三通")]
