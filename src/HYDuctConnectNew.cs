@@ -199,7 +199,7 @@ namespace WelviVio.HVAC
                     {
                         ret.PositionType = 219;
                     }
-                    if ((dis - ductW1) < 0.00984251968503937)
+                    else if ((dis - ductW1) < 0.00984251968503937)
                     {
                         ret.PositionType = 213;
                     }

@@ -255,10 +255,12 @@ namespace WelviVio.HVAC.Tests
         [InlineData(-5, 0, 10, -1, 0, "风管在风口上方已封闭，请自行处理。")]
         [InlineData(5, 3, 10, 0, 1, "风管与末端连接点距离过大，无法连接。")]
         [InlineData(14, 0, 11.5, -1, 0, "两风管方向不相交无法进行连接专业处理，建议使用点连接方式！")]
+        [InlineData(5, 0.01, 10.2, 0, -1, "风管在末端后侧，无法连接")]
         public void VerticalTerminalFacingAwayIsRefused(double x, double y, double z, double facingX, double facingY, string expected)
         {
-            // Beyond the duct end facing along it (code 100), beside the duct facing away (code 200), or over the duct's line
-            // beyond its end (code 122) so far that NewLHWFitting's 45 degree offset from the stub lands past the duct end.
+            // Beyond the duct end facing along it (code 100), beside the duct facing away (code 200), over the duct's line
+            // beyond its end (code 122) so far that NewLHWFitting's 45 degree offset from the stub lands past the duct end,
+            // or on the duct's axis within its height (code 219).
             Model m = new Model();
             Duct duct = m.Duct(P(0, 0), P(10, 0));
             FamilyInstance terminal = Terminal(m, P(x, y, z), new XYZ(facingX, facingY, 0));
