@@ -162,9 +162,10 @@ namespace WelviVio.HVAC
             XYZ intersection = GetDLineP(curve1.GetHYEndPoint(0), curve1.GetHYEndPoint(1), curve2.GetHYEndPoint(0), curve2.GetHYEndPoint(1));
             // MakeUnbound changes the caller's curve1 in place, so the distance is measured to its
             // infinite line rather than the segment. A crossing beyond the terminal's short offset
-            // segment still counts, and curve1 keeps no bounds afterwards.
+            // segment still counts, and curve1 keeps no bounds afterwards. Parallel lines have no
+            // crossing and give null.
             curve1.MakeUnbound();
-            if (curve1.Distance(intersection) <= tolerance)
+            if (intersection != null && curve1.Distance(intersection) <= tolerance)
             {
                 point = intersection;
             }

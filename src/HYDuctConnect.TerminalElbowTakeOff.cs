@@ -108,7 +108,7 @@ namespace WelviVio.HVAC
                     if (airLine.IsLineOnLine(digLine.Line))
                     {
                         //假如风口和风管的中心线高度不一致
-                        if (Math.Abs(offsetDepth - ahuDepth) != 0)
+                        if (Math.Abs(offsetDepth - ahuDepth) > 0.00984251968503937)
                         {
                             connMSG = GeneralFunction.ScriptsHelper.GetScript(1276);
                             return isSuccess;
@@ -122,9 +122,13 @@ namespace WelviVio.HVAC
                             return isSuccess;
                         }
                         // In the collinear case the new duct simply spans from the terminal
-                        // connector to that duct connector. No elbow is placed.
+                        // connector to that duct connector and is joined to both. No elbow is
+                        // placed.
                         Duct newduct = HYRevitTools.NewDuct(digDuct.Piping, airCon.Origin, conn.Origin);//新建立管
                         SetDuctSizeFromConnector(airCon, newduct);//设置立管尺寸
+                        doc.Regenerate();
+                        ConnectNearConnector(airCon, newduct);
+                        ConnectNearConnector(conn, newduct);
                         isSuccess = true;
                         return isSuccess;
                     }

@@ -325,6 +325,22 @@ namespace WelviVio.HVAC.Tests
             Assert.True(port.Origin.IsAlmostEqualTo(port.AllRefs.Cast<Connector>().Single().Origin));
         }
 
+        // TerminalElbowTakeOff.cs:32: a terminal in line with the duct (its height off by rounding only) gets a straight
+        // duct joined to it and to the duct's end, and no elbow.
+        [Fact]
+        public void ElbowEntryJoinsTerminalInLineByStraightDuct()
+        {
+            Model m = new Model();
+            Duct duct = m.Duct(P(0, 0), P(10, 0));
+            FamilyInstance terminal = Terminal(m, P(12, 0, 10 + 1e-6), -XYZ.BasisX);
+            string msg = "";
+            Assert.True(new HYDuctConnect().ConnectAirTerminalByElbow(duct, terminal, ref msg), msg);
+            Duct straight = Assert.Single(Ducts(m), d => d.Id != duct.Id);
+            Assert.Equal(new[] { straight.Id }, Joined(terminal));
+            Assert.Equal(new[] { duct.Id, terminal.Id }, Ports(straight).SelectMany(c => c.AllRefs.Cast<Connector>()).Select(c => c.Owner.Id).OrderBy(id => id.IntegerValue));
+            Assert.Empty(Fittings(m));
+        }
+
         [Theory]
         [InlineData(0)]
         [InlineData(1)]
