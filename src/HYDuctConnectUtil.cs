@@ -526,16 +526,12 @@ namespace WelviVio.HVAC
                         unallocateInstances.Add(inItem);
                     }
                 }
-                // The pool is only cleaned when this segment claimed something. Unallocated
-                // terminals are then also dropped, so later segments do not see them.
+                // The pool is only cleaned when this segment claimed something. Terminals
+                // outside this segment stay in it for the later segments.
                 if (montageInstances.Count > 0)
                 {
                     result.Add(item, montageInstances);
                     foreach (var inItem in montageInstances)
-                    {
-                        restrictInstances.Remove(inItem);
-                    }
-                    foreach (var inItem in unallocateInstances)
                     {
                         restrictInstances.Remove(inItem);
                     }
