@@ -290,8 +290,8 @@ namespace WelviVio.HVAC
 			}
 
 			// Fallback for when every run passed the in-line test: the run with an end at the
-			// intersection's exact X and Y is the unsplit one, and the other becomes the split
-			// run.
+			// intersection's X and Y, to within rounding, is the unsplit one, and the other
+			// becomes the split run.
 			if (notSplitMep == null)
 			{
 				foreach (var item in lstPipe)
@@ -299,8 +299,8 @@ namespace WelviVio.HVAC
 					var line1 = (item.Location as LocationCurve).Curve as Line;
 					var endPoint1 = line1.GetEndPoint(0);
 					var endPoint2 = line1.GetEndPoint(1);
-					if ((endPoint1.X == ptInter.X && endPoint1.Y == ptInter.Y) ||
-						(endPoint2.X == ptInter.X && endPoint2.Y == ptInter.Y))
+					if (new XYZ(endPoint1.X, endPoint1.Y, ptInter.Z).IsAlmostEqualTo(ptInter) ||
+						new XYZ(endPoint2.X, endPoint2.Y, ptInter.Z).IsAlmostEqualTo(ptInter))
 					{
 						notSplitMep = item;
 						break;

@@ -102,6 +102,21 @@ namespace WelviVio.HVAC.Tests
             Joins(m, PartType.Tee, run, rest, slope);
         }
 
+        // InclinedTee.cs GetSplitMepCurve: the main ends on the run (a skew plan crossing, known only to rounding), so the
+        // run is found as the one to split by the main's end.
+        [Fact]
+        public void TeeJoinsRunToSlopedMainEndingOnIt()
+        {
+            Model m = WithRules();
+            Duct run = m.Duct(P(0.1, 0.3, 10), P(16.7, 7.1, 10));
+            Duct main = m.Duct(P(10.06, 4.38, 5), P(3.26, 20.98, 5));
+            Assert.True(new HYDuctConnect().ConnectMepTeeFittingForAngle(new List<MEPCurve> { run, main }, Math.PI / 4, m.Doc));
+            Duct[] added = Ducts(m).Where(d => d.Id != run.Id && d.Id != main.Id).ToArray();
+            Duct slope = Assert.Single(added, d => Math.Abs(L(d).Direction.Z) > 0.5);
+            Joins(m, PartType.Elbow, main, slope);
+            Joins(m, PartType.Tee, run, Assert.Single(added, d => d != slope), slope);
+        }
+
         [Fact]
         public void TeeWithHorizontalPieceJoinsThreeDucts()
         {
