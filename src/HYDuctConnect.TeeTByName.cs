@@ -110,6 +110,10 @@ namespace WelviVio.HVAC
                 // main duct's plane.
                 P_Final = new XYZ(P_Final.X, P_Final.Y, orgin.Z);
 
+                // The sub-transaction starts before the split, so a refusal after it leaves the
+                // main duct whole.
+                transaction = new SubTransaction(doc);
+                transaction.Start();
                 var TT = new HYRotateFamilyInstance();
                 bool flag = line1.IsPointOnLine(P_Final);
                 // The main duct and the straight-through duct are the same element. It is split at
@@ -196,8 +200,6 @@ namespace WelviVio.HVAC
 
 
                 ConnectHelper connectHelper = new ConnectHelper();
-                transaction = new SubTransaction(doc);
-                transaction.Start();
                 // The symbol is activated inside the sub-transaction, before NewFamilyInstance
                 // uses it.
                 UnifiedModified.ActivateFamilySymbol(familySymbol);
@@ -455,7 +457,8 @@ namespace WelviVio.HVAC
                 if (transaction != null)
                 {
                     // Every early return after Start leaves the sub-transaction uncommitted, so
-                    // here it is rolled back and the half-placed tee and transitions are undone.
+                    // here it is rolled back and the split, the half-placed tee and the
+                    // transitions are undone.
                     if (TransactionStatus.Committed != transaction.GetStatus())
                     {
                         transaction.RollBack();

@@ -391,7 +391,8 @@ namespace WelviVio.HVAC.Tests
         [InlineData(false, 3, "文件不存在")]
         [InlineData(false, 1, "#2344")]
         [InlineData(true, 1, "风管类型命名为空，请输入对应的风管类型")]
-        public void TeeRefusalAfterSplitLeavesRunWhole(bool riser, int names, string expected)
+        [InlineData(false, 1, "文件不存在", true)]
+        public void TeeRefusalAfterSplitLeavesRunWhole(bool riser, int names, string expected, bool byName = false)
         {
             Model m = new Model();
             Duct run = m.Duct(P(0, 0), P(20, 0), true);
@@ -400,6 +401,7 @@ namespace WelviVio.HVAC.Tests
             string msg = "";
             HYDuctConnect connect = new HYDuctConnect();
             Assert.Null(riser ? connect.NewTeeFittingHT(new[] { run, run, branch }, new[] { P(5, 0), P(15, 0), P(10, 0, 15) }, TeeNames.Take(names).ToList(), ref msg)
+                : byName ? connect.NewTeeFittingT(new[] { run, run, branch }, new[] { P(5, 0), P(15, 0), P(10, 5) }, "无此族", ref msg)
                 : connect.NewTeeFittingT(new[] { run, run, branch }, new[] { P(5, 0), P(15, 0), P(10, 5) }, Enumerable.Repeat("无此族", names).ToList(), ref msg));
             Assert.Equal(expected, msg);
             Assert.Equal(Ids(run, branch), Ids(Ducts(m)));
