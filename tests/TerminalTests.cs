@@ -12,13 +12,13 @@ namespace WelviVio.HVAC.Tests
 {
     public class TerminalTests
     {
-        /// <summary>Places an air terminal with one supply connector facing dir (round when w == 0, diameter h).</summary>
+        /// <summary>Places an air terminal with one supply connector facing dir (round when w == 0, diameter h; none when dir is null).</summary>
         internal static FamilyInstance Terminal(Model m, XYZ at, XYZ dir, double w = 400 * Mm, double h = 200 * Mm)
         {
             string file = Path.Combine(Path.GetTempPath(), "hvac-terminal-" + Guid.NewGuid().ToString("N"), "风口" + m.Fittings().Length + ".rfa");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             string conn = w == 0 ? FormattableString.Invariant($"Round;0;0;{h / 2}") : FormattableString.Invariant($"Rectangular;{w};{h};0");
-            File.WriteAllText(file, FormattableString.Invariant($"category=OST_DuctTerminal\nconnector=0,0,0;{dir.X},{dir.Y},{dir.Z};{conn};SupplyAir\n"));
+            File.WriteAllText(file, "category=OST_DuctTerminal\n" + (dir == null ? "" : FormattableString.Invariant($"connector=0,0,0;{dir.X},{dir.Y},{dir.Z};{conn};SupplyAir\n")));
             m.Doc.LoadFamily(file, out Family family);
             FamilySymbol symbol = (FamilySymbol)m.Doc.GetElement(family.GetFamilySymbolIds().First());
             symbol.Activate();
@@ -814,13 +814,7 @@ namespace WelviVio.HVAC.Tests
         {
             Model m = new Model();
             Duct duct = m.Duct(P(0, 0), P(10, 0));
-            string file = Path.Combine(Path.GetTempPath(), "hvac-terminal-" + Guid.NewGuid().ToString("N"), "无接口风口.rfa");
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, "category=OST_DuctTerminal\n");
-            m.Doc.LoadFamily(file, out Family family);
-            FamilySymbol symbol = (FamilySymbol)m.Doc.GetElement(family.GetFamilySymbolIds().First());
-            symbol.Activate();
-            FamilyInstance terminal = m.Doc.Create.NewFamilyInstance(P(5, 3), symbol, m.Level, StructuralType.NonStructural);
+            FamilyInstance terminal = Terminal(m, P(5, 3), null);
             string msg = "";
             HYDuctConnect hdc = new HYDuctConnect();
             Assert.False(entry == 0 ? hdc.DuctConnectAirTerminalTee(duct, terminal, ref msg)
